@@ -1,0 +1,7 @@
+namespace ClanWars.Relics;
+
+public enum ArmorClass
+{
+    Light,
+    Heavy
+}

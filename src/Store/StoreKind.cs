@@ -1,0 +1,4 @@
+namespace ClanWars.Store
+{
+    public enum StoreKind { Upgrade, Unlock, Trinket }
+}
