@@ -961,4 +961,73 @@ namespace ClanWars
 
         private static readonly FieldInfo GhostF = AccessTools.Field(typeof(Player), "m_placementGhost");
     }
+
+    // ----------------------------------------------------------------------
+    // Harmony: set the ward up with the scene and the item database, as the
+    // outpost flag is, and keep its store to feathers (and Coins).
+    // ----------------------------------------------------------------------
+
+    [HarmonyPatch(typeof(ZNetScene), "Awake")]
+    public static class ZNetScene_Awake_ClanWard
+    {
+        private static void Postfix() => ClanWard.Setup();
+    }
+
+    [HarmonyPatch(typeof(ObjectDB), "Awake")]
+    public static class ObjectDB_Awake_ClanWard
+    {
+        private static void Postfix() => ClanWard.Setup();
+    }
+
+    [HarmonyPatch(typeof(ObjectDB), "CopyOtherDB")]
+    public static class ObjectDB_CopyOtherDB_ClanWard
+    {
+        private static void Postfix() => ClanWard.Setup();
+    }
+
+    /// <summary>While an inventory is read back from a package, the store lets every saved item in.</summary>
+    [HarmonyPatch]
+    public static class Inventory_Load_ClanWard
+    {
+        static IEnumerable<MethodBase> TargetMethods() =>
+            AccessTools.GetDeclaredMethods(typeof(Inventory)).Where(m => m.Name == "Load"
+                && m.GetParameters().Length >= 1 && m.GetParameters()[0].ParameterType == typeof(ZPackage));
+
+        static void Prefix() => ClanWard.BeginStoreLoad();
+
+        // A finalizer runs even when Load throws, so the count is always released.
+        static Exception Finalizer(Exception __exception)
+        {
+            ClanWard.EndStoreLoad();
+            return __exception;
+        }
+    }
+
+    /// <summary>Items the ward's store does not take are refused as an ordinary failed add.</summary>
+    [HarmonyPatch]
+    public static class Inventory_Add_ClanWard
+    {
+        static IEnumerable<MethodBase> TargetMethods() => new[]
+        {
+            AccessTools.Method(typeof(Inventory), "MoveItemToThis",
+                new[] { typeof(Inventory), typeof(ItemDrop.ItemData), typeof(int), typeof(int), typeof(int) }),
+            AccessTools.Method(typeof(Inventory), "AddItem", new[] { typeof(ItemDrop.ItemData) }),
+            AccessTools.Method(typeof(Inventory), "AddItem", new[] { typeof(ItemDrop.ItemData), typeof(Vector2i) }),
+            AccessTools.Method(typeof(Inventory), "AddItem",
+                new[] { typeof(ItemDrop.ItemData), typeof(int), typeof(int), typeof(int), typeof(bool) })
+        }.Where(m => m != null);
+
+        static bool Prefix(Inventory __instance, ItemDrop.ItemData item, ref bool __result)
+        {
+            if (!ClanWard.RefusesItem(__instance, item)) return true;
+            __result = false;
+            return false;
+        }
+    }
+
+    [HarmonyPatch(typeof(Inventory), nameof(Inventory.MoveItemToThis), new[] { typeof(Inventory), typeof(ItemDrop.ItemData) })]
+    public static class Inventory_Move_ClanWard
+    {
+        static bool Prefix(Inventory __instance, ItemDrop.ItemData item) => !ClanWard.RefusesItem(__instance, item);
+    }
 }

@@ -176,8 +176,7 @@ namespace ClanWars.Client
                 {
                     // The way back is used only when the player cannot take a portal and the
                     // message carries a return point.
-                    bool unet = lines.Count > 3 && !p.IsTeleportable(false) && TryPoint(lines[3], out Vector3 back);
-                    if (unet)
+                    if (lines.Count > 3 && !p.IsTeleportable(false) && TryPoint(lines[3], out Vector3 back))
                     {
                         // A fighter carrying goods that cannot pass a portal is left where they
                         // stand when too far from the threshold: beyond one and a half field radii

@@ -171,6 +171,39 @@ namespace ClanWars.Client
             // here to wrap everything drawn, plus 8 units at the bottom.
             UiStyle.Place(inlay.rectTransform, px, y, CardW, yy - y + 8f);
         }
+        /// <summary>A row of figures, each a value over its caption, sharing the page's width evenly.</summary>
+        private static void FigureRow(float y, Counter[] figures)
+        {
+            _drawingRow.Placed = true;
+            var w = PageW / Mathf.Max(1, figures.Length);
+            for (var i = 0; i < figures.Length; i++)
+            {
+                if (i > 0) VRule(y + 8, i * w, 38, Rule);
+                Txt(y + 6, i * w, w, 26, figures[i].Value, Bright, 22, TextAlignmentOptions.Top, true, true, false);
+                Txt(y + 33, i * w, w, GuidePad, figures[i].Caption, Caption, 13, TextAlignmentOptions.Top, false, figures[i].LocalizedCaption, true);
+            }
+            _drawingRow.Height = RowBottom(y + 56) + 6;
+        }
+        /// <summary>
+        /// The ladder's badges four to a row, each named under it and the next one to earn named
+        /// brightest, with the picked milestone's card beside them.
+        /// </summary>
+        private static void CardRow(float y, UiHonours mine, List<Milestone> ladder, Milestone next, Milestone pick, int economyLines)
+        {
+            _drawingRow.Placed = true;
+            for (var i = 0; i < ladder.Count; i++)
+            {
+                var m = ladder[i];
+                var got = mine.milestones.Contains(m.Key);
+                var b = Reuse<UnityEngine.UI.Button>("Badge:" + m.Key, () => MakeBadge(m.Key));
+                StyleBadge(b, pick != null && m.Key == pick.Key, got);
+                UiStyle.Place(b.GetComponent<RectTransform>(), CellX(i) + (BadgeCell - BadgeSize) / 2, y + 6 + CellY(i), BadgeSize, BadgeSize);
+                Txt(y + 6 + CellY(i) + BadgeSize + 5, CellX(i) + 2, BadgeCell - 4, SectionH, m.Name,
+                    m == next ? Bright : got ? UiStyle.Parchment : UiStyle.Dim, 14, TextAlignmentOptions.Top, false, false, false);
+            }
+            // The picked card goes down last, over the shelf.
+            if (pick != null) Card(y + 6, pick, mine, economyLines, ladder);
+        }
         private static UnityEngine.UI.Button MakeBadge(string key)
         {
             var slot = UiStyle.MakeSlot("Badge_" + key, _content, Medallion(key), 0, false, () => LookAtMilestone(key));
@@ -326,7 +359,7 @@ namespace ClanWars.Client
             return image;
         }
 
-        private static TMP_Text Txt(float y, float x, float w, float h, string text, Color colour, float size, TextAlignmentOptions align = TextAlignmentOptions.TopLeft, bool heading = false, bool literal = false, bool caps = false)
+        private static TMP_Text Txt(float y, float x, float w, float h, string text, Color colour, float size = 15f, TextAlignmentOptions align = TextAlignmentOptions.TopLeft, bool heading = false, bool literal = false, bool caps = false, bool bold = false, bool italic = false, bool wrap = true)
         {
             var t = Reuse(heading ? "TxtH" : "TxtB", () => UiStyle.MakeText("T", _content, "", Mathf.RoundToInt(size), colour, heading, TextAlignmentOptions.Left));
             // Small capitals keep mixed case legible.
@@ -336,7 +369,9 @@ namespace ClanWars.Client
             t.fontSize = size;
             // Small caps is applied only when the text is empty. Non-empty caps text already
             // carries its own sized letters from SmallCapitals.
-            t.fontStyle = caps && string.IsNullOrEmpty(text) ? FontStyles.SmallCaps : FontStyles.Normal;
+            t.fontStyle = (caps && string.IsNullOrEmpty(text) ? FontStyles.SmallCaps : FontStyles.Normal)
+                | (bold ? FontStyles.Bold : FontStyles.Normal) | (italic ? FontStyles.Italic : FontStyles.Normal);
+            t.enableWordWrapping = wrap;
             t.characterSpacing = caps ? 3f : 0f;
             t.alignment = align;
             UiStyle.Place(t.rectTransform, x, y, w, h);

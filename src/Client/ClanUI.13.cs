@@ -17,8 +17,8 @@ namespace ClanWars.Client
         /// action button packed from the right, a rule underneath. Everything declared up
         /// to here is pinned.</summary>
         private static void PageHead(List<Action<float>> rows, string icon, string title, Counter[] counters = null,
-            string action = null, Action onAction = null, Color? actionColour = null, string aside = null,
-            string asideIcon = null, bool literalTitle = false)
+            string action = null, Action onAction = null, Color? actionColour = null, string subtitle = null,
+            string subtitleIcon = null, bool literalTitle = false)
         {
             rows.Add(y =>
             {
@@ -58,18 +58,18 @@ namespace ClanWars.Client
                         }
                     }
                 }
-                if (!string.IsNullOrEmpty(aside))
+                if (!string.IsNullOrEmpty(subtitle))
                 {
                     if (counters != null || action != null) right -= 24;
-                    var asideText = Txt(y + 9, 0, 420, 32, aside, Bright, 25, TextAlignmentOptions.TopRight, true, true, false);
+                    var asideText = Txt(y + 9, 0, 420, 32, subtitle, Bright, 25, TextAlignmentOptions.TopRight, true, true, false);
                     // The aside never eats into the 300 px kept for the title. If there is no room
                     // it shrinks to zero width.
                     var w = Mathf.Min(Mathf.Max(0, right - 300), WidthOf(asideText) + 8);
                     UiStyle.Place(asideText.rectTransform, right - w, y + 9, w, 32);
                     right -= w;
-                    if (asideIcon != null)
+                    if (subtitleIcon != null)
                     {
-                        Icon(y + 8, right - 36, 32, asideIcon, null);
+                        Icon(y + 8, right - 36, 32, subtitleIcon, null);
                         right -= 40;
                     }
                 }
@@ -90,8 +90,8 @@ namespace ClanWars.Client
         /// <summary>Section titling: heading, an optional note, an optional action on the
         /// right, and a soft rule across whatever room is left.</summary>
         private static void Section(List<Action<float>> rows, string icon, string heading, string note = null,
-            string action = null, Action onAction = null, Color? actionColour = null, bool actionEnabled = true,
-            float actionW = 150, bool noteLiteral = true)
+            string action = null, Action onAction = null, Color? actionColour = null, bool enabled = true,
+            float width = 150, bool noteLiteral = true)
         {
             rows.Add(y =>
             {
@@ -103,7 +103,7 @@ namespace ClanWars.Client
                     Icon(y + 8, 0, 20, icon, null);
                     x = 30;
                 }
-                var end = PageW - (action != null ? actionW + 16 : 0);
+                var end = PageW - (action != null ? width + 16 : 0);
                 var noteRoom = string.IsNullOrEmpty(note) ? 0 : BadgeCell;
                 var headW = Mathf.Max(60f, end - x - noteRoom - GuideGap);
                 var head = Txt(y + 7, x, headW, 22, heading, Bright, 17, TextAlignmentOptions.TopLeft, false, false, true);
@@ -117,7 +117,7 @@ namespace ClanWars.Client
                     x += Mathf.Min(noteText.rectTransform.rect.width, WidthOf(noteText)) + GuideGap;
                 }
                 if (action != null)
-                    Btn(y + 5, PageW - actionW, actionW, action, onAction, actionColour, actionEnabled, false);
+                    Btn(y + 5, PageW - width, width, action, onAction, actionColour, enabled, false);
                 // The soft rule is skipped when less than 24 px remain before the action.
                 if (end - x > 24)
                     HRule(y + GuidePad, x, end - x, RuleSoft, 1.5f);
@@ -179,7 +179,7 @@ namespace ClanWars.Client
                 Inlaid(0, PageW, first && last ? CardPart.Single
                     : first ? CardPart.Top
                     : last ? CardPart.Bottom
-                    : CardPart.Middle);
+                    : CardPart.Mid);
                 // Odd indexes shade, so the first line (index 0) stays plain.
                 if (index % 2 == 1) Shaded(4, 800);
                 draw(y + (first ? 6 : 3));

@@ -75,12 +75,14 @@ public static partial class ClanUI
 			Txt(top + 4f, left + 16f, 44f, 22f, "For", Caption, 13f, TextAlignmentOptions.TopLeft, false, false, true);
 			Btn(top, left + 62f, 30f, "<", delegate
 			{
-				StoreWindow.Step(-1);
+				StoreWindow.TurnRecipient(clan, -1);
+				_dirty = true;
 			}, null, canSwitch, true);
 			Txt(top + 3f, left + 96f, 160f, 22f, (member != null) ? Names.Caps(member.name) : "-", Bright, 15f, TextAlignmentOptions.Top, false, true, false);
 			Btn(top, left + 308f - 46f, 30f, ">", delegate
 			{
-				StoreWindow.Step(1);
+				StoreWindow.TurnRecipient(clan, 1);
+				_dirty = true;
 			}, null, canSwitch, true);
 			top += 32f;
 		}
@@ -95,6 +97,8 @@ public static partial class ClanUI
 		bool enabled = text.Length == 0 && !done && (sellMode || StoreConfig.On);
 		string label = (sellMode ? "Collect" : (done ? "Owned" : "Buy"));
 		Action sell;
+		// A purchase asks first, on the button itself; collecting does not.
+		string ask = null;
 		if (sellMode)
 		{
 			sell = StoreWindow.Collect;
@@ -103,33 +107,26 @@ public static partial class ClanUI
 		{
 			// With no recipient the id falls back to 0.
 			long forId = StoreWindow.Recipient(clan)?.playerId ?? 0;
-			// The balance is captured when the button is drawn; the purchase is only sent if the
-			// balance is unchanged when the confirmation is accepted, so a confirm raised against
-			// an older balance does nothing.
+			// The balance is captured when the button is drawn and travels with the purchase; the
+			// server refuses it when the balance has changed since, so a confirm raised against an
+			// older balance buys nothing.
 			long seen = state.hacksilver;
 			sell = delegate
 			{
-				StoreWindow.Ask(delegate
-				{
-					if (state.hacksilver == seen)
-					{
-						// A fresh 12-character hex id travels with each purchase request.
-						instance.BuyTrinket(forId, Guid.NewGuid().ToString("N").Substring(0, 12));
-					}
-				}, StoreWindow.Recipient(clan)?.name);
+				StoreWindow.BuyTrinket(pick, forId, seen);
 			};
+			ask = "Buy for " + Names.Caps(StoreWindow.Recipient(clan)?.name ?? "-") + "?";
 		}
 		else
 		{
 			sell = delegate
 			{
-				StoreWindow.Ask(delegate
-				{
-					instance.SendStoreBuy(pick.Key);
-				});
+				StoreWindow.BuyUpgrade(pick, owned);
 			};
+			ask = "Confirm purchase?";
 		}
-		Btn(top, left + 16f, 276f, label, sell, UiStyle.OwnClan, enabled, false);
+		if (ask == null) Btn(top, left + 16f, 276f, label, sell, UiStyle.OwnClan, enabled, false);
+		else ConfirmBtn(top, left + 16f, 276f, "store_buy:" + pick.Key, label, ask, sell, UiStyle.OwnClan, enabled);
 		top += 34f;
 		UiStyle.Place(inlay, left, y, 308f, top - y + 6f);
 	}
@@ -524,6 +521,32 @@ public static partial class ClanUI
 				},
 				close = Hide
 			});
+
+			// Steps the typed amount by one, kept inside the slot's range; an unreadable amount counts as none.
+			void Step(int delta)
+			{
+				int.TryParse(_wagerQuantityInput.text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int amount);
+				_wagerQuantityInput.text = Mathf.Clamp(amount + delta, entry.Minimum, entry.Maximum).ToString(System.Globalization.CultureInfo.InvariantCulture);
+			}
+
+			// The confirm goes ahead only with an amount inside the slot's range, while arranging is still allowed.
+			bool Commit()
+			{
+				if (!WagerQuantityAllowed() || !int.TryParse(_wagerQuantityInput.text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int amount)
+					|| amount < entry.Minimum || amount > entry.Maximum)
+				{
+					return false;
+				}
+				entry.Activate(amount);
+				return true;
+			}
+
+			// Confirm answers only while the typed amount is inside the range.
+			void Validate()
+			{
+				confirm.interactable = int.TryParse(_wagerQuantityInput.text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int amount)
+					&& amount >= entry.Minimum && amount <= entry.Maximum;
+			}
 		}
 	}
 
@@ -626,7 +649,7 @@ public static partial class ClanUI
 			switch (_warlordPage)
 			{
 			case WarlordPage.Deeds:
-				BuildDeedsPage(rows, clan, state, logbookAutopsies: true);
+				BuildDeedsPage(rows, clan, state, atWarlord: true);
 				break;
 			case WarlordPage.Armoury:
 				BuildArmoury(rows, clan, state);

@@ -29,7 +29,7 @@ namespace ClanWars.Client
                     // The button is present but unusable while the player is away from the
                     // Warlord.
                     Btn(y + 2f, 0f, PageW, "Collect Coins", ClanWars.Deeds.DeedExchange.CollectCoins,
-                        color: UiStyle.OwnClan, usable: ClanWars.Deeds.WarlordWindow.Near());
+                        colour: UiStyle.OwnClan, enabled: ClanWars.Deeds.WarlordWindow.Near());
                 });
             }
             if (state.kitsWaiting.Count > 0)
@@ -40,7 +40,7 @@ namespace ClanWars.Client
                     _drawingRow.Height = ChallengeReach;
                     Btn(y + 2f, 0f, PageW, "Collect kits (" + state.kitsWaiting.Count + ")",
                         () => ClanClient.Instance.Command("kit_collect"),
-                        color: UiStyle.OwnClan, usable: ClanWars.Deeds.WarlordWindow.Near());
+                        colour: UiStyle.OwnClan, enabled: ClanWars.Deeds.WarlordWindow.Near());
                 });
             }
         }
@@ -134,7 +134,7 @@ namespace ClanWars.Client
             ReserveChoices(hint, new[] { "Stand closer to the Warlord.", "Not enough Coins." });
             yy = Below(hint, 4f);
             // The window is only marked for rebuild when the purchase reports success.
-            Btn(yy, card + 16f, CardW - 32f, "Buy", () => { if (ClanWars.Deeds.DeedExchange.BuyGear(pick)) _dirty = true; }, color: UiStyle.OwnClan, usable: reason.Length == 0);
+            Btn(yy, card + 16f, CardW - 32f, "Buy", () => { if (ClanWars.Deeds.DeedExchange.BuyGear(pick)) _dirty = true; }, colour: UiStyle.OwnClan, enabled: reason.Length == 0);
             yy += SectionH;
             // Final height is the content height plus 6 units of bottom padding.
             UiStyle.Place(plateRow, card, y, CardW, yy - y + 6f);
@@ -154,7 +154,7 @@ namespace ClanWars.Client
                     _drawingRow.Placed = true; _drawingRow.Height = ChallengeReach;
                     Btn(y + 2f, 0f, PageW, "Collect kits (" + state.kitsWaiting.Count + ")",
                         () => ClanClient.Instance.Command("kit_collect"),
-                        color: UiStyle.OwnClan, usable: ClanWars.Deeds.WarlordWindow.Near());
+                        colour: UiStyle.OwnClan, enabled: ClanWars.Deeds.WarlordWindow.Near());
                 });
             }
 
@@ -227,7 +227,7 @@ namespace ClanWars.Client
             long shownGold = state.gold;
             // The balance is written with the invariant culture so the number reaches the command
             // as plain digits whatever the player's locale.
-            Btn(yy, card + 16f, CardW - 32f, "Buy", () => ClanClient.Instance.Command("workshop_buy", pick.Key, shownGold.ToString(System.Globalization.CultureInfo.InvariantCulture)), color: UiStyle.OwnClan, usable: reason.Length == 0);
+            Btn(yy, card + 16f, CardW - 32f, "Buy", () => ClanClient.Instance.Command("workshop_buy", pick.Key, shownGold.ToString(System.Globalization.CultureInfo.InvariantCulture)), colour: UiStyle.OwnClan, enabled: reason.Length == 0);
             yy += SectionH;
             UiStyle.Place(plateRow, card, y, CardW, yy - y + 6f);
         }
@@ -283,7 +283,7 @@ namespace ClanWars.Client
                         // The click rechecks that an item is carried, and the window only rebuilds
                         // when the sale succeeds.
                         Btn(y + 5f, 696f, 104f, "Sell", () => { if (have && ClanWars.Deeds.DeedExchange.Sell(item)) _dirty = true; },
-                            color: UiStyle.OwnClan, usable: have && ClanWars.Deeds.WarlordWindow.Near());
+                            colour: UiStyle.OwnClan, enabled: have && ClanWars.Deeds.WarlordWindow.Near());
                     });
                 }
             }

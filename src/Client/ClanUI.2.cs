@@ -139,7 +139,7 @@ public static partial class ClanUI
         // field has focus, so typed text and the chest view are not rebuilt under the player.
         if (!PopupOpen && (
                 OwnPanel || _tab == Tab.Trade || _tab == Tab.Bases ||
-                _tab == Tab.Relics || _tab == Tab.Battles || _tab == Tab.Main ||
+                _tab == Tab.Relics || _tab == Tab.Battles || _tab == Tab.Raids ||
                 RaidAlertShown || _guideTicks || ClanClient.LiveNotices().Count > 0) && !AnyInputFocused())
         {
             _refreshTimer += dt;
@@ -471,13 +471,23 @@ private static void BuildBattleDraftWager(List<Action<float>> rows) {
             Maximum = maximum, Minimum = draft != null || maximum > 0 ? 0 : 1,
             Initial = Math.Min(draft?.amount ?? maximum, maximum),
             ActionText = FlowText("set_amount"), Selected = draft != null,
-            Activate = index => ChooseBattleDraftItem(index)
+            Activate = amount => ChooseBattleDraftItem(stack, amount)
         });
     }
     WagerInventoryGrid(rows, slots, "draft");
     Section(rows, "chest", FlowText("selected_wager"));
     WagerGrid(rows, string.Empty, _battleDraftItems, UiStyle.Parchment);
 }
+
+    /// <summary>Sets the drafted amount of a stack's kind; an amount of zero takes it out of the draft.</summary>
+    private static void ChooseBattleDraftItem(ItemStack stack, int amount)
+    {
+        int at = _battleDraftItems.FindIndex(x => x.Matches(stack));
+        if (amount <= 0) { if (at >= 0) _battleDraftItems.RemoveAt(at); }
+        else if (at >= 0) _battleDraftItems[at].amount = amount;
+        else { ItemStack draft = stack.Clone(); draft.amount = amount; _battleDraftItems.Add(draft); }
+        _dirty = true;
+    }
 
     private static void BuildClanBoard(List<Action<float>> rows, ClanStateView state) {
         ClanClient client = ClanClient.Instance;
@@ -593,7 +603,7 @@ private static void BuildBattleDraftWager(List<Action<float>> rows) {
     }
 
     private static void ColourField(float y, float x, float width, int selected, int emblemId,
-                                    Action<int> pick, string ownClanId) {
+                                    Action<int> pick, string ownClanId = null) {
         var button = Reuse<Button>("ColourDropdown", () => UiStyle.MakeButton("B_ColourDropdown", _content, "", width, 28f));
         TMP_Text field = button.GetComponentInChildren<TMP_Text>(true);
         LocalizationRuntime.SetLocalizedText(field, ClanColours.NameOf(selected));

@@ -146,7 +146,7 @@ namespace ClanWars.Client {
         rt.anchoredPosition = Vector2.zero;
         rt.sizeDelta = new Vector2(PanelW, PanelH);
 
-        _title = UiStyle.MakeText("Title", rt, "Clan", 30, UiStyle.Gold, fontBold: true,
+        _title = UiStyle.MakeText("Title", rt, "Clan", 30, UiStyle.Gold, heading: true,
           align: TextAlignmentOptions.Left);
         UiStyle.Place(_title.rectTransform, 26f, 16f, 466f, 38f);
         BoundedTextFit.Attach(_title, 30f, RequestLayout);

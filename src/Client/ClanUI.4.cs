@@ -46,8 +46,8 @@ namespace ClanWars.Client
                     {
                         Txt(y + 8, 0f, BadgeCell, GuidePad, "Clan colour", Caption, 13f, TextAlignmentOptions.TopLeft);
                         // Colour ids start at 1, so id n is at index n - 1 in the list.
-                        Swatch(y, 132f, ClanColours.All[clan.colourId - 1].Colour, bold: true);
-                        Label(y, 166f, 200f, "", UiStyle.Parchment).SetTypedText("ui.clanui.text_96fa3340",
+                        Swatch(y, 132f, ClanColours.All[clan.colourId - 1].Colour, true, true);
+                        LocalizationRuntime.SetTypedText(Label(y, 166f, 200f, "", UiStyle.Parchment), "ui.clanui.text_96fa3340",
                             "<color={colour_hex}>{colour_name}</color>",
                             new Dictionary<string, LocalizedArgument>
                             {
@@ -68,11 +68,11 @@ namespace ClanWars.Client
                 // Changing: the picker closes after a pick.
                 BuildColourPicker(rows, "Change clan colour", clan.colourId, clan.emblemId,
                     id => { Cmd("colour", id.ToString(CultureInfo.InvariantCulture)); _colourPicker = false; },
-                    currentClan: clan.id);
+                    ownClanId: clan.id);
             else if (leader && !ClanColours.IsColour(clan.colourId))
                 // Taking one when the clan has none: the emblem stays.
                 BuildColourPicker(rows, "Take a clan colour", 0, clan.emblemId,
-                    id => Cmd("colour", id.ToString(CultureInfo.InvariantCulture)), currentClan: clan.id);
+                    id => Cmd("colour", id.ToString(CultureInfo.InvariantCulture)), ownClanId: clan.id);
 
 
             // The banner: the leader may choose one; until it is, the card says so.
@@ -103,7 +103,7 @@ namespace ClanWars.Client
             {
                 // Clanless players only.
                 _invitePicker = state.onlinePlayers.Where(p => string.IsNullOrEmpty(p.clanTag)).ToList();
-                Section(rows, "people", "Invite a player", null, "Back", () => { _invitePicker = null; _dirty = true; }, width: 150f, always: true);
+                Section(rows, "people", "Invite a player", null, "Back", () => { _invitePicker = null; _dirty = true; }, width: 150f, noteLiteral: true);
                 // A player may also be invited by typed name.
                 rows.Add(y =>
                 {
@@ -225,7 +225,7 @@ namespace ClanWars.Client
 
             if (state.invitations.Count > 0)
             {
-                Section(rows, "people", "Invitations", width: 150f, always: true);
+                Section(rows, "people", "Invitations", width: 150f, noteLiteral: true);
                 TableHead(rows, new Col("Clan", CardPad, BadgeCell), new Col("Name", 150f, 320f));
                 for (int i = 0; i < state.invitations.Count; i++)
                 {
@@ -247,7 +247,7 @@ namespace ClanWars.Client
                 }
             }
 
-            Section(rows, "longhouse", "Found a clan", width: 150f, always: true);
+            Section(rows, "longhouse", "Found a clan", width: 150f, noteLiteral: true);
 
             // Create: one command with tag, name, the chosen colour, and the chosen emblem.
             // The found action is disabled until a colour and an emblem are both chosen.
@@ -266,7 +266,7 @@ namespace ClanWars.Client
             // The Discord invite board.
             BuildDiscordSection(rows, state);
 
-            Section(rows, "people", "Clans on this server", width: 150f, always: true);
+            Section(rows, "people", "Clans on this server", width: 150f, noteLiteral: true);
             if (clans.Count == 0) EmptyCard(rows, "longhouse", "No clan has been founded yet.");
             else
             {
@@ -341,7 +341,7 @@ namespace ClanWars.Client
                 new Counter(others.Count, "ui.counter.other_clans"),
             });
 
-            Section(rows, "rings", "Allies", width: 150f, always: true);
+            Section(rows, "rings", "Allies", width: 150f, noteLiteral: true);
             if (allies.Count == 0) EmptyCard(rows, "rings", "No allies yet.");
             else
             {
@@ -363,7 +363,7 @@ namespace ClanWars.Client
 
             if (state.allyOffers.Count > 0)
             {
-                Section(rows, "seal", "Alliance offers", width: 150f, always: true);
+                Section(rows, "seal", "Alliance offers", width: 150f, noteLiteral: true);
                 TableHead(rows, new Col("Clan", CardPad, 110f), new Col("Offer", 140f, 300f));
                 for (int i = 0; i < state.allyOffers.Count; i++)
                 {
@@ -388,7 +388,7 @@ namespace ClanWars.Client
                 }
             }
 
-            Section(rows, "compass", "Other clans", width: 150f, always: true);
+            Section(rows, "compass", "Other clans", width: 150f, noteLiteral: true);
             if (others.Count == 0) { EmptyCard(rows, "compass", "No other clan has been founded yet."); return; }
             TableHead(rows, new Col("Clan", CardPad, 110f), new Col("Name", 140f, 250f), new Col("Members", 406f, 180f));
             for (int i = 0; i < others.Count; i++)

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using ClanWars.Api;
 using ClanWars.Model;
 using ClanWars.Server;
-using ClanWars.Shared;
 using ClanWars.I18n;
 using TMPro;
 using UnityEngine;
@@ -550,49 +548,9 @@ namespace ClanWars.Client
 
         private static void SlotRow(List<Action<float>> rows, bool send, bool enabled)
         {
-            var slots = TradeComposer.SlotsFor(send);
-            rows.Add(y => { TxtCentered(y, BadgeCell, TableW, L("ui.clanui.compose_click_hint"), UiStyle.Dim, 12f); });
-            // The composer always has five slots. Empty slots are skipped, but i stays the slot's
-            // index so rows keep their place.
-            for (var i = 0; i < 5; i++)
-            {
-                var slot = slots[i];
-                if (slot == null)
-                {
-                    continue;
-                }
-
-                TableLine(rows, i, i == 4, y =>
-                {
-                    // A name that Resolve returns unchanged is treated as a settled item;
-                    // otherwise the row prompts to pick from the inventory.
-                    var confirmed = LocalizationRuntime.Default.Resolve(slot.name) == slot.name;
-                    var name = confirmed
-                        ? LocalizationRuntime.FormatText("ui.clanui.size_by_vir",
-                            "{name}  {mul} {amount}", new System.Collections.Generic.Dictionary<string, string>
-                            {
-                                ["name"] = LocalizationRuntime.Default.Resolve(slot.name),
-                                ["amount"] = slot.amount.ToString(CultureInfo.InvariantCulture)
-                            })
-                        : slot.amount.ToString(CultureInfo.InvariantCulture) + " -  " + L("ui.comp.pick_inventory");
-                    ItemRow(y, CardPad, slot.prefab, name);
-                    if (!enabled)
-                    {
-                        return;
-                    }
-
-                    var col = new Col(WarUiIcons.IconSize + 34f, 0f);
-                    col = col.Button(FindOnQuad, UiStyle.OwnClan);
-                    var find = Btn(y, col.X, FindOnQuad, "", () =>
-                    {
-                        // The slot and side are recorded, so PopupOpen becomes true and the chest
-                        // catalogue is shown for that slot.
-                        TradeComposer.PickingSlot = slot.slot;
-                        TradeComposer.PickingSend = send;
-                    });
-                    WarUiIcons.Apply(find, enabled: false);
-                }, i == 0);
-            }
+            // The side's five slots in one row; a slot is clicked to pick what goes in it.
+            var row = new TradeSlotRow { slots = TradeComposer.SlotsFor(send), enabled = enabled, send = send };
+            rows.Add(row.Draw);
         }
 
         private static string AllyLabel(string tag)

@@ -352,7 +352,7 @@ namespace ClanWars.Client {
                         TableLine(rows, i, i == shown.Count - 1, y => {
                             Label(y, CardPad, 480f, target.name, UiStyle.Parchment, false);
                             Btn(y, 510f, 110f, FlowText("challenge"),
-                                () => client.Command("challenge_of", pitId, target.id.ToString(CultureInfo.InvariantCulture)));
+                                () => client.Command("battle_challenge", pitId, target.id.ToString(CultureInfo.InvariantCulture)));
                         }, false);
                     }
                 }
@@ -371,18 +371,18 @@ namespace ClanWars.Client {
                     case BattleState.Challenged:
                         if (!battle.outgoing)
                             TableLine(rows, i, last, y => {
-                                Label(y, CardPad, 680f,
+                                Label(y, CardPad, 540f,
                                     LocalizationRuntime.FormatText("ui.clanui.your_battle_challenge", null,
                                         new Dictionary<string, string> { ["who"] = who, ["where"] = where, ["left"] = RelicTime.Clock((long)Mathf.Max(0f, battle.secondsLeft - WarMap.SinceState)) }), UiStyle.Parchment, false);
-                                Btn(y, 890f, 110f, FlowText("accept"), () => client.Command("challenge_vote", "accept"), UiStyle.Gold);
-                                Btn(y, 1004f, 110f, FlowText("decline"), () => client.Command("challenge_vote", "decline"));
+                                Btn(y, 568f, 110f, FlowText("accept"), () => client.Command("battle_accept", battle.id), UiStyle.Gold);
+                                Btn(y, 684f, 110f, FlowText("decline"), () => client.Command("battle_decline", battle.id));
                             }, first);
                         else
                             TableLine(rows, i, last, y => {
-                                Label(y, CardPad, 680f,
+                                Label(y, CardPad, 540f,
                                     LocalizationRuntime.FormatText("ui.clanui.battle_challenge_out", null,
                                         new Dictionary<string, string> { ["where"] = where, ["left"] = RelicTime.Clock((long)Mathf.Max(0f, battle.secondsLeft - WarMap.SinceState)) }), UiStyle.Parchment, false);
-                                Btn(y, 990f, 118f, FlowText("prepare_line"), () => PreparePersonal(battle, who, where), UiStyle.Gold);
+                                Btn(y, 684f, 110f, FlowText("cancel"), () => client.Command("battle_cancel", battle.id), UiStyle.Rival);
                             }, first);
                         break;
 
@@ -399,15 +399,18 @@ namespace ClanWars.Client {
                                              : "Stand within " + radius.ToString() + " m of the Vegvisir at " + where + " to commence";
                         string smallThey = who + (battle.themReady ? " has commenced" : " has not commenced yet");
                         TableLine(rows, i, last, y => {
-                            Label(y, CardPad, 480f, bigYell, battle.meReady ? UiStyle.OwnClan : UiStyle.Parchment, false);
-                            Label(y, 776f, 152f, LocalizationRuntime.FormatText("ui.clanui.you_time_remaining", null, new Dictionary<string, string> { ["left"] = RelicTime.Clock(timeLeft) }), UiStyle.Dim, false);
-                            Label(y, 950f, 178f, smallThey, battle.themReady ? UiStyle.OwnClan : UiStyle.Dim, false);
+                            Label(y, CardPad, 420f, bigYell, battle.meReady ? UiStyle.OwnClan : UiStyle.Parchment, false);
+                            Label(RowBottom(y + 22f), CardPad, 420f, smallThey, battle.themReady ? UiStyle.OwnClan : UiStyle.Dim, false);
+                            Label(y, 440f, 120f, LocalizationRuntime.FormatText("ui.clanui.you_time_remaining", null, new Dictionary<string, string> { ["left"] = RelicTime.Clock(timeLeft) }), UiStyle.Dim, false);
+                            // Commence stays off once this side has commenced, so the command is not sent twice.
+                            Btn(y, 568f, 110f, "Commence", () => client.Command("battle_commence", battle.id), UiStyle.Gold, !battle.meReady);
+                            Btn(y, 684f, 110f, FlowText("cancel"), () => client.Command("battle_cancel", battle.id), UiStyle.Rival);
                         }, first);
                         break;
                     }
 
                     case BattleState.Fighting:
-                        TableLine(rows, i, last, y => Label(y, CardPad, 1040f,
+                        TableLine(rows, i, last, y => Label(y, CardPad, 780f,
                             LocalizationRuntime.FormatText("ui.clanui.set_progress", null,
                                 new Dictionary<string, string> { ["left"] = RelicTime.Clock((long)Mathf.Max(0f, battle.secondsLeft - WarMap.SinceState)), ["first"] = battle.firstKills.ToString(CultureInfo.InvariantCulture), ["second"] = battle.secondKills.ToString(CultureInfo.InvariantCulture) }),
                             UiStyle.Parchment, false), first);

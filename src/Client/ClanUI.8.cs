@@ -225,7 +225,7 @@ namespace ClanWars.Client
                     }
                     else
                         Label(x, CardPad, 780f, "Relic Reward: " + (string.IsNullOrEmpty(k.outcome) ? "none" : k.outcome) + ". No new relics generated.", UiStyle.Dim);
-                }, ribbon: i == 0);
+                }, first: i == 0);
             }
         }
 

@@ -346,19 +346,19 @@ namespace ClanWars.Client
                     ? "Clans earn " + ClanWars.Store.StoreConfig.Rate + " Hacksilver for every point of renown they gain. It is kept from season to season."
                     : "This server keeps no renown, so no Hacksilver is earned.",
                 "Only the leader and officers spend it, standing by the Viking Quartermaster in the Sanctuary at the world spawn.",
-                "Fourth Raven " + Price("fourth_raven", 1) +
-                    ", one more trade post " + Price("trade_post", 1) +
-                    ", one more member slot " + Price("member_slot", 1) + ".",
-                "Bigger camps " + Price("bigger_camps", 1) +
-                    ", then " + Price("bigger_camps", 2) + ": " +
+                "Fourth Raven " + PriceText("fourth_raven", 1) +
+                    ", one more trade post " + PriceText("trade_post", 1) +
+                    ", one more member slot " + PriceText("member_slot", 1) + ".",
+                "Bigger camps " + PriceText("bigger_camps", 1) +
+                    ", then " + PriceText("bigger_camps", 2) + ": " +
                     ClanWars.Store.StoreConfig.CampStep + " more pieces in every camp each time.",
-                "Ward store " + Price("ward_store", 1) +
-                    ", then " + Price("ward_store", 2) +
+                "Ward store " + PriceText("ward_store", 1) +
+                    ", then " + PriceText("ward_store", 2) +
                     ": five more feather slots in every Clan Ward each time.",
                 "Trinkets are bought for one member and bound to them: they cannot be dropped, traded or stored, " +
                     "they stay with them when they die, and they never wear out.",
                 "A trinket is worn instead of a relic, and no trinket changes a fight between players.",
-                "Clan banners cost " + Price("banners", 1) +
+                "Clan banners cost " + PriceText("banners", 1) +
                     " once. Members then build them on the clan's land from 3 wood, 2 leather scraps and 1 resin.");
         }
 
@@ -420,12 +420,12 @@ namespace ClanWars.Client
         private static void PendingWorldSaveLabel(float y, float x, float w)
         {
             LocalizationRuntime.SetFormattedText(
-                Label(y, x, w, "", UiStyle.Gold), "ui.inventory.pending_world_save", "Pending world save");
+                Label(y, x, w, "", UiStyle.Gold), "ui.inventory.pending_world_save", "Pending world save", null);
         }
 
         // ---- layout helpers ----------------------------------------------------------
 
-        private static TMP_Text Label(float y, float x, float w, string text, Color colour, bool literal = false)
+        private static TMP_Text Label(float y, float x, float w, string text, Color colour, bool literal = false, bool bold = false)
         {
             // Wide text wraps and the row takes the room it needs. A control that cannot
             // wrap keeps the fixed height the layout has always used.
@@ -447,6 +447,7 @@ namespace ClanWars.Client
             // the same row.
             UiStyle.Place(label.rectTransform, x, y + 3f, w, 22f);
             label.alignment = TextAlignmentOptions.TopLeft;
+            label.fontStyle = bold ? FontStyles.Bold : FontStyles.Normal;
             // The fitter starts from 15 points and asks for a new layout when it shrinks the text.
             BoundedTextFit.Attach(label, 15f, RequestLayout);
             return label;

@@ -41,7 +41,7 @@ public static partial class ClanUI
     // The dropdown reads like the rest of the panel. The mark beside the name is tinted with the
     // clan's colour.
     private static void EmblemField(float y, float x, float width, int selected, int colourId,
-                                    Action<int> pick, string ownClanId)
+                                    Action<int> pick, string ownClanId = null)
     {
         Button button = Reuse("EmblemDropdown", () => UiStyle.MakeButton("B_EmblemDropdown",
             _content, "", width, 28f, null));
@@ -81,7 +81,7 @@ public static partial class ClanUI
 
     // A grid of the bundled crests. Crests already taken dim and do not answer.
     private static void OpenEmblemPicker(int selected, int colourId, Action<int> pick, string ownClanId,
-                                         bool asked, Selectable from = null)
+                                         bool asked = false, Selectable from = null)
     {
         // Without a given origin, the currently selected control is remembered so focus can go
         // back to it on close.

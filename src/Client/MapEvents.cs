@@ -174,7 +174,7 @@ namespace ClanWars.Client
                 bool inMercy = !client.IsClanTagWarbound(target.tag);
                 list.Add(new MapMarker
                 {
-                    Type         = target.onOutpost ? MapMarkerType.Outpost : MapMarkerType.Ward,
+                    Type         = target.onOutpost ? MapMarkerType.EnemyOutpost : MapMarkerType.EnemyWard,
                     At           = () => pos,
                     Tint         = inMercy ? Peaceful : UiStyle.Rival,
                     Variant      = inMercy ? "white" : "red",

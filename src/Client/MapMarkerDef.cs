@@ -64,6 +64,7 @@ namespace ClanWars.Client
                 // These names already include their variant, unlike the pin stems in Defs.
                 case MapOverlay.Contested: return "cw_overlay_contested_white";
                 case MapOverlay.OdinProtection: return "cw_overlay_odin_protection_white";
+                case MapOverlay.Carried: return "cw_overlay_carried_white";
                 default: return null;
             }
         }

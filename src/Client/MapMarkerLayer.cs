@@ -20,6 +20,8 @@ namespace ClanWars.Client
     {
         None,
         OdinProtection,
-        Contested
+        Contested,
+        // A relic carried by a player.
+        Carried
     }
 }

@@ -4,6 +4,7 @@ using System.Globalization;
 using TMPro;
 using UnityEngine;
 using ClanWars.I18n;
+using ClanWars.Model;
 using ClanWars.Util;
 using UnityEngine.UI;
 

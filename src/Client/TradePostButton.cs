@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using ClanWars.I18n;
 using ClanWars.Model;
-using ClanWars.UI;
 using ClanWars.Util;
 using HarmonyLib;
 using TMPro;

@@ -233,7 +233,7 @@ namespace ClanWars.Client
         }
 
         public static Button MakeButton(string name, Transform parent, string label,
-            float width, float height, Action onClick,
+            float width, float height, Action onClick = null,
             Color? labelColour = null, Button like = null)
         {
             Button button = null;
@@ -382,7 +382,7 @@ namespace ClanWars.Client
         // (plus glyph) or carrying an icon with an optional stack count, with a
         // gold frame while selected and a ring under controller selection.
         public static Button MakeSlot(string name, Transform parent, Sprite icon, int count,
-            bool selected, Action onClick)
+            bool selected, Action onClick = null)
         {
             var frameRt = MakeRect(name, parent);
             var frame = frameRt.gameObject.AddComponent<Image>();

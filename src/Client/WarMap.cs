@@ -862,8 +862,7 @@ namespace ClanWars.Client
             UiStyle.Place(_warButton.GetComponent<RectTransform>(), 180f, 0f, 160f, 34f);
             PaintModes();
             // The gamepad's map switch hint, hung under the mode bar.
-            _padSwitch = UiStyle.MakeText("PadSwitch", bar, "", 15, UiStyle.Parchment, center: false,
-                                               alignment: TextAlignmentOptions.Center);
+            _padSwitch = UiStyle.MakeText("PadSwitch", bar, "", 15, UiStyle.Parchment, align: TextAlignmentOptions.Center);
             _padSwitch.raycastTarget = false;
             _padSwitch.enableWordWrapping = false;
             RectTransform padSwitch = _padSwitch.rectTransform;
@@ -1021,7 +1020,7 @@ namespace ClanWars.Client
                     img.raycastTarget = false;
                 }
                 TextMeshProUGUI txt = UiStyle.MakeText("Label", rowRoot, rows[r].Text, 14,
-                    UiStyle.Parchment, center: false, alignment: TextAlignmentOptions.Left);
+                    UiStyle.Parchment, align: TextAlignmentOptions.Left);
                 txt.raycastTarget = false;
                 RectTransform tr = txt.rectTransform;
                 tr.anchorMin = new Vector2(0f, 1f);
@@ -1526,7 +1525,7 @@ namespace ClanWars.Client
             _hintPill = pill.gameObject;
             TextMeshProUGUI text = UiStyle.MakeText("Text", pill.rectTransform,
                 "<color=#FFD37A>Left Click</color>   Select      <color=#FFD37A>Right Click</color>   Place Scout Destination",
-                18, UiStyle.Parchment, center: true, alignment: TextAlignmentOptions.Center);
+                18, UiStyle.Parchment, align: TextAlignmentOptions.Center);
             text.enableWordWrapping = false;
             text.overflowMode = TextOverflowModes.Overflow;
             UiStyle.Stretch(text.rectTransform, 0f);
@@ -2596,8 +2595,7 @@ namespace ClanWars.Client
                                  float width = 0f)
         {
             float rowWidth = width > 0f ? width : PanelW - 32f;
-            TextMeshProUGUI label = UiStyle.MakeText("T", _panelBody, "", size, colour, center: false,
-                alignment: TextAlignmentOptions.Left);
+            TextMeshProUGUI label = UiStyle.MakeText("T", _panelBody, "", size, colour, align: TextAlignmentOptions.Left);
             if (literal) ClanWars.I18n.LocalizationRuntime.SetLiteralText(label, text);
             else ClanWars.I18n.LocalizationRuntime.SetLocalizedText(label, text);
             label.enableWordWrapping = true;

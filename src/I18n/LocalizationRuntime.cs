@@ -171,13 +171,27 @@ namespace ClanWars.I18n
         public static string RenderDiagnostic(string source) =>
             _catalog is TranslationCatalog catalog ? catalog.RenderDiagnostic(source) : source;
 
-        public static string Diagnostic(string key, IReadOnlyDictionary<string, string> arguments) =>
+        public static string Diagnostic(string key, IReadOnlyDictionary<string, string> arguments = null) =>
             _catalog is TranslationCatalog catalog ? catalog.FormatLiteral(key, arguments) : key;
+
+        public static string Diagnostic(string key, Dictionary<string, string> arguments) =>
+            Diagnostic(key, (IReadOnlyDictionary<string, string>)arguments);
 
         /// <summary>Source-language rendering through the catalog resolver path.</summary>
         public static string SourceText(string key,
             IReadOnlyDictionary<string, string> arguments = null) =>
             _catalog is TranslationCatalog catalog ? catalog.SourceText(key, arguments) : key;
+
+        /// <summary>Source-language text for a key, or the given English where the catalog has none.</summary>
+        public static string SourceText(string key, string englishFallback,
+            IReadOnlyDictionary<string, string> arguments = null)
+        {
+            string source = _catalog is TranslationCatalog catalog ? catalog.EnglishByKey(key) : null;
+            if (source == null || source == key) source = englishFallback ?? "";
+            return FormatPlaceholder.Replace(source, match =>
+                arguments != null && arguments.TryGetValue(match.Groups[1].Value, out string value)
+                    ? value ?? "" : match.Value);
+        }
 
         public static string Duration(double seconds) => (_catalog ?? FallbackCatalog).Duration(seconds);
         public static string Count(long number, string noun) => (_catalog ?? FallbackCatalog).Count(number, noun);
@@ -462,7 +476,7 @@ namespace ClanWars.I18n
         }
 
         public static void SetFormattedText(TMP_Text text, string key, string englishFallback,
-            IReadOnlyDictionary<string, string> literalArguments)
+            IReadOnlyDictionary<string, string> literalArguments = null)
         {
             if (text == null) return;
             Dictionary<string, string> copy =
@@ -500,7 +514,7 @@ namespace ClanWars.I18n
                 LocalizeBindings);
         }
 
-        public static void SetTypedText(TMP_Text text, string key, string englishFallback,
+        public static void SetTypedText(this TMP_Text text, string key, string englishFallback,
             IReadOnlyDictionary<string, LocalizedArgument> arguments)
         {
             if (text == null) return;

@@ -821,7 +821,7 @@ namespace ClanWars.Model
             };
             clan.members.Add(new ClanMember
             {
-                playerId = founderId, name = founderName, rank = ClanRank.Founder,
+                playerId = founderId, name = founderName, rank = (int)ClanRank.Leader,
                 combatant = IsCombatant(founderId), joinedAt = now, lastActiveAt = now
             });
             Store.clans.Add(clan);
@@ -932,7 +932,7 @@ namespace ClanWars.Model
                 fromClanTag = "REFUND",
                 items = items.Select(i => i.Clone()).ToList(),
                 departedAt = Now(), arriveAt = Now(),
-                state = ShipmentState.Traveling,
+                state = (int)ShipmentState.InTransit,
                 toPostUser = postUser, toPostId = postId,
                 toPostLabel = post != null ? post.Label : null,
                 destinationPost = Snapshot(post),
@@ -980,7 +980,7 @@ namespace ClanWars.Model
                 items = items.Select(i => i.Clone()).ToList(),
                 departedAt = now,
                 arriveAt = now + (long)TransitSeconds(distance),
-                state = ShipmentState.Traveling,
+                state = (int)ShipmentState.InTransit,
                 toPostUser = destination != null ? destination.zdoUser : 0,
                 toPostId = (uint)(destination != null ? destination.zdoId : 0),
                 toPostLabel = destination != null ? destination.Label : null,

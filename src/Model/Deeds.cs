@@ -92,6 +92,12 @@ public static class DeedFamilies
             or DeedKind.Stockpile or DeedKind.Larder or DeedKind.Apothecary
             or DeedKind.Quiver or DeedKind.Tame or DeedKind.Stable or DeedKind.Arm;
     }
+
+    /// <summary>True when the deed stands on this list.</summary>
+    public static bool Is(this DeedList list, Deed deed)
+    {
+        return deed != null && deed.List == list;
+    }
 }
 
 [System.Serializable]

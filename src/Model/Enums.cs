@@ -7,14 +7,19 @@ public enum RaidState
     Over,
     AttackerVictory,
     DefenderVictory,
-    WardDestroyed
+    WardDestroyed,
+    // Other names: 0 is a state never set; a raid whose place is gone or changed hands is over.
+    None = 0,
+    Ended = Over,
+    Aborted = Over
 }
 
 public enum RaidSide
 {
     Neutral,
     Attacker,
-    Defender
+    Defender,
+    None = Neutral
 }
 
 public enum CaptureState
@@ -22,7 +27,9 @@ public enum CaptureState
     Paused,
     Capturing,
     Reclaiming,
-    Contested
+    Contested,
+    // Nobody moves the bar: the shield is up or nobody is there.
+    Holding = Paused
 }
 
 public enum Relation
@@ -40,7 +47,8 @@ public enum ClanRank { Member, Officer, Leader }
 public enum RelicCategory
 {
     Military,
-    Economic
+    Economic,
+    Buff = Military
 }
 
 public enum RelicPlace
@@ -54,7 +62,11 @@ public enum RelicPlace
     ItemStand,
     Carried,
     Equipped,
-    Missing
+    Missing,
+    // No known place.
+    Unknown = Missing,
+    // At its shrine, where the protection counts down.
+    InTheWorld = Shrine
 }
 
 public enum RelicLifecycle
@@ -74,7 +86,8 @@ public enum ShipmentState
     Delivered,
     PreparedForDeposit,
     AwaitingWorldSave,
-    Retired
+    Retired,
+    Returned = Delivered
 }
 
 /// <summary>
@@ -85,7 +98,8 @@ public enum InventoryTransactionState
     Prepared,
     AwaitingWorldSave,
     Settled,
-    CleanupPending
+    CleanupPending,
+    Reserved = Prepared
 }
 
 public enum OfferState
@@ -110,7 +124,8 @@ public enum ClanBattleOutcome
     Unanswered,
     Expired,
     Forfeited,
-    Cancelled
+    Cancelled,
+    Completed = Won
 }
 
 public enum BattleState
@@ -151,7 +166,8 @@ public enum AttackKind
     FireArrow = 1,
     WarHammer = 2,
     BatteringRam = 3,
-    Catapult = 4
+    Catapult = 4,
+    General = Normal
 }
 
 public enum ClanBattleState
@@ -160,7 +176,10 @@ public enum ClanBattleState
     Accepted,
     Fighting,
     Over,
-    Countered
+    Countered,
+    Pending = Offered,
+    Challenged = Offered,
+    Fought = Fighting
 }
 
 public enum DeedFamily
@@ -191,7 +210,10 @@ public enum DeedState
 {
     Open,
     Ready,
-    Done
+    Done,
+    Active = Open,
+    // A PvP deed once met and paid.
+    Answered = Done
 }
 
 /// <summary>
@@ -254,7 +276,24 @@ public enum DeedKind
     Bounty = 77,
     Scout = 78,
     Duellist = 79,
-    BloodFeud = 80
+    BloodFeud = 80,
+
+    // The same kinds under the names the catalogue rows use.
+    Build = Workshop,
+    Tend = Fields,
+    Harvest = Fields,
+    Make = Stockpile,
+    Forge = Stockpile,
+    Smelt = Stockpile,
+    Brew = Apothecary,
+    Cook = Larder,
+    Pass = Fight,
+    WearSet = Wear,
+    Capture = Conquest,
+    Clear = Outrider,
+    Kill = Duellist,
+    Decisive = Conquest,
+    DecisiveOutpost = Outrider
 }
 
 public enum MaterialClass
@@ -269,7 +308,8 @@ public enum MaterialClass
 public enum RavenState
 {
     Scouting,
-    Completed
+    Completed,
+    Wandering = Scouting
 }
 
 public enum HonourBuff

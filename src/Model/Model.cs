@@ -124,6 +124,12 @@ namespace ClanWars.Model
             return new ItemStack(prefab, amount) { itemData = itemData };
         }
 
+        /// <summary>The same kind of item as another stack: same prefab and same item data, whatever the amounts.</summary>
+        public bool Matches(ItemStack other)
+        {
+            return other != null && prefab == other.prefab && itemData == other.itemData;
+        }
+
         public override string ToString()
         {
             // For example, 20 of prefab "Wood" prints "20x Wood".
@@ -1221,6 +1227,8 @@ namespace ClanWars.Model
     [Serializable]
     public class SyncRaid
     {
+        /// <summary>The state number of a raid under way (RaidState.Active), as the UI rows carry it.</summary>
+        public const int Active = (int)RaidState.Active;
         public long wardUser;
         public uint wardId;
         public string attackerClan;

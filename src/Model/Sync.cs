@@ -286,3 +286,24 @@ public class TextResponse
 {
     public List<string> lines = new();
 }
+
+/// <summary>Where a relic is, as the numbers UiRelic.place carries (RelicPlace).</summary>
+public static class SyncRelic
+{
+    public const int InPit = (int)RelicPlace.Shrine;
+    public const int Held = (int)RelicPlace.Equipped;
+    public const int OnPlayer = (int)RelicPlace.Carried;
+}
+
+/// <summary>A raven's state as UiRaven.state carries it: 1 while on a mission, 2 once back.</summary>
+public static class SyncRaven
+{
+    public const int Flying = 1;
+}
+
+/// <summary>A delivery's state as UiDelivery.state carries it (ShipmentState): on its way, or done.</summary>
+public static class SyncDelivery
+{
+    public const int Travelling = (int)ShipmentState.InTransit;
+    public const int Done = (int)ShipmentState.Delivered;
+}

@@ -228,6 +228,9 @@ public class UiBattle
     public long secondsLeft;
     public bool meReady;
     public bool themReady;
+    /// <summary>Falls each side has taken in a fight under way; a duel ends at the first fall, so both stay 0 until the server counts more.</summary>
+    public int firstKills;
+    public int secondKills;
 }
 
 [System.Serializable]

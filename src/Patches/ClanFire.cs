@@ -103,7 +103,7 @@ namespace ClanWars.Patches
             if (wear == null || !wear.m_burnable) return false;
             // Any piece with a material tier is fireproof under these rules, whatever its
             // m_burnable flag says.
-            if (MaterialClassifier.Of(wear, ClanWars.Client.ClanClient.Instance.Rules) != MaterialTier.None) return false;
+            if (MaterialClassifier.Of(wear, ClanWars.Client.ClanClient.Instance.Rules) != MaterialClass.Wood) return false;
             // If IsWet is missing, pieces count as dry; if calling it throws, the piece is still
             // treated as burnable.
             try { return IsWetM == null || !(bool)IsWetM.Invoke(wear, null); } catch { return true; }
@@ -272,7 +272,10 @@ namespace ClanWars.Patches
                 // candidate exactly as they would judge a real burn.
                 var hit = new HitData { m_hitType = HitData.HitType.Burning, m_attacker = AttackerOf(zdo) };
                 hit.m_damage.m_fire = 1f;
-                if (StructureRules.Evaluate(candidate, hit, out _) != StructureVerdict.ClanBuilding) continue;
+                // A clan building: one the rules allow this hit on, standing in a claim or an outpost.
+                Vector3 at = candidate.transform.position;
+                if (StructureRules.Evaluate(candidate, hit, out _) != StructureRules.Verdict.Allowed
+                    || ClanWars.Client.ClanClient.Instance.ClaimAt(at, 0f) == null && ClanWars.Client.ClanClient.Instance.OutpostAt(at, 0f) == null) continue;
                 // Fires that spread are lit with spreads = false, so only the first fire grows;
                 // the catch comes from IsBurning in Ignite.
                 Ignite(candidate, Hits[i].ClosestPoint(centre), false, hit.m_attacker);

@@ -1,3 +1,4 @@
+using System;
 using ClanWars.Client;
 using ClanWars.I18n;
 using ClanWars.Model;

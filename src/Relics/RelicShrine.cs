@@ -416,7 +416,7 @@ namespace ClanWars.Relics
       var relic = state?.relics?.Find(r => r.key == _key);
       // Minus one means the relic is not in the world, or unknown; Update then shows the bubble at
       // full.
-      if (relic == null || relic.place != RelicPlace.InTheWorld) return -1f;
+      if (relic == null || relic.place != (int)RelicPlace.InTheWorld) return -1f;
       // The protection counts down by the time since the state arrived, never below zero.
       return Mathf.Max(0f, relic.protectionLeft - WarMap.SinceState);
     }

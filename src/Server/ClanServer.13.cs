@@ -538,9 +538,9 @@ namespace ClanWars.Server
 				if (prefab.GetComponentInChildren<Container>(true) == null) { continue; }
 				// TombStone is tested first, then cart, then ship; any other container counts as a
 				// chest.
-				_containerKinds[hash] = prefab.GetComponent<TombStone>() != null ? RelicPlace.TombStone
+				_containerKinds[hash] = prefab.GetComponent<TombStone>() != null ? RelicPlace.Tombstone
 					: prefab.GetComponent<Vagon>() != null ? RelicPlace.Cart
-						: prefab.GetComponent<Ship>() != null ? RelicPlace.Ship : RelicPlace.Chest;
+						: prefab.GetComponent<Ship>() != null ? RelicPlace.Ship : RelicPlace.Container;
 			}
 		}
 

@@ -42,7 +42,7 @@ namespace ClanWars.Server
                 // copy.
                 if (def != null &&
                     Db.Store.relics.Any(r => r.instanceId == id && r.Lifecycle == RelicLifecycle.Protected) &&
-                    !found.Any(s => s.place == RelicPlace.Unknown && s.id == id))
+                    !found.Any(s => s.place != RelicPlace.Unknown && s.id == id))
                 {
                     // The ZDO is taken over, changed and then released, so the owner does not
                     // overwrite the edit.
@@ -292,13 +292,13 @@ namespace ClanWars.Server
             foreach (Sighting s in seen.Where(s => Db.Store.relics.All(r => r.key != s.def.Key)))
                 RemoveCopy(s, "no such relic is in the world");
             foreach (var kv in _relicReports.ToList())
-                foreach (var i in kv.Value.items.Where(i => Db.Store.relics.All(r => r.key != i.relicId)))
-                    Purge(kv.Key, i.relicId, i.instanceId); // a relic no record knows
+                foreach (var i in kv.Value.items.Where(i => Db.Store.relics.All(r => r.key != i.key)))
+                    Purge(kv.Key, i.key, i.instanceId); // a relic no record knows
             // Purges carried items with a known key but an instance id no record has.
             foreach (var kv in _relicReports.ToList())
                 foreach (var i in kv.Value.items.Where(i => !string.IsNullOrEmpty(i.instanceId)
-                    && Db.Store.relics.Any(r => r.key == i.relicId) && Db.Store.relics.All(r => r.key != i.relicId || r.instanceId != i.instanceId)))
-                    Purge(kv.Key, i.relicId, i.instanceId); // an instance id from before a wipe or the claim was reset — a copy nothing of ours recognizes
+                    && Db.Store.relics.Any(r => r.key == i.key) && Db.Store.relics.All(r => r.key != i.key || r.instanceId != i.instanceId)))
+                    Purge(kv.Key, i.key, i.instanceId); // an instance id from before a wipe or the claim was reset — a copy nothing of ours recognizes
         }
 
         void Resolve(RelicRecord rec, List<Sighting> seen, long now, HashSet<string> wagered, bool afterStart = false)
@@ -349,7 +349,7 @@ namespace ClanWars.Server
             if (keep != null)
             {
                 // duplicate is 1 when two sightings share a single ZDO.
-                foreach (Sighting s in atPlace.Where(s => s != keep)) RemoveCopy(s, $"a second copy of {rec.key}", duplicate: s.zdo == keep.zdo ? 1 : 0);
+                foreach (Sighting s in atPlace.Where(s => s != keep)) RemoveCopy(s, $"a second copy of {rec.key}", leave: s.zdo == keep.zdo ? 1 : 0);
                 foreach (Sighting s in imitations) RemoveCopy(s, $"the real {rec.key} is elsewhere");
                 SetWorldPlace(rec, keep, now);
                 if (reporters.Count > 0)
@@ -384,7 +384,7 @@ namespace ClanWars.Server
                 // Only a dropped item on the ground is stamped with the id; others are adopted as
                 // they are.
                 if (adopt.place == RelicPlace.Ground) Mark(adopt.zdo, adopt.def, rec.instanceId);
-                foreach (Sighting s in imitations.Where(s => s != adopt)) RemoveCopy(s, $"a second copy of {rec.key}", duplicate: s.zdo == adopt.zdo ? 1 : 0);
+                foreach (Sighting s in imitations.Where(s => s != adopt)) RemoveCopy(s, $"a second copy of {rec.key}", leave: s.zdo == adopt.zdo ? 1 : 0);
                 SetWorldPlace(rec, adopt, now);
                 return;
             }

@@ -141,10 +141,10 @@ namespace ClanWars.Server {
 		readonly Dictionary<ZDOID, BossHitters> _bossHits = new();
 		readonly Dictionary<string, int> _fieldEmptyBeats = new();
 		/// <summary>
-		/// Keyed by name and player; holds levels fallen and the time of return for each counted
-		/// fall.
+		/// Keyed by battle and player; holds the falls counted so far and the time before which
+		/// another fall is not counted.
 		/// </summary>
-		readonly Dictionary<(string, long), (int levelsFallen, float returnedAt)> _countedFalls = new();
+		readonly Dictionary<(string, long), (int Count, float CooldownUntil)> _countedFalls = new();
 		readonly HashSet<(string, long)> _sentHomeWhilePaused = new();
 		readonly Dictionary<string, List<ZDO>> _tablesByHolder = new();
 		int _tablesFrame = -1;
@@ -218,7 +218,7 @@ namespace ClanWars.Server {
 		readonly SanctuaryKeeper _quartermasterKeeper = new("CW_Quartermaster", "The Viking Quartermaster", new Vector3(4f, 0f, 4f));
 		readonly SanctuaryKeeper _warlordKeeper = new("CW_Warlord", "The Warlord", new Vector3(-4f, 0f, -4f));
 		readonly List<Action> _inventoryNotices = new();
-		readonly Dictionary<string, System.ValueTuple<int, float>> _returnsAwaitingPost = new();
+		readonly Dictionary<string, (int fingerprint, float retry)> _returnsAwaitingPost = new();
 		readonly Dictionary<string, Vector3> _wagerTables = new();
 
 		static readonly int DamageRpcHash = "RPC_Damage".GetStableHashCode();
@@ -277,6 +277,12 @@ namespace ClanWars.Server {
 				name = string.IsNullOrEmpty(o.name) ? "a Clan Outpost" : o.name, named = !string.IsNullOrEmpty(o.name), camp = true };
 			public string What => camp ? "Clan Outpost" : "Ward";
 		}
+		/// <summary>
+		/// Value type, so changing a claim copied out of a collection leaves the stored claim
+		/// unchanged.
+		/// </summary>
+		struct BedClaim { public ZDOID bed; public float until; }
+		enum DiscoverySource { Raven, Player }
 		sealed class BrokenMark {
 			public string raidId; public int prefab; public Vector3 at; public Quaternion rotation;
 			public ZDOID was;
@@ -288,7 +294,7 @@ namespace ClanWars.Server {
 			public bool ChestsRead;
 		}
 		class Report { public long at; public string raw; public bool final;
-			public readonly List<(string place, string carried, bool carryKnown)> items = new(); }
+			public readonly List<(string key, string instanceId, bool equipped)> items = new(); }
 
 		class Sighting
 		{

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ClanWars.Config;
 using ClanWars.I18n;
 using ClanWars.Model;
 using ClanWars.Net;
@@ -299,7 +298,7 @@ namespace ClanWars.Server
             return (_fieldEmptyBeats[key] = beats + 1) >= 3;
         }
 
-        void EndClanBattle(ClanBattle battle, ClanBattleOutcome outcome, string winnerClan,
+        void EndClanBattle(ClanBattle battle, ClanBattleOutcome outcome, string winnerClan = null,
             bool everyoneToTable = false)
         {
             // Does nothing during economic recovery, or when the battle has already been removed,

@@ -302,7 +302,7 @@ namespace ClanWars.Server
                     break;
                 case "ui_refresh":
                     MeasureDeedsFor(Db.ByPlayer(playerId));
-                    PushStateTo(peer, playerId, PostsRevision(), full: true);
+                    PushStateTo(peer, playerId, PostsRevision(), always: true);
                     break;
                 default: Rpc.SendText(peer, "Unknown clan action."); break;
             }

@@ -2,12 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
-using I18n = ClanWars.I18n.LocalizationRuntime;
 using ClanWars.Util;
 using HarmonyLib;
 using UnityEngine;
 
 namespace ClanWars.Server;
+
+using I18n = ClanWars.I18n.LocalizationRuntime;
 
 /// <summary>
 /// Verifies that the world written by an ordinary save contains exactly the

@@ -528,7 +528,7 @@ namespace ClanWars.Util
   public static class Names
   {
     /// <summary>Renders a name in upper case.</summary>
-    public static string Caps(string name)
+    public static string Caps(this string name)
     {
       // Null and empty come back unchanged, unlike Plain, which returns "".
       return string.IsNullOrEmpty(name) ? name : name.ToUpperInvariant();

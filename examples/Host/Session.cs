@@ -1,0 +1,249 @@
+// The host example: it does the mod loader's part (loads the [BepInPlugin] class of ClanWars.dll onto a GameObject)
+// and the game's part (a listen server's world with the host's own player, remote players joining as peers, frames),
+// on the stand-ins in stubs/. Tests drive the same world through this class.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using ClanWars.Client;
+using ClanWars.Model;
+using ClanWars.Net;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Host
+{
+    public sealed class Session : IDisposable
+    {
+        public const float FrameSeconds = 0.1f;
+        const long HostPeer = 1;
+
+        // A player: the host's own (its client is the mod's ClanClient) or a remote peer (its replies recorded here).
+        public sealed class Peer
+        {
+            public string Name;
+            public long Uid;
+            public long PlayerId;
+            public Player Character;
+            public ZNetPeer NetPeer;
+            public string Refused;
+            public readonly List<string> Shown = new List<string>();
+            public int Read;
+        }
+
+        public readonly string Folder;
+        public readonly List<BaseUnityPlugin> Plugins = new List<BaseUnityPlugin>();
+        public readonly Dictionary<string, Peer> Players = new Dictionary<string, Peer>(StringComparer.OrdinalIgnoreCase);
+        public Peer Me;
+        public GameObject Prefabs;
+        public readonly Dictionary<string, GameObject> Pieces = new Dictionary<string, GameObject>(StringComparer.OrdinalIgnoreCase);
+        int _chatRead, _centreRead, _consoleRead;
+
+        public Session(string folder) { Folder = Path.GetFullPath(folder); }
+
+        // The loader's part: every assembly beside the host that holds a [BepInPlugin] class, ClanWars.dll first.
+        public void LoadPlugins()
+        {
+            Directory.CreateDirectory(Folder);
+            Paths.SetRoot(Folder);
+            string here = AppContext.BaseDirectory;
+            var files = new List<string> { Path.Combine(here, "ClanWars.dll") };
+            foreach (var dll in Directory.GetFiles(here, "*.dll"))
+                if (!files.Contains(dll)) files.Add(dll);
+            var loader = Root("BepInEx_Manager");
+            Object.DontDestroyOnLoad(loader);
+            foreach (var file in files)
+            {
+                Type[] types;
+                try { types = Assembly.LoadFrom(file).GetTypes(); } catch { continue; }
+                foreach (var t in types.Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null))
+                    Plugins.Add((BaseUnityPlugin)loader.AddComponent(t));
+            }
+        }
+
+        // The game's part: a listen server of the named world, its scene and item database, the world start,
+        // and the host's own player spawned.
+        public void StartWorld(string world, string hostName)
+        {
+            World.s_saveFolder = Path.Combine(Folder, "worlds");
+            PlayerProfile.s_folder = Path.Combine(Folder, "characters");
+            Prefabs = Root("_Prefabs");
+            Prefabs.SetActive(false);
+            var playerPrefab = Prefab("Player", typeof(Player));
+            foreach (var name in new[] { "piece_chest_wood", "bed", "guard_stone", "portal_wood", "piece_cartographytable" })
+                Pieces[name] = Prefab(name, typeof(Piece));
+
+            var net = Root("_NetScene");
+            var znet = net.AddComponent<ZNet>();
+            znet.StartServer(new World(world, 1), HostPeer);
+            // The scene's prefabs are in place before its Awake, which the mod's prefab patches follow.
+            var sceneObject = Root("_ZNetScene");
+            sceneObject.SetActive(false);
+            var scene = sceneObject.AddComponent<ZNetScene>();
+            scene.m_prefabs.Add(playerPrefab);
+            scene.m_prefabs.AddRange(Pieces.Values);
+            sceneObject.SetActive(true);
+            Root("_ObjectDB").AddComponent<ObjectDB>();
+            Root("_ZoneSystem").AddComponent<ZoneSystem>();
+            new WorldGenerator();
+            var hud = Root("_GameMain");
+            hud.AddComponent<Chat>();
+            hud.AddComponent<global::Console>();
+            hud.AddComponent<MessageHud>();
+            var game = hud.AddComponent<Game>();
+            game.m_playerPrefab = playerPrefab;
+            var profile = new PlayerProfile();
+            profile.SetPlayerID(1, hostName);
+            game.SetPlayerProfile(profile);
+            Frames(1);                                   // Game.Start runs before the first Update: the world starts
+            var me = game.SpawnPlayer(Vector3.zero);
+            me.SetPlayerID(1, hostName);
+            Me = Players[hostName] = new Peer { Name = hostName, Uid = HostPeer, PlayerId = 1, Character = me };
+            Frames(10);
+        }
+
+        readonly List<GameObject> _roots = new List<GameObject>();
+        GameObject Root(string name)
+        {
+            var go = new GameObject(name);
+            _roots.Add(go);
+            return go;
+        }
+
+        GameObject Prefab(string name, params Type[] components)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(Prefabs.transform);
+            go.AddComponent<ZNetView>().m_persistent = true;
+            foreach (var c in components) go.AddComponent(c);
+            return go;
+        }
+
+        public static Session Start(string folder, string world = "Midgard", string hostName = "Host")
+        {
+            var s = new Session(folder);
+            s.LoadPlugins();
+            s.StartWorld(world, hostName);
+            return s;
+        }
+
+        public void Frames(int count)
+        {
+            for (int i = 0; i < count; i++) MonoBehaviour.RunFrame(FrameSeconds);
+        }
+
+        public void Wait(float seconds) => Frames(Mathf.Max(1, Mathf.CeilToInt(seconds / FrameSeconds)));
+
+        // A remote player joins: its client says hello at the door (as the mod's client does), its character is
+        // spawned, and it registers with the clan server.
+        public Peer Join(string name)
+        {
+            long n = Players.Count + 1;
+            var peer = new Peer { Name = name, Uid = HostPeer + n, PlayerId = n };
+            var profile = new PlayerProfile();
+            profile.SetPlayerID(peer.PlayerId, name);
+            peer.NetPeer = ZNet.instance.AddPeer(peer.Uid, name, "player-" + n, ZDOID.None, client =>
+            {
+                client.Register<string>("ClanWars_Refused", (rpc, why) => peer.Refused = why);
+                client.Register("ClanWars_Welcome", rpc => { });
+                var hello = new ZPackage();
+                hello.Write(ClanWars.Plugin.Version);
+                hello.Write(peer.PlayerId);
+                hello.Write(name);
+                var report = CharacterReport.Of(profile);
+                hello.Write(report.Count);
+                foreach (var line in report) hello.Write(line);
+                hello.Write(0x43575733);                 // the wager protocol ('CWW3'), written last as Handshake.OnConnection does
+                client.Invoke("ClanWars_Handshake", hello);
+            });
+            Players[name] = peer;
+            var rpc = ZRoutedRpc.Get(peer.Uid);
+            rpc.Register<string, string>(Rpc.Response, (sender, kind, json) => Record(peer, kind, json));
+            rpc.Register<string>(Rpc.Sync, (sender, json) => { });
+            if (peer.Refused != null) { peer.Shown.Add(Strip(peer.Refused)); return peer; }
+            peer.Character = Object.Instantiate(Prefabs.transform.Find("Player").gameObject, new Vector3(5f * n, 0f, 0f), Quaternion.identity).GetComponent<Player>();
+            peer.Character.SetPlayerID(peer.PlayerId, name);
+            peer.Character.GetComponent<ZNetView>().GetZDO().SetOwner(peer.Uid);
+            peer.NetPeer.m_characterID = peer.Character.GetComponent<ZNetView>().GetZDO().m_uid;
+            peer.NetPeer.m_refPos = peer.Character.transform.position;
+            As(peer, () => Rpc.SendRegister(peer.PlayerId, name));
+            Frames(5);
+            return peer;
+        }
+
+        public void Leave(string name)
+        {
+            var peer = Players[name];
+            ZNet.instance.Disconnect(peer.NetPeer);
+            if (peer.Character != null) Object.Destroy(peer.Character.gameObject);
+            Players.Remove(name);
+            Frames(5);
+        }
+
+        // A player's clan command: the host's own through its ClanClient, a remote player's as its client sends it.
+        public void Command(string name, string verb, params string[] args)
+        {
+            var peer = Players[name];
+            if (peer == Me) ClanClient.Instance.Command(verb, args);
+            else As(peer, () => Rpc.SendCommand(new CommandRequest { verb = verb, args = args.ToList(), playerId = peer.PlayerId, playerName = peer.Name }));
+            Frames(5);
+        }
+
+        // The host's player types a line in the game's console.
+        public void Console(string line)
+        {
+            global::Console.instance.TryRunCommand(line);
+            Frames(5);
+        }
+
+        // Runs a client's send as that peer: its routed RPC is the one the mod's code reaches.
+        static void As(Peer peer, Action send)
+        {
+            var before = ZRoutedRpc.instance;
+            ZRoutedRpc.instance = ZRoutedRpc.Get(peer.Uid);
+            try { send(); } finally { ZRoutedRpc.instance = before; }
+        }
+
+        static void Record(Peer peer, string kind, string json)
+        {
+            if (kind == Rpc.KindText || kind == Rpc.KindAnnounce)
+                foreach (var line in Wire.ReadText(json)?.lines ?? new List<string>()) peer.Shown.Add(Strip(line));
+            else peer.Shown.Add("(" + kind + ")");
+        }
+
+        // What each player has been shown since the last call: "NAME: line".
+        public List<string> TakeShown()
+        {
+            var lines = new List<string>();
+            var chat = Chat.instance.m_chatBuffer;
+            for (; _chatRead < chat.Count; _chatRead++) lines.Add(Me.Name + ": " + Strip(chat[_chatRead]));
+            var centre = MessageHud.instance.m_centerMessages;
+            for (; _centreRead < centre.Count; _centreRead++) lines.Add(Me.Name + " (centre): " + Strip(centre[_centreRead]));
+            var console = global::Console.instance.m_chatBuffer;
+            for (; _consoleRead < console.Count; _consoleRead++) lines.Add(Me.Name + " (console): " + Strip(console[_consoleRead]));
+            foreach (var p in Players.Values.Where(p => p != Me))
+                for (; p.Read < p.Shown.Count; p.Read++) lines.Add(p.Name + ": " + p.Shown[p.Read]);
+            return lines;
+        }
+
+        static string Strip(string text) => System.Text.RegularExpressions.Regex.Replace(ClanWars.I18n.LocalizationRuntime.Render(text ?? ""), "<[^>]+>", "");
+
+        // The world ends as the game ends it, so the mod saves.
+        public void End()
+        {
+            ZNet.instance?.Shutdown();
+            Frames(1);
+        }
+
+        // Ends the world if it still runs and unloads everything, the plug-ins too (their OnDestroy).
+        public void Dispose()
+        {
+            if (ZNet.instance != null) End();
+            foreach (var p in Players.Values) if (p.Character != null) Object.Destroy(p.Character.gameObject);
+            for (int i = _roots.Count - 1; i >= 0; i--) Object.Destroy(_roots[i]);
+            Frames(1);
+        }
+    }
+}
