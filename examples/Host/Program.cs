@@ -11,6 +11,14 @@ namespace Host
   leave NAME                a player leaves
   NAME VERB [ARGS...]       a player's clan command (e.g. 'Host create WOLF Wolves', 'Ann info')
   console LINE              the host's player types a console command (cw_hacksilver, cw_relic, cw_pardon, cw_discord)
+  move NAME X Z             a player walks to a point
+  place NAME PIECE X Z      a player places a piece (piece_chest_wood, bed, ClanWard, portal_wood, ...)
+  give NAME ITEM AMOUNT     items into a player's inventory
+  put NAME ITEM AMOUNT      items into the chest nearest the player
+  hit NAME TARGET DAMAGE    a player hits another player (TARGET a name) or the piece nearest a point (TARGET X,Z)
+  key KEY                   the host's player presses a key (F6 clan window, F4 battle table, H guide)
+  screen                    the texts on the host's screen
+  press TEXT                the host's player presses the button with that text
   wait SECONDS              time passes
   end                       the world ends (the mod saves)";
 
@@ -36,7 +44,19 @@ namespace Host
                         case "join": session.Join(words[1]); break;
                         case "leave": session.Leave(words[1]); break;
                         case "console": session.Console(string.Join(" ", words.Skip(1))); break;
-                        case "wait": session.Wait(float.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture)); break;
+                        case "move": session.Move(words[1], F(words[2]), F(words[3])); break;
+                        case "place": System.Console.WriteLine(session.Place(words[1], words[2], F(words[3]), F(words[4])) != null ? "  (placed)" : "  (not placed)"); break;
+                        case "give": session.Give(words[1], words[2], int.Parse(words[3])); break;
+                        case "put": session.Put(words[1], words[2], int.Parse(words[3])); break;
+                        case "hit":
+                            var point = words[2].Split(',');
+                            if (point.Length == 2) session.Hit(words[1], null, F(words[3]), F(point[0]), F(point[1]));
+                            else session.Hit(words[1], words[2], F(words[3]));
+                            break;
+                        case "key": session.Key(Enum.Parse<UnityEngine.KeyCode>(words[1], true)); break;
+                        case "screen": foreach (var text in session.Screen()) System.Console.WriteLine("  | " + text); break;
+                        case "press": if (!session.Press(string.Join(" ", words.Skip(1)))) System.Console.WriteLine("  (no such button)"); break;
+                        case "wait": session.Wait(F(words[1])); break;
                         case "end": session.End(); Print(session); return 0;
                         default:
                             if (!session.Players.ContainsKey(words[0])) { System.Console.WriteLine("No player " + words[0] + ".\n" + Usage); continue; }
@@ -51,6 +71,8 @@ namespace Host
             Print(session);
             return 0;
         }
+
+        static float F(string s) => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
 
         static void Print(Session session)
         {

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
+using HarmonyLib;
 using ClanWars.Client;
 using ClanWars.Model;
 using ClanWars.Net;
@@ -15,7 +16,7 @@ using Object = UnityEngine.Object;
 
 namespace Host
 {
-    public sealed class Session : IDisposable
+    public sealed partial class Session : IDisposable
     {
         public const float FrameSeconds = 0.1f;
         const long HostPeer = 1;
@@ -72,8 +73,22 @@ namespace Host
             Prefabs = Root("_Prefabs");
             Prefabs.SetActive(false);
             var playerPrefab = Prefab("Player", typeof(Player));
-            foreach (var name in new[] { "piece_chest_wood", "bed", "guard_stone", "portal_wood", "piece_cartographytable" })
-                Pieces[name] = Prefab(name, typeof(Piece));
+            // The vanilla pieces the mod copies or looks up, and the items it trades in.
+            Pieces["piece_chest_wood"] = Prefab("piece_chest_wood", typeof(Piece), typeof(WearNTear), typeof(Container));
+            Pieces["bed"] = Prefab("bed", typeof(Piece), typeof(WearNTear), typeof(Bed));
+            Pieces["guard_stone"] = Prefab("guard_stone", typeof(Piece), typeof(WearNTear), typeof(PrivateArea));
+            Pieces["portal_wood"] = Prefab("portal_wood", typeof(Piece), typeof(WearNTear), typeof(TeleportWorld));
+            Pieces["piece_cartographytable"] = Prefab("piece_cartographytable", typeof(Piece), typeof(WearNTear), typeof(MapTable));
+            Pieces["piece_workbench"] = Prefab("piece_workbench", typeof(Piece), typeof(WearNTear), typeof(CraftingStation));
+            Pieces["wood_wall"] = Prefab("wood_wall", typeof(Piece), typeof(WearNTear));
+            foreach (var p in Pieces.Values) p.GetComponent<Piece>().m_name = "$piece_" + p.name;
+            var hammer = Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1);
+            var table = Prefabs.AddComponent<PieceTable>();
+            table.m_pieces.AddRange(Pieces.Values);
+            hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
+            var items = new List<GameObject> { hammer };
+            foreach (var name in new[] { "Coins", "Wood", "Stone", "Feathers", "Resin", "Flint", "LeatherScraps", "DeerHide" })
+                items.Add(Item(name, ItemDrop.ItemData.ItemType.Material, name == "Coins" ? 999 : 50));
 
             var net = Root("_NetScene");
             var znet = net.AddComponent<ZNet>();
@@ -85,7 +100,10 @@ namespace Host
             scene.m_prefabs.Add(playerPrefab);
             scene.m_prefabs.AddRange(Pieces.Values);
             sceneObject.SetActive(true);
-            Root("_ObjectDB").AddComponent<ObjectDB>();
+            var dbObject = Root("_ObjectDB");
+            dbObject.SetActive(false);
+            dbObject.AddComponent<ObjectDB>().m_items.AddRange(items);
+            dbObject.SetActive(true);
             Root("_ZoneSystem").AddComponent<ZoneSystem>();
             new WorldGenerator();
             var hud = Root("_GameMain");
@@ -109,6 +127,17 @@ namespace Host
         {
             var go = new GameObject(name);
             _roots.Add(go);
+            return go;
+        }
+
+        GameObject Item(string name, ItemDrop.ItemData.ItemType type, int stack)
+        {
+            var go = Prefab(name, typeof(ItemDrop));
+            var shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_name = "$item_" + name.ToLowerInvariant();
+            shared.m_itemType = type;
+            shared.m_maxStackSize = stack;
+            go.GetComponent<ItemDrop>().m_itemData.m_dropPrefab = go;
             return go;
         }
 
@@ -198,12 +227,120 @@ namespace Host
             Frames(5);
         }
 
-        // Runs a client's send as that peer: its routed RPC is the one the mod's code reaches.
-        static void As(Peer peer, Action send)
+        // Runs what a player's own game does as that player: its routed RPC, its session and its character are the
+        // ones the mod's code reaches (the host's player is the local one otherwise).
+        public void As(Peer peer, Action act)
         {
-            var before = ZRoutedRpc.instance;
+            var rpc = ZRoutedRpc.instance;
+            var local = Player.m_localPlayer;
             ZRoutedRpc.instance = ZRoutedRpc.Get(peer.Uid);
-            try { send(); } finally { ZRoutedRpc.instance = before; }
+            ZDOMan.instance.SetSessionID(peer.Uid);
+            Player.m_localPlayer = peer.Character;
+            try { act(); }
+            finally { ZRoutedRpc.instance = rpc; ZDOMan.instance.SetSessionID(Me?.Uid ?? HostPeer); Player.m_localPlayer = local; }
+        }
+
+        // A player walks to a point.
+        public void Move(string name, float x, float z)
+        {
+            var peer = Players[name];
+            var at = new Vector3(x, 0f, z);
+            peer.Character.transform.position = at;
+            peer.Character.GetComponent<ZNetView>().GetZDO().SetPosition(at);
+            if (peer.NetPeer != null) peer.NetPeer.m_refPos = at;
+            else ZNet.instance.SetReferencePosition(at);
+            Frames(5);
+        }
+
+        // A player places a piece through the game's placement (its ghost at the point, then TryPlacePiece), so the
+        // build patches run; returns the placed piece, or null when the placement was refused.
+        public Piece Place(string name, string prefab, float x, float z)
+        {
+            var peer = Players[name];
+            var piece = ZNetScene.instance.GetPrefab(prefab)?.GetComponent<Piece>() ?? throw new ArgumentException("No piece " + prefab);
+            var before = new HashSet<Piece>(Object.FindObjectsOfType<Piece>());
+            var ghost = new GameObject(prefab + "(ghost)");
+            ghost.transform.position = new Vector3(x, 0f, z);
+            var player = Traverse.Create(peer.Character);
+            player.Field("m_placementGhost").SetValue(ghost);
+            peer.Character.SetSelectedPiece(piece);
+            As(peer, () =>
+            {
+                peer.Character.UpdatePlacementGhost(false);
+                peer.Character.TryPlacePiece(piece);
+            });
+            player.Field("m_placementGhost").SetValue(null);
+            Object.Destroy(ghost);
+            Frames(5);
+            return Object.FindObjectsOfType<Piece>().FirstOrDefault(p => !before.Contains(p) && p.transform.position.x == x && p.transform.position.z == z);
+        }
+
+        // Items given to a player's inventory, or put into the chest nearest the player.
+        public void Give(string name, string item, int amount) => Add(Players[name].Character.GetInventory(), item, amount);
+
+        static void Add(Inventory inventory, string item, int amount)
+        {
+            var data = ObjectDB.instance.GetItemPrefab(item)?.GetComponent<ItemDrop>().m_itemData ?? throw new ArgumentException("No item " + item);
+            for (int left = amount; left > 0; left -= data.m_shared.m_maxStackSize)
+            {
+                var stack = data.Clone();
+                stack.m_stack = Math.Min(left, data.m_shared.m_maxStackSize);
+                inventory.AddItem(stack);
+            }
+        }
+
+        public Container NearestChest(string name)
+        {
+            var at = Players[name].Character.transform.position;
+            return Object.FindObjectsOfType<Container>().OrderBy(c => Vector3.Distance(c.transform.position, at)).FirstOrDefault();
+        }
+
+        public void Put(string name, string item, int amount)
+        {
+            Add(NearestChest(name).GetInventory(), item, amount);
+            Frames(2);
+        }
+
+        // A player hits another player, or the piece nearest a point, with a blow of the given damage.
+        public void Hit(string name, string target, float damage, float x = 0f, float z = 0f)
+        {
+            var attacker = Players[name];
+            var hit = new HitData { m_point = attacker.Character.transform.position };
+            hit.m_damage.m_slash = damage;
+            hit.SetAttacker(attacker.Character);
+            As(attacker, () =>
+            {
+                if (Players.TryGetValue(target, out var victim)) victim.Character.Damage(hit);
+                else
+                {
+                    var at = new Vector3(x, 0f, z);
+                    Object.FindObjectsOfType<WearNTear>().OrderBy(w => Vector3.Distance(w.transform.position, at)).First().Damage(hit);
+                }
+            });
+            Frames(3);
+        }
+
+        // The host's player presses a key.
+        public void Key(KeyCode key)
+        {
+            Input.Tap(key);
+            Frames(3);
+        }
+
+        // The texts of what is open on the host's screen (every active text), in order.
+        public List<string> Screen() => Object.FindObjectsOfType<TMPro.TMP_Text>()
+            .Where(t => t.gameObject.activeInHierarchy && !string.IsNullOrWhiteSpace(t.text))
+            .Select(t => Strip(t.text)).ToList();
+
+        // The host's player presses the active button whose text holds the given text.
+        public bool Press(string text)
+        {
+            var button = Object.FindObjectsOfType<UnityEngine.UI.Button>().FirstOrDefault(b => b.gameObject.activeInHierarchy && b.interactable &&
+                b.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => Strip(t.text).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0));
+            if (button == null) return false;
+            button.onClick.Invoke();
+            Frames(5);
+            return true;
         }
 
         static void Record(Peer peer, string kind, string json)
