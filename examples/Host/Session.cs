@@ -32,6 +32,8 @@ namespace Host
             public string Refused;
             public readonly List<string> Shown = new List<string>();
             public int Read;
+            public readonly Dictionary<string, string> Last = new Dictionary<string, string>();   // the last reply of each kind, and the snapshot
+            public List<ZNet.PlayerInfo> Map;                                                     // the last player list the server sent
         }
 
         public readonly string Folder;
@@ -89,6 +91,7 @@ namespace Host
             var items = new List<GameObject> { hammer };
             foreach (var name in new[] { "Coins", "Wood", "Stone", "Feathers", "Resin", "Flint", "LeatherScraps", "DeerHide" })
                 items.Add(Item(name, ItemDrop.ItemData.ItemType.Material, name == "Coins" ? 999 : 50));
+            items.Add(Item("TrinketBronzeStamina", ItemDrop.ItemData.ItemType.Trinket, 1));   // the trinket the relics are cloned from
 
             var net = Root("_NetScene");
             var znet = net.AddComponent<ZNet>();
@@ -170,15 +173,15 @@ namespace Host
         public Peer Join(string name)
         {
             long n = Players.Count + 1;
-            var peer = new Peer { Name = name, Uid = HostPeer + n, PlayerId = n };
-            var profile = new PlayerProfile();
-            profile.SetPlayerID(peer.PlayerId, name);
+            var profile = Profile(name);
+            var peer = new Peer { Name = name, Uid = HostPeer + n, PlayerId = profile.GetPlayerID() };
             peer.NetPeer = ZNet.instance.AddPeer(peer.Uid, name, "player-" + n, ZDOID.None, client =>
             {
                 client.Register<string>("ClanWars_Refused", (rpc, why) => peer.Refused = why);
                 client.Register("ClanWars_Welcome", rpc => { });
+                client.Register<ZPackage>("PlayerList", (rpc, list) => peer.Map = ZNet.ReadPlayerInfo(list));
                 var hello = new ZPackage();
-                hello.Write(ClanWars.Plugin.Version);
+                hello.Write(ClientVersion);
                 hello.Write(peer.PlayerId);
                 hello.Write(name);
                 var report = CharacterReport.Of(profile);
@@ -190,7 +193,7 @@ namespace Host
             Players[name] = peer;
             var rpc = ZRoutedRpc.Get(peer.Uid);
             rpc.Register<string, string>(Rpc.Response, (sender, kind, json) => Record(peer, kind, json));
-            rpc.Register<string>(Rpc.Sync, (sender, json) => { });
+            rpc.Register<string>(Rpc.Sync, (sender, json) => peer.Last[Rpc.Sync] = json);
             if (peer.Refused != null) { peer.Shown.Add(Strip(peer.Refused)); return peer; }
             peer.Character = Object.Instantiate(Prefabs.transform.Find("Player").gameObject, new Vector3(5f * n, 0f, 0f), Quaternion.identity).GetComponent<Player>();
             peer.Character.SetPlayerID(peer.PlayerId, name);
@@ -348,6 +351,7 @@ namespace Host
             if (kind == Rpc.KindText || kind == Rpc.KindAnnounce)
                 foreach (var line in Wire.ReadText(json)?.lines ?? new List<string>()) peer.Shown.Add(Strip(line));
             else peer.Shown.Add("(" + kind + ")");
+            peer.Last[kind] = json;
         }
 
         // What each player has been shown since the last call: "NAME: line".
