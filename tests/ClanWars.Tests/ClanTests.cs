@@ -106,6 +106,10 @@ namespace ClanWars.Tests
             s.Join("Ann"); s.Join("Bob");
             Wolves(s, "Ann", "Bob");
             Assert.Contains("Ann: You must be the clan leader to change ranks.", Do(s, "Ann", "promote", "Bob"));
+            var bob = s.Players["Bob"].PlayerId.ToString();     // the window names members by id, with the rank it shows
+            Assert.Contains("Bob: BOB was promoted to officer.", Do(s, "Host", "promote", bob, "0"));
+            Assert.Contains("Host: That member's rank has just changed. Nothing was done.", Do(s, "Host", "promote", bob, "0"));
+            s.Command("Host", "demote", bob);
             Assert.Contains("Ann: You cannot kick someone of equal or higher rank.", Do(s, "Host", "promote", "Ann").Concat(Do(s, "Ann", "kick", "Host")).ToList());
             Assert.Contains("Ann: Kicked Bob from [WOLF].", Do(s, "Ann", "kick", "Bob"));
             Assert.Contains("Ann: You must be the clan leader to disband the clan.", Do(s, "Ann", "disband"));
@@ -147,6 +151,9 @@ namespace ClanWars.Tests
             Assert.Equal(new UnityEngine.Vector3(7f, 0f, 9f), ann.Map.Single(p => p.m_name == "HOST").m_position);
             Assert.DoesNotContain(bob.Map, p => p.m_publicPosition);
             Assert.Equal(new[] { "ANN" }, s.HostMap().Select(p => p.m_name));
+            s.Command("Ann", "leave");                          // the list is sent again at once
+            Assert.DoesNotContain(ann.Map, p => p.m_publicPosition);
+            Assert.Empty(s.HostMap());
         }
 
         [Fact]
@@ -199,6 +206,9 @@ namespace ClanWars.Tests
             Assert.Contains("Ann: Only a server admin can give Hacksilver.", Do(s, "Ann", "hacksilver_grant", "100"));
             Assert.Contains("Ann: Only a server admin can pardon a character.", Do(s, "Ann", "pardon", "Host"));
             Assert.Contains("Ann: Only a server admin can spawn a relic.", Do(s, "Ann", "relic_spawn", "Thor"));
+            ZNet.instance.AddAdmin("player-2");                 // Ann's platform id on the admin list
+            s.Command("Ann", "create", "BEAR", "2", "2");
+            Assert.Contains("Ann: An admin gave your clan 100 Hacksilver (100 in all).", Do(s, "Ann", "hacksilver_grant", "100"));
         }
 
         [Fact]
@@ -218,8 +228,8 @@ namespace ClanWars.Tests
             using var s = StartTests.Start();
             s.Carry("Cat", "Stone", 10);
             var cat = s.Join("Cat");
-            Assert.StartsWith("This server only accepts fresh characters, and Cat carries", cat.Refused);
-            Assert.Contains(s.TakeShown(), l => l.StartsWith("Cat: This server only accepts fresh characters"));
+            Assert.Equal("This server only accepts fresh characters, and Cat carries 10 items beyond the starting kit. Create a new character to join Clan Wars.", cat.Refused);
+            Assert.Contains("Cat: " + cat.Refused, s.TakeShown());
             Assert.DoesNotContain(ClanServer.Instance.Db.Store.characters, c => c.name == "Cat");
             ModConfig.FreshCharactersRequired.Value = false;
             s.Leave("Cat");
@@ -227,21 +237,35 @@ namespace ClanWars.Tests
         }
 
         [Fact]
-        public void ACharacterThatGainedItemsAwayIsRefusedUnlessItsReportRecordedThem()
+        public void CharReportsAreRecordedAndHoldAReturningCharacterToThem()
         {
             using var s = StartTests.Start();
+            s.Give("Host", "Wood", 5);
+            s.Wait(3);                                          // the host's game reports its character itself
+            Assert.Equal(new[] { "i:Wood|1|5" }, ClanServer.Instance.Db.Store.characters.Single(c => c.playerId == 1).report);
             var ann = s.Join("Ann");
-            Assert.Null(ann.Refused);
             s.Command("Ann", "char", "i:Wood|1|20");
             Assert.Equal(new[] { "i:Wood|1|20" }, ClanServer.Instance.Db.Store.characters.Single(c => c.playerId == ann.PlayerId).report);
             s.Leave("Ann");
-            s.Carry("Ann", "Wood", 20);
+            s.Carry("Ann", "Wood", 40);                         // within the tolerance of 20
             Assert.Null(s.Join("Ann").Refused);
             s.Leave("Ann");
-            s.Carry("Ann", "Wood", 50);
-            var back = s.Join("Ann");
-            Assert.StartsWith("Ann has gained", back.Refused);
-            Assert.Contains(s.TakeShown(), l => l.StartsWith("Ann: Ann has gained") && l.EndsWith("Only what a character earns here may come here."));
+            s.Carry("Ann", "Wood", 61);
+            Assert.Equal("Ann has gained 21 more materials and food away from this server. Only what a character earns here may come here.", s.Join("Ann").Refused);
+        }
+
+        [Fact]
+        public void GearGainedAwayIsRefusedUntilAnAdminPardonsTheCharacter()
+        {
+            using var s = StartTests.Start();
+            s.Join("Ann");
+            s.Leave("Ann");
+            s.Carry("Ann", "Hammer", 1);
+            Assert.Equal("Ann has gained Hammer (quality 1) away from this server. Only what a character earns here may come here.", s.Join("Ann").Refused);
+            s.Leave("Ann");
+            Assert.Contains("Host: ANN is pardoned.", Console(s, "cw_pardon Ann"));
+            Assert.Null(s.Join("Ann").Refused);
+            Assert.Equal(new[] { "i:Hammer|1|1" }, ClanServer.Instance.Db.Store.characters.Single(c => c.name == "Ann").report);
         }
 
         [Fact]

@@ -17,6 +17,13 @@ public class Humanoid : Character
     protected ItemDrop.ItemData m_trinketItem;
     protected ItemDrop.ItemData m_ammoItem;
 
+    // Each character its own inventory, as the game's Awake makes it (a copied character would share the prefab's).
+    protected override void Awake()
+    {
+        base.Awake();
+        m_inventory = new Inventory("Inventory", null, 8, 4);
+    }
+
     public Inventory GetInventory() => m_inventory;
 
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem;
