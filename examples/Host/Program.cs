@@ -9,6 +9,8 @@ namespace Host
         const string Usage = @"Lines (one player action each):
   join NAME                 a player joins the world
   leave NAME                a player leaves
+  carry NAME ITEM AMOUNT    a player's character gains items away from this world (its file holds them at the next join)
+  version VERSION           the Clan Wars version the games of players joining from now on run
   NAME VERB [ARGS...]       a player's clan command (e.g. 'Host create WOLF Wolves', 'Ann info')
   console LINE              the host's player types a console command (cw_hacksilver, cw_relic, cw_pardon, cw_discord)
   move NAME X Z             a player walks to a point
@@ -43,6 +45,8 @@ namespace Host
                     {
                         case "join": session.Join(words[1]); break;
                         case "leave": session.Leave(words[1]); break;
+                        case "carry": session.Carry(words[1], words[2], int.Parse(words[3])); break;
+                        case "version": session.ClientVersion = words[1]; break;
                         case "console": session.Console(string.Join(" ", words.Skip(1))); break;
                         case "move": session.Move(words[1], F(words[2]), F(words[3])); break;
                         case "place": System.Console.WriteLine(session.Place(words[1], words[2], F(words[3]), F(words[4])) != null ? "  (placed)" : "  (not placed)"); break;

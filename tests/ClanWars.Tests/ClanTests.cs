@@ -89,14 +89,20 @@ namespace ClanWars.Tests
         }
 
         [Fact]
-        public void DecliningAnInvitationSpendsIt()
+        public void DeclinedInvitationsAreSpentAndAFullClanTakesNobody()
         {
             using var s = StartTests.Start();
-            s.Join("Ann");
+            s.Join("Ann"); s.Join("Bob");
             Wolves(s);
             s.Command("Host", "invite", "Ann");
             Assert.Contains("Ann: Declined the invitation from [WOLF].", Do(s, "Ann", "decline_invite", "WOLF"));
             Assert.Contains("Ann: You have not been invited to [WOLF].", Do(s, "Ann", "join", "WOLF"));
+            ModConfig.MaxClanSize.Value = 2;
+            s.Command("Host", "invite", "Ann");
+            s.Command("Host", "invite", "Bob");
+            s.Command("Bob", "join", "WOLF");
+            Assert.Contains("Ann: Clan is full. Maximum clan roster size is 2 players.", Do(s, "Ann", "join", "WOLF"));
+            Assert.Contains("Host: Your clan is full.", Do(s, "Host", "invite", "Ann"));
         }
 
         [Fact]
@@ -112,6 +118,8 @@ namespace ClanWars.Tests
             s.Command("Host", "demote", bob);
             Assert.Contains("Ann: You cannot kick someone of equal or higher rank.", Do(s, "Host", "promote", "Ann").Concat(Do(s, "Ann", "kick", "Host")).ToList());
             Assert.Contains("Ann: Kicked Bob from [WOLF].", Do(s, "Ann", "kick", "Bob"));
+            Assert.Null(ClanClient.Instance.ClanIdOf(s.Players["Bob"].PlayerId));
+            Assert.DoesNotContain(SnapshotOf(s.Players["Bob"]).clans.Single().members, m => m.name == "Bob");
             Assert.Contains("Ann: You must be the clan leader to disband the clan.", Do(s, "Ann", "disband"));
             Assert.Contains("Host: Promote someone else to leader first, or disband the clan.", Do(s, "Host", "leave"));
             Assert.Contains("Host: ANN is now the leader of [WOLF].", Do(s, "Host", "promote", "Ann"));
@@ -186,7 +194,7 @@ namespace ClanWars.Tests
             s.Command("Ann", "create", "BEAR", "2", "2", "Bears");
             Assert.Contains("Host: An admin gave your clan 50 Hacksilver (50 in all).", Console(s, "cw_hacksilver 50"));
             Assert.Contains("Ann: An admin gave your clan 30 Hacksilver (30 in all).", Console(s, "cw_hacksilver 30 bear"));
-            Assert.Equal(30, ClanServer.Instance.Db.ByTag("BEAR").hacksilver);
+            Assert.Contains("Ann: An admin took 30 Hacksilver from your clan (0 left).", Console(s, "cw_hacksilver -45 [BEAR]"));
             Assert.Contains("Host: ANN is pardoned.", Console(s, "cw_pardon Ann"));
             s.Move("Host", 30f, 40f);
             Assert.Contains("Host: Thor's Trinket lies at your feet, unprotected.", Console(s, "cw_relic Thor"));
