@@ -116,7 +116,8 @@ namespace ClanWars.Tests
             Assert.Contains("Bob: BOB was promoted to officer.", Do(s, "Host", "promote", bob, "0"));
             Assert.Contains("Host: That member's rank has just changed. Nothing was done.", Do(s, "Host", "promote", bob, "0"));
             s.Command("Host", "demote", bob);
-            Assert.Contains("Ann: You cannot kick someone of equal or higher rank.", Do(s, "Host", "promote", "Ann").Concat(Do(s, "Ann", "kick", "Host")).ToList());
+            s.Command("Host", "promote", "Ann");
+            Assert.Contains("Ann: You cannot kick someone of equal or higher rank.", Do(s, "Ann", "kick", "Host"));
             Assert.Contains("Ann: Kicked Bob from [WOLF].", Do(s, "Ann", "kick", "Bob"));
             Assert.Null(ClanClient.Instance.ClanIdOf(s.Players["Bob"].PlayerId));
             Assert.DoesNotContain(SnapshotOf(s.Players["Bob"]).clans.Single().members, m => m.name == "Bob");
