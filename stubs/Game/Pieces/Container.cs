@@ -18,13 +18,27 @@ public class Container : MonoBehaviour
     public EffectList m_closeEffects = new EffectList();
     public ZNetView m_nview;
     public Inventory m_inventory;
+    private uint m_lastRevision = uint.MaxValue;
+    private bool m_loading;
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
         Load();
-        m_inventory.m_onChanged = Save;
+        m_inventory.m_onChanged = OnContainerChanged;
+    }
+
+    // The game reloads a chest whose items were written into its ZDO by another hand (the server).
+    private void Update()
+    {
+        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
+        if (zdo != null && zdo.DataRevision != m_lastRevision) Load();
+    }
+
+    private void OnContainerChanged()
+    {
+        if (!m_loading) Save();
     }
 
     public Inventory GetInventory() => m_inventory;
@@ -35,9 +49,12 @@ public class Container : MonoBehaviour
     public void Load()
     {
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
+        if (zdo != null) m_lastRevision = zdo.DataRevision;
         byte[] data = zdo != null ? zdo.GetByteArray(ZDOVars.s_items, null) : null;
         if (data == null) return;
-        m_inventory.Load(new ZPackage(data));
+        m_loading = true;
+        try { m_inventory.Load(new ZPackage(data)); }
+        finally { m_loading = false; }
     }
 
     public void Save()
@@ -47,6 +64,7 @@ public class Container : MonoBehaviour
         ZPackage pkg = new ZPackage();
         m_inventory.Save(pkg);
         zdo.Set(ZDOVars.s_items, pkg.GetArray());
+        m_lastRevision = zdo.DataRevision;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
