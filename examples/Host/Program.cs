@@ -20,6 +20,11 @@ namespace Host
   screen                    the texts on the host's screen
   press TEXT                the host's player presses the button with that text
   wait SECONDS              time passes
+  pass SECONDS              time passes on the wall clock too (caravans, escrow deadlines)
+  chest NAME                the id of the chest nearest a player (as its client sends it: tradepost, trade)
+  open / close              the host's player opens the chest nearest it / closes the chest window
+  type TEXT                 the host's player types into the focused text box and presses Enter
+  save                      the game saves the world
   end                       the world ends (the mod saves)";
 
         public static int Main(string[] args)
@@ -57,6 +62,12 @@ namespace Host
                         case "screen": foreach (var text in session.Screen()) System.Console.WriteLine("  | " + text); break;
                         case "press": if (!session.Press(string.Join(" ", words.Skip(1)))) System.Console.WriteLine("  (no such button)"); break;
                         case "wait": session.Wait(F(words[1])); break;
+                        case "pass": session.Pass(F(words[1])); break;
+                        case "chest": System.Console.WriteLine("  chest " + string.Join(" ", Session.ChestId(session.NearestChest(words[1])))); break;
+                        case "open": if (!session.OpenChest()) System.Console.WriteLine("  (not opened)"); break;
+                        case "close": session.CloseChest(); break;
+                        case "type": if (!session.Type(string.Join(" ", words.Skip(1)))) System.Console.WriteLine("  (no text box)"); break;
+                        case "save": session.SaveWorld(); break;
                         case "end": session.End(); Print(session); return 0;
                         default:
                             if (!session.Players.ContainsKey(words[0])) { System.Console.WriteLine("No player " + words[0] + ".\n" + Usage); continue; }

@@ -378,6 +378,7 @@ namespace Host
         public void Dispose()
         {
             if (ZNet.instance != null) End();
+            foreach (var view in Object.FindObjectsOfType<ZNetView>()) Object.Destroy(view.gameObject);   // the world's objects unload with it
             foreach (var p in Players.Values) if (p.Character != null) Object.Destroy(p.Character.gameObject);
             for (int i = _roots.Count - 1; i >= 0; i--) Object.Destroy(_roots[i]);
             Frames(1);
