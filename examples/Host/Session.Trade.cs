@@ -23,6 +23,13 @@ namespace Host
             Frames(2);
         }
 
+        // A player takes items out of the given chest.
+        public void TakeFrom(Component chest, string item, int amount)
+        {
+            chest.GetComponent<Container>().GetInventory().RemoveItem(ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name, amount);
+            Frames(2);
+        }
+
         public static int CountIn(Component chest, string item) =>
             chest.GetComponent<Container>().GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == item).Sum(i => i.m_stack);
 

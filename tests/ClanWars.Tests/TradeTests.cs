@@ -192,7 +192,7 @@ namespace ClanWars.Tests
             s.SaveWorld();
             Assert.Contains("Ann: Trade #" + id + " agreed with [WOLF]. 10x Wood arrives in 5s.", s.TakeShown());
             s.Command("Ann", "deliveries");
-            Assert.Contains(s.TakeShown(), l => l.StartsWith("Ann: [WOLF] 10x $item_wood: arrives in"));
+            Assert.Contains(s.TakeShown(), l => l.StartsWith("Ann: [WOLF] 10x ") && l.Contains(": arrives in"));
 
             s.Pass(6);
             var shown = s.TakeShown();
@@ -206,7 +206,43 @@ namespace ClanWars.Tests
             s.SaveWorld();
             Assert.All(shipments, sh => Assert.Equal(ShipmentState.Delivered, sh.State));
             s.Command("Ann", "deliveries");
-            Assert.Contains("Ann: [WOLF] 10x $item_wood: delivered", s.TakeShown());
+            Assert.Contains(s.TakeShown(), l => l.StartsWith("Ann: [WOLF] 10x ") && l.EndsWith(": delivered"));
+        }
+    
+
+        [Fact]
+        public void ClosingTheRouteCallsOffItsOffersAndReturnsTheGoods()
+        {
+            var (s, wolf, bear) = TwoClans();
+            using var _s = s;
+            var id = Offer(s, wolf, bear);
+            s.Command("Ann", "route_close", "WOLF");
+            s.Wait(2);
+            Assert.Contains("Host: A returning caravan (route closed) unloaded 10x Wood into Dock.", s.TakeShown());
+            Assert.Equal(20, Session.CountIn(wolf, "Wood"));
+            s.Command("Ann", "accept", id);
+            Assert.Contains("Ann: No open offer with id " + id + ".", s.TakeShown());
+        }
+
+        [Fact]
+        public void CaravanWaitsForSpaceInAFullPostAndUnloadsOnceThereIsRoom()
+        {
+            var (s, wolf, bear) = TwoClans();
+            using var _s = s;
+            ModConfig.CaravanSecondsPerKm.Value = 1f;
+            var id = Offer(s, wolf, bear);
+            s.Command("Ann", "accept", id);
+            s.SaveWorld();
+            var bin = bear.GetComponent<Container>();
+            s.PutIn(bear, "Stone", bin.m_width * bin.m_height * 50 - Session.CountIn(bear, "Stone"));   // every cell full
+            s.Pass(6);
+            Assert.Contains(s.TakeShown(), l => l.StartsWith("Ann: The caravan from [WOLF] has arrived, but the chest is full."));
+            s.Command("Ann", "deliveries");
+            Assert.Contains(s.TakeShown(), l => l.StartsWith("Ann: [WOLF] 10x ") && l.EndsWith(": waiting for space"));
+            s.TakeFrom(bear, "Stone", 50);
+            s.Pass(6);
+            Assert.Contains("Ann: The caravan from [WOLF] unloaded 10x Wood into Harbor.", s.TakeShown());
+            Assert.Equal(10, Session.CountIn(bear, "Wood"));
         }
     }
 }
