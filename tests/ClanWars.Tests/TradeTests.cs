@@ -165,7 +165,7 @@ namespace ClanWars.Tests
         }
 
         [Fact]
-        public void OfferThePostCannotPayForIsCancelledAndAPostInUseStays()
+        public void OfferAPostCannotPayForIsCancelledOrStaysOpenAndAPostInUseStays()
         {
             var (s, wolf, bear) = TwoClans();
             using var _s = s;
@@ -176,6 +176,11 @@ namespace ClanWars.Tests
 
             s.Command("Host", "trade", "BEAR", "Wood:5", "Stone:5");
             s.SaveWorld();
+            var id = Assert.Single(ClanServer.Instance.Db.Store.offers).id;
+            s.Command("Ann", "accept", id);                                     // Harbor is empty
+            Assert.Contains("Ann: Could not accept: the chest is empty", s.TakeShown());
+            s.Command("Ann", "offers");
+            Assert.Contains("Ann:   IN  #" + id + " from [WOLF]: you receive 5x Wood for 5x Stone", s.TakeShown());
             s.Command("Host", "tradepost_remove", Session.ChestId(wolf));
             Assert.Contains("Host: An offer or a caravan still uses Dock. Settle or cancel it first.", s.TakeShown());
         }
