@@ -1,5 +1,6 @@
-// The host example's part for trade: a chest's id as a player's client sends it, the world save the game makes
-// (its autosave, or the console's save), and the chest window the host's player opens on a chest.
+// The host example's part for trade: a chest's id as a player's client sends it, goods put into or taken out of a
+// chest, time passing on the wall clock too, the world save the game makes (its autosave, or the console's save),
+// and the chest window the host's player opens on a chest.
 using System.Globalization;
 using System.Linq;
 using UnityEngine;
