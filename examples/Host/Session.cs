@@ -89,6 +89,7 @@ namespace Host
             var items = new List<GameObject> { hammer };
             foreach (var name in new[] { "Coins", "Wood", "Stone", "Feathers", "Resin", "Flint", "LeatherScraps", "DeerHide" })
                 items.Add(Item(name, ItemDrop.ItemData.ItemType.Material, name == "Coins" ? 999 : 50));
+            StoreContent(items, table);
 
             var net = Root("_NetScene");
             var znet = net.AddComponent<ZNet>();
@@ -105,6 +106,7 @@ namespace Host
             dbObject.AddComponent<ObjectDB>().m_items.AddRange(items);
             dbObject.SetActive(true);
             Root("_ZoneSystem").AddComponent<ZoneSystem>();
+            StoreWorld();
             new WorldGenerator();
             var hud = Root("_GameMain");
             hud.AddComponent<Chat>();
@@ -112,7 +114,7 @@ namespace Host
             hud.AddComponent<MessageHud>();
             var game = hud.AddComponent<Game>();
             game.m_playerPrefab = playerPrefab;
-            var profile = new PlayerProfile();
+            var profile = new PlayerProfile(hostName);   // the character file the game saves
             profile.SetPlayerID(1, hostName);
             game.SetPlayerProfile(profile);
             Frames(1);                                   // Game.Start runs before the first Update: the world starts
