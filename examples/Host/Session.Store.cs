@@ -16,6 +16,14 @@ namespace Host
             var pole = Pieces["wood_pole2"] = Prefab("wood_pole2", typeof(Piece), typeof(WearNTear));
             pole.GetComponent<Piece>().m_name = "$piece_wood_pole2";
             table.m_pieces.Add(pole);
+            // A workbench extension (what the Warlord's first Workshop kit builds) and a trophy the deeds ask for.
+            var ext = Pieces["piece_workbench_ext1"] = Prefab("piece_workbench_ext1", typeof(Piece), typeof(WearNTear));
+            ext.GetComponent<Piece>().m_name = "$piece_workbench_ext1";
+            var bench = Pieces["piece_workbench"].GetComponent<CraftingStation>();
+            bench.m_name = "$piece_workbench";
+            ext.AddComponent<StationExtension>().m_craftingStation = bench;
+            table.m_pieces.Add(ext);
+            items.Add(Item("TrophyBoar", ItemDrop.ItemData.ItemType.Trophy, 20));
         }
     
         // The world's spawn (the start temple, at the origin), where the Quartermaster and the Warlord stand.
@@ -23,6 +31,10 @@ namespace Host
         {
             var temple = new ZoneSystem.ZoneLocation { m_name = "StartTemple", m_prefabName = "StartTemple" };
             ZoneSystem.instance.m_locationInstances[new Vector2s(0, 0)] = new ZoneSystem.LocationInstance { m_location = temple, m_position = Vector3.zero };
+            // The game's HUD, under which the followed deed and the season's countdown show.
+            var hud = Root("_Hud").AddComponent<Hud>();
+            hud.m_rootObject = new GameObject("hudroot");
+            hud.m_rootObject.transform.SetParent(hud.transform);
         }
     
         // A creature of the game's kind comes into the world at a point (a boss when its name says so).
@@ -50,5 +62,17 @@ namespace Host
             Frames(2);
             return done;
         }
+    
+        // A player reads a Vegvisir: its game asks the server to reveal the location it points to.
+        public void Vegvisir(string name, string location)
+        {
+            var peer = Players[name];
+            As(peer, () => ZRoutedRpc.instance.InvokeRoutedRPC("DiscoverClosestLocation", location, peer.Character.transform.position, "", 0));
+            Frames(3);
+        }
+
+        // How many of an item a player carries.
+        public int Count(string name, string prefab) =>
+            Players[name].Character.GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == prefab).Sum(i => i.m_stack);
     }
 }

@@ -332,11 +332,11 @@ namespace ClanWars.Server
         }
 
         // Completion fills the progress and stamps the time; a PvP deed ends
-        // Answered, any other deed Done.
+        // Answered, any other deed Ready for the Warlord.
         private static void Finish(Deed deed, long now)
         {
             deed.progress = deed.amount;
-            deed.State = deed.IsPvp ? DeedState.Answered : DeedState.Done;
+            deed.State = deed.IsPvp ? DeedState.Answered : DeedState.Ready;
             deed.doneAt = now;
         }
 

@@ -1,4 +1,6 @@
 using System.Linq;
+using ClanWars.Deeds;
+using ClanWars.Model;
 using ClanWars.Server;
 using ClanWars.Store;
 using Host;
@@ -38,7 +40,7 @@ namespace ClanWars.Tests
             Assert.Equal(900f, boar.GetHealth());
             Assert.True(s.Equip("Host", "CW_Trinket_huntsman"));
             HitCreature(s, boar, 100f);
-            Assert.Equal(900f - 100f * (1f + StoreConfig.Fx("huntsman")), boar.GetHealth(), 2);
+            Assert.Equal(795f, boar.GetHealth(), 2);                                 // 5% more damage to creatures
         }
 
         static void HitCreature(Session s, Character target, float damage)
@@ -51,7 +53,7 @@ namespace ClanWars.Tests
         }
 
         [Fact]
-        public void BannersBoughtStandOnlyOnTheClansLandAndFlyItsId()
+        public void BannersBoughtStandOnlyOnClanLandAndTheCataloguesBannerAndWorkshopDeedsAreMet()
         {
             using var s = Clan(9000);
             s.Command("Host", "store_buy", "banners", "1");
@@ -63,8 +65,54 @@ namespace ClanWars.Tests
             s.Wait(10f);
             var banner = s.Place("Host", ClanBanner.PrefabName, 302f, 300f);
             Assert.NotNull(banner);
-            Assert.Equal(ClanServer.Instance.Db.ByTag("WOLF").id,
-                banner.GetComponent<ZNetView>().GetZDO().GetString(ClanBanner.ClanKey, ""));
+            var clan = ClanServer.Instance.Db.ByTag("WOLF");
+            Assert.Equal(clan.id, banner.GetComponent<ZNetView>().GetZDO().GetString(ClanBanner.ClanKey, ""));
+
+            // The first age's clan path (DeedCatalogue.ClanPaths[0]) asks for a workbench upgraded and a banner raised.
+            Assert.NotNull(s.Place("Host", "piece_workbench", 298f, 300f));
+            Assert.NotNull(s.Place("Host", "piece_workbench_ext1", 297f, 302f));
+            s.Wait(65f);
+            foreach (var kind in new[] { DeedKind.Build, DeedKind.Banner })
+            {
+                var row = DeedCatalogue.ClanPaths[0].Single(t => t.Kind == kind);
+                Assert.Equal(DeedState.Ready, clan.deeds.Single(d => d.Kind == row.Kind && d.target == row.Target).State);
+            }
+            Assert.Contains("Host: Your clan has finished a deed. Turn it in to the Warlord.", s.TakeShown());
+        }
+    
+        [Fact]
+        public void MetDeedsAreFollowedOnTheHudAndTurnedInAtTheWarlordForGoldCoinsAndAKit()
+        {
+            using var s = Clan(0);
+            s.Give("Host", "TrophyBoar", 1);
+            s.Wait(10f);                                                             // the paths are dealt; Host stands in the Meadows
+            s.Vegvisir("Host", "Eikthyrnir");                                        // the clan path's altar is found
+            s.Key(UnityEngine.KeyCode.F6);
+            Assert.True(s.Press("Deeds"));
+            Assert.True(s.Press("Follow"));
+            s.Key(UnityEngine.KeyCode.F6);
+            Assert.Contains("Reach - Meadows  Ready for the Warlord", s.Screen());
+            s.TakeShown();
+
+            s.Move("Host", 40f, 0f);
+            s.Command("Host", "deed_turnin");                                        // away from the Warlord
+            s.Move("Host", -4f, -4f);
+            s.Command("Host", "deed_handin", "TrophyBoar");
+            s.Command("Host", "deed_turnin");
+            s.Command("Host", "deed_coins");
+            s.Command("Host", "workshop_buy", "piece_workbench_ext1", "200");
+            s.Command("Host", "kit_collect");
+            var shown = s.TakeShown();
+            Assert.Contains("Host: Stand by the Warlord to deal with him.", shown);
+            Assert.Contains("Host (centre): You hand a trophy to the Warlord.", shown);
+            Assert.Contains("Host: Host turned in the clan's deeds: 200 clan gold (200 in all).", shown);
+            Assert.Contains("Host (centre): The Warlord pays you 60 Coins.", shown);
+            Assert.Contains("Host: No Coins wait for you with the Warlord.", shown);
+            Assert.Contains("Host: Host bought a Workshop kit for 180 clan gold (20 left).", shown);
+            Assert.Contains("Host: No kit waits for you with the Warlord.", shown);
+            Assert.Equal(0, s.Count("Host", "TrophyBoar"));
+            Assert.Equal(60, s.Count("Host", "Coins"));
+            Assert.Equal(1, s.Count("Host", "CW_Kit_piece_workbench_ext1"));
         }
     }
 }
