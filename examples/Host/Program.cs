@@ -19,6 +19,10 @@ namespace Host
   key KEY                   the host's player presses a key (F6 clan window, F4 battle table, H guide)
   screen                    the texts on the host's screen
   press TEXT                the host's player presses the button with that text
+  creature NAME X Z HEALTH  a creature comes into the world (Eikthyr and the other bosses' prefabs are bosses)
+  strike NAME CREATURE DMG  a player strikes the nearest creature of that prefab
+  pickup NAME PREFAB        a player takes up the nearest item of that prefab lying in the world
+  equip NAME ITEM           a player equips an item from its pack (e.g. CW_Trinket_huntsman)
   wait SECONDS              time passes
   end                       the world ends (the mod saves)";
 
@@ -56,6 +60,10 @@ namespace Host
                         case "key": session.Key(Enum.Parse<UnityEngine.KeyCode>(words[1], true)); break;
                         case "screen": foreach (var text in session.Screen()) System.Console.WriteLine("  | " + text); break;
                         case "press": if (!session.Press(string.Join(" ", words.Skip(1)))) System.Console.WriteLine("  (no such button)"); break;
+                        case "creature": session.Creature(words[1], F(words[2]), F(words[3]), F(words[4])); break;
+                        case "strike": session.Strike(words[1], words[2], F(words[3])); break;
+                        case "pickup": System.Console.WriteLine(session.PickUp(words[1], words[2]) ? "  (taken)" : "  (not taken)"); break;
+                        case "equip": System.Console.WriteLine(session.Equip(words[1], words[2]) ? "  (equipped)" : "  (not equipped)"); break;
                         case "wait": session.Wait(F(words[1])); break;
                         case "end": session.End(); Print(session); return 0;
                         default:

@@ -26,19 +26,24 @@ namespace Host
             items.Add(Item("TrophyBoar", ItemDrop.ItemData.ItemType.Trophy, 20));
         }
     
-        // The world's spawn (the start temple, at the origin), where the Quartermaster and the Warlord stand.
+        // The world's spawn (the start temple, at the origin), where the Quartermaster and the Warlord stand, and its lands.
         void StoreWorld()
         {
             var temple = new ZoneSystem.ZoneLocation { m_name = "StartTemple", m_prefabName = "StartTemple" };
             ZoneSystem.instance.m_locationInstances[new Vector2s(0, 0)] = new ZoneSystem.LocationInstance { m_location = temple, m_position = Vector3.zero };
+            // The world's lands lie in rings around its centre, as the bosses' relics expect them.
+            var lands = new[] { Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain, Heightmap.Biome.Plains, Heightmap.Biome.Mistlands };
+            for (int i = 0; i < lands.Length; i++) WorldGenerator.instance.m_rings.Add(new KeyValuePair<float, Heightmap.Biome>(1000f * (i + 1), lands[i]));
             // The game's HUD, under which the followed deed and the season's countdown show.
             var hud = Root("_Hud").AddComponent<Hud>();
             hud.m_rootObject = new GameObject("hudroot");
             hud.m_rootObject.transform.SetParent(hud.transform);
         }
     
-        // A creature of the game's kind comes into the world at a point (a boss when its name says so).
-        public Character Creature(string name, float x, float z, float health = 100f, bool boss = false)
+        // A creature of the game's kind comes into the world at a point (the game's bosses by their prefab names).
+        static readonly string[] Bosses = { "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader" };
+
+        public Character Creature(string name, float x, float z, float health = 100f)
         {
             var go = new GameObject(name);
             go.SetActive(false);
@@ -46,7 +51,7 @@ namespace Host
             var c = go.AddComponent<Character>();
             c.m_name = "$enemy_" + name.ToLowerInvariant();
             c.m_health = health;
-            c.m_boss = boss;
+            c.m_boss = Bosses.Contains(name);
             go.transform.position = new Vector3(x, 0f, z);
             go.SetActive(true);
             return c;
@@ -74,5 +79,53 @@ namespace Host
         // How many of an item a player carries.
         public int Count(string name, string prefab) =>
             Players[name].Character.GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == prefab).Sum(i => i.m_stack);
+    
+        // A player strikes the nearest live creature of that prefab with a blow of the given damage.
+        public void Strike(string name, string creature, float damage)
+        {
+            var attacker = Players[name];
+            var target = Character.GetAllCharacters().Where(c => !c.IsPlayer() && !c.IsDead() && c.name.StartsWith(creature))
+                .OrderBy(c => Vector3.Distance(c.transform.position, attacker.Character.transform.position)).First();
+            var hit = new HitData { m_point = target.transform.position };
+            hit.m_damage.m_slash = damage;
+            hit.SetAttacker(attacker.Character);
+            As(attacker, () => target.Damage(hit));
+            Frames(3);
+        }
+    
+        // A player takes up the nearest item of that prefab lying in the world (the game's Interact on it).
+        public bool PickUp(string name, string prefab)
+        {
+            var peer = Players[name];
+            var drop = Object.FindObjectsOfType<ItemDrop>().Where(d => d.gameObject.activeInHierarchy && Utils.GetPrefabName(d.gameObject) == prefab)
+                .OrderBy(d => Vector3.Distance(d.transform.position, peer.Character.transform.position)).FirstOrDefault();
+            bool taken = false;
+            if (drop != null) As(peer, () => taken = drop.Interact(peer.Character, false, false));
+            Frames(3);
+            return taken;
+        }
+    
+        // A tree of the game's kind stands at a point; a player chops the nearest one with an axe's blow.
+        public TreeBase Tree(float x, float z, float health)
+        {
+            var go = new GameObject("Beech1");
+            go.SetActive(false);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<TreeBase>().m_health = health;
+            go.transform.position = new Vector3(x, 0f, z);
+            go.SetActive(true);
+            return go.GetComponent<TreeBase>();
+        }
+
+        public void Chop(string name, float damage)
+        {
+            var peer = Players[name];
+            var tree = Object.FindObjectsOfType<TreeBase>().OrderBy(t => Vector3.Distance(t.transform.position, peer.Character.transform.position)).First();
+            var hit = new HitData { m_point = tree.transform.position };
+            hit.m_damage.m_chop = damage;
+            hit.SetAttacker(peer.Character);
+            As(peer, () => tree.Damage(hit));
+            Frames(2);
+        }
     }
 }

@@ -106,8 +106,8 @@ namespace Host
             dbObject.AddComponent<ObjectDB>().m_items.AddRange(items);
             dbObject.SetActive(true);
             Root("_ZoneSystem").AddComponent<ZoneSystem>();
-            StoreWorld();
             new WorldGenerator();
+            StoreWorld();
             var hud = Root("_GameMain");
             hud.AddComponent<Chat>();
             hud.AddComponent<global::Console>();

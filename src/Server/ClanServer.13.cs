@@ -592,7 +592,9 @@ namespace ClanWars.Server
 				if (prefab == RelicItems.ShrineHash)
 				{
 					var d = RelicDef.ByKey(zdo.GetString(RelicItems.ZKey, ""));
-					if (d != null)
+					// A shrine whose protection has faded holds its relic no more; it only fades
+					// until it is taken down.
+					if (d != null && zdo.GetLong(RelicItems.ZFade, 0L) == 0L)
 					{
 						found.Add(new Sighting
 						{

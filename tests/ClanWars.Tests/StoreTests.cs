@@ -1,6 +1,7 @@
 using System.Linq;
 using ClanWars.Deeds;
 using ClanWars.Model;
+using ClanWars.Relics;
 using ClanWars.Server;
 using ClanWars.Store;
 using Host;
@@ -113,6 +114,65 @@ namespace ClanWars.Tests
             Assert.Equal(0, s.Count("Host", "TrophyBoar"));
             Assert.Equal(60, s.Count("Host", "Coins"));
             Assert.Equal(1, s.Count("Host", "CW_Kit_piece_workbench_ext1"));
+        }
+    
+        [Fact]
+        public void ABossKillSendsRelicsIntoShrinesAndAWarboundPlayerClaimsWearsAndUsesOne()
+        {
+            using var s = Clan(0);
+            s.Creature("Eikthyr", 10f, 0f, 500f);
+            s.Strike("Host", "Eikthyr", 600f);
+            s.Wait(5f);
+            var relics = ClanServer.Instance.Db.Store.relics;
+            Assert.Equal(new[] { "Ullr", "Vidarr" }, relics.Select(r => r.key).OrderBy(k => k));
+            Assert.All(relics, r => Assert.Equal((RelicPlace.Shrine, RelicLifecycle.Protected), (r.Place, r.Lifecycle)));
+            Assert.Equal(2, UnityEngine.Object.FindObjectsOfType<ZNetView>().Count(v => v.GetZDO()?.GetPrefab() == RelicItems.ShrineHash));
+
+            RelicConfig.EconomicProtectionSeconds.Value = 0f;                           // the admin shortens Vidarr's protection
+            s.Wait(3f);
+            var vidarr = relics.Single(r => r.key == "Vidarr");
+            Assert.Equal(RelicLifecycle.Available, vidarr.Lifecycle);
+            s.Move("Host", vidarr.spawnX, vidarr.spawnZ);
+            Assert.False(s.PickUp("Host", "CW_Relic_Vidarr"));                          // still peaceful
+            s.Command("Host", "enter_war");
+            s.Command("Host", "join_war");
+            Assert.True(s.PickUp("Host", "CW_Relic_Vidarr"));
+            Assert.False(s.Equip("Host", "CW_Relic_Vidarr"));                           // its report has not reached the server yet
+            s.Wait(12f);
+            Assert.True(s.Equip("Host", "CW_Relic_Vidarr"));
+            s.Wait(6f);
+            Assert.Equal((RelicPlace.Equipped, RelicLifecycle.Claimed, 1L), (vidarr.Place, vidarr.Lifecycle, vidarr.holderId));
+
+            var tree = s.Tree(vidarr.spawnX + 2f, vidarr.spawnZ, 1000f);
+            s.Chop("Host", 100f);
+            Assert.Equal(875f, tree.GetComponent<ZNetView>().GetZDO().GetFloat("health", 0f));  // a quarter more axe damage against trees
+            var shown = s.TakeShown();
+            Assert.Contains("Host (centre): Eikthyr defeated! Ullr's Trinket and Víðarr's Trinket have been sent into the world.", shown);
+            Assert.Contains("Host (centre): ODIN'S PROTECTION HAS FADED", shown);
+            Assert.Contains("Host (centre): Peaceful players cannot carry relics. Join the war from the Roster page first.", shown);
+            Assert.Contains("Host (centre): Odin does not recognise this Víðarr's Trinket yet. Give it a moment.", shown);
+            Assert.Contains("Host (centre): HOST HAS CLAIMED VÍÐARR'S TRINKET", shown);
+        }
+
+        [Fact]
+        public void AnAdminsRelicsLieAtHisFeetAndCarryAndWearLimitsHold()
+        {
+            using var s = Clan(0);
+            s.Command("Host", "enter_war");
+            s.Command("Host", "join_war");
+            foreach (var key in new[] { "Ullr", "Thor", "Tyr" }) s.Console("cw_relic " + key);
+            s.Wait(2f);
+            Assert.True(s.PickUp("Host", "CW_Relic_Ullr"));
+            Assert.True(s.PickUp("Host", "CW_Relic_Thor"));
+            Assert.False(s.PickUp("Host", "CW_Relic_Tyr"));                             // MaxCarriedRelicsPerPlayer = 2
+            s.Wait(12f);
+            Assert.True(s.Equip("Host", "CW_Relic_Ullr"));
+            Assert.True(s.Equip("Host", "CW_Relic_Thor"));                              // MaxEquippedRelicsPerPlayer = 1: Ullr comes off
+            var worn = s.Me.Character.GetInventory().GetAllItems().Where(i => i.m_equipped).Select(i => i.m_dropPrefab.name);
+            Assert.Equal(new[] { "CW_Relic_Thor" }, worn);
+            var shown = s.TakeShown();
+            Assert.Contains("Host: Ullr's Trinket lies at your feet, unprotected.", shown);
+            Assert.Contains("Host (centre): You can carry only 2 relics at once.", shown);
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the game's Character (assembly_valheim), written from the mod's calls:
-// health for damage (Damage -> RPC_Damage -> ApplyDamage lowers health), the list of live characters, tamed state.
+// health for damage (Damage -> RPC_Damage -> ApplyDamage lowers health; a dead creature leaves the world), the list of live characters, tamed state.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -138,5 +138,7 @@ public class Character : MonoBehaviour, IDestructible
         m_dead = true;
         ZDO zdo = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
         if (zdo != null) zdo.Set(ZDOVars.s_dead, true);
+        // A creature that dies leaves the world (a player stays for its tombstone).
+        if (!IsPlayer() && m_nview != null && m_nview.IsValid()) m_nview.Destroy();
     }
 }

@@ -15,7 +15,7 @@ public class ItemDrop : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_itemData = m_itemData != null ? m_itemData.Clone() : new ItemData();
-        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
+        if ((m_itemData.m_dropPrefab == null || m_itemData.m_dropPrefab == gameObject) && ObjectDB.instance != null)
             m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
         if (zdo != null) LoadFromZDO(m_itemData, zdo);
@@ -80,6 +80,7 @@ public class ItemDrop : MonoBehaviour
             item.m_customData[zdo.GetString(p + "data_" + i, "")] = zdo.GetString(p + "data__" + i, "");
     }
 
+    [Serializable]                               // copied with its object on Instantiate, as Unity's serializer does
     public class ItemData
     {
         public enum ItemType
@@ -89,6 +90,7 @@ public class ItemDrop : MonoBehaviour
             Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket
         }
 
+        [Serializable]
         public class SharedData
         {
             public string m_name = "";

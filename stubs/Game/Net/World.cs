@@ -1,6 +1,6 @@
 // Stand-in for the game's world and terrain classes (assembly_valheim): WorldGenerator, Heightmap, TerrainComp,
 // TerrainOp, TerrainModifier, ClutterSystem, EnvMan, RandEventSystem, RandomEvent, LiquidType, written from the
-// mod's calls. The land is a flat meadow at height 32 (above m_waterLevel 30) unless the host sets otherwise.
+// mod's calls. The land is a flat meadow at height 32 (above m_waterLevel 30), or rings of biomes, as the host sets it.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -15,7 +15,14 @@ public class WorldGenerator
     public WorldGenerator() { instance = this; }
 
     public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
-    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => m_biome;
+    // Rings of land around the world's centre, inner first (outer radius, biome); past the last, or with none, m_biome.
+    public readonly List<KeyValuePair<float, Heightmap.Biome>> m_rings = new List<KeyValuePair<float, Heightmap.Biome>>();
+    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
+    {
+        float d = Mathf.Sqrt(wx * wx + wy * wy);
+        foreach (var ring in m_rings) if (d < ring.Key) return ring.Value;
+        return m_biome;
+    }
     public float GetHeight(float wx, float wy) => m_height;
     public float GetHeight(float wx, float wy, out Color mask) { mask = new Color(0f, 0f, 0f, 0f); return m_height; }
 }
