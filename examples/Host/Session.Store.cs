@@ -127,5 +127,11 @@ namespace Host
             As(peer, () => tree.Damage(hit));
             Frames(2);
         }
+    
+        // Long stretches of play pass in frames of the given length (the game runs on when a frame is slow).
+        public void Pass(float seconds, float frame)
+        {
+            for (float t = 0f; t < seconds; t += frame) MonoBehaviour.RunFrame(frame);
+        }
     }
 }

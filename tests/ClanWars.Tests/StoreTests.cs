@@ -174,5 +174,43 @@ namespace ClanWars.Tests
             Assert.Contains("Host: Ullr's Trinket lies at your feet, unprotected.", shown);
             Assert.Contains("Host (centre): You can carry only 2 relics at once.", shown);
         }
+    
+        [Fact]
+        public void ASeasonStartsOnItsClockCountsRenownFromHeldRelicsAndEndsWithRecapAndRewards()
+        {
+            using var s = Clan(0);
+            s.Command("Host", "enter_war");
+            s.Command("Host", "join_war");
+            ModConfig.RenownMinimumToPlace.Value = 5;                                  // one relic-hour places a clan
+            Assert.Contains(s.Screen(), t => t.StartsWith("Clan Wars season 1 starts in: "));   // the countdown on the HUD
+            var store = ClanServer.Instance.Db.Store;
+            store.seasonStartsAt = ClanDatabase.Now();                                  // the season's clock reaches its start (the wall clock can't be moved)
+            s.Wait(3f);
+            Assert.Contains("Clan Wars season 1 ends in: 6d 23h", s.Screen());
+
+            s.Console("cw_relic Ullr");
+            s.Wait(2f);
+            Assert.True(s.PickUp("Host", "CW_Relic_Ullr"));
+            s.Wait(12f);
+            s.Pass(3700f, 5f);                                                          // an hour and more holding a military relic
+            var clan = ClanServer.Instance.Db.ByTag("WOLF");
+            Assert.Equal(5, store.clanRenown.Single(r => r.clanId == clan.id).renown);
+
+            store.seasonEndsAt = ClanDatabase.Now();                                    // ... and its end
+            s.Wait(20f);
+            Assert.Equal((2, true), (store.seasonNumber, store.seasonRunning));
+            Assert.Equal(5, store.seasonRewards.Single(r => r.clanId == clan.id).percent);
+            Assert.Contains("Clan Wars season 2 ends in: 6d 23h", s.Screen());
+            var shown = s.TakeShown();
+            Assert.Contains("Host (centre): Clan Wars season 1 has begun", shown);
+            Assert.Contains("Host: 1. [WOLF] Wolves · 5 renown", shown);
+            Assert.Contains("Host: Your clan's season reward: +5% damage to creatures and -5% damage from creatures until the end of next season.", shown);
+            Assert.Contains("Host: Most relic-hours: [WOLF] Wolves (1h 1m).", shown);
+            Assert.Contains("Host (centre): Clan Wars season 2 has begun", shown);
+
+            var boar = s.Creature("Boar", 2f, 0f, 1000f);
+            HitCreature(s, boar, 100f);
+            Assert.Equal(895f, boar.GetHealth(), 2);                                     // the reward at work
+        }
     }
 }
