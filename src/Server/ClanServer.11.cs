@@ -197,12 +197,6 @@ namespace ClanWars.Server
             {
                 if (age <= paidAge) { continue; }
                 List<Deed> gotten = deeds.Where(d => d.age == age && list.Is(d)).ToList();
-                // A paid signing is settled history.
-                if (gotten.Any(d => d.State == DeedState.Done))
-                {
-                    paidAge = age;
-                    continue;
-                }
                 // An age outside the paths table asks for int.MaxValue deeds, so it can never be
                 // counted as complete and paid.
                 int asked = unchecked(age >= 0 && age < paths.Length

@@ -79,6 +79,13 @@ namespace ClanWars.Tests
                 Assert.Equal(DeedState.Ready, clan.deeds.Single(d => d.Kind == row.Kind && d.target == row.Target).State);
             }
             Assert.Contains("Host: Your clan has finished a deed. Turn it in to the Warlord.", s.TakeShown());
+
+            // With the altar found and the Meadows reached, the whole path is turned in: 500 for its steps, 400 on top.
+            s.Move("Host", -4f, -4f);
+            s.Vegvisir("Host", "Eikthyrnir");
+            s.Command("Host", "deed_turnin");
+            Assert.Contains("Host: Host turned in the clan's deeds: 900 clan gold (900 in all).", s.TakeShown());
+            Assert.DoesNotContain(clan.deeds, d => d.List == DeedList.ClanPath && d.age == 0);
         }
     
         [Fact]
@@ -114,6 +121,8 @@ namespace ClanWars.Tests
             Assert.Equal(0, s.Count("Host", "TrophyBoar"));
             Assert.Equal(60, s.Count("Host", "Coins"));
             Assert.Equal(1, s.Count("Host", "CW_Kit_piece_workbench_ext1"));
+            var path = ClanServer.Instance.Db.ByTag("WOLF").deeds.Where(d => d.List == DeedList.ClanPath).ToList();
+            Assert.Equal(new[] { DeedState.Done, DeedState.Done, DeedState.Open, DeedState.Open }, path.Select(d => d.State));  // the unfinished steps stay dealt
         }
     
         [Fact]
