@@ -105,7 +105,7 @@ namespace ClanWars.Tests
             s.Move("Host", 40f, 0f);
             s.Command("Host", "deed_turnin");                                        // away from the Warlord
             s.Move("Host", -4f, -4f);
-            s.Command("Host", "deed_handin", "TrophyBoar");
+            s.Command("Host", "deed_handin", "TrophyDeer");
             s.Command("Host", "deed_turnin");
             s.Command("Host", "deed_coins");
             s.Command("Host", "workshop_buy", "piece_workbench_ext1", "200");
@@ -220,6 +220,44 @@ namespace ClanWars.Tests
             var boar = s.Creature("Boar", 2f, 0f, 1000f);
             HitCreature(s, boar, 100f);
             Assert.Equal(895f, boar.GetHealth(), 2);                                     // the reward at work
+        }
+    
+        [Fact]
+        public void TheQuartermasterAndTheWarlordRefuseWhatTheRulesForbid()
+        {
+            using var s = Clan(20000);
+            s.Join("Ann");
+            s.Command("Host", "invite", "Ann");
+            s.Command("Ann", "join", "WOLF");
+            s.TakeShown();
+            s.Command("Ann", "store_buy", "huntsman", "2", "20000");                    // a plain member
+            s.Command("Host", "store_buy", "huntsman", "7", "20000");                   // for no member of the clan
+            s.Command("Host", "store_buy", "huntsman", "2", "19999");                   // a treasury not as it is
+            s.Command("Host", "store_buy", "banners", "1");
+            s.Command("Host", "store_buy", "banners", "2");
+            s.Command("Host", "store_buy", "crown", "1");
+            s.Command("Ann", "workshop_buy", "piece_workbench_ext1", "0");
+            s.Command("Host", "workshop_buy", "forge_ext1", "0");                       // a kit of a later age
+            s.Command("Host", "deed_handin", "TrophyDeer");
+            s.Command("Host", "deed_turnin");
+            s.Move("Host", 40f, 0f);
+            s.Command("Host", "store_buy", "huntsman", "2", "18500");
+            var shown = s.TakeShown();
+            foreach (var line in new[]
+            {
+                "Ann: You must be an officer to buy from the clan store.",
+                "Host: Choose a member of your clan for the trinket.",
+                "Host: The store has changed since you looked; look again.",
+                "Host: Host bought Clan banners for [WOLF] (1500 Hacksilver).",
+                "Host: [WOLF] already has Clan banners.",
+                "Host: The Quartermaster does not sell that.",
+                "Ann: Only the leader and officers buy from the Workshop.",
+                "Host: That kit is beyond your clan's age.",
+                "Host: No open deed asks for that trophy.",
+                "Host: Nothing is ready to turn in.",
+                "Host: Stand by the Viking Quartermaster to trade with him.",
+            }) Assert.Contains(line, shown);
+            Assert.Equal(18500, ClanServer.Instance.Db.ByTag("WOLF").hacksilver);
         }
     }
 }
