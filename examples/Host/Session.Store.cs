@@ -16,7 +16,7 @@ namespace Host
             var pole = Pieces["wood_pole2"] = Prefab("wood_pole2", typeof(Piece), typeof(WearNTear));
             pole.GetComponent<Piece>().m_name = "$piece_wood_pole2";
             table.m_pieces.Add(pole);
-            // A workbench extension (what the Warlord's first Workshop kit builds) and a trophy the deeds ask for.
+            // A workbench extension (what the Warlord's first Workshop kit builds), a trophy and a weapon the deeds ask for.
             var ext = Pieces["piece_workbench_ext1"] = Prefab("piece_workbench_ext1", typeof(Piece), typeof(WearNTear));
             ext.GetComponent<Piece>().m_name = "$piece_workbench_ext1";
             var bench = Pieces["piece_workbench"].GetComponent<CraftingStation>();
@@ -24,6 +24,7 @@ namespace Host
             ext.AddComponent<StationExtension>().m_craftingStation = bench;
             table.m_pieces.Add(ext);
             items.Add(Item("TrophyBoar", ItemDrop.ItemData.ItemType.Trophy, 20));
+            items.Add(Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1));
         }
     
         // The world's spawn (the start temple, at the origin), where the Quartermaster and the Warlord stand, and its lands.

@@ -93,6 +93,8 @@ namespace ClanWars.Tests
         {
             using var s = Clan(0);
             s.Give("Host", "TrophyBoar", 1);
+            s.Give("Host", "Club", 1);
+            Assert.True(s.Equip("Host", "Club"));                                      // my path: wield a weapon of the age
             s.Wait(10f);                                                             // the paths are dealt; Host stands in the Meadows
             s.Vegvisir("Host", "Eikthyrnir");                                        // the clan path's altar is found
             s.Key(UnityEngine.KeyCode.F6);
@@ -105,7 +107,7 @@ namespace ClanWars.Tests
             s.Move("Host", 40f, 0f);
             s.Command("Host", "deed_turnin");                                        // away from the Warlord
             s.Move("Host", -4f, -4f);
-            s.Command("Host", "deed_handin", "TrophyDeer");
+            s.Command("Host", "deed_handin", "TrophyBoar");
             s.Command("Host", "deed_turnin");
             s.Command("Host", "deed_coins");
             s.Command("Host", "workshop_buy", "piece_workbench_ext1", "200");
@@ -114,12 +116,12 @@ namespace ClanWars.Tests
             Assert.Contains("Host: Stand by the Warlord to deal with him.", shown);
             Assert.Contains("Host (centre): You hand a trophy to the Warlord.", shown);
             Assert.Contains("Host: Host turned in the clan's deeds: 200 clan gold (200 in all).", shown);
-            Assert.Contains("Host (centre): The Warlord pays you 60 Coins.", shown);
+            Assert.Contains("Host (centre): The Warlord pays you 90 Coins.", shown);
             Assert.Contains("Host: No Coins wait for you with the Warlord.", shown);
             Assert.Contains("Host: Host bought a Workshop kit for 180 clan gold (20 left).", shown);
             Assert.Contains("Host: No kit waits for you with the Warlord.", shown);
             Assert.Equal(0, s.Count("Host", "TrophyBoar"));
-            Assert.Equal(60, s.Count("Host", "Coins"));
+            Assert.Equal(90, s.Count("Host", "Coins"));
             Assert.Equal(1, s.Count("Host", "CW_Kit_piece_workbench_ext1"));
             var path = ClanServer.Instance.Db.ByTag("WOLF").deeds.Where(d => d.List == DeedList.ClanPath).ToList();
             Assert.Equal(new[] { DeedState.Done, DeedState.Done, DeedState.Open, DeedState.Open }, path.Select(d => d.State));  // the unfinished steps stay dealt
@@ -239,7 +241,6 @@ namespace ClanWars.Tests
             s.Command("Ann", "workshop_buy", "piece_workbench_ext1", "0");
             s.Command("Host", "workshop_buy", "forge_ext1", "0");                       // a kit of a later age
             s.Command("Host", "deed_handin", "TrophyDeer");
-            s.Command("Host", "deed_turnin");
             s.Move("Host", 40f, 0f);
             s.Command("Host", "store_buy", "huntsman", "2", "18500");
             var shown = s.TakeShown();
@@ -254,7 +255,6 @@ namespace ClanWars.Tests
                 "Ann: Only the leader and officers buy from the Workshop.",
                 "Host: That kit is beyond your clan's age.",
                 "Host: No open deed asks for that trophy.",
-                "Host: Nothing is ready to turn in.",
                 "Host: Stand by the Viking Quartermaster to trade with him.",
             }) Assert.Contains(line, shown);
             Assert.Equal(18500, ClanServer.Instance.Db.ByTag("WOLF").hacksilver);

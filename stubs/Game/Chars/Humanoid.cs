@@ -1,5 +1,5 @@
 // Stand-in for the game's Humanoid (assembly_valheim), written from the mod's calls:
-// an inventory and equipment slots; equip, unequip, drop and pick up.
+// an inventory and equipment slots (what is worn written to the character's data); equip, unequip, drop and pick up.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -53,7 +53,20 @@ public class Humanoid : Character
             default: return false;
         }
         item.m_equipped = true;
+        SetupEquipment();
         return true;
+    }
+
+    // What is worn is written to the character's data (as the game's VisEquipment does), where others read it.
+    private void SetupEquipment()
+    {
+        ZDO zdo = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
+        if (zdo == null) return;
+        int Hash(ItemDrop.ItemData i) => i?.m_dropPrefab != null ? i.m_dropPrefab.name.GetStableHashCode() : 0;
+        zdo.Set(ZDOVars.s_rightItem, Hash(m_rightItem)); zdo.Set(ZDOVars.s_leftItem, Hash(m_leftItem));
+        zdo.Set(ZDOVars.s_chestItem, Hash(m_chestItem)); zdo.Set(ZDOVars.s_legItem, Hash(m_legItem));
+        zdo.Set(ZDOVars.s_helmetItem, Hash(m_helmetItem)); zdo.Set(ZDOVars.s_shoulderItem, Hash(m_shoulderItem));
+        zdo.Set(ZDOVars.s_utilityItem, Hash(m_utilityItem)); zdo.Set(ZDOVars.s_trinketItem, Hash(m_trinketItem));
     }
 
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
@@ -69,6 +82,7 @@ public class Humanoid : Character
         if (m_trinketItem == item) m_trinketItem = null;
         if (m_ammoItem == item) m_ammoItem = null;
         item.m_equipped = false;
+        SetupEquipment();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
