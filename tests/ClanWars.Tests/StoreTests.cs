@@ -225,6 +225,25 @@ namespace ClanWars.Tests
         }
     
         [Fact]
+        public void CoinsThatFindNoRoomWaitWithTheWarlordUntilAskedFor()
+        {
+            using var s = Clan(0);
+            s.Give("Host", "TrophyBoar", 1);
+            s.Wait(6f);                                                                 // my path is dealt
+            s.Move("Host", -4f, -4f);
+            s.Command("Host", "deed_handin", "TrophyBoar");
+            s.Give("Host", "Stone", 32 * 50);                                           // a full pack
+            s.Command("Host", "deed_turnin");
+            Assert.Contains("Host (centre): Make room in your pack for your Coins.", s.TakeShown());
+            Assert.Equal(60, ClanServer.Instance.Db.LedgerOf(1, false).coinsWaiting);
+            var inventory = s.Me.Character.GetInventory();
+            inventory.RemoveItem(inventory.GetAllItems().First(), 50);                 // the player drops a stack
+            s.Command("Host", "deed_coins");
+            Assert.Contains("Host (centre): The Warlord pays you 60 Coins.", s.TakeShown());
+            Assert.Equal((60, 0), (s.Count("Host", "Coins"), ClanServer.Instance.Db.LedgerOf(1, false).coinsWaiting));
+        }
+
+        [Fact]
         public void TheQuartermasterAndTheWarlordRefuseWhatTheRulesForbid()
         {
             using var s = Clan(20000);
