@@ -171,6 +171,8 @@ namespace ClanWars.Tests
             using var s = Clan(0);
             s.Command("Host", "enter_war");
             s.Command("Host", "join_war");
+            s.Join("Ann");
+            s.Command("Ann", "relic_spawn", "Ullr");                                    // not an admin
             foreach (var key in new[] { "Ullr", "Thor", "Tyr" }) s.Console("cw_relic " + key);
             s.Wait(2f);
             Assert.True(s.PickUp("Host", "CW_Relic_Ullr"));
@@ -184,6 +186,7 @@ namespace ClanWars.Tests
             var shown = s.TakeShown();
             Assert.Contains("Host: Ullr's Trinket lies at your feet, unprotected.", shown);
             Assert.Contains("Host (centre): You can carry only 2 relics at once.", shown);
+            Assert.Contains("Ann: Only a server admin can spawn a relic.", shown);
         }
     
         [Fact]
@@ -206,6 +209,7 @@ namespace ClanWars.Tests
             s.Pass(3700f, 5f);                                                          // an hour and more holding a military relic
             var clan = ClanServer.Instance.Db.ByTag("WOLF");
             Assert.Equal(5, store.clanRenown.Single(r => r.clanId == clan.id).renown);
+            Assert.Equal(15, clan.hacksilver);                                          // renown mints Hacksilver for the store, 3 a point
 
             store.seasonEndsAt = ClanDatabase.Now();                                    // ... and its end
             s.Wait(20f);
