@@ -134,5 +134,29 @@ namespace Host
         {
             for (float t = 0f; t < seconds; t += frame) MonoBehaviour.RunFrame(frame);
         }
+    
+        // A player uses (the game's use key) the nearest object of that prefab: a trader, a shrine, a chest.
+        public bool Use(string name, string prefab)
+        {
+            var peer = Players[name];
+            var target = Object.FindObjectsOfType<MonoBehaviour>().OfType<Interactable>().Cast<MonoBehaviour>()
+                .Where(m => m.gameObject.activeInHierarchy && Utils.GetPrefabName(m.gameObject) == prefab)
+                .OrderBy(m => Vector3.Distance(m.transform.position, peer.Character.transform.position)).FirstOrDefault();
+            bool used = false;
+            if (target != null) As(peer, () => used = ((Interactable)target).Interact(peer.Character, false, false));
+            Frames(5);
+            return used;
+        }
+
+        // The host's player presses the active button whose text is exactly the given text.
+        public bool PressExact(string text)
+        {
+            var button = Object.FindObjectsOfType<UnityEngine.UI.Button>().FirstOrDefault(b => b.gameObject.activeInHierarchy && b.interactable &&
+                b.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == text));
+            if (button == null) return false;
+            button.onClick.Invoke();
+            Frames(5);
+            return true;
+        }
     }
 }

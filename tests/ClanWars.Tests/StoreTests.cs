@@ -23,18 +23,26 @@ namespace ClanWars.Tests
         }
 
         [Fact]
-        public void MemberBuysATrinketCollectsItAndItsBonusAppliesWhileWorn()
+        public void AtTheQuartermastersWindowALeaderBuysATrinketCollectsItAndItsBonusAppliesWhileWorn()
         {
             using var s = Clan(9000);
             s.Command("Host", "store_buy", "member_slot", "1");
-            s.Command("Host", "store_buy", "huntsman", "1", "9000");
-            s.Command("Host", "store_collect");
+            s.Move("Host", 5f, 4f);                                                     // by the Quartermaster, who stands at the spawn
+            Assert.True(s.Use("Host", StoreItems.QuartermasterPrefabName));
+            Assert.Contains("Ingolf Silverhand, Viking Quartermaster", s.Screen());
+            Assert.True(s.Press("Trinkets"));
+            Assert.True(s.Press("Buy"));                                                // the Huntsman's Tooth, for Host
+            Assert.True(s.Press("Buy for HOST?"));                                     // the confirmation
+            s.Wait(1f);
+            Assert.True(s.Press("Collect (1)"));
+            Assert.True(s.PressExact("Collect"));
             var shown = s.TakeShown();
             Assert.Contains("Host: One more member slot costs 12000 Hacksilver; your clan has 9000.", shown);
             Assert.Contains("Host: Host bought Huntsman's Tooth for Host (1500 Hacksilver).", shown);
             Assert.Contains("Host: You collect a trinket from the Quartermaster.", shown);
             Assert.Equal(7500, ClanServer.Instance.Db.ByTag("WOLF").hacksilver);
             Assert.Empty(ClanServer.Instance.Db.Store.trinketsWaiting);          // store_collected answered
+            Assert.Equal(1, s.Count("Host", "CW_Trinket_huntsman"));
 
             var boar = s.Creature("Boar", 2f, 0f, 1000f);
             HitCreature(s, boar, 100f);
