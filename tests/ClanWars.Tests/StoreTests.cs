@@ -114,11 +114,15 @@ namespace ClanWars.Tests
 
             s.Move("Host", 40f, 0f);
             s.Command("Host", "deed_turnin");                                        // away from the Warlord
-            s.Move("Host", -4f, -4f);
-            s.Command("Host", "deed_handin", "TrophyBoar");
-            s.Command("Host", "deed_turnin");
+            s.Move("Host", -5f, -4f);                                                   // by the Warlord
+            Assert.True(s.Use("Host", StoreItems.WarlordPrefabName));
+            Assert.True(s.Press("Hand in"));
+            Assert.True(s.Press("Turn in"));
+            s.Wait(1f);
             s.Command("Host", "deed_coins");
-            s.Command("Host", "workshop_buy", "piece_workbench_ext1", "200");
+            Assert.True(s.Press("Workshop"));
+            Assert.True(s.Press("Buy"));                                                // the first kit, a workbench upgrade
+            s.Wait(1f);
             s.Command("Host", "kit_collect");
             var shown = s.TakeShown();
             Assert.Contains("Host: Stand by the Warlord to deal with him.", shown);
