@@ -91,7 +91,7 @@ namespace Host
             var items = new List<GameObject> { hammer };
             foreach (var name in new[] { "Coins", "Wood", "Stone", "Feathers", "Resin", "Flint", "LeatherScraps", "DeerHide" })
                 items.Add(Item(name, ItemDrop.ItemData.ItemType.Material, name == "Coins" ? 999 : 50));
-            items.Add(Item("TrinketBronzeStamina", ItemDrop.ItemData.ItemType.Trinket, 1));   // the trinket the relics are cloned from
+            StoreContent(items, table);
 
             var net = Root("_NetScene");
             var znet = net.AddComponent<ZNet>();
@@ -109,13 +109,14 @@ namespace Host
             dbObject.SetActive(true);
             Root("_ZoneSystem").AddComponent<ZoneSystem>();
             new WorldGenerator();
+            StoreWorld();
             var hud = Root("_GameMain");
             hud.AddComponent<Chat>();
             hud.AddComponent<global::Console>();
             hud.AddComponent<MessageHud>();
             var game = hud.AddComponent<Game>();
             game.m_playerPrefab = playerPrefab;
-            var profile = new PlayerProfile();
+            var profile = new PlayerProfile(hostName);   // the character file the game saves
             profile.SetPlayerID(1, hostName);
             game.SetPlayerProfile(profile);
             Frames(1);                                   // Game.Start runs before the first Update: the world starts
