@@ -10,7 +10,7 @@ namespace ClanWars.Tests
     // Trade posts, routes, offers and caravans between two clans, each with a Ward and a chest on its land.
     public class TradeTests
     {
-        // [WOLF] (the host) with a Ward at 0,0 and [BEAR] (Ann) with one at 520,0 and a chest beside each; with
+        // [WOLF] (the host) with a Ward at 300,0 (away from the spawn) and [BEAR] (Ann) with one at 820,0 and a chest beside each; with
         // posts (Dock, Harbor) when asked, and the two allied with a route between them when asked.
         static (Session s, Piece wolf, Piece bear) TwoClans(bool posts = true, bool route = true)
         {
@@ -24,12 +24,13 @@ namespace ClanWars.Tests
             s.Command("Host", "create", "WOLF", "1", "1", "Wolves");
             s.Join("Ann");
             s.Command("Ann", "create", "BEAR", "2", "2", "Bears");
-            s.Place("Host", "ClanWard", 0, 0);
-            s.Move("Ann", 520, 0);
-            s.Place("Ann", "ClanWard", 520, 0);
+            s.Move("Host", 300, 0);
+            s.Place("Host", "ClanWard", 300, 0);
+            s.Move("Ann", 820, 0);
+            s.Place("Ann", "ClanWard", 820, 0);
             s.Wait(6);
-            var wolf = s.Place("Host", "piece_chest_wood", 3, 3);
-            var bear = s.Place("Ann", "piece_chest_wood", 523, 3);
+            var wolf = s.Place("Host", "piece_chest_wood", 303, 3);
+            var bear = s.Place("Ann", "piece_chest_wood", 823, 3);
             Assert.True(wolf != null && bear != null, string.Join("\n", s.TakeShown()));
             if (posts)
             {
@@ -63,12 +64,12 @@ namespace ClanWars.Tests
         {
             var (s, wolf, _) = TwoClans(posts: false, route: false);
             using var _s = s;
-            s.Move("Host", 3, 3);
+            s.Move("Host", 303, 3);
             Assert.True(s.OpenChest());
             Assert.Contains("Set trade post 0/3", s.Screen());
             Assert.True(s.Press("Set trade post"));
             Assert.True(s.Type("Dock"));
-            Assert.Contains("Host: Trade post Dock set at 3, 3. (1/3)", s.TakeShown());
+            Assert.Contains("Host: Trade post Dock set at 303, 3. (1/3)", s.TakeShown());
             s.Wait(3);
             Assert.Contains("Remove trade post", s.Screen());
             s.CloseChest();
@@ -88,13 +89,13 @@ namespace ClanWars.Tests
             s.Command("Host", "tradepost", Id(bear, "Stolen"));
             Assert.Contains("Host: A trade post has to stand on your clan's own land, inside one of its Clan Wards or Clan Outposts.", s.TakeShown());
 
-            var second = s.Place("Host", "piece_chest_wood", 6, 6);
+            var second = s.Place("Host", "piece_chest_wood", 306, 6);
             s.Command("Host", "tradepost", Id(wolf, "Dock"));
             s.Command("Host", "tradepost", Id(second, "Pier"));
             var shown = s.TakeShown();
-            Assert.Contains("Host: Trade post Dock set at 3, 3. (1/1)", shown);
+            Assert.Contains("Host: Trade post Dock set at 303, 3. (1/1)", shown);
             Assert.Contains(shown, l => l.StartsWith("Host: Your clan already has 1 trade post(s)."));
-            s.Move("Host", 6, 6);
+            s.Move("Host", 306, 6);
             s.OpenChest();
             Assert.Contains("Posts full 1/1", s.Screen());
         }
