@@ -20,6 +20,7 @@ namespace Host
   screen                    the texts on the host's screen
   press TEXT                the host's player presses the button with that text
   wait SECONDS              time passes
+  sleep SECONDS             time passes in real time (answers over the network, e.g. from the Discord bot, arrive)
   end                       the world ends (the mod saves)";
 
         public static int Main(string[] args)
@@ -57,6 +58,7 @@ namespace Host
                         case "screen": foreach (var text in session.Screen()) System.Console.WriteLine("  | " + text); break;
                         case "press": if (!session.Press(string.Join(" ", words.Skip(1)))) System.Console.WriteLine("  (no such button)"); break;
                         case "wait": session.Wait(F(words[1])); break;
+                        case "sleep": session.RealTime(F(words[1])); break;
                         case "end": session.End(); Print(session); return 0;
                         default:
                             if (!session.Players.ContainsKey(words[0])) { System.Console.WriteLine("No player " + words[0] + ".\n" + Usage); continue; }
