@@ -86,7 +86,7 @@ namespace Host
             var table = Prefabs.AddComponent<PieceTable>();
             table.m_pieces.AddRange(Pieces.Values);
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
-            var items = new List<GameObject> { hammer };
+            var items = new List<GameObject> { hammer, Item("TrinketBronzeStamina", ItemDrop.ItemData.ItemType.Trinket, 1) };
             foreach (var name in new[] { "Coins", "Wood", "Stone", "Feathers", "Resin", "Flint", "LeatherScraps", "DeerHide" })
                 items.Add(Item(name, ItemDrop.ItemData.ItemType.Material, name == "Coins" ? 999 : 50));
 
@@ -104,7 +104,9 @@ namespace Host
             dbObject.SetActive(false);
             dbObject.AddComponent<ObjectDB>().m_items.AddRange(items);
             dbObject.SetActive(true);
-            Root("_ZoneSystem").AddComponent<ZoneSystem>();
+            var zones = Root("_ZoneSystem").AddComponent<ZoneSystem>();
+            // The world's spawn: the start temple at the origin.
+            zones.m_locationInstances[new Vector2s(0, 0)] = new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "StartTemple" }, m_position = Vector3.zero };
             new WorldGenerator();
             var hud = Root("_GameMain");
             hud.AddComponent<Chat>();

@@ -152,5 +152,45 @@ namespace ClanWars.Tests
                 Assert.Contains("Ann: Type the 6-digit code from the Discord message.", s.TakeShown());
             }
         }
+
+        [Fact]
+        public void ClanEventsArriveAtTheBotInOrder()
+        {
+            var (s, bot) = Start();
+            using (s) using (bot)
+            {
+                s.Command("Host", "create", "WOLF", "1", "1", "Wolves");
+                s.Console("cw_hacksilver 5000");
+                s.Command("Host", "store_buy", "banners", "1");
+                Assert.True(s.RealTime(20, () => bot.Events().Count >= 2));
+                var fed = bot.Events();
+                Assert.Equal(new[] { "clan.founded", "store.purchase" }, fed.Select(e => e.Kind));
+                Assert.Equal("Host bought Clan banners at the clan store for 1500 Hacksilver.", fed[1].Text);
+                Assert.True(fed[0].Seq < fed[1].Seq);
+                Assert.Equal(fed[0].ClanIds, fed[1].ClanIds);
+            }
+        }
+
+        [Fact]
+        public void WhatCouldNotBeSentWaitsInTheOutboxAndGoesWhenTheBotIsBack()
+        {
+            var folder = BotFolder();
+            var (s, bot) = Start(folder);
+            using (s)
+            {
+                int port = bot.Port;
+                bot.Dispose();
+                s.Command("Host", "create", "WOLF", "1", "1", "Wolves");
+                s.RealTime(3);
+                var outbox = Path.Combine(s.Folder, "BepInEx", "ClanWars", "discord", "Midgard.outbox.json");
+                Assert.Contains("clan.founded", File.ReadAllText(outbox));
+                using var back = new Bot(folder, port);
+                Assert.True(s.RealTime(20, () => back.Events().Any()));
+                var fed = Assert.Single(back.Events());
+                Assert.Equal("clan.founded", fed.Kind);
+                Assert.Equal("The clan [WOLF] Wolves was founded by Host.", fed.Text);
+                Assert.True(s.RealTime(10, () => !File.ReadAllText(outbox).Contains("clan.founded")));
+            }
+        }
     }
 }
