@@ -16,6 +16,8 @@ namespace Host
   give NAME ITEM AMOUNT     items into a player's inventory
   put NAME ITEM AMOUNT      items into the chest nearest the player
   hit NAME TARGET DAMAGE    a player hits another player (TARGET a name) or the piece nearest a point (TARGET X,Z)
+  use NAME X Z [alt]        a player uses the portal nearest a point (alt: with the alternative key, e.g. TargetPortal's mode)
+  map                       the host's player opens the large map: the pins it shows
   key KEY                   the host's player presses a key (F6 clan window, F4 battle table, H guide)
   screen                    the texts on the host's screen
   press TEXT                the host's player presses the button with that text
@@ -54,6 +56,8 @@ namespace Host
                             if (point.Length == 2) session.Hit(words[1], null, F(words[3]), F(point[0]), F(point[1]));
                             else session.Hit(words[1], words[2], F(words[3]));
                             break;
+                        case "use": session.Use(words[1], F(words[2]), F(words[3]), words.Length > 4 && words[4] == "alt"); break;
+                        case "map": session.Map(true); foreach (var pin in session.MapPins()) System.Console.WriteLine("  | " + pin); session.Map(false); break;
                         case "key": session.Key(Enum.Parse<UnityEngine.KeyCode>(words[1], true)); break;
                         case "screen": foreach (var text in session.Screen()) System.Console.WriteLine("  | " + text); break;
                         case "press": if (!session.Press(string.Join(" ", words.Skip(1)))) System.Console.WriteLine("  (no such button)"); break;

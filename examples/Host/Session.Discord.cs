@@ -6,6 +6,7 @@ using System.Threading;
 using ClanWars;
 using ClanWars.Server;
 using HarmonyLib;
+using UnityEngine;
 
 namespace Host
 {
@@ -18,6 +19,14 @@ namespace Host
             AccessTools.Field(typeof(DiscordFeed), "_keyRead").SetValue(null, false);
             ModConfig.DiscordBotUrl.Value = url;
             ModConfig.DiscordEnabled.Value = true;
+        }
+
+        // The world's start temple (its spawn, where the Quartermaster comes to stand) at a point.
+        public void StartTemple(float x, float z)
+        {
+            ZoneSystem.instance.m_locationInstances[new Vector2s(0, 0)] = new ZoneSystem.LocationInstance
+                { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "StartTemple" }, m_position = new Vector3(x, 0f, z) };
+            Frames(1);
         }
 
         // Frames run while the wall clock passes (ten or so a hundredth of a second apart) until done, or for the seconds

@@ -53,6 +53,8 @@ namespace Host
             var files = new List<string> { Path.Combine(here, "ClanWars.dll") };
             foreach (var dll in Directory.GetFiles(here, "*.dll"))
                 if (!files.Contains(dll)) files.Add(dll);
+            // And, as the loader does, every assembly in the data folder's BepInEx/plugins.
+            if (Directory.Exists(Paths.PluginPath)) files.AddRange(Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories));
             var loader = Root("BepInEx_Manager");
             Object.DontDestroyOnLoad(loader);
             foreach (var file in files)
@@ -104,14 +106,21 @@ namespace Host
             dbObject.SetActive(false);
             dbObject.AddComponent<ObjectDB>().m_items.AddRange(items);
             dbObject.SetActive(true);
-            var zones = Root("_ZoneSystem").AddComponent<ZoneSystem>();
-            // The world's spawn: the start temple at the origin.
-            zones.m_locationInstances[new Vector2s(0, 0)] = new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "StartTemple" }, m_position = Vector3.zero };
+            Root("_ZoneSystem").AddComponent<ZoneSystem>();
             new WorldGenerator();
             var hud = Root("_GameMain");
             hud.AddComponent<Chat>();
             hud.AddComponent<global::Console>();
             hud.AddComponent<MessageHud>();
+            var map = hud.AddComponent<Minimap>();
+            foreach (var root in new[] { "small", "large" })
+            {
+                var go = new GameObject("map_" + root, typeof(RectTransform));
+                go.transform.SetParent(hud.transform);
+                if (root == "small") map.m_smallRoot = go; else map.m_largeRoot = go;
+            }
+            map.m_mapImageLarge = new GameObject("map_image", typeof(RectTransform), typeof(UnityEngine.UI.RawImage)).GetComponent<UnityEngine.UI.RawImage>();
+            map.m_mapImageLarge.transform.SetParent(map.m_largeRoot.transform);
             var game = hud.AddComponent<Game>();
             game.m_playerPrefab = playerPrefab;
             var profile = new PlayerProfile();

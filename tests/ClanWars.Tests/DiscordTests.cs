@@ -159,6 +159,8 @@ namespace ClanWars.Tests
             var (s, bot) = Start();
             using (s) using (bot)
             {
+                s.StartTemple(0f, 0f);
+                s.Wait(31);
                 s.Command("Host", "create", "WOLF", "1", "1", "Wolves");
                 s.Console("cw_hacksilver 5000");
                 s.Command("Host", "store_buy", "banners", "1");

@@ -40,6 +40,7 @@ public class PlayerProfile
 
     private string FilePath() => Path.Combine(s_folder, m_filename + ".fch");
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool Save()
     {
         if (string.IsNullOrEmpty(m_filename)) return false;

@@ -126,6 +126,7 @@ public class Minimap : MonoBehaviour
 
     public static bool InTextInput() => false;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMapMode(MapMode mode)
     {
         m_mode = mode;

@@ -1,0 +1,47 @@
+// The host's part for the other mods Clan Wars works with (TargetPortal, Valheim Plus, AsyncSave; stand-ins in stubs/):
+// their assemblies are loaded as the loader loads plug-ins (LoadPlugins: beside the host, or in the data folder's
+// BepInEx/plugins); here, the player actions their jobs need: using a portal, the host's map, a tame and hits on it.
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Host
+{
+    public sealed partial class Session
+    {
+        // A new game process looks the other mods up afresh. The host runs many worlds in one process and unloads the
+        // plug-ins between them, so the lookups the mod makes once per process are forgotten before a world starts.
+        public static Session StartWithMods(string folder, string world = "Midgard", string hostName = "Host")
+        {
+            var s = new Session(folder);
+            s.LoadPlugins();
+            foreach (var (type, field) in new[] { (AccessTools.TypeByName("ClanWars.Patches.ValheimPlusTameBypass"), "_applied"), (AccessTools.TypeByName("ClanWars.Patches.TargetPortalClanMode"), "_applied"),
+                (AccessTools.TypeByName("ClanWars.Patches.TargetPortalClanMode"), "_replaced"), (AccessTools.TypeByName("ClanWars.Client.WagerTransfers"), "_asyncLooked") })
+                AccessTools.Field(type, field).SetValue(null, field == "_replaced" ? (object)0 : false);
+            s.StartWorld(world, hostName);
+            return s;
+        }
+
+        // A player uses the portal nearest a point; with alt, as with the alternative key held.
+        public void Use(string name, float x, float z, bool alt)
+        {
+            var peer = Players[name];
+            var at = new Vector3(x, 0f, z);
+            var portal = Object.FindObjectsOfType<TeleportWorld>().OrderBy(p => Vector3.Distance(p.transform.position, at)).First();
+            As(peer, () => portal.Interact(peer.Character, false, alt));
+            Frames(3);
+        }
+
+        // The host's player opens the large map (or closes it), and the pins it shows: "name (x, z)".
+        public void Map(bool open)
+        {
+            Minimap.instance.SetMapMode(open ? Minimap.MapMode.Large : Minimap.MapMode.Small);
+            Frames(1);
+        }
+
+        public List<string> MapPins() => Traverse.Create(Minimap.instance).Field("m_pins").GetValue<List<Minimap.PinData>>()
+            .Select(p => p.m_name + " (" + p.m_pos.x + ", " + p.m_pos.z + ")").ToList();
+    }
+}
