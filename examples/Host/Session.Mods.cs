@@ -43,5 +43,36 @@ namespace Host
 
         public List<string> MapPins() => Traverse.Create(Minimap.instance).Field("m_pins").GetValue<List<Minimap.PinData>>()
             .Select(p => p.m_name + " (" + p.m_pos.x + ", " + p.m_pos.z + ")").ToList();
+
+        // A wolf tamed beside a player, as the game tames a creature (Character.SetTamed); returns it.
+        public Character Tame(string name)
+        {
+            var prefab = Prefabs.transform.Find("Wolf")?.gameObject ?? Prefab("Wolf", typeof(BaseAI), typeof(Tameable), typeof(Character));
+            var at = Players[name].Character.transform.position + new Vector3(2f, 0f, 0f);
+            var wolf = Object.Instantiate(prefab, at, Quaternion.identity).GetComponent<Character>();
+            wolf.m_name = "$enemy_wolf";
+            wolf.SetTamed(true);
+            Frames(3);
+            return wolf;
+        }
+
+        // A creature's AI turns on a player (its target), as the game's AI does on an enemy it sees.
+        public void Engage(Character creature, string target)
+        {
+            Traverse.Create(creature.GetBaseAI()).Field("m_targetCreature").SetValue(Players[target].Character);
+            Wait(2f);
+        }
+
+        // A creature takes a blow of the given damage from a player, or from nothing (a fall, a fire) when name is null.
+        public void Hit(Character creature, string name, float damage)
+        {
+            var hit = new HitData { m_point = creature.transform.position };
+            hit.m_damage.m_slash = damage;
+            if (name == null) { creature.Damage(hit); Frames(3); return; }
+            var attacker = Players[name];
+            hit.SetAttacker(attacker.Character);
+            As(attacker, () => creature.Damage(hit));
+            Frames(3);
+        }
     }
 }

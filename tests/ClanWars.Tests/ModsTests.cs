@@ -43,5 +43,21 @@ namespace ClanWars.Tests
             Assert.Empty(s.MapPins());
             _out.WriteLine(string.Join("\n", s.TakeShown()));
         }
+
+        [Fact]
+        public void AClanWarHitOnATameIsNotScaledAnotherHitIs()
+        {
+            using var s = Start("ValheimPlus");
+            s.Join("Ann");
+            s.Command("Host", "create", "WOLF", "1", "1", "Wolves");
+            s.Command("Ann", "create", "BEAR", "2", "2", "Bears");
+            foreach (var p in new[] { "Host", "Ann" }) { s.Command(p, "enter_war"); s.Command(p, "join_war"); }
+            var wolf = s.Tame("Host");
+            s.Engage(wolf, "Ann");                              // the tame fights Ann: Ann's blows on it are war
+            s.Hit(wolf, "Ann", 20f);
+            Assert.Equal(80f, wolf.GetHealth());                // not scaled by Valheim Plus
+            s.Hit(wolf, null, 20f);
+            Assert.Equal(70f, wolf.GetHealth());                // scaled to half
+        }
     }
 }
