@@ -1,10 +1,7 @@
 using System;
 using System.IO;
-using System.Linq;
-using ClanWars.Client;
 using Host;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace ClanWars.Tests
 {
@@ -12,9 +9,6 @@ namespace ClanWars.Tests
     // BepInEx/plugins as a server owner installs it.
     public class ModsTests
     {
-        readonly ITestOutputHelper _out;
-        public ModsTests(ITestOutputHelper o) { _out = o; }
-
         static Session Start(params string[] mods)
         {
             var folder = Path.Combine(Path.GetTempPath(), "cw-test-" + Guid.NewGuid().ToString("N"));
@@ -41,7 +35,10 @@ namespace ClanWars.Tests
             s.Command("Host", "leave");
             s.Map(true);
             Assert.Empty(s.MapPins());
-            _out.WriteLine(string.Join("\n", s.TakeShown()));
+            s.Map(false);
+            s.Use("Host", 32f, 30f, alt: true);                 // one outside the clan turns it public: taken back
+            s.Map(true);
+            Assert.Empty(s.MapPins());
         }
 
         [Fact]
