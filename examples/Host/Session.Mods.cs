@@ -74,5 +74,14 @@ namespace Host
             As(attacker, () => creature.Damage(hit));
             Frames(3);
         }
+
+        // A player looks at the piece nearest a point (what its hover finds).
+        public void Look(string name, float x, float z)
+        {
+            var at = new Vector3(x, 0f, z);
+            var piece = Object.FindObjectsOfType<Piece>().OrderBy(p => Vector3.Distance(p.transform.position, at)).First();
+            Traverse.Create(Players[name].Character).Field("m_hovering").SetValue(piece.gameObject);
+            Frames(1);
+        }
     }
 }

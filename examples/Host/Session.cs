@@ -112,6 +112,9 @@ namespace Host
             hud.AddComponent<Chat>();
             hud.AddComponent<global::Console>();
             hud.AddComponent<MessageHud>();
+            var hudRoot = new GameObject("hudroot", typeof(RectTransform));
+            hudRoot.transform.SetParent(hud.transform);
+            hud.AddComponent<Hud>().m_rootObject = hudRoot;
             var map = hud.AddComponent<Minimap>();
             foreach (var root in new[] { "small", "large" })
             {
@@ -123,7 +126,7 @@ namespace Host
             map.m_mapImageLarge.transform.SetParent(map.m_largeRoot.transform);
             var game = hud.AddComponent<Game>();
             game.m_playerPrefab = playerPrefab;
-            var profile = new PlayerProfile();
+            var profile = new PlayerProfile(hostName.ToLowerInvariant());   // its character file
             profile.SetPlayerID(1, hostName);
             game.SetPlayerProfile(profile);
             Frames(1);                                   // Game.Start runs before the first Update: the world starts
@@ -390,6 +393,7 @@ namespace Host
         {
             if (ZNet.instance != null) End();
             foreach (var p in Players.Values) if (p.Character != null) Object.Destroy(p.Character.gameObject);
+            foreach (var v in Object.FindObjectsOfType<ZNetView>()) Object.Destroy(v.gameObject);   // the world's objects go with it
             for (int i = _roots.Count - 1; i >= 0; i--) Object.Destroy(_roots[i]);
             Frames(1);
         }

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Host;
 using Xunit;
 
@@ -55,6 +57,42 @@ namespace ClanWars.Tests
             Assert.Equal(80f, wolf.GetHealth());                // not scaled by Valheim Plus
             s.Hit(wolf, null, 20f);
             Assert.Equal(70f, wolf.GetHealth());                // scaled to half
+        }
+
+        [Fact]
+        public void AWagerTransferWaitsForAsyncSavesDrain()
+        {
+            using var s = Start("AsyncSave");
+            s.Join("Ann");
+            s.Command("Host", "create", "WOLF", "1", "1", "Wolves");
+            s.Command("Ann", "create", "BEAR", "2", "2", "Bears");
+            Assert.NotNull(s.Place("Host", "ClanWard", 30f, 30f));
+            Assert.NotNull(s.Place("Ann", "ClanWard", 700f, 30f));
+            s.Wait(5);
+            Assert.NotNull(s.Place("Host", "piece_cartographytable", 32f, 30f));
+            s.Move("Host", 600f, 30f);                         // the Host discovers BEAR's Ward
+            s.Wait(5);
+            s.Move("Ann", 701f, 30f);
+            Assert.NotNull(s.Place("Ann", "piece_cartographytable", 702f, 30f));
+            s.Move("Host", 32f, 31f);
+            s.Look("Host", 32f, 30f);
+            s.Give("Host", "Wood", 10);
+            s.Wait(6);
+            s.Key(UnityEngine.KeyCode.F4);
+            s.TakeShown();
+            Assert.True(s.Press("ui.battleflow.select"));      // [BEAR]
+            Assert.True(s.Press("Next"));
+            Assert.True(s.Press("Next"));
+            Assert.True(s.Press("10"));                         // the Wood, all 10
+            Assert.True(s.Press("Set amount"));
+            Game.instance.SavePlayerProfile(false, false);      // a save AsyncSave writes in the background
+            Assert.True(s.Press("Confirm"));
+            s.Wait(5);
+            Assert.Contains("Host: Your challenge is sent, with your wager.", s.TakeShown());
+            Assert.Equal(0, s.Players["Host"].Character.GetInventory().CountItems("$item_wood"));
+            var journal = (List<string>)AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "AsyncSave")
+                .GetType("AsyncSave.Profile.ProfileSave").GetField("Journal").GetValue(null);
+            Assert.Equal(new[] { "queued", "written", "drained", "sync" }, journal);   // the wager's save came after the drain
         }
     }
 }
