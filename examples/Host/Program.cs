@@ -15,7 +15,11 @@ namespace Host
   place NAME PIECE X Z      a player places a piece (piece_chest_wood, bed, ClanWard, portal_wood, ...)
   give NAME ITEM AMOUNT     items into a player's inventory
   put NAME ITEM AMOUNT      items into the chest nearest the player
-  hit NAME TARGET DAMAGE    a player hits another player (TARGET a name) or the piece nearest a point (TARGET X,Z)
+  hit NAME TARGET DAMAGE    a player hits another player (TARGET a name) or the piece nearest a point (TARGET X,Z),
+                            or the tamed wolf (TARGET wolf; NAME nobody: a blow with no attacker)
+  tame NAME                 a wolf is tamed beside a player
+  engage NAME               the tamed wolf's AI turns on a player
+  look NAME X Z             a player looks at the piece nearest a point
   use NAME X Z [alt]        a player uses the portal nearest a point (alt: with the alternative key, e.g. TargetPortal's mode)
   map                       the host's player opens the large map: the pins it shows
   key KEY                   the host's player presses a key (F6 clan window, F4 battle table, H guide)
@@ -35,6 +39,7 @@ namespace Host
             System.Console.WriteLine(Usage);
             Print(session);
             string line;
+            Character wolf = null;
             while ((line = System.Console.ReadLine()) != null)
             {
                 var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -51,6 +56,13 @@ namespace Host
                         case "place": System.Console.WriteLine(session.Place(words[1], words[2], F(words[3]), F(words[4])) != null ? "  (placed)" : "  (not placed)"); break;
                         case "give": session.Give(words[1], words[2], int.Parse(words[3])); break;
                         case "put": session.Put(words[1], words[2], int.Parse(words[3])); break;
+                        case "tame": wolf = session.Tame(words[1]); break;
+                        case "engage": session.Engage(wolf, words[1]); break;
+                        case "look": session.Look(words[1], F(words[2]), F(words[3])); break;
+                        case "hit" when words[2] == "wolf":
+                            session.Hit(wolf, words[1] == "nobody" ? null : words[1], F(words[3]));
+                            System.Console.WriteLine("  (the wolf's health: " + wolf.GetHealth() + ")");
+                            break;
                         case "hit":
                             var point = words[2].Split(',');
                             if (point.Length == 2) session.Hit(words[1], null, F(words[3]), F(point[0]), F(point[1]));

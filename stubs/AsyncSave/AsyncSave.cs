@@ -97,7 +97,13 @@ namespace AsyncSave.Profile
             }
         }
 
-        internal static void Note(string what) { lock (Journal) Journal.Add(what); }
+        private static readonly BepInEx.Logging.ManualLogSource Logger = new BepInEx.Logging.ManualLogSource("AsyncSave");
+
+        internal static void Note(string what)
+        {
+            lock (Journal) Journal.Add(what);
+            Logger.LogInfo("character save " + what);
+        }
     }
 
     // PlayerProfile.Save goes to the background worker with a copy of the profile, unless ForceSync is set.
