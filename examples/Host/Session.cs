@@ -112,6 +112,7 @@ namespace Host
             hud.AddComponent<Chat>();
             hud.AddComponent<global::Console>();
             hud.AddComponent<MessageHud>();
+            // The HUD's root (the clan window is built under it) and the map with the roots and picture it draws on.
             var hudRoot = new GameObject("hudroot", typeof(RectTransform));
             hudRoot.transform.SetParent(hud.transform);
             hud.AddComponent<Hud>().m_rootObject = hudRoot;
