@@ -17,7 +17,13 @@ namespace Host
   place NAME PIECE X Z      a player places a piece (piece_chest_wood, bed, ClanWard, portal_wood, ...)
   give NAME ITEM AMOUNT     items into a player's inventory
   put NAME ITEM AMOUNT      items into the chest nearest the player
-  hit NAME TARGET DAMAGE    a player hits another player (TARGET a name) or the piece nearest a point (TARGET X,Z)
+  hit NAME TARGET DAMAGE    a player hits another player (TARGET a name) or the piece nearest a point (TARGET X,Z),
+                            or the tamed wolf (TARGET wolf; NAME nobody: a blow with no attacker)
+  tame NAME                 a wolf is tamed beside a player
+  engage NAME               the tamed wolf's AI turns on a player
+  look NAME X Z             a player looks at the piece nearest a point
+  use NAME X Z [alt]        a player uses the portal nearest a point (alt: with the alternative key, e.g. TargetPortal's mode)
+  map                       the host's player opens the large map: the pins it shows
   key KEY                   the host's player presses a key (F6 clan window, F4 battle table, H guide)
   screen                    the texts on the host's screen
   press TEXT                the host's player presses the button with that text
@@ -26,7 +32,7 @@ namespace Host
   pickup NAME PREFAB        a player takes up the nearest item of that prefab lying in the world
   equip NAME ITEM           a player equips an item from its pack (e.g. CW_Trinket_huntsman)
   wait SECONDS              time passes
-  pass SECONDS              time passes on the wall clock too (caravans, escrow deadlines)
+  pass SECONDS              time passes on the wall clock too (caravans, escrow deadlines, answers from the Discord bot)
   chest NAME                the id of the chest nearest a player (as its client sends it: tradepost, trade)
   open / close              the host's player opens the chest nearest it / closes the chest window
   type TEXT                 the host's player types into the focused text box and presses Enter
@@ -43,6 +49,7 @@ namespace Host
             System.Console.WriteLine(Usage);
             Print(session);
             string line;
+            Character wolf = null;
             while ((line = System.Console.ReadLine()) != null)
             {
                 var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -61,11 +68,20 @@ namespace Host
                         case "place": System.Console.WriteLine(session.Place(words[1], words[2], F(words[3]), F(words[4])) != null ? "  (placed)" : "  (not placed)"); break;
                         case "give": session.Give(words[1], words[2], int.Parse(words[3])); break;
                         case "put": session.Put(words[1], words[2], int.Parse(words[3])); break;
+                        case "tame": wolf = session.Tame(words[1]); break;
+                        case "engage": session.Engage(wolf, words[1]); break;
+                        case "look": session.Look(words[1], F(words[2]), F(words[3])); break;
+                        case "hit" when words[2] == "wolf":
+                            session.Hit(wolf, words[1] == "nobody" ? null : words[1], F(words[3]));
+                            System.Console.WriteLine("  (the wolf's health: " + wolf.GetHealth() + ")");
+                            break;
                         case "hit":
                             var point = words[2].Split(',');
                             if (point.Length == 2) session.Hit(words[1], null, F(words[3]), F(point[0]), F(point[1]));
                             else session.Hit(words[1], words[2], F(words[3]));
                             break;
+                        case "use": session.Use(words[1], F(words[2]), F(words[3]), words.Length > 4 && words[4] == "alt"); break;
+                        case "map": session.Map(true); foreach (var pin in session.MapPins()) System.Console.WriteLine("  | " + pin); session.Map(false); break;
                         case "key": session.Key(Enum.Parse<UnityEngine.KeyCode>(words[1], true)); break;
                         case "screen": foreach (var text in session.Screen()) System.Console.WriteLine("  | " + text); break;
                         case "press": if (!session.Press(string.Join(" ", words.Skip(1)))) System.Console.WriteLine("  (no such button)"); break;
@@ -74,7 +90,7 @@ namespace Host
                         case "pickup": System.Console.WriteLine(session.PickUp(words[1], words[2]) ? "  (taken)" : "  (not taken)"); break;
                         case "equip": System.Console.WriteLine(session.Equip(words[1], words[2]) ? "  (equipped)" : "  (not equipped)"); break;
                         case "wait": session.Wait(F(words[1])); break;
-                        case "pass": session.Pass(F(words[1])); break;
+                        case "pass": session.RealTime(F(words[1])); break;
                         case "chest": System.Console.WriteLine("  chest " + string.Join(" ", Session.ChestId(session.NearestChest(words[1])))); break;
                         case "open": if (!session.OpenChest()) System.Console.WriteLine("  (not opened)"); break;
                         case "close": session.CloseChest(); break;

@@ -34,13 +34,6 @@ namespace Host
         public static int CountIn(Component chest, string item) =>
             chest.GetComponent<Container>().GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == item).Sum(i => i.m_stack);
 
-        // Time passes on the game's clock and on the wall clock alike (the server's deadlines read the wall clock).
-        public void Pass(float seconds)
-        {
-            var until = System.DateTime.UtcNow.AddSeconds(seconds);
-            while (System.DateTime.UtcNow < until) { System.Threading.Thread.Sleep(100); Frames(1); }
-        }
-
         // The host's player opens the chest nearest it (the game's Interact), which shows the game's chest window.
         public bool OpenChest()
         {

@@ -55,6 +55,8 @@ namespace Host
             var files = new List<string> { Path.Combine(here, "ClanWars.dll") };
             foreach (var dll in Directory.GetFiles(here, "*.dll"))
                 if (!files.Contains(dll)) files.Add(dll);
+            // And, as the loader does, every assembly in the data folder's BepInEx/plugins.
+            if (Directory.Exists(Paths.PluginPath)) files.AddRange(Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories));
             var loader = Root("BepInEx_Manager");
             Object.DontDestroyOnLoad(loader);
             foreach (var file in files)
@@ -88,7 +90,7 @@ namespace Host
             var table = Prefabs.AddComponent<PieceTable>();
             table.m_pieces.AddRange(Pieces.Values);
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
-            var items = new List<GameObject> { hammer };
+            var items = new List<GameObject> { hammer, Item("TrinketBronzeStamina", ItemDrop.ItemData.ItemType.Trinket, 1) };
             foreach (var name in new[] { "Coins", "Wood", "Stone", "Feathers", "Resin", "Flint", "LeatherScraps", "DeerHide" })
                 items.Add(Item(name, ItemDrop.ItemData.ItemType.Material, name == "Coins" ? 999 : 50));
             StoreContent(items, table);
@@ -114,6 +116,19 @@ namespace Host
             hud.AddComponent<Chat>();
             hud.AddComponent<global::Console>();
             hud.AddComponent<MessageHud>();
+            // The HUD's root (the clan window is built under it) and the map with the roots and picture it draws on.
+            var hudRoot = new GameObject("hudroot", typeof(RectTransform));
+            hudRoot.transform.SetParent(hud.transform);
+            hud.AddComponent<Hud>().m_rootObject = hudRoot;
+            var map = hud.AddComponent<Minimap>();
+            foreach (var root in new[] { "small", "large" })
+            {
+                var go = new GameObject("map_" + root, typeof(RectTransform));
+                go.transform.SetParent(hud.transform);
+                if (root == "small") map.m_smallRoot = go; else map.m_largeRoot = go;
+            }
+            map.m_mapImageLarge = new GameObject("map_image", typeof(RectTransform), typeof(UnityEngine.UI.RawImage)).GetComponent<UnityEngine.UI.RawImage>();
+            map.m_mapImageLarge.transform.SetParent(map.m_largeRoot.transform);
             var game = hud.AddComponent<Game>();
             game.m_playerPrefab = playerPrefab;
             var profile = new PlayerProfile(hostName);   // the character file the game saves
@@ -385,6 +400,7 @@ namespace Host
             if (ZNet.instance != null) End();
             foreach (var view in Object.FindObjectsOfType<ZNetView>()) Object.Destroy(view.gameObject);   // the world's objects unload with it
             foreach (var p in Players.Values) if (p.Character != null) Object.Destroy(p.Character.gameObject);
+            foreach (var v in Object.FindObjectsOfType<ZNetView>()) Object.Destroy(v.gameObject);   // the world's objects go with it
             for (int i = _roots.Count - 1; i >= 0; i--) Object.Destroy(_roots[i]);
             Frames(1);
         }

@@ -200,7 +200,7 @@ namespace ClanWars.Tests
             s.Command("Ann", "deliveries");
             Assert.Contains(s.TakeShown(), l => l.StartsWith("Ann: [WOLF] 10x ") && l.Contains(": arrives in"));
 
-            s.Pass(6);
+            s.RealTime(6);
             var shown = s.TakeShown();
             Assert.Contains("Ann: The caravan from [WOLF] unloaded 10x Wood into Harbor.", shown);
             Assert.Contains("Host: The caravan from [BEAR] unloaded 5x Stone into Dock.", shown);
@@ -241,12 +241,12 @@ namespace ClanWars.Tests
             s.SaveWorld();
             var bin = bear.GetComponent<Container>();
             s.PutIn(bear, "Stone", bin.m_width * bin.m_height * 50 - Session.CountIn(bear, "Stone"));   // every cell full
-            s.Pass(6);
+            s.RealTime(6);
             Assert.Contains(s.TakeShown(), l => l.StartsWith("Ann: The caravan from [WOLF] has arrived, but the chest is full."));
             s.Command("Ann", "deliveries");
             Assert.Contains(s.TakeShown(), l => l.StartsWith("Ann: [WOLF] 10x ") && l.EndsWith(": waiting for space"));
             s.TakeFrom(bear, "Stone", 50);
-            s.Pass(6);
+            s.RealTime(6);
             Assert.Contains("Ann: The caravan from [WOLF] unloaded 10x Wood into Harbor.", s.TakeShown());
             Assert.Equal(10, Session.CountIn(bear, "Wood"));
         }
