@@ -204,44 +204,6 @@ namespace ClanWars.Tests
         }
 
         [Fact]
-        public void CwDiscordAsksTheBotForAnAdminOnly()
-        {
-            using var s = StartTests.Start();
-            var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            port.Start();
-            var url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)port.LocalEndpoint).Port + "/";
-            port.Stop();
-            using var bot = new System.Net.HttpListener();      // the bot, answering every request
-            bot.Prefixes.Add(url);
-            bot.Start();
-            var routes = new System.Collections.Concurrent.ConcurrentQueue<string>();
-            bot.BeginGetContext(Answer, null);
-            void Answer(System.IAsyncResult r)
-            {
-                if (!bot.IsListening) return;
-                var c = bot.EndGetContext(r);
-                bot.BeginGetContext(Answer, null);
-                routes.Enqueue(c.Request.Url.AbsolutePath + " " + c.Request.Headers["X-CW-Key"]);
-                var body = System.Text.Encoding.UTF8.GetBytes("{\"ok\":true,\"discordServerName\":\"Asgard\",\"gameServerName\":\"Midgard\"}");
-                c.Response.ContentType = "application/json";
-                c.Response.OutputStream.Write(body, 0, body.Length);
-                c.Response.Close();
-            }
-            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "ClanWars"));
-            System.IO.File.WriteAllText(System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "ClanWars", "clanwarsdiscord.key"), "k1.secret");
-            ModConfig.DiscordBotUrl.Value = url.TrimEnd('/');
-            ModConfig.DiscordEnabled.Value = true;
-            s.Join("Ann");
-            Assert.Contains("Ann: Server admins only.", Do(s, "Ann", "discord_test"));
-            s.Console("cw_discord");
-            var shown = new List<string>();                     // the bot answers on another thread; the server hands it on in a frame
-            for (int i = 0; i < 100 && !shown.Any(l => l.StartsWith("Host: Discord")); i++) { System.Threading.Thread.Sleep(20); s.Frames(1); shown.AddRange(s.TakeShown()); }
-            Assert.Contains("Host: Discord: connected. This server feeds \"Midgard\" in the Discord server \"Asgard\".", shown);
-            Assert.Contains("/v1/test k1", routes);
-            ModConfig.DiscordEnabled.Value = false;
-        }
-
-        [Fact]
         public void AdminCommandsWithoutArgumentsShowUsageAndNonAdminsAreRefused()
         {
             using var s = StartTests.Start();

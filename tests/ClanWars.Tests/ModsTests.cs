@@ -26,19 +26,19 @@ namespace ClanWars.Tests
             using var s = Start("TargetPortal");
             Assert.Equal(2, s.Plugins.Count);
             s.Command("Host", "create", "WOLF", "1", "1", "Wolves");
-            Assert.NotNull(s.Place("Host", "ClanWard", 30f, 30f));
+            Assert.NotNull(s.Place("Host", "ClanWard", 330f, 30f));
             s.Wait(5);
-            Assert.NotNull(s.Place("Host", "portal_wood", 32f, 30f));
-            s.Use("Host", 32f, 30f, alt: true);                 // TargetPortal: private
-            s.Use("Host", 32f, 30f, alt: true);                 // back to public, which Clan Wars makes Clan mode
+            Assert.NotNull(s.Place("Host", "portal_wood", 332f, 30f));
+            s.Use("Host", 332f, 30f, alt: true);                 // TargetPortal: private
+            s.Use("Host", 332f, 30f, alt: true);                 // back to public, which Clan Wars makes Clan mode
             s.Map(true);
-            Assert.Equal(new[] { " (32, 30)" }, s.MapPins());
+            Assert.Equal(new[] { " (332, 30)" }, s.MapPins());
             s.Map(false);
             s.Command("Host", "leave");
             s.Map(true);
             Assert.Empty(s.MapPins());
             s.Map(false);
-            s.Use("Host", 32f, 30f, alt: true);                 // one outside the clan turns it public: taken back
+            s.Use("Host", 332f, 30f, alt: true);                 // one outside the clan turns it public: taken back
             s.Map(true);
             Assert.Empty(s.MapPins());
         }
@@ -51,6 +51,8 @@ namespace ClanWars.Tests
             s.Command("Host", "create", "WOLF", "1", "1", "Wolves");
             s.Command("Ann", "create", "BEAR", "2", "2", "Bears");
             foreach (var p in new[] { "Host", "Ann" }) { s.Command(p, "enter_war"); s.Command(p, "join_war"); }
+            s.Move("Host", 300f, 0f);                           // away from the spawn, where no blow lands
+            s.Move("Ann", 310f, 0f);
             var wolf = s.Tame("Host");
             s.Engage(wolf, "Ann");                              // the tame fights Ann: Ann's blows on it are war
             s.Hit(wolf, "Ann", 20f);
@@ -66,16 +68,16 @@ namespace ClanWars.Tests
             s.Join("Ann");
             s.Command("Host", "create", "WOLF", "1", "1", "Wolves");
             s.Command("Ann", "create", "BEAR", "2", "2", "Bears");
-            Assert.NotNull(s.Place("Host", "ClanWard", 30f, 30f));
-            Assert.NotNull(s.Place("Ann", "ClanWard", 700f, 30f));
+            Assert.NotNull(s.Place("Host", "ClanWard", 330f, 30f));
+            Assert.NotNull(s.Place("Ann", "ClanWard", 1000f, 30f));
             s.Wait(5);
-            Assert.NotNull(s.Place("Host", "piece_cartographytable", 32f, 30f));
-            s.Move("Host", 600f, 30f);                         // the Host discovers BEAR's Ward
+            Assert.NotNull(s.Place("Host", "piece_cartographytable", 332f, 30f));
+            s.Move("Host", 900f, 30f);                         // the Host discovers BEAR's Ward
             s.Wait(5);
-            s.Move("Ann", 701f, 30f);
-            Assert.NotNull(s.Place("Ann", "piece_cartographytable", 702f, 30f));
-            s.Move("Host", 32f, 31f);
-            s.Look("Host", 32f, 30f);
+            s.Move("Ann", 1001f, 30f);
+            Assert.NotNull(s.Place("Ann", "piece_cartographytable", 1002f, 30f));
+            s.Move("Host", 332f, 31f);
+            s.Look("Host", 332f, 30f);
             s.Give("Host", "Wood", 10);
             s.Wait(6);
             s.Key(UnityEngine.KeyCode.F4);
