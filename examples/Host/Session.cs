@@ -104,7 +104,10 @@ namespace Host
             dbObject.SetActive(false);
             dbObject.AddComponent<ObjectDB>().m_items.AddRange(items);
             dbObject.SetActive(true);
-            Root("_ZoneSystem").AddComponent<ZoneSystem>();
+            var zones = Root("_ZoneSystem").AddComponent<ZoneSystem>();
+            // The world's spawn: the start temple at the origin.
+            zones.m_locationInstances[ZoneSystem.GetZone(Vector3.zero)] = new ZoneSystem.LocationInstance
+                { m_location = new ZoneSystem.ZoneLocation { m_name = "StartTemple", m_prefabName = "StartTemple" }, m_position = Vector3.zero };
             new WorldGenerator();
             var hud = Root("_GameMain");
             hud.AddComponent<Chat>();
