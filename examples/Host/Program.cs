@@ -18,6 +18,8 @@ namespace Host
   hit NAME TARGET DAMAGE    a player hits another player (TARGET a name) or the piece nearest a point (TARGET X,Z)
   key KEY                   the host's player presses a key (F6 clan window, F4 battle table, H guide)
   screen                    the texts on the host's screen
+  use NAME X Z              a player uses the thing nearest a point (chest, door, station, portal, map table, cart, ship, grave)
+  grave NAME X Z            a player falls there and leaves a grave
   land                      the clan wards and outposts that claim land, with their ids
   press TEXT                the host's player presses the button with that text
   wait SECONDS              time passes
@@ -55,6 +57,8 @@ namespace Host
                             else session.Hit(words[1], words[2], F(words[3]));
                             break;
                         case "key": session.Key(Enum.Parse<UnityEngine.KeyCode>(words[1], true)); break;
+                        case "use": System.Console.WriteLine(session.Use(words[1], F(words[2]), F(words[3])) ? "  (used)" : "  (refused)"); break;
+                        case "grave": session.Grave(words[1], F(words[2]), F(words[3])); break;
                         case "land": foreach (var text in session.Land()) System.Console.WriteLine("  | " + text); break;
                         case "screen": foreach (var text in session.Screen()) System.Console.WriteLine("  | " + text); break;
                         case "press": if (!session.Press(string.Join(" ", words.Skip(1)))) System.Console.WriteLine("  (no such button)"); break;

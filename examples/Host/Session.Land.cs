@@ -1,13 +1,80 @@
-// The host example's land helpers: the clan wards and outposts that stand in the server's ledger, as a player's
-// clan window lists them (their ids are what ward_rename and outpost_rename take).
+// The host example's land helpers: the vanilla pieces the building rules act on (door, cart, ship, the map table's
+// switches), a player using the thing nearest a point, and the clan wards and outposts that stand in the server's
+// ledger as a player's clan window lists them (their ids are what ward_rename and outpost_rename take).
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using ClanWars.Server;
+using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace Host
 {
     public sealed partial class Session
     {
+        // Pieces as the game builds them: chests and doors ask the wards, the map table's switches, a cart and a ship
+        // with their cargo boxes.
+        void LandPieces()
+        {
+            Pieces["piece_chest_wood"].GetComponent<Container>().m_checkGuardStone = true;
+            Pieces["piece_workbench"].GetComponent<CraftingStation>().m_name = "$piece_workbench";
+            Pieces["wood_door"] = Prefab("wood_door", typeof(Piece), typeof(WearNTear), typeof(Door));
+            var table = Pieces["piece_cartographytable"];
+            foreach (var name in new[] { "ReadMap", "WriteMap" })
+            {
+                var sw = new GameObject(name);
+                sw.transform.SetParent(table.transform);
+                sw.AddComponent<Switch>().m_name = "$piece_cartographytable_" + name.ToLowerInvariant();
+            }
+            Pieces["Cart"] = Prefab("Cart", typeof(Piece), typeof(WearNTear), typeof(Vagon));
+            Cargo(Pieces["Cart"]);
+            Pieces["Karve"] = Prefab("Karve", typeof(Piece), typeof(WearNTear), typeof(Ship));
+            var helm = new GameObject("controls");
+            helm.transform.SetParent(Pieces["Karve"].transform);
+            Pieces["Karve"].GetComponent<Ship>().m_shipControlls = helm.AddComponent<ShipControlls>();
+            Cargo(Pieces["Karve"]);
+            Prefab("Player_Tombstone", typeof(Container), typeof(TombStone));
+        }
+
+        // A player's grave where they fell, as the game leaves it: its owner on the ZDO.
+        public TombStone Grave(string name, float x, float z)
+        {
+            var peer = Players[name];
+            var grave = Object.Instantiate(Prefabs.transform.Find("Player_Tombstone").gameObject, new Vector3(x, 0f, z), Quaternion.identity);
+            var zdo = grave.GetComponent<ZNetView>().GetZDO();
+            zdo.Set(ZDOVars.s_owner, peer.PlayerId);
+            zdo.Set(ZDOVars.s_ownerName, peer.Name);
+            Frames(1);
+            return grave.GetComponent<TombStone>();
+        }
+
+        static void Cargo(GameObject vehicle)
+        {
+            var box = new GameObject("Container");
+            box.transform.SetParent(vehicle.transform);
+            box.AddComponent<Container>().m_name = "Storage";
+        }
+
+        // What a player's interact key reaches on an object, the most particular first (a grave before its box).
+        static readonly System.Type[] Usable = { typeof(TombStone), typeof(Bed), typeof(Switch), typeof(ShipControlls), typeof(Vagon),
+            typeof(CraftingStation), typeof(TeleportWorld), typeof(Door), typeof(Pickable), typeof(Container) };
+
+        // A player uses (the interact key) the usable thing nearest a point; returns whether the game let it.
+        public bool Use(string name, float x, float z)
+        {
+            var peer = Players[name];
+            var at = new Vector3(x, 0f, z);
+            var thing = Usable.SelectMany((t, i) => Object.FindObjectsOfType(t).Cast<Component>().Select(c => (c, i)))
+                .Where(u => u.c.gameObject.activeInHierarchy)
+                .OrderBy(u => Vector3.Distance(u.c.transform.position, at)).ThenBy(u => u.i).FirstOrDefault().c;
+            if (thing == null) return false;
+            var interact = thing.GetType().GetMethod("Interact", new[] { typeof(Humanoid), typeof(bool), typeof(bool) });
+            bool used = false;
+            As(peer, () => used = (bool)interact.Invoke(thing, new object[] { peer.Character, false, false }));
+            Frames(3);
+            return used;
+        }
+
         public List<string> Land()
         {
             var db = ClanServer.Instance.Db;

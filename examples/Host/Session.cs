@@ -81,6 +81,7 @@ namespace Host
             Pieces["piece_cartographytable"] = Prefab("piece_cartographytable", typeof(Piece), typeof(WearNTear), typeof(MapTable));
             Pieces["piece_workbench"] = Prefab("piece_workbench", typeof(Piece), typeof(WearNTear), typeof(CraftingStation));
             Pieces["wood_wall"] = Prefab("wood_wall", typeof(Piece), typeof(WearNTear));
+            LandPieces();
             foreach (var p in Pieces.Values) p.GetComponent<Piece>().m_name = "$piece_" + p.name;
             var hammer = Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1);
             var table = Prefabs.AddComponent<PieceTable>();
@@ -382,6 +383,7 @@ namespace Host
         {
             if (ZNet.instance != null) End();
             foreach (var p in Players.Values) if (p.Character != null) Object.Destroy(p.Character.gameObject);
+            foreach (var v in Object.FindObjectsOfType<ZNetView>()) Object.Destroy(v.gameObject);   // what was placed in the world
             for (int i = _roots.Count - 1; i >= 0; i--) Object.Destroy(_roots[i]);
             Frames(1);
         }

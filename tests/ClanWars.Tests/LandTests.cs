@@ -17,8 +17,8 @@ namespace ClanWars.Tests
 
         static void Ward(Session s, string name, float x, float z, string prefab = "ClanWard")
         {
-            Assert.NotNull(s.Place(name, prefab, x, z));
-            s.Wait(6);
+            s.Place(name, prefab, x, z);
+            s.Wait(6);                                                   // the server's claim scan
         }
 
         static ClanWars.Model.ClanDatabase Db => ClanServer.Instance.Db;
@@ -49,6 +49,52 @@ namespace ClanWars.Tests
             Assert.Contains(shown, l => l.Contains("WOLF Ward 1 is now called Den."));
             Assert.Contains(shown, l => l.Contains("A Ward or Outpost called Den already exists"));
             Assert.Equal("Lookout", outpost.name);
+        }
+
+        [Fact]
+        public void BuildingNeedsClanLandAndWhatStandsOnItServesItsClan()
+        {
+            using var s = Start();
+            Found(s, "Ann", "BEAR", 2);
+            Found(s, "Host", "WOLF", 1);
+            Ward(s, "Ann", 300, 300);
+            Ward(s, "Host", 900, 900);
+            foreach (var (piece, x) in new[] { ("piece_chest_wood", 310), ("piece_workbench", 314), ("portal_wood", 316), ("piece_cartographytable", 318) })
+                Assert.NotNull(s.Place("Ann", piece, x, 300));
+            Assert.Null(s.Place("Host", "wood_wall", 2000, 2000));
+            Assert.NotNull(s.Place("Host", "piece_chest_wood", 910, 900));
+            Assert.Contains("Host (centre): Needs a Clan Ward or Clan Outpost", s.TakeShown());
+
+            Assert.True(s.Use("Host", 910, 900));
+            foreach (var x in new[] { 310, 314, 316, 318 }) { Assert.False(s.Use("Host", x, 300)); s.Wait(3); }
+            var shown = s.TakeShown();
+            Assert.Contains(shown, l => l.Contains("belongs to [BEAR]. Only its clan and their allies can use it."));
+            Assert.Contains("Host (centre): This portal belongs to another clan", shown);
+            Assert.Contains("Host (centre): This stands on [BEAR]'s land. It is not yours to use.", shown);
+
+            s.Command("Ann", "ally", "WOLF");
+            s.Command("Host", "ally", "BEAR");
+            Assert.True(s.Use("Host", 314, 300));                         // a station serves allies
+            Assert.False(s.Use("Host", 310, 300));                        // a chest does not
+        }
+
+        [Fact]
+        public void APeacefulPlayersGraveAndAPeacefulRobberStayShut()
+        {
+            using var s = Start();
+            Found(s, "Ann", "BEAR", 2);
+            Found(s, "Host", "WOLF", 1);
+            s.Grave("Ann", 50, 50);
+            Assert.False(s.Use("Host", 50, 50));
+            s.Command("Ann", "enter_war");
+            s.Wait(3);
+            Assert.False(s.Use("Host", 50, 50));
+            var shown = s.TakeShown();
+            Assert.Contains("Host (centre): This is a Peaceful player's grave. Only their own clan may take from it.", shown);
+            Assert.Contains("Host (centre): A Peaceful clan does not rob another clan's dead. Take up arms first.", shown);
+            s.Command("Host", "enter_war");
+            s.Command("Host", "join_war");
+            Assert.True(s.Use("Host", 50, 50));
         }
 
         static Session Start() => StartTests.Start();

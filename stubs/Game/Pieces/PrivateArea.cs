@@ -44,7 +44,17 @@ public class PrivateArea : MonoBehaviour
     private bool HaveLocalAccess()
     {
         Player player = Player.m_localPlayer;
-        return player != null && m_piece != null && m_piece.GetCreator() == player.GetPlayerID();
+        return player != null && m_piece != null && (m_piece.GetCreator() == player.GetPlayerID() || IsPermitted(player.GetPlayerID()));
+    }
+
+    // The players the ward's ZDO lists (pu_id0..n) share its access.
+    private bool IsPermitted(long playerID)
+    {
+        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
+        int count = zdo != null ? zdo.GetInt(ZDOVars.s_permitted, 0) : 0;
+        for (int i = 0; i < count; i++)
+            if (zdo.GetLong("pu_id" + i) == playerID) return true;
+        return false;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
