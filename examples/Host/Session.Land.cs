@@ -79,8 +79,8 @@ namespace Host
         {
             var db = ClanServer.Instance.Db;
             string Tag(string clanId) => db.ById(clanId)?.tag ?? "?";
-            return db.Store.claims.Select(c => $"ward {c.uid} [{Tag(c.clanId)}] '{c.name}' at {c.x:0},{c.z:0}")
-                .Concat(db.Store.outposts.Select(o => $"outpost {o.uid} [{Tag(o.clanId)}] '{o.name}' at {o.x:0},{o.z:0}, {o.pieces} piece(s)"))
+            return db.Store.claims.Select(c => $"ward {c.uid} ({c.wardUser} {c.wardId}) [{Tag(c.clanId)}] '{c.name}' at {c.x:0},{c.z:0}")
+                .Concat(db.Store.outposts.Select(o => $"outpost {o.uid} ({o.flagUser} {o.flagId}) [{Tag(o.clanId)}] '{o.name}' at {o.x:0},{o.z:0}, {o.pieces} piece(s)"))
                 .ToList();
         }
     }

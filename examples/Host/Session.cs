@@ -314,7 +314,7 @@ namespace Host
             hit.SetAttacker(attacker.Character);
             As(attacker, () =>
             {
-                if (Players.TryGetValue(target, out var victim)) victim.Character.Damage(hit);
+                if (target != null && Players.TryGetValue(target, out var victim)) victim.Character.Damage(hit);
                 else
                 {
                     var at = new Vector3(x, 0f, z);

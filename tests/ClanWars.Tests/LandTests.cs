@@ -1,4 +1,5 @@
 using System.Linq;
+using ClanWars.Model;
 using ClanWars.Server;
 using Host;
 using Xunit;
@@ -21,7 +22,7 @@ namespace ClanWars.Tests
             s.Wait(6);                                                   // the server's claim scan
         }
 
-        static ClanWars.Model.ClanDatabase Db => ClanServer.Instance.Db;
+        static ClanDatabase Db => ClanServer.Instance.Db;
 
         [Fact]
         public void WardsClaimLandByTheSpacingAndLimitRulesAndAreRenamed()
@@ -95,6 +96,83 @@ namespace ClanWars.Tests
             s.Command("Host", "enter_war");
             s.Command("Host", "join_war");
             Assert.True(s.Use("Host", 50, 50));
+        }
+
+        // Ann's warbound clan BEAR holds a ward at 300,300 with a wall on it; Host's warbound WOLF has found it.
+        static WardClaim WarOverAWard(Session s)
+        {
+            Found(s, "Ann", "BEAR", 2);
+            Found(s, "Host", "WOLF", 1);
+            foreach (var who in new[] { "Ann", "Host" }) { s.Command(who, "enter_war"); s.Command(who, "join_war"); }
+            Ward(s, "Ann", 300, 300);
+            s.Place("Ann", "wood_wall", 320, 300);
+            s.Move("Ann", 300, 300);
+            s.Move("Host", 300, 290);
+            s.Wait(6);                                                   // Host finds the ward by walking near
+            return Db.Store.claims.Single();
+        }
+
+        static float Health(float x, float z) => UnityEngine.Object.FindObjectsOfType<WearNTear>()
+            .Single(w => w.transform.position.x == x && w.transform.position.z == z).GetComponent<ZNetView>().GetZDO().GetFloat("health", 100f);
+
+        [Fact]
+        public void ARaidCapturesTheWardWhileAttackersHoldItAndOnlyTheyDamageItsPieces()
+        {
+            using var s = Start();
+            ModConfig.WardCaptureSeconds.Value = 20f;
+            var ward = WarOverAWard(s);
+            s.Hit("Host", null, 100, 320, 300);
+            Assert.Equal(100f, Health(320, 300));                         // no raid, no damage
+            s.Command("Host", "raid", ward.wardUser.ToString(), ward.wardId.ToString());
+            s.Command("Host", "raids");
+            s.Wait(30);                                                  // both sides hold it: frozen
+            Assert.Equal(0f, Db.Store.raids.Single().captureProgress);
+            s.Hit("Host", null, 100, 320, 300);
+            Assert.Equal(90f, Health(320, 300));                          // a plain weapon's share on wood
+            s.Move("Ann", 900, 900);
+            s.Wait(25);
+            var shown = s.TakeShown();
+            Assert.Contains("Host: The raid on [BEAR] has begun. Capture their Ward within 30m 0s - hold it for 20s without a break.", shown);
+            Assert.Contains("Host: Raiding [BEAR] - 30m 0s left.", shown);
+            Assert.Contains("Ann: The Ward is contested. The capture is frozen.", shown);
+            Assert.Contains("Ann: [WOLF] captured your Ward. The base and everything in it now belong to them.", shown);
+            Assert.Equal(Db.ByTag("WOLF").id, ward.clanId);
+        }
+
+        [Fact]
+        public void RaidsAreRefusedByTheirRulesAndARaidThatRunsOutLeavesTheDefendersProtected()
+        {
+            using var s = Start();
+            var ward = WarOverAWard(s);
+            Found(s, "Cid", "CAT", 3);
+            s.Command("Cid", "enter_war"); s.Command("Cid", "join_war");
+            string[] at = { ward.wardUser.ToString(), ward.wardId.ToString() };
+            ModConfig.RaidingEnabled.Value = false;
+            s.Command("Host", "raid", at);
+            ModConfig.RaidingEnabled.Value = true;
+            s.Command("Cid", "raid", at);                                 // CAT has not found it
+            s.Move("Ann", 900, 900);
+            s.Command("Host", "raid", at);
+            s.Move("Ann", 300, 300);
+            s.Command("Host", "raid", at);
+            s.Move("Cid", 318, 300);
+            s.Hit("Cid", null, 100, 320, 300);
+            Assert.Equal(100f, Health(320, 300));                         // not the raid's attackers
+            var shown = s.TakeShown();
+            Assert.Contains("Host: Raiding is disabled on this server.", shown);
+            Assert.Contains("Cid: Your clan has not discovered that base yet.", shown);
+            Assert.Contains("Host: Raid cannot be started. No defending clan member is currently present near this base.", shown);
+
+            Db.Store.raids.Single().endsAt = ClanDatabase.Now();          // the raid's time runs out
+            s.Wait(3);
+            s.Move("Host", 0, 0);
+            s.Wait(6);
+            s.Command("Cid", "raid", at);
+            shown = s.TakeShown();
+            Assert.Contains("Ann: You held! [WOLF]'s raid is over", shown);
+            Assert.Contains(shown, l => l.StartsWith("Ann: Your clan is protected from new raids for 2h 0m"));
+            Assert.Contains(shown, l => l.StartsWith("Cid: [BEAR] has post-raid protection for 2h 0m"));
+            Assert.Equal(Db.ByTag("BEAR").id, ward.clanId);
         }
 
         static Session Start() => StartTests.Start();
