@@ -14,6 +14,9 @@ namespace Host
     {
         // Pieces as the game builds them: chests and doors ask the wards, the map table's switches, a cart and a ship
         // with their cargo boxes.
+        // The scene's prefabs that are no build pieces.
+        readonly List<GameObject> WorldPrefabs = new List<GameObject>();
+
         void LandPieces()
         {
             Pieces["piece_chest_wood"].GetComponent<Container>().m_checkGuardStone = true;
@@ -34,6 +37,27 @@ namespace Host
             Pieces["Karve"].GetComponent<Ship>().m_shipControlls = helm.AddComponent<ShipControlls>();
             Cargo(Pieces["Karve"]);
             Prefab("Player_Tombstone", typeof(Container), typeof(TombStone));
+            // Built pieces have colliders, which fire and area checks find; a cinder carries the house fire it lights.
+            foreach (var piece in Pieces.Values) piece.AddComponent<BoxCollider>();
+            var fire = Prefab("fire_house", typeof(Fire), typeof(CinderSpawner));
+            var cinder = Prefab("Cinder", typeof(Cinder));
+            cinder.GetComponent<Cinder>().m_houseFirePrefab = fire;
+            WorldPrefabs.Add(fire);
+            WorldPrefabs.Add(cinder);
+        }
+
+        // A player lands a blow made up as the caller says (a weapon's skill and damage types) on another player,
+        // or on the piece nearest a point.
+        public void Strike(string name, string target, HitData hit, float x = 0f, float z = 0f)
+        {
+            var attacker = Players[name];
+            hit.SetAttacker(attacker.Character);
+            var at = new Vector3(x, 0f, z);
+            IDestructible struck = target != null ? Players[target].Character
+                : Object.FindObjectsOfType<WearNTear>().OrderBy(w => Vector3.Distance(w.transform.position, at)).First();
+            hit.m_point = ((Component)struck).transform.position;         // where the blow lands
+            As(attacker, () => struck.Damage(hit));
+            Frames(3);
         }
 
         // A player's grave where they fell, as the game leaves it: its owner on the ZDO.

@@ -100,6 +100,7 @@ namespace Host
             var scene = sceneObject.AddComponent<ZNetScene>();
             scene.m_prefabs.Add(playerPrefab);
             scene.m_prefabs.AddRange(Pieces.Values);
+            scene.m_prefabs.AddRange(WorldPrefabs);
             sceneObject.SetActive(true);
             var dbObject = Root("_ObjectDB");
             dbObject.SetActive(false);

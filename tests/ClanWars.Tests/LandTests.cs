@@ -175,6 +175,25 @@ namespace ClanWars.Tests
             Assert.Equal(Db.ByTag("BEAR").id, ward.clanId);
         }
 
+        [Fact]
+        public void AFireArrowInARaidBurnsTheWoodAndClanFireSpreadsToTheNextPiece()
+        {
+            using var s = Start();
+            ModConfig.FireSpreads.Value = true;
+            ModConfig.FireSpreadMetres.Value = 1f;
+            ModConfig.FireSpreadIntervalSeconds.Value = 1f;
+            var ward = WarOverAWard(s);
+            s.Place("Ann", "wood_wall", 321.5f, 300);
+            s.Command("Host", "raid", ward.wardUser.ToString(), ward.wardId.ToString());
+            var arrow = new HitData { m_skill = Skills.SkillType.Bows };
+            arrow.m_damage.m_pierce = 10f;
+            arrow.m_damage.m_fire = 10f;
+            s.Strike("Host", null, arrow, 320, 300);
+            s.Wait(5);
+            Assert.True(Health(320, 300) < 60f);                          // burning, fire on wood at full share
+            Assert.True(Health(321.5f, 300) < 100f);                     // the fire spread to the next wall
+        }
+
         static Session Start() => StartTests.Start();
     }
 }
