@@ -133,6 +133,7 @@ namespace ClanWars.Tests
             s.Wait(25);
             var shown = s.TakeShown();
             Assert.Contains("Host: The raid on [BEAR] has begun. Capture their Ward within 30m 0s - hold it for 20s without a break.", shown);
+            Assert.Contains("Host: Host has discovered a Ward belonging to [BEAR] BEAR. It is on your War Map.", shown);
             Assert.Contains("Host: Raiding [BEAR] - 30m 0s left.", shown);
             Assert.Contains("Ann: The Ward is contested. The capture is frozen.", shown);
             Assert.Contains("Ann: [WOLF] captured your Ward. The base and everything in it now belong to them.", shown);
@@ -192,6 +193,30 @@ namespace ClanWars.Tests
             s.Wait(5);
             Assert.True(Health(320, 300) < 60f);                          // burning, fire on wood at full share
             Assert.True(Health(321.5f, 300) < 100f);                     // the fire spread to the next wall
+        }
+
+        [Fact]
+        public void ARavenPaidInFeathersFromTheWardFindsTheWardsAroundItsPoint()
+        {
+            using var s = Start();
+            Found(s, "Ann", "BEAR", 2);
+            Found(s, "Host", "WOLF", 1);
+            Ward(s, "Ann", 1300, 300);
+            Ward(s, "Host", 300, 300);
+            s.Move("Host", 300, 300);
+            s.Put("Host", "Feathers", 5);
+            s.Command("Host", "raven", "0", "1300", "300");
+            s.Put("Host", "Feathers", 50);
+            s.Command("Host", "raven", "0", "1300", "300");
+            var shown = s.TakeShown();
+            Assert.Contains("Host: This flight costs 10 Feathers, and WOLF Ward 1 holds 5. Put Feathers in the Ward's store - it takes nothing else.", shown);
+            Assert.Contains("Host: Scout Raven I leaves WOLF Ward 1 to scout 250 m around 1300, 300, for 10 Feathers - back in 10m 0s.", shown);
+            Assert.Equal(45, s.NearestChest("Host").GetInventory().CountItems("$item_feathers"));
+
+            Db.Store.ravens.Single().endsAt = ClanDatabase.Now();         // its flight time passes
+            s.Wait(3);
+            Assert.Contains(Db.ByTag("WOLF").knownWards, k => k.x == 1300f);
+            Assert.Contains(s.TakeShown(), l => l.StartsWith("Host: Scout Raven I") && l.Contains("[BEAR]"));
         }
 
         static Session Start() => StartTests.Start();

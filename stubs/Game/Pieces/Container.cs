@@ -36,17 +36,31 @@ public class Container : MonoBehaviour
     {
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
         byte[] data = zdo != null ? zdo.GetByteArray(ZDOVars.s_items, null) : null;
+        if (zdo != null) m_lastRevision = zdo.DataRevision;
         if (data == null) return;
-        m_inventory.Load(new ZPackage(data));
+        m_loading = true;
+        try { m_inventory.Load(new ZPackage(data)); }
+        finally { m_loading = false; }
     }
 
     public void Save()
     {
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
-        if (zdo == null) return;
+        if (zdo == null || m_loading) return;
         ZPackage pkg = new ZPackage();
         m_inventory.Save(pkg);
         zdo.Set(ZDOVars.s_items, pkg.GetArray());
+        m_lastRevision = zdo.DataRevision;
+    }
+
+    // What others wrote to the container's ZDO is read back, as the game's CheckForChanges does.
+    private uint m_lastRevision;
+    private bool m_loading;
+
+    private void Update()
+    {
+        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
+        if (zdo != null && zdo.DataRevision != m_lastRevision) Load();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
