@@ -31,6 +31,7 @@ namespace Host
             public ZNetPeer NetPeer;
             public string Refused;
             public readonly List<string> Shown = new List<string>();
+            public readonly Dictionary<string, string> Answers = new Dictionary<string, string>();   // the last answer of each kind
             public int Read;
         }
 
@@ -353,6 +354,7 @@ namespace Host
             if (kind == Rpc.KindText || kind == Rpc.KindAnnounce)
                 foreach (var line in Wire.ReadText(json)?.lines ?? new List<string>()) peer.Shown.Add(Strip(line));
             else peer.Shown.Add("(" + kind + ")");
+            peer.Answers[kind] = json;
         }
 
         // What each player has been shown since the last call: "NAME: line".

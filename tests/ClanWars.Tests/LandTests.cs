@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using ClanWars.Model;
 using ClanWars.Server;
@@ -217,6 +218,29 @@ namespace ClanWars.Tests
             s.Wait(3);
             Assert.Contains(Db.ByTag("WOLF").knownWards, k => k.x == 1300f);
             Assert.Contains(s.TakeShown(), l => l.StartsWith("Host: Scout Raven I") && l.Contains("[BEAR]"));
+        }
+
+        [Fact]
+        public void ABedOnOwnLandIsClaimedListedAndWokenInThenRests()
+        {
+            using var s = Start();
+            Found(s, "Ann", "BEAR", 2);
+            Found(s, "Host", "WOLF", 1);
+            Ward(s, "Ann", 1300, 300);
+            Ward(s, "Host", 300, 300);
+            s.Place("Ann", "bed", 1310, 300);
+            s.Move("Host", 1310, 300);
+            Assert.False(s.Use("Host", 1310, 300));                       // another clan's land
+            Assert.True(s.Use("Ann", 1310, 300));
+            s.Wait(2);
+            s.Command("Ann", "beds");
+            var bed = Assert.Single(Wire.ReadBeds(s.Players["Ann"].Answers["beds"]));
+            Assert.Equal(1310f, bed.x);
+            s.Command("Ann", "bed_spawn", bed.user.ToString(), bed.id.ToString());
+            Assert.Contains("1310", s.Players["Ann"].Answers["bed_ok"]);
+            s.Command("Ann", "bed_spawn", bed.user.ToString(), bed.id.ToString());
+            Assert.Contains("That bed is still resting.", s.Players["Ann"].Answers["bed_no"]);
+            Assert.Contains("Host (centre): This bed lies in another clan's land. Only that clan can claim it.", s.TakeShown());
         }
 
         static Session Start() => StartTests.Start();
