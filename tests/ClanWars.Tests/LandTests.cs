@@ -243,6 +243,30 @@ namespace ClanWars.Tests
             Assert.Contains("Host (centre): This bed lies in another clan's land. Only that clan can claim it.", s.TakeShown());
         }
 
+        [Fact]
+        public void OpenLandAnswersWithPlacesAWardMayStandAndThenWaits()
+        {
+            using var s = Start();
+            Found(s, "Ann", "BEAR", 2);
+            Ward(s, "Ann", 300, 300);
+            s.Move("Ann", 320, 320);
+            s.Command("Ann", "open_land");
+            s.Command("Ann", "open_land");
+            var lines = Wire.ReadText(s.Players["Ann"].Answers["open_land"]).lines;
+            Assert.Equal("keep", lines.Last());                           // the second ask waits
+            var shown = s.TakeShown();
+            Assert.Contains(shown, l => l.StartsWith("Ann: Nearest open land: "));
+            Assert.Contains("Ann: You can look for open land again in 5m 0s.", shown);
+            s.Players["Ann"].Answers.Clear();
+            s.Wait(301);
+            s.Command("Ann", "open_land");
+            var spots = Wire.ReadText(s.Players["Ann"].Answers["open_land"]).lines.Skip(1)
+                .Select(l => l.Split(';').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).ToList();
+            Assert.NotEmpty(spots);
+            Assert.All(spots, p => Assert.True(new UnityEngine.Vector2(p[0] - 300, p[1] - 300).magnitude >= 305f && new UnityEngine.Vector2(p[0], p[1]).magnitude >= 200f,
+                string.Join(",", p)));
+        }
+
         static Session Start() => StartTests.Start();
     }
 }
