@@ -267,6 +267,49 @@ namespace ClanWars.Tests
                 string.Join(",", p)));
         }
 
+        static float Hurt(Session s, string by, string whom, HitData hit)
+        {
+            var victim = s.Players[whom].Character;
+            victim.SetHealth(100f);
+            s.Strike(by, whom, hit);
+            return 100f - victim.GetHealth();
+        }
+
+        static HitData Blow(float damage, Skills.SkillType skill = Skills.SkillType.Swords)
+        {
+            var hit = new HitData { m_skill = skill };
+            hit.m_damage.m_slash = damage;
+            return hit;
+        }
+
+        [Fact]
+        public void PlayersHurtRivalsOnlyWithTheirMultipliersAndNeverClanMatesPeacefulOnesOrAtTheSpawn()
+        {
+            using var s = Start();
+            Found(s, "Ann", "BEAR", 2);
+            s.Join("Bob");
+            s.Command("Ann", "invite", "Bob");
+            s.Command("Bob", "join", "BEAR");
+            Found(s, "Host", "WOLF", 1);
+            foreach (var p in new[] { "Ann", "Bob", "Host" }) s.Move(p, 500, 500);
+            Assert.Equal(0f, Hurt(s, "Host", "Ann", Blow(2)));           // both still peaceful
+            s.Command("Ann", "enter_war");
+            foreach (var p in new[] { "Ann", "Bob", "Host" }) s.Command(p, "join_war");
+            s.Command("Host", "enter_war");
+            s.Command("Host", "join_war");
+            Assert.Equal(10f, Hurt(s, "Host", "Ann", Blow(2)), 3);        // PvpDamageMultiplier 5
+            Assert.Equal(8f, Hurt(s, "Host", "Ann", Blow(2, Skills.SkillType.Bows)), 3);
+            Assert.Equal(6f, Hurt(s, "Host", "Ann", Blow(2, Skills.SkillType.ElementalMagic)), 3);
+            Assert.Equal(0f, Hurt(s, "Bob", "Ann", Blow(2)));            // same clan
+            s.Command("Ann", "ally", "WOLF");
+            s.Command("Host", "ally", "BEAR");
+            Assert.Equal(0f, Hurt(s, "Host", "Ann", Blow(2)));           // allies, ProtectAllies
+            s.Command("Host", "unally", "BEAR");
+            Assert.Equal(10f, Hurt(s, "Host", "Ann", Blow(2)), 3);
+            foreach (var p in new[] { "Ann", "Host" }) s.Move(p, 10, 10);
+            Assert.Equal(0f, Hurt(s, "Host", "Ann", Blow(2)));           // inside SpawnSafeRadius
+        }
+
         static Session Start() => StartTests.Start();
     }
 }
