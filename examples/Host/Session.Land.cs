@@ -42,19 +42,32 @@ namespace Host
             var fire = Prefab("fire_house", typeof(Fire), typeof(CinderSpawner));
             var cinder = Prefab("Cinder", typeof(Cinder));
             cinder.GetComponent<Cinder>().m_houseFirePrefab = fire;
+            var wolf = Prefab("Wolf", typeof(Character), typeof(Tameable));
+            wolf.GetComponent<Character>().m_name = "$enemy_wolf";
+            wolf.GetComponent<Tameable>().m_commandable = true;
+            WorldPrefabs.Add(wolf);
             WorldPrefabs.Add(fire);
             WorldPrefabs.Add(cinder);
         }
 
+        // A creature of the scene's prefabs comes to a point (a wolf for taming).
+        public Character Spawn(string prefab, float x, float z)
+        {
+            var go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), new Vector3(x, 0f, z), Quaternion.identity);
+            Frames(1);
+            return go.GetComponent<Character>();
+        }
+
         // A player lands a blow made up as the caller says (a weapon's skill and damage types) on another player,
-        // or on the piece nearest a point.
+        // or on the piece or creature nearest a point.
         public void Strike(string name, string target, HitData hit, float x = 0f, float z = 0f)
         {
             var attacker = Players[name];
             hit.SetAttacker(attacker.Character);
             var at = new Vector3(x, 0f, z);
             IDestructible struck = target != null ? Players[target].Character
-                : Object.FindObjectsOfType<WearNTear>().OrderBy(w => Vector3.Distance(w.transform.position, at)).First();
+                : Object.FindObjectsOfType<WearNTear>().Cast<Component>().Concat(Object.FindObjectsOfType<Character>().Where(c => !(c is Player)))
+                    .OrderBy(c => Vector3.Distance(c.transform.position, at)).Cast<IDestructible>().First();
             hit.m_point = ((Component)struck).transform.position;         // where the blow lands
             As(attacker, () => struck.Damage(hit));
             Frames(3);
@@ -80,7 +93,7 @@ namespace Host
         }
 
         // What a player's interact key reaches on an object, the most particular first (a grave before its box).
-        static readonly System.Type[] Usable = { typeof(TombStone), typeof(Bed), typeof(Switch), typeof(ShipControlls), typeof(Vagon),
+        static readonly System.Type[] Usable = { typeof(TombStone), typeof(Bed), typeof(Switch), typeof(ShipControlls), typeof(Vagon), typeof(Tameable),
             typeof(CraftingStation), typeof(TeleportWorld), typeof(Door), typeof(Pickable), typeof(Container) };
 
         // A player uses (the interact key) the usable thing nearest a point; returns whether the game let it.

@@ -310,6 +310,30 @@ namespace ClanWars.Tests
             Assert.Equal(0f, Hurt(s, "Host", "Ann", Blow(2)));           // inside SpawnSafeRadius
         }
 
+        [Fact]
+        public void ATameBelongsToTheClanThatClaimedItAndRivalsCannotHurtIt()
+        {
+            using var s = Start();
+            Found(s, "Ann", "BEAR", 2);
+            Found(s, "Host", "WOLF", 1);
+            foreach (var who in new[] { "Ann", "Host" }) { s.Command(who, "enter_war"); s.Command(who, "join_war"); s.Move(who, 500, 500); }
+            var wolf = s.Spawn("Wolf", 800, 800);
+            wolf.SetTamed(true);                                         // tamed with no clan member near
+            var zdo = wolf.GetComponent<ZNetView>().GetZDO();
+            Assert.Equal("", zdo.GetString("cw_tame_clan", ""));
+            s.Strike("Ann", null, Blow(10), 800, 800);
+            Assert.Equal(90f, wolf.GetHealth());                         // nobody's tame yet
+            s.Move("Host", 801, 800);
+            s.Use("Host", 800, 800);                                     // the first member to command it claims it
+            s.Wait(1);
+            Assert.Equal(Db.ByTag("WOLF").id, zdo.GetString("cw_tame_clan", ""));
+            Assert.Contains("Host: [WOLF] $enemy_wolf now belongs to [WOLF].", s.TakeShown());
+            s.Move("Ann", 799, 800);
+            wolf.SetHealth(100f);
+            foreach (var who in new[] { "Ann", "Host" }) s.Strike(who, null, Blow(10), 800, 800);
+            Assert.Equal(100f, wolf.GetHealth());
+        }
+
         static Session Start() => StartTests.Start();
     }
 }
