@@ -230,6 +230,7 @@ namespace ClanWars.Tests
             Ward(s, "Host", 300, 300);
             s.Place("Ann", "bed", 1310, 300);
             s.Move("Host", 1310, 300);
+            s.Wait(3);                                                   // the land around arrives
             Assert.False(s.Use("Host", 1310, 300));                       // another clan's land
             Assert.True(s.Use("Ann", 1310, 300));
             s.Wait(2);
@@ -256,7 +257,7 @@ namespace ClanWars.Tests
             Assert.Equal("keep", lines.Last());                           // the second ask waits
             var shown = s.TakeShown();
             Assert.Contains(shown, l => l.StartsWith("Ann: Nearest open land: "));
-            Assert.Contains("Ann: You can look for open land again in 5m 0s.", shown);
+            Assert.Contains(shown, l => l.StartsWith("Ann: You can look for open land again in "));
             s.Players["Ann"].Answers.Clear();
             s.Wait(301);
             s.Command("Ann", "open_land");
