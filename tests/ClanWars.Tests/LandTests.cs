@@ -51,6 +51,10 @@ namespace ClanWars.Tests
             Assert.Contains(shown, l => l.Contains("WOLF Ward 1 is now called Den."));
             Assert.Contains(shown, l => l.Contains("A Ward or Outpost called Den already exists"));
             Assert.Equal("Lookout", outpost.name);
+
+            s.Command("Host", "enter_war");                               // a warbound clan holds MinClanWards
+            s.Wait(6);
+            Assert.Equal(2, Db.Store.claims.Count);
         }
 
         [Fact]
@@ -333,6 +337,26 @@ namespace ClanWars.Tests
             wolf.SetHealth(100f);
             foreach (var who in new[] { "Ann", "Host" }) s.Strike(who, null, Blow(10), 800, 800);
             Assert.Equal(100f, wolf.GetHealth());
+        }
+
+        [Fact]
+        public void OutpostsAreCountedPerWardAndACampStopsAtItsPieceLimit()
+        {
+            using var s = Start();
+            ModConfig.ClanOutpostsPerClanWard.Value = 1;
+            ModConfig.PeacefulOutpostPieceLimit.Value = 2;
+            Found(s, "Host", "WOLF", 1);
+            Ward(s, "Host", 300, 300);
+            Ward(s, "Host", 700, 300, "ClanOutpostFlag");
+            Ward(s, "Host", 700, 700, "ClanOutpostFlag");
+            Assert.Contains(s.TakeShown(), l => l.Contains("Your clan already holds 1 Clan Outpost - 1 for every Clan Ward it keeps."));
+            Assert.Single(Db.Store.outposts);
+            s.Move("Host", 700, 300);
+            s.Wait(3);
+            Assert.NotNull(s.Place("Host", "wood_wall", 705, 300));
+            Assert.NotNull(s.Place("Host", "wood_wall", 706, 300));
+            Assert.Null(s.Place("Host", "wood_wall", 707, 300));
+            Assert.Contains("Host (centre): WOLF Outpost 1 is full at 2 pieces", s.TakeShown());
         }
 
         static Session Start() => StartTests.Start();
