@@ -46,6 +46,14 @@ namespace Host
             wolf.GetComponent<Character>().m_name = "$enemy_wolf";
             wolf.GetComponent<Tameable>().m_commandable = true;
             WorldPrefabs.Add(wolf);
+            // A crop: the sapling that needs cultivated ground and the turnip it grows into.
+            var turnip = Prefab("Pickable_Turnip", typeof(Pickable));
+            turnip.GetComponent<Pickable>().m_overrideName = "$item_turnip";
+            var sapling = Prefab("sapling_turnip", typeof(Plant));
+            sapling.GetComponent<Plant>().m_needCultivatedGround = true;
+            sapling.GetComponent<Plant>().m_grownPrefabs = new[] { turnip };
+            WorldPrefabs.Add(turnip);
+            WorldPrefabs.Add(sapling);
             WorldPrefabs.Add(fire);
             WorldPrefabs.Add(cinder);
         }
@@ -56,6 +64,15 @@ namespace Host
             var go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), new Vector3(x, 0f, z), Quaternion.identity);
             Frames(1);
             return go.GetComponent<Character>();
+        }
+
+        // The ground about a point is cultivated (a cultivator's work): a heightmap tile marked so.
+        public void Cultivate(float x, float z)
+        {
+            var tile = new GameObject("Heightmap");
+            tile.transform.position = new Vector3(x, 0f, z);
+            tile.AddComponent<Heightmap>().m_cultivated = true;
+            _roots.Add(tile);
         }
 
         // A player lands a blow made up as the caller says (a weapon's skill and damage types) on another player,

@@ -65,18 +65,23 @@ namespace ClanWars.Tests
             Found(s, "Host", "WOLF", 1);
             Ward(s, "Ann", 300, 300);
             Ward(s, "Host", 900, 900);
-            foreach (var (piece, x) in new[] { ("piece_chest_wood", 310), ("piece_workbench", 314), ("portal_wood", 316), ("piece_cartographytable", 318) })
+            foreach (var (piece, x) in new[] { ("piece_chest_wood", 310), ("piece_workbench", 314), ("portal_wood", 316), ("piece_cartographytable", 318), ("Cart", 320), ("Karve", 322) })
                 Assert.NotNull(s.Place("Ann", piece, x, 300));
+            s.Cultivate(312, 310);
+            s.Spawn("Pickable_Turnip", 312, 310);
             Assert.Null(s.Place("Host", "wood_wall", 2000, 2000));
             Assert.NotNull(s.Place("Host", "piece_chest_wood", 910, 900));
             Assert.Contains("Host (centre): Needs a Clan Ward or Clan Outpost", s.TakeShown());
 
             Assert.True(s.Use("Host", 910, 900));
-            foreach (var x in new[] { 310, 314, 316, 318 }) { Assert.False(s.Use("Host", x, 300)); s.Wait(3); }
+            foreach (var x in new[] { 310, 314, 316, 318, 320, 322 }) { Assert.False(s.Use("Host", x, 300)); s.Wait(3); }
+            Assert.False(s.Use("Host", 312, 310));                        // a crop on their cultivated ground
             var shown = s.TakeShown();
             Assert.Contains(shown, l => l.Contains("belongs to [BEAR]. Only its clan and their allies can use it."));
             Assert.Contains("Host (centre): This portal belongs to another clan", shown);
             Assert.Contains("Host (centre): This stands on [BEAR]'s land. It is not yours to use.", shown);
+            Assert.Contains("Host (centre): This land is claimed by [BEAR]", shown);
+            Assert.Equal(2, shown.Count(l => l == "Host (centre): This belongs to [BEAR]. It is not yours to use."));   // cart, ship
 
             s.Command("Ann", "ally", "WOLF");
             s.Command("Host", "ally", "BEAR");
