@@ -364,6 +364,30 @@ namespace ClanWars.Tests
             Assert.Contains("Host (centre): WOLF Outpost 1 is full at 2 pieces", s.TakeShown());
         }
 
+        [Fact]
+        public void ACampsShieldHoldsOffItsCaptureUntilItLifts()
+        {
+            using var s = Start();
+            ModConfig.ClanOutpostCaptureSeconds.Value = 10f;
+            Found(s, "Ann", "BEAR", 2);
+            Found(s, "Host", "WOLF", 1);
+            foreach (var who in new[] { "Ann", "Host" }) { s.Command(who, "enter_war"); s.Command(who, "join_war"); }
+            Ward(s, "Host", 1500, 300);
+            Ward(s, "Host", 1500, 700, "ClanOutpostFlag");
+            var camp = Db.Store.outposts.Single();
+            s.Move("Ann", 1500, 690);
+            s.Wait(6);                                                   // Ann finds the camp
+            s.Command("Ann", "raid", camp.flagUser.ToString(), camp.flagId.ToString());
+            s.Wait(15);
+            var raid = Db.Store.raids.Single();
+            Assert.Equal(0f, raid.captureProgress);                      // the shield is up
+            raid.shieldUntil = ClanDatabase.Now();                       // its time runs out
+            s.Wait(15);
+            var shown = s.TakeShown();
+            Assert.Contains("Ann: The shield over the camp of [WOLF] has lifted. Take its Flag.", shown);
+            Assert.Equal(Db.ByTag("BEAR").id, camp.clanId);
+        }
+
         static Session Start() => StartTests.Start();
     }
 }
