@@ -388,6 +388,20 @@ namespace ClanWars.Tests
             Assert.Equal(Db.ByTag("BEAR").id, camp.clanId);
         }
 
+        [Fact]
+        public void BreakingTheRaidedWardRaisesTheRaidersOwnInItsPlace()
+        {
+            using var s = Start();
+            var ward = WarOverAWard(s);
+            s.Hit("Host", null, 5000, 300, 300);                         // no raid: the ward stands
+            Assert.Single(Db.Store.claims);
+            s.Command("Host", "raid", ward.wardUser.ToString(), ward.wardId.ToString());
+            s.Hit("Host", null, 5000, 300, 300);
+            s.Wait(3);
+            Assert.Equal(Db.ByTag("WOLF").id, Assert.Single(Db.Store.claims).clanId);
+            Assert.Contains("Ann: [WOLF] captured your Ward. The base and everything in it now belong to them.", s.TakeShown());
+        }
+
         static Session Start() => StartTests.Start();
     }
 }
