@@ -140,7 +140,17 @@ namespace ClanWars.Tests
             s.Hit("Host", null, 100, 320, 300);
             Assert.Equal(90f, Health(320, 300));                          // a plain weapon's share on wood
             s.Move("Ann", 900, 900);
-            s.Wait(25);
+            s.Wait(10);
+            var raid = Db.Store.raids.Single();
+            float held = raid.captureProgress;
+            Assert.True(held > 5f);
+            s.Move("Ann", 300, 300);
+            s.Move("Host", 900, 900);
+            s.Wait(5);
+            Assert.True(raid.captureProgress < held);                    // the defenders wind it back
+            s.Move("Ann", 900, 900);
+            s.Move("Host", 300, 290);
+            s.Wait(30);
             var shown = s.TakeShown();
             Assert.Contains("Host: The raid on [BEAR] has begun. Capture their Ward within 30m 0s - hold it for 20s without a break.", shown);
             Assert.Contains("Host: Host has discovered a Ward belonging to [BEAR] BEAR. It is on your War Map.", shown);
