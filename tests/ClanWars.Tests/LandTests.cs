@@ -69,7 +69,8 @@ namespace ClanWars.Tests
                 Assert.NotNull(s.Place("Ann", piece, x, 300));
             s.Cultivate(312, 310);
             s.Spawn("Pickable_Turnip", 312, 310);
-            Assert.Null(s.Place("Host", "wood_wall", 2000, 2000));
+            Assert.NotNull(s.Place("Host", "wood_wall", 1045, 900));      // inside WardClaimRadius (150 m)
+            Assert.Null(s.Place("Host", "wood_wall", 1055, 900));
             Assert.NotNull(s.Place("Host", "piece_chest_wood", 910, 900));
             Assert.Contains("Host (centre): Needs a Clan Ward or Clan Outpost", s.TakeShown());
 
