@@ -225,7 +225,9 @@ namespace ClanWars.Tests
             Ward(s, "Ann", 1300, 300);
             Ward(s, "Host", 300, 300);
             s.Move("Host", 300, 300);
+            s.Put("Host", "Wood", 5);                                      // the ward's store takes feathers only
             s.Put("Host", "Feathers", 5);
+            Assert.Equal(0, s.NearestChest("Host").GetInventory().CountItems("$item_wood"));
             s.Command("Host", "raven", "0", "1300", "300");
             s.Put("Host", "Feathers", 50);
             s.Command("Host", "raven", "0", "1300", "300");
