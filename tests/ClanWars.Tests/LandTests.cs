@@ -329,8 +329,9 @@ namespace ClanWars.Tests
             Assert.Equal(0f, Hurt(s, "Host", "Ann", Blow(2)));           // allies, ProtectAllies
             s.Command("Host", "unally", "BEAR");
             Assert.Equal(10f, Hurt(s, "Host", "Ann", Blow(2)), 3);
-            foreach (var p in new[] { "Ann", "Host" }) s.Move(p, 10, 10);
-            Assert.Equal(0f, Hurt(s, "Host", "Ann", Blow(2)));           // inside SpawnSafeRadius
+            s.Move("Ann", 60, 0);
+            s.Move("Host", 40, 0);
+            Assert.Equal(0f, Hurt(s, "Host", "Ann", Blow(2)));           // no blow crosses SpawnSafeRadius's edge
         }
 
         [Fact]
