@@ -316,6 +316,8 @@ namespace ClanWars.Tests
             Found(s, "Host", "WOLF", 1);
             foreach (var p in new[] { "Ann", "Bob", "Host" }) s.Move(p, 500, 500);
             Assert.Equal(0f, Hurt(s, "Host", "Ann", Blow(2)));           // both still peaceful
+            s.Command("Bob", "join_war");
+            Assert.Contains("Bob: Your clan is still peaceful. Its leader must enter it into the war first.", s.TakeShown());
             s.Command("Ann", "enter_war");
             foreach (var p in new[] { "Ann", "Bob", "Host" }) s.Command(p, "join_war");
             s.Command("Host", "enter_war");
