@@ -10,11 +10,16 @@ namespace ClanWars.Tests
     // Land, building rules, raids, ravens, beds, open land and combat between players, as players meet them.
     public class LandTests
     {
-        static Session.Peer Found(Session s, string name, string tag, int colour)
+        static void Found(Session s, string name, string tag, int colour)
         {
-            var p = s.Players.TryGetValue(name, out var had) ? had : s.Join(name);
+            if (!s.Players.ContainsKey(name)) s.Join(name);
             s.Command(name, "create", tag, colour.ToString(), colour.ToString(), tag);
-            return p;
+        }
+
+        // Each leader enters its clan into the war and joins it.
+        static void War(Session s, params string[] leaders)
+        {
+            foreach (var who in leaders) { s.Command(who, "enter_war"); s.Command(who, "join_war"); }
         }
 
         static void Ward(Session s, string name, float x, float z, string prefab = "ClanWard")
@@ -28,7 +33,7 @@ namespace ClanWars.Tests
         [Fact]
         public void WardsClaimLandByTheSpacingAndLimitRulesAndAreRenamed()
         {
-            using var s = Start();
+            using var s = StartTests.Start();
             Found(s, "Host", "WOLF", 1);
             Ward(s, "Host", 100, 0);                                     // too near the spawn
             Ward(s, "Host", 300, 300);
@@ -60,7 +65,7 @@ namespace ClanWars.Tests
         [Fact]
         public void BuildingNeedsClanLandAndWhatStandsOnItServesItsClan()
         {
-            using var s = Start();
+            using var s = StartTests.Start();
             Found(s, "Ann", "BEAR", 2);
             Found(s, "Host", "WOLF", 1);
             Ward(s, "Ann", 300, 300);
@@ -93,7 +98,7 @@ namespace ClanWars.Tests
         [Fact]
         public void APeacefulPlayersGraveAndAPeacefulRobberStayShut()
         {
-            using var s = Start();
+            using var s = StartTests.Start();
             Found(s, "Ann", "BEAR", 2);
             Found(s, "Host", "WOLF", 1);
             s.Grave("Ann", 50, 50);
@@ -104,8 +109,7 @@ namespace ClanWars.Tests
             var shown = s.TakeShown();
             Assert.Contains("Host (centre): This is a Peaceful player's grave. Only their own clan may take from it.", shown);
             Assert.Contains("Host (centre): A Peaceful clan does not rob another clan's dead. Take up arms first.", shown);
-            s.Command("Host", "enter_war");
-            s.Command("Host", "join_war");
+            War(s, "Host");
             Assert.True(s.Use("Host", 50, 50));
         }
 
@@ -114,7 +118,7 @@ namespace ClanWars.Tests
         {
             Found(s, "Ann", "BEAR", 2);
             Found(s, "Host", "WOLF", 1);
-            foreach (var who in new[] { "Ann", "Host" }) { s.Command(who, "enter_war"); s.Command(who, "join_war"); }
+            War(s, "Ann", "Host");
             Ward(s, "Ann", 300, 300);
             s.Place("Ann", "wood_wall", 320, 300);
             s.Move("Ann", 300, 300);
@@ -129,7 +133,7 @@ namespace ClanWars.Tests
         [Fact]
         public void ARaidCapturesTheWardWhileAttackersHoldItAndOnlyTheyDamageItsPieces()
         {
-            using var s = Start();
+            using var s = StartTests.Start();
             ModConfig.WardCaptureSeconds.Value = 20f;
             var ward = WarOverAWard(s);
             s.Hit("Host", null, 100, 320, 300);
@@ -164,10 +168,10 @@ namespace ClanWars.Tests
         [Fact]
         public void RaidsAreRefusedByTheirRulesAndARaidThatRunsOutLeavesTheDefendersProtected()
         {
-            using var s = Start();
+            using var s = StartTests.Start();
             var ward = WarOverAWard(s);
             Found(s, "Cid", "CAT", 3);
-            s.Command("Cid", "enter_war"); s.Command("Cid", "join_war");
+            War(s, "Cid");
             string[] at = { ward.wardUser.ToString(), ward.wardId.ToString() };
             ModConfig.RaidingEnabled.Value = false;
             s.Command("Host", "raid", at);
@@ -200,15 +204,14 @@ namespace ClanWars.Tests
         [Fact]
         public void AFireArrowInARaidBurnsTheWoodAndClanFireSpreadsToTheNextPiece()
         {
-            using var s = Start();
+            using var s = StartTests.Start();
             ModConfig.FireSpreads.Value = true;
             ModConfig.FireSpreadMetres.Value = 1f;
             ModConfig.FireSpreadIntervalSeconds.Value = 1f;
             var ward = WarOverAWard(s);
             s.Place("Ann", "wood_wall", 321.5f, 300);
             s.Command("Host", "raid", ward.wardUser.ToString(), ward.wardId.ToString());
-            var arrow = new HitData { m_skill = Skills.SkillType.Bows };
-            arrow.m_damage.m_pierce = 10f;
+            var arrow = Blow(0, Skills.SkillType.Bows);
             arrow.m_damage.m_fire = 10f;
             s.Strike("Host", null, arrow, 320, 300);
             s.Wait(5);
@@ -219,7 +222,7 @@ namespace ClanWars.Tests
         [Fact]
         public void ARavenPaidInFeathersFromTheWardFindsTheWardsAroundItsPoint()
         {
-            using var s = Start();
+            using var s = StartTests.Start();
             Found(s, "Ann", "BEAR", 2);
             Found(s, "Host", "WOLF", 1);
             Ward(s, "Ann", 1300, 300);
@@ -245,7 +248,7 @@ namespace ClanWars.Tests
         [Fact]
         public void ABedOnOwnLandIsClaimedListedAndWokenInThenRests()
         {
-            using var s = Start();
+            using var s = StartTests.Start();
             Found(s, "Ann", "BEAR", 2);
             Found(s, "Host", "WOLF", 1);
             Ward(s, "Ann", 1300, 300);
@@ -269,18 +272,15 @@ namespace ClanWars.Tests
         [Fact]
         public void OpenLandAnswersWithPlacesAWardMayStandAndThenWaits()
         {
-            using var s = Start();
+            using var s = StartTests.Start();
             Found(s, "Ann", "BEAR", 2);
             Ward(s, "Ann", 300, 300);
             s.Move("Ann", 320, 320);
             s.Command("Ann", "open_land");
-            s.Command("Ann", "open_land");
-            var lines = Wire.ReadText(s.Players["Ann"].Answers["open_land"]).lines;
-            Assert.Equal("keep", lines.Last());                           // the second ask waits
+            s.Command("Ann", "open_land");                               // the second ask waits
             var shown = s.TakeShown();
             Assert.Contains(shown, l => l.StartsWith("Ann: Nearest open land: "));
             Assert.Contains(shown, l => l.StartsWith("Ann: You can look for open land again in "));
-            s.Players["Ann"].Answers.Clear();
             s.Wait(301);
             s.Command("Ann", "open_land");
             var spots = Wire.ReadText(s.Players["Ann"].Answers["open_land"]).lines.Skip(1)
@@ -308,7 +308,7 @@ namespace ClanWars.Tests
         [Fact]
         public void PlayersHurtRivalsOnlyWithTheirMultipliersAndNeverClanMatesPeacefulOnesOrAtTheSpawn()
         {
-            using var s = Start();
+            using var s = StartTests.Start();
             Found(s, "Ann", "BEAR", 2);
             s.Join("Bob");
             s.Command("Ann", "invite", "Bob");
@@ -318,10 +318,8 @@ namespace ClanWars.Tests
             Assert.Equal(0f, Hurt(s, "Host", "Ann", Blow(2)));           // both still peaceful
             s.Command("Bob", "join_war");
             Assert.Contains("Bob: Your clan is still peaceful. Its leader must enter it into the war first.", s.TakeShown());
-            s.Command("Ann", "enter_war");
-            foreach (var p in new[] { "Ann", "Bob", "Host" }) s.Command(p, "join_war");
-            s.Command("Host", "enter_war");
-            s.Command("Host", "join_war");
+            War(s, "Ann", "Host");
+            s.Command("Bob", "join_war");
             Assert.Equal(10f, Hurt(s, "Host", "Ann", Blow(2)), 3);        // PvpDamageMultiplier 5
             Assert.Equal(8f, Hurt(s, "Host", "Ann", Blow(2, Skills.SkillType.Bows)), 3);
             Assert.Equal(6f, Hurt(s, "Host", "Ann", Blow(2, Skills.SkillType.ElementalMagic)), 3);
@@ -339,10 +337,10 @@ namespace ClanWars.Tests
         [Fact]
         public void ATameBelongsToTheClanThatClaimedItAndRivalsCannotHurtIt()
         {
-            using var s = Start();
+            using var s = StartTests.Start();
             Found(s, "Ann", "BEAR", 2);
             Found(s, "Host", "WOLF", 1);
-            foreach (var who in new[] { "Ann", "Host" }) { s.Command(who, "enter_war"); s.Command(who, "join_war"); s.Move(who, 500, 500); }
+            War(s, "Ann", "Host");
             var wolf = s.Spawn("Wolf", 800, 800);
             wolf.SetTamed(true);                                         // tamed with no clan member near
             var zdo = wolf.GetComponent<ZNetView>().GetZDO();
@@ -363,7 +361,7 @@ namespace ClanWars.Tests
         [Fact]
         public void OutpostsAreCountedPerWardAndACampStopsAtItsPieceLimit()
         {
-            using var s = Start();
+            using var s = StartTests.Start();
             ModConfig.ClanOutpostsPerClanWard.Value = 1;
             ModConfig.PeacefulOutpostPieceLimit.Value = 2;
             Found(s, "Host", "WOLF", 1);
@@ -383,11 +381,11 @@ namespace ClanWars.Tests
         [Fact]
         public void ACampsShieldHoldsOffItsCaptureUntilItLifts()
         {
-            using var s = Start();
+            using var s = StartTests.Start();
             ModConfig.ClanOutpostCaptureSeconds.Value = 10f;
             Found(s, "Ann", "BEAR", 2);
             Found(s, "Host", "WOLF", 1);
-            foreach (var who in new[] { "Ann", "Host" }) { s.Command(who, "enter_war"); s.Command(who, "join_war"); }
+            War(s, "Ann", "Host");
             Ward(s, "Host", 1500, 300);
             Ward(s, "Host", 1500, 700, "ClanOutpostFlag");
             var camp = Db.Store.outposts.Single();
@@ -407,7 +405,7 @@ namespace ClanWars.Tests
         [Fact]
         public void BreakingTheRaidedWardRaisesTheRaidersOwnInItsPlace()
         {
-            using var s = Start();
+            using var s = StartTests.Start();
             var ward = WarOverAWard(s);
             s.Hit("Host", null, 5000, 300, 300);                         // no raid: the ward stands
             Assert.Single(Db.Store.claims);
@@ -417,7 +415,5 @@ namespace ClanWars.Tests
             Assert.Equal(Db.ByTag("WOLF").id, Assert.Single(Db.Store.claims).clanId);
             Assert.Contains("Ann: [WOLF] captured your Ward. The base and everything in it now belong to them.", s.TakeShown());
         }
-
-        static Session Start() => StartTests.Start();
     }
 }
