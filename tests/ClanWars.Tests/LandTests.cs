@@ -319,6 +319,7 @@ namespace ClanWars.Tests
             s.Command("Bob", "join_war");
             Assert.Contains("Bob: Your clan is still peaceful. Its leader must enter it into the war first.", s.TakeShown());
             War(s, "Ann", "Host");
+            Assert.Equal(0f, Hurt(s, "Host", "Bob", Blow(2)));           // a member who has not joined the war
             s.Command("Bob", "join_war");
             Assert.Equal(10f, Hurt(s, "Host", "Ann", Blow(2)), 3);        // PvpDamageMultiplier 5
             Assert.Equal(8f, Hurt(s, "Host", "Ann", Blow(2, Skills.SkillType.Bows)), 3);
