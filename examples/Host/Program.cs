@@ -26,6 +26,9 @@ namespace Host
   map                       the host's player opens the large map: the pins it shows
   key KEY                   the host's player presses a key (F6 clan window, F4 battle table, H guide)
   screen                    the texts on the host's screen
+  use NAME X Z              a player uses the thing nearest a point (chest, door, station, portal, map table, cart, ship, grave)
+  grave NAME X Z            a player falls there and leaves a grave
+  land                      the clan wards and outposts that claim land, with their ids
   press TEXT                the host's player presses the button with that text
   creature NAME X Z HEALTH  a creature comes into the world (Eikthyr and the other bosses' prefabs are bosses)
   strike NAME CREATURE DMG  a player strikes the nearest creature of that prefab
@@ -83,6 +86,9 @@ namespace Host
                         case "use": session.Use(words[1], F(words[2]), F(words[3]), words.Length > 4 && words[4] == "alt"); break;
                         case "map": session.Map(true); foreach (var pin in session.MapPins()) System.Console.WriteLine("  | " + pin); session.Map(false); break;
                         case "key": session.Key(Enum.Parse<UnityEngine.KeyCode>(words[1], true)); break;
+                        case "use": System.Console.WriteLine(session.Use(words[1], F(words[2]), F(words[3])) ? "  (used)" : "  (refused)"); break;
+                        case "grave": session.Grave(words[1], F(words[2]), F(words[3])); break;
+                        case "land": foreach (var text in session.Land()) System.Console.WriteLine("  | " + text); break;
                         case "screen": foreach (var text in session.Screen()) System.Console.WriteLine("  | " + text); break;
                         case "press": if (!session.Press(string.Join(" ", words.Skip(1)))) System.Console.WriteLine("  (no such button)"); break;
                         case "creature": session.Creature(words[1], F(words[2]), F(words[3]), F(words[4])); break;

@@ -27,11 +27,9 @@ namespace Host
             items.Add(Item("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1));
         }
     
-        // The world's spawn (the start temple, at the origin), where the Quartermaster and the Warlord stand, and its lands.
+        // The world's lands, around its spawn (the start temple, where the Quartermaster and the Warlord stand).
         void StoreWorld()
         {
-            var temple = new ZoneSystem.ZoneLocation { m_name = "StartTemple", m_prefabName = "StartTemple" };
-            ZoneSystem.instance.m_locationInstances[new Vector2s(0, 0)] = new ZoneSystem.LocationInstance { m_location = temple, m_position = Vector3.zero };
             // The world's lands lie in rings around its centre, as the bosses' relics expect them.
             var lands = new[] { Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain, Heightmap.Biome.Plains, Heightmap.Biome.Mistlands };
             for (int i = 0; i < lands.Length; i++) WorldGenerator.instance.m_rings.Add(new KeyValuePair<float, Heightmap.Biome>(1000f * (i + 1), lands[i]));

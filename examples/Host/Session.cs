@@ -85,6 +85,7 @@ namespace Host
             Pieces["piece_cartographytable"] = Prefab("piece_cartographytable", typeof(Piece), typeof(WearNTear), typeof(MapTable));
             Pieces["piece_workbench"] = Prefab("piece_workbench", typeof(Piece), typeof(WearNTear), typeof(CraftingStation));
             Pieces["wood_wall"] = Prefab("wood_wall", typeof(Piece), typeof(WearNTear));
+            LandPieces();
             foreach (var p in Pieces.Values) p.GetComponent<Piece>().m_name = "$piece_" + p.name;
             var hammer = Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1);
             var table = Prefabs.AddComponent<PieceTable>();
@@ -104,12 +105,16 @@ namespace Host
             var scene = sceneObject.AddComponent<ZNetScene>();
             scene.m_prefabs.Add(playerPrefab);
             scene.m_prefabs.AddRange(Pieces.Values);
+            scene.m_prefabs.AddRange(WorldPrefabs);
             sceneObject.SetActive(true);
             var dbObject = Root("_ObjectDB");
             dbObject.SetActive(false);
             dbObject.AddComponent<ObjectDB>().m_items.AddRange(items);
             dbObject.SetActive(true);
-            Root("_ZoneSystem").AddComponent<ZoneSystem>();
+            var zones = Root("_ZoneSystem").AddComponent<ZoneSystem>();
+            // The world's spawn: the start temple at the origin.
+            zones.m_locationInstances[ZoneSystem.GetZone(Vector3.zero)] = new ZoneSystem.LocationInstance
+                { m_location = new ZoneSystem.ZoneLocation { m_name = "StartTemple", m_prefabName = "StartTemple" }, m_position = Vector3.zero };
             new WorldGenerator();
             StoreWorld();
             var hud = Root("_GameMain");
@@ -329,7 +334,7 @@ namespace Host
             hit.SetAttacker(attacker.Character);
             As(attacker, () =>
             {
-                if (Players.TryGetValue(target, out var victim)) victim.Character.Damage(hit);
+                if (target != null && Players.TryGetValue(target, out var victim)) victim.Character.Damage(hit);
                 else
                 {
                     var at = new Vector3(x, 0f, z);

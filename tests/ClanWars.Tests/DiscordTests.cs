@@ -159,7 +159,6 @@ namespace ClanWars.Tests
             var (s, bot) = Start();
             using (s) using (bot)
             {
-                s.StartTemple(0f, 0f);
                 s.Wait(31);
                 s.Command("Host", "create", "WOLF", "1", "1", "Wolves");
                 s.Console("cw_hacksilver 5000");

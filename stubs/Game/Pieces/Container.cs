@@ -49,8 +49,8 @@ public class Container : MonoBehaviour
     public void Load()
     {
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
-        if (zdo != null) m_lastRevision = zdo.DataRevision;
         byte[] data = zdo != null ? zdo.GetByteArray(ZDOVars.s_items, null) : null;
+        if (zdo != null) m_lastRevision = zdo.DataRevision;
         if (data == null) return;
         m_loading = true;
         try { m_inventory.Load(new ZPackage(data)); }
@@ -60,7 +60,7 @@ public class Container : MonoBehaviour
     public void Save()
     {
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
-        if (zdo == null) return;
+        if (zdo == null || m_loading) return;
         ZPackage pkg = new ZPackage();
         m_inventory.Save(pkg);
         zdo.Set(ZDOVars.s_items, pkg.GetArray());
