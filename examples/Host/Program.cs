@@ -22,11 +22,11 @@ namespace Host
   tame NAME                 a wolf is tamed beside a player
   engage NAME               the tamed wolf's AI turns on a player
   look NAME X Z             a player looks at the piece nearest a point
-  use NAME X Z [alt]        a player uses the portal nearest a point (alt: with the alternative key, e.g. TargetPortal's mode)
   map                       the host's player opens the large map: the pins it shows
   key KEY                   the host's player presses a key (F6 clan window, F4 battle table, H guide)
   screen                    the texts on the host's screen
-  use NAME X Z              a player uses the thing nearest a point (chest, door, station, portal, map table, cart, ship, grave)
+  use NAME X Z [alt]        a player uses the thing nearest a point (chest, door, station, portal, map table, cart, ship, grave;
+                            alt: with the alternative key, e.g. TargetPortal's mode)
   grave NAME X Z            a player falls there and leaves a grave
   land                      the clan wards and outposts that claim land, with their ids
   press TEXT                the host's player presses the button with that text
@@ -83,10 +83,9 @@ namespace Host
                             if (point.Length == 2) session.Hit(words[1], null, F(words[3]), F(point[0]), F(point[1]));
                             else session.Hit(words[1], words[2], F(words[3]));
                             break;
-                        case "use": session.Use(words[1], F(words[2]), F(words[3]), words.Length > 4 && words[4] == "alt"); break;
                         case "map": session.Map(true); foreach (var pin in session.MapPins()) System.Console.WriteLine("  | " + pin); session.Map(false); break;
                         case "key": session.Key(Enum.Parse<UnityEngine.KeyCode>(words[1], true)); break;
-                        case "use": System.Console.WriteLine(session.Use(words[1], F(words[2]), F(words[3])) ? "  (used)" : "  (refused)"); break;
+                        case "use": System.Console.WriteLine(session.Use(words[1], F(words[2]), F(words[3]), words.Length > 4 && words[4] == "alt") ? "  (used)" : "  (refused)"); break;
                         case "grave": session.Grave(words[1], F(words[2]), F(words[3])); break;
                         case "land": foreach (var text in session.Land()) System.Console.WriteLine("  | " + text); break;
                         case "screen": foreach (var text in session.Screen()) System.Console.WriteLine("  | " + text); break;

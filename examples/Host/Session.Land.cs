@@ -42,7 +42,7 @@ namespace Host
             var fire = Prefab("fire_house", typeof(Fire), typeof(CinderSpawner));
             var cinder = Prefab("Cinder", typeof(Cinder));
             cinder.GetComponent<Cinder>().m_houseFirePrefab = fire;
-            var wolf = Prefab("Wolf", typeof(Character), typeof(Tameable));
+            var wolf = Prefab("Wolf", typeof(BaseAI), typeof(Tameable), typeof(Character));
             wolf.GetComponent<Character>().m_name = "$enemy_wolf";
             wolf.GetComponent<Tameable>().m_commandable = true;
             WorldPrefabs.Add(wolf);
@@ -113,8 +113,9 @@ namespace Host
         static readonly System.Type[] Usable = { typeof(TombStone), typeof(Bed), typeof(Switch), typeof(ShipControlls), typeof(Vagon), typeof(Tameable),
             typeof(CraftingStation), typeof(TeleportWorld), typeof(Door), typeof(Pickable), typeof(Container) };
 
-        // A player uses (the interact key) the usable thing nearest a point; returns whether the game let it.
-        public bool Use(string name, float x, float z)
+        // A player uses (the interact key) the usable thing nearest a point; with alt, as with the alternative key held
+        // (e.g. TargetPortal's mode); returns whether the game let it.
+        public bool Use(string name, float x, float z, bool alt = false)
         {
             var peer = Players[name];
             var at = new Vector3(x, 0f, z);
@@ -124,7 +125,7 @@ namespace Host
             if (thing == null) return false;
             var interact = thing.GetType().GetMethod("Interact", new[] { typeof(Humanoid), typeof(bool), typeof(bool) });
             bool used = false;
-            As(peer, () => used = (bool)interact.Invoke(thing, new object[] { peer.Character, false, false }));
+            As(peer, () => used = (bool)interact.Invoke(thing, new object[] { peer.Character, false, alt }));
             Frames(3);
             return used;
         }

@@ -24,16 +24,6 @@ namespace Host
             return s;
         }
 
-        // A player uses the portal nearest a point; with alt, as with the alternative key held.
-        public void Use(string name, float x, float z, bool alt)
-        {
-            var peer = Players[name];
-            var at = new Vector3(x, 0f, z);
-            var portal = Object.FindObjectsOfType<TeleportWorld>().OrderBy(p => Vector3.Distance(p.transform.position, at)).First();
-            As(peer, () => portal.Interact(peer.Character, false, alt));
-            Frames(3);
-        }
-
         // The host's player opens the large map (or closes it), and the pins it shows: "name (x, z)".
         public void Map(bool open)
         {
@@ -47,7 +37,7 @@ namespace Host
         // A wolf tamed beside a player, as the game tames a creature (Character.SetTamed); returns it.
         public Character Tame(string name)
         {
-            var prefab = Prefabs.transform.Find("Wolf")?.gameObject ?? Prefab("Wolf", typeof(BaseAI), typeof(Tameable), typeof(Character));
+            var prefab = Prefabs.transform.Find("Wolf").gameObject;
             var at = Players[name].Character.transform.position + new Vector3(2f, 0f, 0f);
             var wolf = Object.Instantiate(prefab, at, Quaternion.identity).GetComponent<Character>();
             wolf.m_name = "$enemy_wolf";
