@@ -19,6 +19,9 @@ namespace Host
   key KEY                   the host's player presses a key (F6 clan window, F4 battle table, H guide)
   screen                    the texts on the host's screen
   press TEXT                the host's player presses the button with that text
+  biome BIOME               the world's land becomes that biome (Plains for moshpits)
+  topit NAME N              a player walks to the N-th moshpit on the map
+  moder X Z                 Moder (the boss) dies at a point; the players near are credited
   wait SECONDS              time passes
   end                       the world ends (the mod saves)";
 
@@ -56,6 +59,9 @@ namespace Host
                         case "key": session.Key(Enum.Parse<UnityEngine.KeyCode>(words[1], true)); break;
                         case "screen": foreach (var text in session.Screen()) System.Console.WriteLine("  | " + text); break;
                         case "press": if (!session.Press(string.Join(" ", words.Skip(1)))) System.Console.WriteLine("  (no such button)"); break;
+                        case "biome": session.Biome(words[1]); break;
+                        case "topit": System.Console.WriteLine("  (at " + session.ToMoshpit(words[1], int.Parse(words[2])) + ")"); break;
+                        case "moder": session.ModerFalls(F(words[1]), F(words[2])); break;
                         case "wait": session.Wait(F(words[1])); break;
                         case "end": session.End(); Print(session); return 0;
                         default:

@@ -249,7 +249,7 @@ namespace ClanWars.Server
             Db.Store.moshpitsPlaced = true;
             Db.Dirty = true;
             _pitsFound.Clear();
-            _pushPending = true;
+            Broadcast();
         }
 
         private static void PlacePitObject(int hash, Vector3 at)
