@@ -22,6 +22,19 @@ namespace Host
             return pit.id;
         }
 
+        // A player's blow as it lands in the struck player's own game (the game runs RPC_Damage on the victim's
+        // owner, where the victim is the local player): there a death is the victim's own to handle.
+        public void Blow(string name, string target, float damage)
+        {
+            var attacker = Players[name];
+            var victim = Players[target];
+            var hit = new HitData { m_point = attacker.Character.transform.position };
+            hit.m_damage.m_slash = damage;
+            hit.SetAttacker(attacker.Character);
+            As(victim, () => victim.Character.RPC_Damage(attacker.Uid, hit));
+            Frames(3);
+        }
+
         // Moder (the game's boss "Dragon") dies at a point: her object, its health at 0, leaves the world as the game
         // removes a slain boss; those near are credited by the server.
         public void ModerFalls(float x, float z)

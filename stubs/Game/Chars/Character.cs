@@ -17,7 +17,7 @@ public class Character : MonoBehaviour, IDestructible
     protected SEMan m_seman;
     protected BaseAI m_baseAI;
     private bool m_tamed;
-    private bool m_dead;
+    private bool m_isDead;
     private float m_currentHealth = -1f;
     private int m_level = 1;
     private HitData m_lastHit;
@@ -75,7 +75,7 @@ public class Character : MonoBehaviour, IDestructible
         if (hp > 0f && !IsDead()) SetHealth(GetHealth() + hp);
     }
 
-    public bool IsDead() => m_dead;
+    public bool IsDead() => m_isDead;
 
     public bool IsTamed() => m_tamed;
 
@@ -135,7 +135,7 @@ public class Character : MonoBehaviour, IDestructible
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void OnDeath()
     {
-        m_dead = true;
+        m_isDead = true;
         ZDO zdo = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
         if (zdo != null) zdo.Set(ZDOVars.s_dead, true);
     }

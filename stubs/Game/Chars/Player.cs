@@ -30,6 +30,7 @@ public class Player : Humanoid
     private long m_playerID;
     private string m_playerName = "";
     private string m_guardianPower = "";
+    private float m_guardianPowerCooldown;
     private bool m_pvp;
     private float m_timeSinceDeath = 999999f;
     private float m_autoPickupRange = 2f;

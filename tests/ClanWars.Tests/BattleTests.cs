@@ -1,0 +1,88 @@
+using System.Linq;
+using ClanWars.Client;
+using ClanWars.Model;
+using ClanWars.Server;
+using Host;
+using Xunit;
+
+namespace ClanWars.Tests
+{
+    // Moshpits, duels, honours, the moshpit portal and clan battles, as players meet them through the host.
+    public class BattleTests
+    {
+        // A world of Plains with its moshpits laid out, Ann joined, and both players credited for Moder at the first pit.
+        static (Session s, string pit) Arena()
+        {
+            var s = StartTests.Start();
+            s.Biome("Plains");
+            s.Wait(20f);
+            s.Join("Ann");
+            s.ModerFalls(0f, 0f);
+            string pit = s.ToMoshpit("Host", 1);
+            s.ToMoshpit("Ann", 1, 5f);
+            s.TakeShown();
+            return (s, pit);
+        }
+
+        [Fact]
+        public void ServerLaysOutTheMoshpitsOnThePlainsAndListsThemInTheSnapshot()
+        {
+            using var s = StartTests.Start();
+            s.Biome("Plains");
+            s.Wait(20f);
+            var pits = ClanClient.Instance.AllMoshpits();
+            Assert.Equal(ModConfig.MoshpitCount.Value, pits.Count);
+            Assert.All(pits, a => Assert.All(pits.Where(b => b != a), b =>
+                Assert.True(UnityEngine.Mathf.Sqrt((a.x - b.x) * (a.x - b.x) + (a.z - b.z) * (a.z - b.z)) >= ModConfig.MoshpitMinimumDistance.Value)));
+        }
+
+        [Fact]
+        public void DuelIsChallengedAcceptedCommencedAndWonWhenTheLoserFalls()
+        {
+            var (s, pit) = Arena();
+            using var _ = s;
+            s.Command("Ann", "battle_challenge", pit, "1");
+            s.Wait(3f);
+            var battle = ClanClient.Instance.State.battles.Single();
+            s.Command("Host", "battle_accept", battle.id);
+            s.Command("Ann", "battle_commence", battle.id);
+            s.Command("Host", "battle_commence", battle.id);
+            var shown = s.TakeShown();
+            Assert.Contains(shown, l => l.StartsWith("Host") && l.Contains("ANN challenges you to battle"));
+            Assert.Contains("Ann: HOST accepts your challenge!", shown);
+            Assert.Contains(shown, l => l.StartsWith("Host") && l.Contains("The battle begins!"));
+            Assert.True(s.Me.Character.IsPVPEnabled());
+
+            s.Blow("Ann", "Host", 10000f);
+            s.Wait(2f);
+            shown = s.TakeShown();
+            Assert.False(s.Me.Character.IsDead());
+            var log = ClanServer.Instance.Db.Store.battleLog.Last();
+            Assert.Equal((int)BattleOutcome.Won, log.outcome);
+            Assert.Equal(2L, log.winnerId);
+            Assert.Contains("Ann: Victory over HOST!", shown);
+            Assert.Contains("Host (centre): Defeated by ANN", shown);
+        }
+
+        [Fact]
+        public void BattleBookRefusesASecondChallengeAndAnUnansweredOneLapses()
+        {
+            var (s, pit) = Arena();
+            using var _ = s;
+            s.Command("Ann", "battle_challenge", pit, "2");
+            s.Command("Ann", "battle_challenge", pit, "1");
+            s.Command("Host", "battle_challenge", pit, "2");
+            var shown = s.TakeShown();
+            Assert.Contains("Ann: You cannot challenge yourself.", shown);
+            Assert.Contains("Host: There is already a challenge between you and ANN.", shown);
+
+            // The challenge's answer window (wall-clock seconds) has passed.
+            ClanServer.Instance.Db.Store.battles.Single().createdAt -= 3600;
+            s.Wait(2f);
+            shown = s.TakeShown();
+            Assert.Empty(ClanServer.Instance.Db.Store.battles);
+            Assert.Equal((int)BattleOutcome.Unanswered, ClanServer.Instance.Db.Store.battleLog.Single().outcome);
+            Assert.Contains(shown, l => l.StartsWith("Ann") && l.Contains("Your challenge went unanswered"));
+        }
+    }
+}
