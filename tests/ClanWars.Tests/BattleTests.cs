@@ -84,5 +84,33 @@ namespace ClanWars.Tests
             Assert.Equal((int)BattleOutcome.Unanswered, ClanServer.Instance.Db.Store.battleLog.Single().outcome);
             Assert.Contains(shown, l => l.StartsWith("Ann") && l.Contains("Your challenge went unanswered"));
         }
+
+        [Fact]
+        public void AWinEarnsTheMilestoneShownInTheHallAndItsRewards()
+        {
+            var (s, pit) = Arena();
+            using var _ = s;
+            s.Plugins[0].Config.Bind("MoshpitMilestones", "PitFighterWins", 10).Value = 1;
+            s.Command("Host", "battle_challenge", pit, "2");
+            s.Wait(3f);
+            string id = ClanServer.Instance.Db.Store.battles.Single().id;
+            s.Command("Ann", "battle_accept", id);
+            s.Command("Ann", "battle_commence", id);
+            s.Command("Host", "battle_commence", id);
+            s.Hit("Host", "Ann", 10000f);
+            s.Wait(8f);
+            var shown = s.TakeShown();
+            Assert.Contains(shown, l => l.StartsWith("Ann") && l.Contains("HOST has earned the title Pit Fighter!"));
+            Assert.Contains("Ann: +5% wood yield", shown);
+
+            s.Command("Host", "hall_watch");
+            var hall = ClanClient.Instance.State;
+            Assert.Contains("pit_fighter", hall.honours.milestones);
+            Assert.Equal(1, hall.honours.careerWins);
+            Assert.Equal(new[] { "HOST", "ANN" }, hall.leaderboard.Select(r => r.name.ToUpperInvariant()));
+            Assert.Equal(0.05f, MoshpitHonours.Total(1, HonourBuff.WoodYield), 3);
+            Assert.Equal(0.03f, MoshpitHonours.Combat(s.Me.Character, HonourBuff.StaminaRegen), 3);
+            Assert.Equal(0f, MoshpitHonours.Total(2, HonourBuff.WoodYield));
+        }
     }
 }
