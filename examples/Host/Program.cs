@@ -21,6 +21,7 @@ namespace Host
   press TEXT                the host's player presses the button with that text
   biome BIOME               the world's land becomes that biome (Plains for moshpits)
   topit NAME N              a player walks to the N-th moshpit on the map
+  use                       the host's player uses (E) the nearest usable thing (a portal, a Vegvisir, ...)
   moder X Z                 Moder (the boss) dies at a point; the players near are credited
   wait SECONDS              time passes
   end                       the world ends (the mod saves)";
@@ -61,6 +62,7 @@ namespace Host
                         case "press": if (!session.Press(string.Join(" ", words.Skip(1)))) System.Console.WriteLine("  (no such button)"); break;
                         case "biome": session.Biome(words[1]); break;
                         case "topit": System.Console.WriteLine("  (at " + session.ToMoshpit(words[1], int.Parse(words[2])) + ")"); break;
+                        case "use": if (!session.Use()) System.Console.WriteLine("  (nothing to use)"); break;
                         case "moder": session.ModerFalls(F(words[1]), F(words[2])); break;
                         case "wait": session.Wait(F(words[1])); break;
                         case "end": session.End(); Print(session); return 0;

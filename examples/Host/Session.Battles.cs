@@ -1,7 +1,9 @@
 // The host example, the game's part for moshpits, duels and clan battles: the world's land (its biome; the
 // moshpits stand on the Plains) and Moder's fall (credit for the moshpits).
 using System;
+using System.Linq;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace Host
 {
@@ -33,6 +35,30 @@ namespace Host
             hit.SetAttacker(attacker.Character);
             As(victim, () => victim.Character.RPC_Damage(attacker.Uid, hit));
             Frames(3);
+        }
+
+        // The game's map on the host's screen: its large view with the map image the pickers draw over.
+        void Map()
+        {
+            var map = Root("_Minimap").AddComponent<Minimap>();
+            map.m_largeRoot = new GameObject("large", typeof(RectTransform));
+            map.m_largeRoot.transform.SetParent(map.transform, false);
+            map.m_mapImageLarge = new GameObject("map_large", typeof(RectTransform)).AddComponent<UnityEngine.UI.RawImage>();
+            map.m_mapImageLarge.transform.SetParent(map.m_largeRoot.transform, false);
+            map.SetMapMode(Minimap.MapMode.Small);
+        }
+
+        // The host's player uses (E) the nearest usable thing within reach; false when nothing is there.
+        public bool Use()
+        {
+            if (Minimap.instance == null) Map();
+            var at = Me.Character.transform.position;
+            var use = Object.FindObjectsOfType<MonoBehaviour>().Where(m => m is Interactable && m.gameObject.activeInHierarchy)
+                .OrderBy(m => Vector3.Distance(m.transform.position, at)).FirstOrDefault(m => Vector3.Distance(m.transform.position, at) < 5f);
+            if (use == null) return false;
+            ((Interactable)use).Interact(Me.Character, false, false);
+            Frames(5);
+            return true;
         }
 
         // Moder (the game's boss "Dragon") dies at a point: her object, its health at 0, leaves the world as the game

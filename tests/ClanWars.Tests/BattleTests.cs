@@ -112,5 +112,30 @@ namespace ClanWars.Tests
             Assert.Equal(0.03f, MoshpitHonours.Combat(s.Me.Character, HonourBuff.StaminaRegen), 3);
             Assert.Equal(0f, MoshpitHonours.Total(2, HonourBuff.WoodYield));
         }
+        [Fact]
+        public void ACreditedClanBuildsTheMoshpitPortalAndTravelsFromItsGateToAMoshpit()
+        {
+            using var s = StartTests.Start();
+            var hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+            s.Command("Host", "create", "WOLF", "1", "1", "Wolves");
+            s.Place("Host", "ClanWard", 0f, 0f);
+            s.Wait(6f);
+            Assert.DoesNotContain(hammer.m_pieces, p => p.name == "ClanWars_MoshpitPortal");
+            Assert.Null(s.Place("Host", "ClanWars_MoshpitPortal", 5f, 5f));
+            s.ModerFalls(0f, 0f);
+            Assert.Contains(hammer.m_pieces, p => p.name == "ClanWars_MoshpitPortal");
+            Assert.NotNull(s.Place("Host", "ClanWars_MoshpitPortal", 5f, 5f));
+            s.Biome("Plains");
+            s.Wait(35f);                                 // the state, with the clan's portal, is pushed in full every 30 s
+
+            s.Move("Host", 5f, 3f);
+            Assert.True(s.Use());
+            Assert.Contains("MOSHPIT PORTAL", s.Screen());
+            Assert.True(s.Press("Moshpit 1"));
+            Assert.True(s.Press("Travel"));
+            s.Wait(3f);
+            var pit = ClanClient.Instance.State.moshpits[0];
+            Assert.True(UnityEngine.Vector3.Distance(new UnityEngine.Vector3(pit.x, 0f, pit.z), s.Me.Character.transform.position - UnityEngine.Vector3.up * s.Me.Character.transform.position.y) < 60f);
+        }
     }
 }
