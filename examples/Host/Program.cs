@@ -21,6 +21,8 @@ namespace Host
   press TEXT                the host's player presses the button with that text
   biome BIOME               the world's land becomes that biome (Plains for moshpits)
   topit NAME N              a player walks to the N-th moshpit on the map
+  built NAME PIECE X Z      a remote player's own game has placed a piece (its client's checks ran there)
+  look                      the host's player looks at (hovers) the nearest usable thing or piece
   use                       the host's player uses (E) the nearest usable thing (a portal, a Vegvisir, ...)
   moder X Z                 Moder (the boss) dies at a point; the players near are credited
   wait SECONDS              time passes
@@ -62,6 +64,8 @@ namespace Host
                         case "press": if (!session.Press(string.Join(" ", words.Skip(1)))) System.Console.WriteLine("  (no such button)"); break;
                         case "biome": session.Biome(words[1]); break;
                         case "topit": System.Console.WriteLine("  (at " + session.ToMoshpit(words[1], int.Parse(words[2])) + ")"); break;
+                        case "built": session.Built(words[1], words[2], F(words[3]), F(words[4])); break;
+                        case "look": System.Console.WriteLine("  (" + (session.Look()?.name ?? "nothing") + ")"); break;
                         case "use": if (!session.Use()) System.Console.WriteLine("  (nothing to use)"); break;
                         case "moder": session.ModerFalls(F(words[1]), F(words[2])); break;
                         case "wait": session.Wait(F(words[1])); break;

@@ -37,7 +37,19 @@ namespace Host
             Frames(3);
         }
 
-        // The game's map on the host's screen: its large view with the map image the pickers draw over.
+        // The host's screen: the game's HUD (its root, where the clan panel is built) and map.
+        void Screens()
+        {
+            if (Hud.instance == null)
+            {
+                var hud = Root("_Hud").AddComponent<Hud>();
+                hud.m_rootObject = new GameObject("hudroot", typeof(RectTransform));
+                hud.m_rootObject.transform.SetParent(hud.transform, false);
+            }
+            if (Minimap.instance == null) Map();
+        }
+
+        // The game's map: its large view with the map image the pickers draw over.
         void Map()
         {
             var map = Root("_Minimap").AddComponent<Minimap>();
@@ -48,17 +60,66 @@ namespace Host
             map.SetMapMode(Minimap.MapMode.Small);
         }
 
+        // The host's player looks at (hovers) the nearest usable thing or piece within reach, as the game's hover
+        // ray finds it; returns it, or null when nothing is there.
+        public MonoBehaviour Look()
+        {
+            Screens();
+            var at = Me.Character.transform.position;
+            var seen = Object.FindObjectsOfType<MonoBehaviour>().Where(m => (m is Interactable || m is Piece) && m.gameObject.activeInHierarchy)
+                .OrderBy(m => (m is Interactable ? 0f : 0.01f) + Vector3.Distance(m.transform.position, at))
+                .FirstOrDefault(m => Vector3.Distance(m.transform.position, at) < 5f);
+            HarmonyLib.Traverse.Create(Me.Character).Field("m_hovering").SetValue(seen?.gameObject);
+            return seen;
+        }
+
         // The host's player uses (E) the nearest usable thing within reach; false when nothing is there.
         public bool Use()
         {
-            if (Minimap.instance == null) Map();
-            var at = Me.Character.transform.position;
-            var use = Object.FindObjectsOfType<MonoBehaviour>().Where(m => m is Interactable && m.gameObject.activeInHierarchy)
-                .OrderBy(m => Vector3.Distance(m.transform.position, at)).FirstOrDefault(m => Vector3.Distance(m.transform.position, at) < 5f);
-            if (use == null) return false;
-            ((Interactable)use).Interact(Me.Character, false, false);
+            if (!(Look() is Interactable use)) return false;
+            use.Interact(Me.Character, false, false);
             Frames(5);
             return true;
+        }
+
+        // A remote player's own game has placed a piece (its own client's checks ran there, not in the host's
+        // client): the piece stands in the world, its object owned by that player.
+        public GameObject Built(string name, string prefab, float x, float z)
+        {
+            var go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), new Vector3(x, 0f, z), Quaternion.identity);
+            go.GetComponent<ZNetView>().GetZDO().SetOwner(Players[name].Uid);
+            Frames(5);
+            return go;
+        }
+
+        // A remote player's client at its clan's cartography table (the nearest one): it opens the table, as F4 does.
+        public void OpenTableAs(string name)
+        {
+            var peer = Players[name];
+            var at = peer.Character.transform.position;
+            var table = Object.FindObjectsOfType<MapTable>().OrderBy(t => Vector3.Distance(t.transform.position, at)).First();
+            var id = table.GetComponent<ZNetView>().GetZDO().m_uid;
+            Command(name, "battle_table_open", id.UserID.ToString(), id.ID.ToString(), Guid.NewGuid().ToString("N"));
+        }
+
+        // A remote officer's client answers the challenge its clan was offered, at its table, with no wager of its own:
+        // the setup it sends (battle_setup), then its acknowledgement once the server has reserved it (wager_ack),
+        // with the receipt the server's wager_transfer reply gives that client.
+        public void AnswerAs(string name)
+        {
+            var peer = Players[name];
+            var store = ClanWars.Server.ClanServer.Instance.Db.Store;
+            var mine = ClanWars.Server.ClanServer.Instance.Db.ByPlayer(peer.PlayerId);
+            var battle = store.clanBattles.First(b => b.Live && b.challengedClan == mine.id);
+            string scope = store.ledgerWorld.ToString(System.Globalization.CultureInfo.InvariantCulture) + "/" + store.ledgerGeneration;
+            var last = store.wagers.transfers.FirstOrDefault(t => t.playerId == peer.PlayerId);
+            string id = Guid.NewGuid().ToString("N");
+            Command(name, "battle_setup", ClanWars.Util.JNode.Object().Set("scope", scope).Set("id", id).Set("sequence", last?.sequence ?? 0L)
+                .Set("previous", last?.id ?? "").Set("target", battle.challengerClan).Set("roster", battle.rosterSize)
+                .Set("picked", "").Set("answer", battle.id).ToJson(false));
+            var reserved = store.wagers.transfers.First(t => t.playerId == peer.PlayerId);
+            Command(name, "wager_ack", ClanWars.Util.JNode.Object().Set("scope", scope).Set("id", reserved.id)
+                .Set("sequence", reserved.sequence).Set("applied", true).ToJson(false));
         }
 
         // Moder (the game's boss "Dragon") dies at a point: her object, its health at 0, leaves the world as the game

@@ -112,7 +112,7 @@ namespace Host
             hud.AddComponent<MessageHud>();
             var game = hud.AddComponent<Game>();
             game.m_playerPrefab = playerPrefab;
-            var profile = new PlayerProfile();
+            var profile = new PlayerProfile(hostName);   // the host's character, saved to its file
             profile.SetPlayerID(1, hostName);
             game.SetPlayerProfile(profile);
             Frames(1);                                   // Game.Start runs before the first Update: the world starts
@@ -216,7 +216,8 @@ namespace Host
         {
             var peer = Players[name];
             if (peer == Me) ClanClient.Instance.Command(verb, args);
-            else As(peer, () => Rpc.SendCommand(new CommandRequest { verb = verb, args = args.ToList(), playerId = peer.PlayerId, playerName = peer.Name }));
+            // The server handles it at once, in its own game, where the host's player is the local one.
+            else As(peer, () => { Player.m_localPlayer = Me.Character; Rpc.SendCommand(new CommandRequest { verb = verb, args = args.ToList(), playerId = peer.PlayerId, playerName = peer.Name }); });
             Frames(5);
         }
 

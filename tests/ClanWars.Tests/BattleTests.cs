@@ -53,7 +53,9 @@ namespace ClanWars.Tests
             Assert.Contains(shown, l => l.StartsWith("Host") && l.Contains("The battle begins!"));
             Assert.True(s.Me.Character.IsPVPEnabled());
 
+            s.Blow("Ann", "Host", 30f); System.Console.WriteLine("DBGF fighting " + ClanBattleField.Fighting + " hp " + s.Me.Character.GetHealth() + " lasthit " + HarmonyLib.Traverse.Create(s.Me.Character).Field("m_lastHit").GetValue<HitData>()?.GetAttacker());
             s.Blow("Ann", "Host", 10000f);
+            System.Console.WriteLine("DBGF2 hp " + s.Me.Character.GetHealth() + " dead " + s.Me.Character.IsDead());
             s.Wait(2f);
             shown = s.TakeShown();
             Assert.False(s.Me.Character.IsDead());
@@ -136,6 +138,69 @@ namespace ClanWars.Tests
             s.Wait(3f);
             var pit = ClanClient.Instance.State.moshpits[0];
             Assert.True(UnityEngine.Vector3.Distance(new UnityEngine.Vector3(pit.x, 0f, pit.z), s.Me.Character.transform.position - UnityEngine.Vector3.up * s.Me.Character.transform.position.y) < 60f);
+        }
+        [Fact]
+        public void ClanBattleIsArrangedAtTheTableFoughtAndTheWinnerTakesTheWagers()
+        {
+            using var s = TwoClansWithTables();
+            s.Look();
+            s.Key(UnityEngine.KeyCode.F4);
+            foreach (var button in new[] { "Select", "Next", "Next", "20", "Set amount", "Confirm" }) Assert.True(s.Press(button), button);
+            var shown = s.TakeShown();
+            Assert.Contains("Host: Your challenge is sent, with your wager.", shown);
+            Assert.Contains("Ann: [WOLF] challenges your clan to battle. Answer at your cartography table.", shown);
+            Assert.Equal(0, s.Me.Character.GetInventory().CountItems("$item_wood"));
+
+            s.OpenTableAs("Ann");
+            s.AnswerAs("Ann");
+            s.Wait(3f);
+            Assert.Contains(s.Screen(), l => l.StartsWith("[BEAR] answers your challenge."));
+            Assert.True(s.Press("Take it"));
+            s.Wait(3f);
+            Assert.True(s.Press("Commence"));
+            s.Command("Ann", "clanbattle_commence");
+            var battle = ClanServer.Instance.Db.Store.clanBattles.Single(b => b.Live);
+            Assert.Equal(ClanBattleState.Fighting, battle.State);
+            Assert.Contains(s.TakeShown(), l => l == "Ann: [WOLF] MEETS [BEAR] IN BATTLE");
+            Assert.True(UnityEngine.Mathf.Abs(s.Me.Character.transform.position.x - battle.challengerSpawnX) < battle.spawnRadius + 1f);
+
+            s.Move("Ann", battle.challengedSpawnX, battle.challengedSpawnZ);  // her client takes her to her side
+            s.Wait(4f);
+            s.Move("Host", battle.fieldX - 2f, battle.fieldZ);                // both walk out from their spawns
+            s.Move("Ann", battle.fieldX + 2f, battle.fieldZ);
+            s.Wait(3f);
+            s.Blow("Ann", "Host", 10000f);
+            s.Wait(2f);
+            Assert.False(s.Me.Character.IsDead());
+            Assert.Contains("Ann: ANN struck down HOST.", s.TakeShown());
+            battle.endsAt = ClanDatabase.Now() - 1;                           // the fight's time (wall-clock seconds) has run out
+            s.Wait(3f);
+            shown = s.TakeShown();
+            Assert.Contains("Ann: [BEAR] WINS THE BATTLE", shown);
+            Assert.Contains("Host: Your clan lost the battle, and its wager with it.", shown);
+            var bear = ClanServer.Instance.Db.ByPlayer(2);
+            Assert.Equal("Wood x20", string.Join(",", ClanServer.Instance.Db.Store.wagers.Account(bear.id).returns.Select(i => i.prefab + " x" + i.amount)));
+        }
+
+        // Host's clan WOLF and Ann's clan BEAR, each with a ward and a cartography table on its land; the host at its table
+        // with 20 wood.
+        static Session TwoClansWithTables()
+        {
+            var s = StartTests.Start();
+            s.Join("Ann");
+            s.Command("Host", "create", "WOLF", "1", "1", "Wolves");
+            s.Command("Ann", "create", "BEAR", "2", "2", "Bears");
+            s.Place("Host", "ClanWard", 0f, 0f);
+            s.Move("Ann", 500f, 500f);
+            s.Place("Ann", "ClanWard", 500f, 500f);
+            s.Wait(6f);
+            s.Built("Ann", "piece_cartographytable", 503f, 500f);
+            s.Move("Host", 3f, 3f);
+            s.Place("Host", "piece_cartographytable", 3f, 0f);
+            s.Give("Host", "Wood", 20);
+            s.Wait(35f);                                 // the tables are seen, and the state pushed in full
+            s.TakeShown();
+            return s;
         }
     }
 }
