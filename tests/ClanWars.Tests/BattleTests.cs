@@ -190,13 +190,14 @@ namespace ClanWars.Tests
             s.Join("Ann");
             s.Command("Host", "create", "WOLF", "1", "1", "Wolves");
             s.Command("Ann", "create", "BEAR", "2", "2", "Bears");
-            s.Place("Host", "ClanWard", 0f, 0f);
+            s.Move("Host", 200f, 3f);
+            s.Place("Host", "ClanWard", 200f, 0f);
             s.Move("Ann", 500f, 500f);
             s.Place("Ann", "ClanWard", 500f, 500f);
             s.Wait(6f);
             s.Built("Ann", "piece_cartographytable", 503f, 500f);
-            s.Move("Host", 3f, 3f);
-            s.Place("Host", "piece_cartographytable", 3f, 0f);
+            s.Place("Host", "piece_cartographytable", 203f, 3f);
+            s.Move("Host", 203f, 1f);
             s.Give("Host", "Wood", 20);
             s.Wait(35f);                                 // the tables are seen, and the state pushed in full
             s.TakeShown();
