@@ -88,6 +88,36 @@ namespace ClanWars.Tests
         }
 
         [Fact]
+        public void DuelIsDeclinedRefusedAwayFromThePitAndCalledOff()
+        {
+            var (s, pit) = Arena();
+            using var _ = s;
+            s.Join("Bob");                               // not there when Moder fell
+            s.Command("Ann", "battle_challenge", pit, "3");
+            s.Command("Ann", "battle_challenge", pit, "1");
+            string first = ClanServer.Instance.Db.Store.battles.Single().id;
+            s.Command("Ann", "battle_decline", first);
+            s.Command("Host", "battle_decline", first);
+            var shown = s.TakeShown();
+            Assert.Contains("Ann: BOB was not there when Moder fell, so they cannot enter a moshpit to fight.", shown);
+            Assert.Contains("Ann: Only the challenged player can decline.", shown);
+            Assert.Contains("Host: You declined ANN's challenge.", shown);
+            Assert.Contains("Ann: HOST declines your challenge", shown);
+
+            s.Command("Ann", "battle_challenge", pit, "1");
+            string second = ClanServer.Instance.Db.Store.battles.Single().id;
+            s.Command("Host", "battle_accept", second);
+            s.Move("Host", s.Me.Character.transform.position.x + 30f, s.Me.Character.transform.position.z);
+            s.Command("Host", "battle_commence", second);
+            s.Command("Host", "battle_cancel", second);
+            shown = s.TakeShown();
+            Assert.Contains("Host: Stand within 25 m of the Vegvisir at Moshpit 1 to commence.", shown);
+            Assert.Contains("Host: You called off your battle with ANN.", shown);
+            Assert.Contains("Ann: Your battle is called off", shown);
+            Assert.Equal(new[] { (int)BattleOutcome.Declined, (int)BattleOutcome.Cancelled }, ClanServer.Instance.Db.Store.battleLog.Select(e => e.outcome));
+        }
+
+        [Fact]
         public void AWinEarnsTheMilestoneShownInTheHallAndItsRewards()
         {
             var (s, pit) = Arena();
@@ -180,6 +210,41 @@ namespace ClanWars.Tests
             Assert.Contains("Host: Your clan lost the battle, and its wager with it.", shown);
             var bear = ClanServer.Instance.Db.ByPlayer(2);
             Assert.Equal("Wood x20", string.Join(",", ClanServer.Instance.Db.Store.wagers.Account(bear.id).returns.Select(i => i.prefab + " x" + i.amount)));
+        }
+
+        [Fact]
+        public void AWithdrawnChallengeAndACalledOffBattleSendTheWagersHome()
+        {
+            using var s = TwoClansWithTables();
+            s.Command("Ann", "clanbattle_withdraw");
+            Assert.Contains("Ann: Use a cartography table on your clan's land to arrange clan battles.", s.TakeShown());
+            s.Look();
+            s.Key(UnityEngine.KeyCode.F4);
+            foreach (var button in new[] { "Select", "Next", "Next", "20", "Set amount", "Confirm" }) Assert.True(s.Press(button), button);
+            s.OpenTableAs("Ann");
+            s.Command("Ann", "clanbattle_withdraw");
+            s.Command("Ann", "clanbattle_confirm", "accept");
+            Assert.True(s.Press("Withdraw"));
+            var shown = s.TakeShown();
+            Assert.Contains("Ann: Your clan has no challenge out to withdraw.", shown);
+            Assert.Contains("Ann: No clan has answered your challenge.", shown);
+            Assert.Contains("Host: Your challenge to [BEAR] is withdrawn.", shown);
+            Assert.Contains("Ann: [WOLF] withdrew their challenge.", shown);
+            var store = ClanServer.Instance.Db.Store;
+            Assert.Empty(store.clanBattles);
+            Assert.Equal(20, store.wagers.Account(ClanServer.Instance.Db.ByPlayer(1).id).returns.Sum(i => i.amount));
+
+            s.Wait(3f);
+            foreach (var button in new[] { "Select", "Next", "Next", "Confirm" }) Assert.True(s.Press(button), button);
+            s.AnswerAs("Ann");
+            s.Wait(3f);
+            Assert.True(s.Press("Take it"));
+            string id = store.clanBattles.Single().id;
+            s.Command("Ann", "clanbattle_cancel", id);
+            shown = s.TakeShown();
+            Assert.Contains(shown, l => l.StartsWith("Ann") && l.Contains("[BEAR]") && l.Contains("off"));
+            Assert.Empty(store.clanBattles);
+            Assert.Equal((int)ClanBattleOutcome.Cancelled, store.clanBattleLog.Last().outcome);
         }
 
         // Host's clan WOLF and Ann's clan BEAR, each with a ward and a cartography table on its land; the host at its table
