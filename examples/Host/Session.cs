@@ -380,6 +380,8 @@ namespace Host
         {
             if (ZNet.instance != null) End();
             foreach (var p in Players.Values) if (p.Character != null) Object.Destroy(p.Character.gameObject);
+            // The world's objects (placed pieces and what the mod built) go with the world.
+            foreach (var view in Object.FindObjectsOfType<ZNetView>()) if (view.transform.root == view.transform) Object.Destroy(view.gameObject);
             for (int i = _roots.Count - 1; i >= 0; i--) Object.Destroy(_roots[i]);
             Frames(1);
         }
