@@ -213,7 +213,7 @@ namespace ClanWars.Tests
         }
 
         [Fact]
-        public void AWithdrawnChallengeAndACalledOffBattleSendTheWagersHome()
+        public void AWithdrawnChallengesWagerIsClaimedAtTheChestAndACalledOffBattleEnds()
         {
             using var s = TwoClansWithTables();
             s.Command("Ann", "clanbattle_withdraw");
@@ -233,13 +233,21 @@ namespace ClanWars.Tests
             var store = ClanServer.Instance.Db.Store;
             Assert.Empty(store.clanBattles);
             Assert.Equal(20, store.wagers.Account(ClanServer.Instance.Db.ByPlayer(1).id).returns.Sum(i => i.amount));
-
             s.Wait(3f);
+            Assert.True(s.Press("Collect"));
+            Assert.True(s.Press("20"));
+            Assert.True(s.Press("Withdraw"));            // the wager chest: the winnings row, its amount taken out
+            s.Wait(3f);
+            Assert.Equal(20, s.Me.Character.GetInventory().CountItems("$item_wood"));
+            Assert.Empty(store.wagers.Account(ClanServer.Instance.Db.ByPlayer(1).id).returns);
+            Assert.True(s.Press("Back"));
+
             foreach (var button in new[] { "Select", "Next", "Next", "Confirm" }) Assert.True(s.Press(button), button);
             s.AnswerAs("Ann");
             s.Wait(3f);
             Assert.True(s.Press("Take it"));
             string id = store.clanBattles.Single().id;
+            s.OpenTableAs("Ann");
             s.Command("Ann", "clanbattle_cancel", id);
             shown = s.TakeShown();
             Assert.Contains(shown, l => l.StartsWith("Ann") && l.Contains("[BEAR]") && l.Contains("off"));
