@@ -1,5 +1,6 @@
 // The host example, the game's part for moshpits, duels and clan battles: the world's land (its biome; the
-// moshpits stand on the Plains) and Moder's fall (credit for the moshpits).
+// moshpits stand on the Plains), Moder's fall (credit for the moshpits), the host's HUD and map, looking at and using
+// things, blows landing in the struck player's game, and what a remote player's own game and client do at a table.
 using System;
 using System.Linq;
 using UnityEngine;
