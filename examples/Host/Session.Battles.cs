@@ -56,6 +56,7 @@ namespace Host
             var map = Root("_Minimap").AddComponent<Minimap>();
             map.m_largeRoot = new GameObject("large", typeof(RectTransform));
             map.m_largeRoot.transform.SetParent(map.transform, false);
+            ((RectTransform)map.m_largeRoot.transform).sizeDelta = new Vector2(UnityEngine.Screen.width, UnityEngine.Screen.height);   // the large map fills the screen
             map.m_mapImageLarge = new GameObject("map_large", typeof(RectTransform)).AddComponent<UnityEngine.UI.RawImage>();
             map.m_mapImageLarge.transform.SetParent(map.m_largeRoot.transform, false);
             map.SetMapMode(Minimap.MapMode.Small);

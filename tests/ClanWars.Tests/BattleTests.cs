@@ -53,9 +53,7 @@ namespace ClanWars.Tests
             Assert.Contains(shown, l => l.StartsWith("Host") && l.Contains("The battle begins!"));
             Assert.True(s.Me.Character.IsPVPEnabled());
 
-            s.Blow("Ann", "Host", 30f); System.Console.WriteLine("DBGF fighting " + ClanBattleField.Fighting + " hp " + s.Me.Character.GetHealth() + " lasthit " + HarmonyLib.Traverse.Create(s.Me.Character).Field("m_lastHit").GetValue<HitData>()?.GetAttacker());
             s.Blow("Ann", "Host", 10000f);
-            System.Console.WriteLine("DBGF2 hp " + s.Me.Character.GetHealth() + " dead " + s.Me.Character.IsDead());
             s.Wait(2f);
             shown = s.TakeShown();
             Assert.False(s.Me.Character.IsDead());
@@ -145,7 +143,7 @@ namespace ClanWars.Tests
             Assert.Equal(0f, MoshpitHonours.Total(2, HonourBuff.WoodYield));
         }
         [Fact]
-        public void ACreditedClanBuildsTheMoshpitPortalAndTravelsFromItsGateToAMoshpit()
+        public void ACreditedClanBuildsTheMoshpitPortalAndTravelsThroughItToAMoshpitAndBackHome()
         {
             using var s = StartTests.Start();
             var hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
@@ -168,6 +166,13 @@ namespace ClanWars.Tests
             s.Wait(3f);
             var pit = ClanClient.Instance.State.moshpits[0];
             Assert.True(UnityEngine.Vector3.Distance(new UnityEngine.Vector3(pit.x, 0f, pit.z), s.Me.Character.transform.position - UnityEngine.Vector3.up * s.Me.Character.transform.position.y) < 60f);
+
+            s.TakeShown();
+            Assert.True(s.Use());                        // the arena's own gate, in the moshpit's portal room
+            Assert.True(s.Press("WOLF Ward 1"));         // home: the clan's portal
+            Assert.True(s.Press("Travel"));
+            s.Wait(3f);
+            Assert.True(UnityEngine.Vector3.Distance(new UnityEngine.Vector3(5f, 0f, 5f), s.Me.Character.transform.position) < 4f);
         }
         [Fact]
         public void ClanBattleIsArrangedAtTheTableFoughtAndTheWinnerTakesTheWagers()
