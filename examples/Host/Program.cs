@@ -34,6 +34,12 @@ namespace Host
   strike NAME CREATURE DMG  a player strikes the nearest creature of that prefab
   pickup NAME PREFAB        a player takes up the nearest item of that prefab lying in the world
   equip NAME ITEM           a player equips an item from its pack (e.g. CW_Trinket_huntsman)
+  biome BIOME               the world's land becomes that biome (Plains for moshpits)
+  topit NAME N              a player walks to the N-th moshpit on the map
+  built NAME PIECE X Z      a remote player's own game has placed a piece (its client's checks ran there)
+  look                      the host's player looks at (hovers) the nearest usable thing or piece (look NAME X Z: at a point)
+  use                       the host's player uses (E) the nearest usable thing (a portal, a Vegvisir, ...)
+  moder X Z                 Moder (the boss) dies at a point; the players near are credited
   wait SECONDS              time passes
   pass SECONDS              time passes on the wall clock too (caravans, escrow deadlines, answers from the Discord bot)
   chest NAME                the id of the chest nearest a player (as its client sends it: tradepost, trade)
@@ -73,6 +79,8 @@ namespace Host
                         case "put": session.Put(words[1], words[2], int.Parse(words[3])); break;
                         case "tame": wolf = session.Tame(words[1]); break;
                         case "engage": session.Engage(wolf, words[1]); break;
+                        case "look" when words.Length == 1: System.Console.WriteLine("  (" + (session.Look()?.name ?? "nothing") + ")"); break;
+                        case "use" when words.Length == 1: if (!session.Use()) System.Console.WriteLine("  (nothing to use)"); break;
                         case "look": session.Look(words[1], F(words[2]), F(words[3])); break;
                         case "hit" when words[2] == "wolf":
                             session.Hit(wolf, words[1] == "nobody" ? null : words[1], F(words[3]));
@@ -94,6 +102,10 @@ namespace Host
                         case "strike": session.Strike(words[1], words[2], F(words[3])); break;
                         case "pickup": System.Console.WriteLine(session.PickUp(words[1], words[2]) ? "  (taken)" : "  (not taken)"); break;
                         case "equip": System.Console.WriteLine(session.Equip(words[1], words[2]) ? "  (equipped)" : "  (not equipped)"); break;
+                        case "biome": session.Biome(words[1]); break;
+                        case "topit": System.Console.WriteLine("  (at " + session.ToMoshpit(words[1], int.Parse(words[2])) + ")"); break;
+                        case "built": session.Built(words[1], words[2], F(words[3]), F(words[4])); break;
+                        case "moder": session.ModerFalls(F(words[1]), F(words[2])); break;
                         case "wait": session.Wait(F(words[1])); break;
                         case "pass": session.RealTime(F(words[1])); break;
                         case "chest": System.Console.WriteLine("  chest " + string.Join(" ", Session.ChestId(session.NearestChest(words[1])))); break;

@@ -240,7 +240,8 @@ namespace Host
         {
             var peer = Players[name];
             if (peer == Me) ClanClient.Instance.Command(verb, args);
-            else As(peer, () => Rpc.SendCommand(new CommandRequest { verb = verb, args = args.ToList(), playerId = peer.PlayerId, playerName = peer.Name }));
+            // The server handles it at once, in its own game, where the host's player is the local one.
+            else As(peer, () => { Player.m_localPlayer = Me.Character; Rpc.SendCommand(new CommandRequest { verb = verb, args = args.ToList(), playerId = peer.PlayerId, playerName = peer.Name }); });
             Frames(5);
         }
 
@@ -405,7 +406,8 @@ namespace Host
             if (ZNet.instance != null) End();
             foreach (var view in Object.FindObjectsOfType<ZNetView>()) Object.Destroy(view.gameObject);   // the world's objects unload with it
             foreach (var p in Players.Values) if (p.Character != null) Object.Destroy(p.Character.gameObject);
-            foreach (var v in Object.FindObjectsOfType<ZNetView>()) Object.Destroy(v.gameObject);   // the world's objects go with it
+            // The world's objects (placed pieces and what the mod built) go with the world.
+            foreach (var view in Object.FindObjectsOfType<ZNetView>()) if (view.transform.root == view.transform) Object.Destroy(view.gameObject);
             for (int i = _roots.Count - 1; i >= 0; i--) Object.Destroy(_roots[i]);
             Frames(1);
         }
