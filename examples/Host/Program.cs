@@ -37,7 +37,7 @@ namespace Host
   biome BIOME               the world's land becomes that biome (Plains for moshpits)
   topit NAME N              a player walks to the N-th moshpit on the map
   built NAME PIECE X Z      a remote player's own game has placed a piece (its client's checks ran there)
-  look                      the host's player looks at (hovers) the nearest usable thing or piece (look NAME X Z: at a point)
+  look                      the host's player looks at (hovers) the nearest usable thing or piece
   use                       the host's player uses (E) the nearest usable thing (a portal, a Vegvisir, ...)
   moder X Z                 Moder (the boss) dies at a point; the players near are credited
   wait SECONDS              time passes

@@ -75,6 +75,17 @@ namespace Host
             return seen;
         }
 
+        // The host's player turns the mouse wheel (steps down, negative up) over the open panel whose name holds the text.
+        public bool Scroll(string panel, int steps)
+        {
+            var rect = Object.FindObjectsOfType<RectTransform>().FirstOrDefault(r => r.gameObject.activeInHierarchy && r.name.Contains(panel));
+            if (rect == null) return false;
+            Input.mousePosition = rect.TransformPoint(rect.rect.center);
+            Input.mouseScrollDelta = new Vector2(0f, -steps);
+            Frames(2);
+            return true;
+        }
+
         // The host's player uses (E) the nearest usable thing within reach; false when nothing is there.
         public bool Use()
         {

@@ -148,17 +148,18 @@ namespace ClanWars.Tests
             using var s = StartTests.Start();
             var hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
             s.Command("Host", "create", "WOLF", "1", "1", "Wolves");
-            s.Place("Host", "ClanWard", 0f, 0f);
+            s.Move("Host", 300f, 0f);                   // away from the spawn
+            s.Place("Host", "ClanWard", 300f, 0f);
             s.Wait(6f);
             Assert.DoesNotContain(hammer.m_pieces, p => p.name == "ClanWars_MoshpitPortal");
-            Assert.Null(s.Place("Host", "ClanWars_MoshpitPortal", 5f, 5f));
-            s.ModerFalls(0f, 0f);
+            Assert.Null(s.Place("Host", "ClanWars_MoshpitPortal", 305f, 5f));
+            s.ModerFalls(300f, 0f);
             Assert.Contains(hammer.m_pieces, p => p.name == "ClanWars_MoshpitPortal");
-            Assert.NotNull(s.Place("Host", "ClanWars_MoshpitPortal", 5f, 5f));
+            Assert.NotNull(s.Place("Host", "ClanWars_MoshpitPortal", 305f, 5f));
             s.Biome("Plains");
             s.Wait(35f);                                 // the state, with the clan's portal, is pushed in full every 30 s
 
-            s.Move("Host", 5f, 3f);
+            s.Move("Host", 305f, 3f);
             Assert.True(s.Use());
             Assert.Contains("MOSHPIT PORTAL", s.Screen());
             Assert.True(s.Press("Moshpit 1"));
@@ -169,10 +170,11 @@ namespace ClanWars.Tests
 
             s.TakeShown();
             Assert.True(s.Use());                        // the arena's own gate, in the moshpit's portal room
-            Assert.True(s.Press("WOLF Ward 1"));         // home: the clan's portal
+            Assert.True(s.Scroll("MoshpitTravel", 4));   // home is below the other pits
+            Assert.True(s.Press("WOLF Ward 1"), string.Join(" | ", s.Screen()));   // home: the clan's portal
             Assert.True(s.Press("Travel"));
             s.Wait(3f);
-            Assert.True(UnityEngine.Vector3.Distance(new UnityEngine.Vector3(5f, 0f, 5f), s.Me.Character.transform.position) < 4f);
+            Assert.True(UnityEngine.Vector3.Distance(new UnityEngine.Vector3(305f, 0f, 5f), s.Me.Character.transform.position) < 4f);
         }
         [Fact]
         public void ClanBattleIsArrangedAtTheTableFoughtAndTheWinnerTakesTheWagers()

@@ -82,7 +82,7 @@ namespace ClanWars.Tests
             s.Wait(6);
             s.Key(UnityEngine.KeyCode.F4);
             s.TakeShown();
-            Assert.True(s.Press("ui.battleflow.select"));      // [BEAR]
+            Assert.True(s.Press("Select"));                     // [BEAR]
             Assert.True(s.Press("Next"));
             Assert.True(s.Press("Next"));
             Assert.True(s.Press("10"));                         // the Wood, all 10
