@@ -19,6 +19,8 @@ namespace Host
   key KEY                   the host's player presses a key (F6 clan window, F4 battle table, H guide)
   screen                    the texts on the host's screen
   press TEXT                the host's player presses the button with that text
+  type FIELD TEXT           the host's player types TEXT into the field with that hint (Tag, Name, ...)
+  inventory [chest|close]   the host's player opens the inventory (or the nearest chest's window), or shuts it
   wait SECONDS              time passes
   end                       the world ends (the mod saves)";
 
@@ -56,6 +58,11 @@ namespace Host
                         case "key": session.Key(Enum.Parse<UnityEngine.KeyCode>(words[1], true)); break;
                         case "screen": foreach (var text in session.Screen()) System.Console.WriteLine("  | " + text); break;
                         case "press": if (!session.Press(string.Join(" ", words.Skip(1)))) System.Console.WriteLine("  (no such button)"); break;
+                        case "type": if (!session.Type(words[1], string.Join(" ", words.Skip(2)))) System.Console.WriteLine("  (no such field)"); break;
+                        case "inventory":
+                            if (words.Length > 1 && words[1] == "close") session.CloseInventory();
+                            else session.OpenInventory(words.Length > 1 && words[1] == "chest");
+                            break;
                         case "wait": session.Wait(F(words[1])); break;
                         case "end": session.End(); Print(session); return 0;
                         default:

@@ -110,6 +110,7 @@ namespace Host
             hud.AddComponent<Chat>();
             hud.AddComponent<global::Console>();
             hud.AddComponent<MessageHud>();
+            StartHud(hud);
             var game = hud.AddComponent<Game>();
             game.m_playerPrefab = playerPrefab;
             var profile = new PlayerProfile();
@@ -332,11 +333,13 @@ namespace Host
             .Where(t => t.gameObject.activeInHierarchy && !string.IsNullOrWhiteSpace(t.text))
             .Select(t => Strip(t.text)).ToList();
 
-        // The host's player presses the active button whose text holds the given text.
+        // The host's player presses the active button whose text (or, for one without text, name) holds the given text.
         public bool Press(string text)
         {
             var button = Object.FindObjectsOfType<UnityEngine.UI.Button>().FirstOrDefault(b => b.gameObject.activeInHierarchy && b.interactable &&
-                b.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => Strip(t.text).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0));
+                b.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => Strip(t.text).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0))
+                ?? Object.FindObjectsOfType<UnityEngine.UI.Button>().FirstOrDefault(b => b.gameObject.activeInHierarchy && b.interactable &&
+                    b.name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);     // a button without text (a crest) by its name
             if (button == null) return false;
             button.onClick.Invoke();
             Frames(5);

@@ -1,5 +1,5 @@
 // Stand-in for the game's InventoryGui (assembly_valheim), written from the mod's calls: the inventory window,
-// open or shut, its current container and its UI groups.
+// open or shut (its root shown or hidden), its current container and its UI groups.
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
@@ -66,6 +66,7 @@ public class InventoryGui : MonoBehaviour
     public void Show(Container container, int activeGroup = 1)
     {
         m_visible = true;
+        if (m_inventoryRoot != null) m_inventoryRoot.gameObject.SetActive(true);
         m_currentContainer = container;
         SetActiveGroup(activeGroup, false);
     }
@@ -74,6 +75,7 @@ public class InventoryGui : MonoBehaviour
     public void Hide()
     {
         m_visible = false;
+        if (m_inventoryRoot != null) m_inventoryRoot.gameObject.SetActive(false);
         CloseContainer();
     }
 

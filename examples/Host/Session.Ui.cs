@@ -1,0 +1,118 @@
+// The host's part for the mod's windows: the game's HUD (the root the clan window hangs on), its inventory window
+// (the fonts and buttons the mod copies, the PvP switch, the player pane the Clan button sits on) and its map,
+// as the game has them once a world is up.
+using System.Collections.Generic;
+using Object = UnityEngine.Object;
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Host
+{
+    public sealed partial class Session
+    {
+        public InventoryGui Inventory;
+
+        // The game's HUD under the game's main object, built as the game's scene holds it.
+        void StartHud(GameObject main)
+        {
+            var hud = main.AddComponent<Hud>();
+            hud.m_rootObject = Child(main.transform, "hudroot").gameObject;
+            var font = ScriptableObject.CreateInstance<TMP_FontAsset>();
+            font.name = "AveriaSerifLibre-Bold";
+
+            var gui = Child(main.transform, "InventoryGui");
+            gui.gameObject.SetActive(false);
+            Inventory = gui.gameObject.AddComponent<InventoryGui>();
+            Inventory.m_inventoryRoot = Child(gui, "root");
+            Inventory.m_player = Child(Inventory.m_inventoryRoot, "Player");
+            Inventory.m_container = Child(Inventory.m_inventoryRoot, "Container");
+            Inventory.m_crafting = Child(Inventory.m_inventoryRoot, "Crafting");
+            var panel = Child(Inventory.m_player, "Bkg").gameObject.AddComponent<Image>();
+            panel.sprite = Sprite.Create(new Texture2D(64, 64), new Rect(0, 0, 64, 64), Vector2.zero);
+            panel.sprite.name = "woodpanel_playerinventory";
+            panel.rectTransform.sizeDelta = new Vector2(600f, 400f);
+            Inventory.m_recipeDecription = Text(Inventory.m_crafting, "Description", font);
+            Inventory.m_containerName = Text(Inventory.m_container, "Name", font);
+            Inventory.m_takeAllButton = ButtonOf(Inventory.m_container, "TakeAll", "Take all", font);
+            Inventory.m_stackAllButton = ButtonOf(Inventory.m_container, "StackAll", "Place stacks", font);
+            Inventory.m_craftButton = ButtonOf(Inventory.m_crafting, "Craft", "Craft", font);
+            // The player pane's row of buttons, the PvP switch among them.
+            var row = Child(Inventory.m_player, "Buttons");
+            ButtonOf(row, "Trophies", "Trophies", font);
+            ButtonOf(row, "Skills", "Skills", font);
+            Inventory.m_pvp = Child(row, "PVP").gameObject.AddComponent<Toggle>();
+            Text(Inventory.m_pvp.transform, "Label", font).text = "PvP";
+            ButtonOf(row, "Texts", "Compendium", font);
+            gui.gameObject.SetActive(true);
+            Inventory.m_inventoryRoot.gameObject.SetActive(false);    // shut until the player opens it
+
+            var viewer = Child(main.transform, "TextViewer").gameObject.AddComponent<TextViewer>();
+            viewer.m_topic = Text(viewer.transform, "Topic", font);
+
+            var map = Child(main.transform, "Minimap");
+            map.gameObject.SetActive(false);
+            var minimap = map.gameObject.AddComponent<Minimap>();
+            minimap.m_smallRoot = Child(map, "small").gameObject;
+            minimap.m_largeRoot = Child(map, "large").gameObject;
+            minimap.m_mapImageSmall = Child(minimap.m_smallRoot.transform, "map").gameObject.AddComponent<RawImage>();
+            minimap.m_mapImageLarge = Child(minimap.m_largeRoot.transform, "map").gameObject.AddComponent<RawImage>();
+            minimap.m_pinRootLarge = Child(minimap.m_largeRoot.transform, "pins");
+            minimap.m_pinNameRootLarge = Child(minimap.m_largeRoot.transform, "pinnames");
+            minimap.m_biomeNameLarge = Text(minimap.m_largeRoot.transform, "biome", font);
+            minimap.m_mode = Minimap.MapMode.Small;
+            map.gameObject.SetActive(true);
+        }
+
+        static RectTransform Child(Transform parent, string name)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(parent, false);
+            return (RectTransform)go.transform;
+        }
+
+        static TMP_Text Text(Transform parent, string name, TMP_FontAsset font)
+        {
+            var text = Child(parent, name).gameObject.AddComponent<TextMeshProUGUI>();
+            text.font = font;
+            return text;
+        }
+
+        static Button ButtonOf(Transform parent, string name, string label, TMP_FontAsset font)
+        {
+            var go = Child(parent, name).gameObject;
+            go.AddComponent<Image>();
+            var button = go.AddComponent<Button>();
+            Text(go.transform, "Text", font).text = label;
+            return button;
+        }
+
+        // The host's player types into the open field whose hint (or current text) holds the given text, and submits it.
+        public bool Type(string field, string text)
+        {
+            var input = Object.FindObjectsOfType<TMP_InputField>().FirstOrDefault(f => f.gameObject.activeInHierarchy && f.interactable &&
+                new[] { (f.placeholder as TMP_Text)?.text, f.text }.Any(t => t != null && Strip(t).IndexOf(field, System.StringComparison.OrdinalIgnoreCase) >= 0));
+            if (input == null) return false;
+            input.ActivateInputField();
+            input.text = text;
+            input.onSubmit.Invoke(text);
+            input.DeactivateInputField();
+            Frames(5);
+            return true;
+        }
+
+        // The host's player opens the game's inventory (Tab), or a chest's window (the chest nearest the player).
+        public void OpenInventory(bool chest = false)
+        {
+            Inventory.Show(chest ? NearestChest(Me.Name) : null);
+            Frames(3);
+        }
+
+        public void CloseInventory()
+        {
+            Inventory.Hide();
+            Frames(3);
+        }
+    }
+}
