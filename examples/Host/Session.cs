@@ -333,13 +333,19 @@ namespace Host
             .Where(t => t.gameObject.activeInHierarchy && !string.IsNullOrWhiteSpace(t.text))
             .Select(t => Strip(t.text)).ToList();
 
-        // The host's player presses the active button whose text (or, for one without text, name) holds the given text.
-        public bool Press(string text)
+        // The host's player presses the active button whose text is the given text, or else holds it (or, for a button
+        // without text such as a crest, whose name holds it).
+        // nth picks among several such buttons, in the order they were made (0 the first).
+        public bool Press(string text, int nth = 0)
         {
-            var button = Object.FindObjectsOfType<UnityEngine.UI.Button>().FirstOrDefault(b => b.gameObject.activeInHierarchy && b.interactable &&
-                b.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => Strip(t.text).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0))
-                ?? Object.FindObjectsOfType<UnityEngine.UI.Button>().FirstOrDefault(b => b.gameObject.activeInHierarchy && b.interactable &&
-                    b.name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);     // a button without text (a crest) by its name
+            var buttons = Object.FindObjectsOfType<UnityEngine.UI.Button>().Where(b => b.gameObject.activeInHierarchy && b.interactable).ToList();
+            var texts = buttons.ToDictionary(b => b, b => b.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => Strip(t.text).Trim()).ToList());
+            var button = new[]
+            {
+                buttons.Where(b => texts[b].Any(t => string.Equals(t, text, StringComparison.OrdinalIgnoreCase))).ToList(),
+                buttons.Where(b => texts[b].Any(t => t.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)).ToList(),
+                buttons.Where(b => b.name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).ToList(),
+            }.FirstOrDefault(found => found.Count > 0)?.ElementAtOrDefault(nth);
             if (button == null) return false;
             button.onClick.Invoke();
             Frames(5);
