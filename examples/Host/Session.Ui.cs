@@ -63,6 +63,14 @@ namespace Host
             minimap.m_biomeNameLarge = Text(minimap.m_largeRoot.transform, "biome", font);
             minimap.m_mode = Minimap.MapMode.Small;
             map.gameObject.SetActive(true);
+
+            // The game's own console command that turns the map off.
+            new Terminal.ConsoleCommand("nomap", "turns the map off", args =>
+            {
+                Game.m_noMap = !Game.m_noMap;
+                Minimap.instance?.SetMapMode(Game.m_noMap ? Minimap.MapMode.None : Minimap.MapMode.Small);
+                args.Context?.AddString("Map " + (Game.m_noMap ? "off" : "on"));
+            });
         }
 
         static RectTransform Child(Transform parent, string name)
@@ -100,6 +108,24 @@ namespace Host
             input.DeactivateInputField();
             Frames(5);
             return true;
+        }
+
+        // A player says a line in chat; the host's chat shows it as the game delivers it to each client.
+        public void Say(string name, string text)
+        {
+            var peer = Players[name];
+            Chat.instance.RPC_ChatMessage(peer.Uid, peer.Character.transform.position, (int)Talker.Type.Normal, new UserInfo { Name = peer.Name }, text);
+            Frames(2);
+        }
+
+        // The name the host's player sees over another player (its hover text and nameplate).
+        public string NameOver(string name) => Strip(Players[name].Character.GetHoverName());
+
+        // The host's player opens the large map (the game's Map key), or goes back to the small one.
+        public void Map(bool large = true)
+        {
+            Minimap.instance.SetMapMode(large ? Minimap.MapMode.Large : Minimap.MapMode.Small);
+            Frames(3);
         }
 
         // The host's player opens the game's inventory (Tab), or a chest's window (the chest nearest the player).

@@ -55,5 +55,128 @@ namespace ClanWars.Tests
             Assert.Contains("Found clan", screen);
             Assert.DoesNotContain("Open Clan UI", screen);
         }
+    
+
+        [Fact]
+        public void DiplomacyButtonsOfferAndAcceptAnAlliance()
+        {
+            using var s = StartTests.Start();
+            s.Command("Host", "create", "WOLF", "4", "1", "Wolves");
+            s.Join("Ann");
+            s.Command("Ann", "create", "BEAR", "2", "3", "Bears");
+            s.Key(KeyCode.F6);
+            Assert.True(s.Press("Diplomacy"));
+            Assert.Contains("No allies yet.", s.Screen());
+            s.TakeShown();
+            Assert.True(s.Press("Offer alliance"));
+            s.Wait(3);
+            Assert.Contains("Ann: [WOLF] Wolves offers an alliance. Your leader can accept it on the Diplomacy tab.", s.TakeShown());
+            Assert.Contains("awaiting their answer", s.Screen());
+            s.Command("Ann", "ally", "WOLF");
+            s.Wait(3);
+            var screen = s.Screen();
+            Assert.Contains("no trade route", screen);
+            Assert.Contains("Break", screen);
+        }
+
+        [Fact]
+        public void TradeComposerBuildsAnOfferFromBothTradePosts()
+        {
+            using var s = StartTests.Start();
+            s.Command("Host", "create", "WOLF", "4", "1", "Wolves");
+            s.Join("Ann");
+            s.Command("Ann", "create", "BEAR", "2", "3", "Bears");
+            s.Command("Host", "ally", "BEAR");
+            s.Command("Ann", "ally", "WOLF");
+            s.Place("Host", "ClanWard", 0, 0);
+            s.Wait(3);
+            s.Move("Ann", 400, 400);
+            s.Place("Ann", "ClanWard", 400, 400);
+            s.Wait(3);
+            // Ann's own game runs inside the host's here, and its build check reads the host's map: the host finds her Ward.
+            s.Move("Host", 390, 390);
+            s.Wait(3);
+            s.Move("Host", 0, 0);
+            var id = s.Place("Ann", "piece_chest_wood", 403, 403).GetComponent<ZNetView>().GetZDO().m_uid;
+            s.Command("Ann", "tradepost", id.UserID.ToString(), id.ID.ToString(), "Bearden", "5", "4");
+            s.Move("Ann", 404, 404);
+            s.Put("Ann", "Stone", 30);
+            s.Place("Host", "piece_chest_wood", 3, 3);
+            s.Move("Host", 4, 4);
+            s.Put("Host", "Wood", 20);
+
+            // The trade post button in the chest's window.
+            s.OpenInventory(chest: true);
+            Assert.True(s.Press("Set trade post 0/3"));
+            Assert.True(s.Type("name this post", "Riverside"));
+            s.Wait(3);
+            Assert.Contains("Remove trade post", s.Screen());
+            Assert.True(s.Press("Initiate trade"));
+            Assert.Contains("Riverside  (3, 3)", s.Screen());
+            Assert.True(s.Press("Cancel"));
+            Assert.True(s.Press("Open route"));
+            s.Wait(3);
+            Assert.Contains(s.TakeShown(), l => l.StartsWith("Host: Trade route open with [BEAR]"));
+
+            Assert.True(s.Press("New offer"));
+            Assert.True(s.Press("Choose their chest"));
+            Assert.True(s.Press("Bearden"));
+            Assert.True(s.Press("+"));                       // the first slot of You send: our chest opens
+            Assert.Contains("20", s.Screen());
+            Assert.True(s.Press("Cell0_0"));
+            Assert.True(s.Press("+", 4));                    // the first slot of You want: their chest opens
+            Assert.Contains("30", s.Screen());
+            Assert.True(s.Press("Cell0_0"));
+            Assert.True(s.Press("Send offer"));
+            s.Wait(3);
+            Assert.Contains("you send 1x Wood  for  1x Stone", s.Screen());
+        }
+
+        [Fact]
+        public void HallOfChampionsOpensFromTheBattlesPageAndTheGuideKeyShowsHelp()
+        {
+            using var s = StartTests.Start();
+            s.Key(KeyCode.F6);
+            Assert.Contains("H shows or hides this guide.", s.Screen());
+            s.Key(KeyCode.H);
+            Assert.DoesNotContain("H shows or hides this guide.", s.Screen());
+            s.Key(KeyCode.H);
+            Assert.True(s.Press("Battles"));
+            Assert.True(s.Press("Hall of Champions"));
+            Assert.Contains("Your Record", s.Screen());
+            Assert.True(s.Press("Leaderboard"));
+            Assert.Contains("Nobody has fought a moshpit battle yet.", s.Screen());
+        }
+
+        [Fact]
+        public void NamesAndChatCarryClanTags()
+        {
+            using var s = StartTests.Start();
+            s.Command("Host", "create", "WOLF", "4", "1", "Wolves");
+            s.Join("Ann");
+            s.Command("Ann", "create", "BEAR", "2", "3", "Bears");
+            s.Join("Bob");
+            Assert.StartsWith("[BEAR]", s.NameOver("Ann"));
+            Assert.Contains("#FF6060", s.Players["Ann"].Character.GetHoverName(), System.StringComparison.OrdinalIgnoreCase);
+            Assert.Equal("BOB", s.NameOver("Bob"));
+            s.TakeShown();
+            s.Say("Ann", "hello");
+            Assert.Contains(s.TakeShown(), l => l.StartsWith("Host: [BEAR]") && l.EndsWith("ANN: hello"));
+        }
+
+        [Fact]
+        public void MapStaysOnAndTheClanWindowHoldsTheGamesInput()
+        {
+            using var s = StartTests.Start();
+            s.Console("nomap");
+            Assert.Contains("Host (console): Clan Wars keeps the map on in this world.", s.TakeShown());
+            Assert.False(Game.m_noMap);
+            Assert.True(s.Me.Character.TakeInput());
+            s.Key(KeyCode.F6);
+            Assert.False(s.Me.Character.TakeInput());
+            s.Key(KeyCode.F6);
+            s.Wait(0.5f);                                   // a quarter second after closing, so the closing key does not reach the game
+            Assert.True(s.Me.Character.TakeInput());
+        }
     }
 }
