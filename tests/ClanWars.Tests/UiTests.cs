@@ -178,5 +178,56 @@ namespace ClanWars.Tests
             s.Wait(0.5f);                                   // a quarter second after closing, so the closing key does not reach the game
             Assert.True(s.Me.Character.TakeInput());
         }
+    
+
+        // A language file in the config folder's localization folder, and the game's language switched to it.
+        static string Speak(Session s, string language, string json)
+        {
+            var folder = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "ClanWars", "localization");
+            System.IO.Directory.CreateDirectory(folder);
+            if (json != null) System.IO.File.WriteAllText(System.IO.Path.Combine(folder, language + ".json"), json);
+            var log = new System.IO.StringWriter();
+            var output = System.Console.Out;
+            System.Console.SetOut(log);
+            try { Localization.instance.SetLanguage(language); s.Frames(3); }
+            finally { System.Console.SetOut(output); }
+            return log.ToString();
+        }
+
+        [Fact]
+        public void LanguageFileChangesTheWindowAndTheSettingsDescriptions()
+        {
+            using var s = StartTests.Start();
+            try
+            {
+                Speak(s, "German", "{\"ui.counter.clans.one\":\"Sippe\",\"ui.counter.clans.few\":\"Sippen\",\"ui.counter.clans.many\":\"Sippen\"," +
+                    "\"config.relic.effects.AegirSwimSpeedBonus\":\"Ägirs Schmuck: schneller schwimmen ({share}).\"}");
+                s.Key(KeyCode.F6);
+                Assert.Contains("SIPPEN", s.Screen());
+                var setting = s.Plugins[0].Config.GetConfigEntries().First(e => e.Definition.Key == "AegirSwimSpeedBonus");
+                Assert.Equal("Ägirs Schmuck: schneller schwimmen (0.25 = 25%).", setting.Description.Description);
+
+                Speak(s, "English", null);
+                Assert.Contains("CLANS", s.Screen());
+                Assert.StartsWith("Ægir's Trinket: extra swimming speed", setting.Description.Description);
+            }
+            finally { Localization.instance.SetLanguage("English"); }
+        }
+
+        [Fact]
+        public void TranslationDiagnosticsArePrintedInEnglish()
+        {
+            using var s = StartTests.Start();
+            try
+            {
+                Assert.Contains("No Clan Wars translation for Klingon was found; English is used.", Speak(s, "Klingon", null));
+                var log = Speak(s, "German", "{\"ui.counter.clans.one\":\"Sippe\",\"ui.clanui.your_chest\":\"Deine Truhe\",\"ui.nope\":\"x\"}");
+                Assert.Contains("Translation problem: The German translation of ui.clanui.your_chest changes its placeholders or markup; the English text is used instead.", log);
+                Assert.Contains("Translation problem: The German translation has an entry for ui.nope, which Clan Wars does not use.", log);
+                Assert.Equal("Your chest: Riverside", ClanWars.I18n.LocalizationRuntime.FormatText("ui.clanui.your_chest", null,
+                    new System.Collections.Generic.Dictionary<string, string> { ["post"] = "Riverside" }));
+            }
+            finally { Localization.instance.SetLanguage("English"); }
+        }
     }
 }
