@@ -23,6 +23,7 @@ namespace Host
   say NAME TEXT             a player says a line in chat
   name NAME                 the name the host's player sees over a player
   map [close]               the host's player opens the large map (the War Map), or shuts it
+  click X Z [right]         the host's player clicks the large map over a world point
   inventory [chest|close]   the host's player opens the inventory (or the nearest chest's window), or shuts it
   wait SECONDS              time passes
   end                       the world ends (the mod saves)";
@@ -65,6 +66,7 @@ namespace Host
                         case "say": session.Say(words[1], string.Join(" ", words.Skip(2))); break;
                         case "name": System.Console.WriteLine("  " + session.NameOver(words[1])); break;
                         case "map": session.Map(words.Length < 2 || words[1] != "close"); break;
+                        case "click": session.ClickMap(F(words[1]), F(words[2]), words.Length > 3 && words[3] == "right"); break;
                         case "inventory":
                             if (words.Length > 1 && words[1] == "close") session.CloseInventory();
                             else session.OpenInventory(words.Length > 1 && words[1] == "chest");

@@ -128,6 +128,19 @@ namespace Host
             Frames(3);
         }
 
+        // The host's player clicks the open large map over a world point (right: the game's right click, which
+        // removes the pin under the pointer).
+        public void ClickMap(float x, float z, bool right = false)
+        {
+            var map = Minimap.instance;
+            var offset = (Vector3)HarmonyLib.AccessTools.Field(typeof(Minimap), "m_mapOffset").GetValue(map);
+            float span = map.m_textureSize * map.m_pixelSize * map.m_largeZoom;
+            Input.mousePosition = new Vector3(((x - offset.x) / span + 0.5f) * UnityEngine.Screen.width, ((z - offset.z) / span + 0.5f) * UnityEngine.Screen.height, 0f);
+            if (right) HarmonyLib.AccessTools.Method(typeof(Minimap), "RemovePinUnderPointer").Invoke(map, null);
+            else map.OnMapLeftClick();
+            Frames(3);
+        }
+
         // The host's player opens the game's inventory (Tab), or a chest's window (the chest nearest the player).
         public void OpenInventory(bool chest = false)
         {

@@ -388,6 +388,8 @@ namespace Host
         {
             if (ZNet.instance != null) End();
             foreach (var p in Players.Values) if (p.Character != null) Object.Destroy(p.Character.gameObject);
+            // The world's objects go with it, as the game's scene does (placed pieces would otherwise stand in the next world).
+            foreach (var view in Object.FindObjectsOfType<ZNetView>()) if (view != null && view.transform.parent == null) Object.Destroy(view.gameObject);
             for (int i = _roots.Count - 1; i >= 0; i--) Object.Destroy(_roots[i]);
             Frames(1);
         }

@@ -8,10 +8,14 @@ namespace ClanWars.Tests
     // The clan window, the war map, the HUDs and pickers, and the languages, as the host's player sees them.
     public class UiTests
     {
+        // A placed Ward claims its land at the server's next scan of the Wards.
+        const float WardScan = 6f;
+
         // The host's player founds a clan the way the Roster page offers it: tag, name, a colour and an emblem, then Found clan.
         static void Found(Session s, string tag, string name, string colour = "Moss", string emblem = "fenrir")
         {
-            if (!s.Screen().Contains("Found clan")) s.Key(KeyCode.F6);
+            if (!s.Screen().Contains("Clan")) s.Key(KeyCode.F6);
+            Assert.True(s.Press("Roster"));
             Assert.True(s.Type("Tag", tag));
             Assert.True(s.Type("Name", name));
             Assert.True(s.Press("no colour"));
@@ -22,10 +26,11 @@ namespace ClanWars.Tests
         }
 
         [Fact]
-        public void HotkeyOpensTheClanWindowOnTheRosterAndItsButtonsFoundAClan()
+        public void HotkeyOpensTheClanWindowWhoseRosterButtonsFoundAClan()
         {
             using var s = StartTests.Start();
             s.Key(KeyCode.F6);
+            Assert.True(s.Press("Roster"));                  // the window opens on the page it was left on
             var screen = s.Screen();
             Assert.Contains("No clan has been founded yet.", screen);
             Assert.Contains("Found clan", screen);
@@ -51,6 +56,7 @@ namespace ClanWars.Tests
             Assert.DoesNotContain("PvP", screen);
             Assert.Contains("Hall of Champions", screen);
             Assert.True(s.Press("Open Clan UI"));
+            Assert.True(s.Press("Roster"));
             screen = s.Screen();
             Assert.Contains("Found clan", screen);
             Assert.DoesNotContain("Open Clan UI", screen);
@@ -89,10 +95,10 @@ namespace ClanWars.Tests
             s.Command("Host", "ally", "BEAR");
             s.Command("Ann", "ally", "WOLF");
             s.Place("Host", "ClanWard", 0, 0);
-            s.Wait(3);
+            s.Wait(WardScan);
             s.Move("Ann", 400, 400);
             s.Place("Ann", "ClanWard", 400, 400);
-            s.Wait(3);
+            s.Wait(WardScan);
             // Ann's own game runs inside the host's here, and its build check reads the host's map: the host finds her Ward.
             s.Move("Host", 390, 390);
             s.Wait(3);
@@ -180,6 +186,90 @@ namespace ClanWars.Tests
         }
     
 
+        [Fact]
+        public void WarMapPanelsFindOpenLandAndSendARaven()
+        {
+            using var s = StartTests.Start();
+            s.Command("Host", "create", "WOLF", "4", "1", "Wolves");
+            s.Map();
+            Assert.DoesNotContain("WAR MAP", s.Screen());
+            Assert.True(s.Press("War Map"));
+            s.TakeShown();
+            Assert.True(s.Press("Find open land"));
+            Assert.Contains("Host: You are standing on open land.", s.TakeShown());
+
+            s.Map(false);
+            s.Place("Host", "ClanWard", 0, 0);
+            s.Wait(WardScan);
+            s.Map();
+            s.ClickMap(150, 80, right: true);
+            Assert.Contains("Cost: 2 Feathers    0 in this Ward", s.Screen());
+            Assert.False(s.Press("Send Scout Raven"));
+            s.Put("Host", "Feathers", 10);
+            s.Press("Normal Map");
+            Assert.True(s.Press("War Map"));                // opening the War Map asks for a fresh state
+            s.ClickMap(150, 80, right: true);
+            Assert.True(s.Press("Send Scout Raven"));
+            Assert.Contains(s.TakeShown(), l => l.StartsWith("Host: Scout Raven I leaves WOLF Ward 1 to scout 250 m around 150, 80"));
+            Assert.Contains(s.Screen(), t => t.StartsWith("Raven I   Scouting"));
+        }
+
+        [Fact]
+        public void RaidFromTheWarMapShowsTheCaptureBandAndTheRaidsPage()
+        {
+            using var s = StartTests.Start();
+            s.Command("Host", "create", "WOLF", "4", "1", "Wolves");
+            s.Place("Host", "ClanWard", 0, 0);
+            s.Wait(WardScan);
+            s.Join("Ann");
+            s.Command("Ann", "create", "BEAR", "2", "3", "Bears");
+            s.Command("Ann", "enter_war");
+            s.Command("Ann", "join_war");
+            s.Move("Ann", 600, 0);
+            s.Place("Ann", "ClanWard", 600, 0);
+            s.Wait(WardScan);
+            s.Move("Host", 450, 0);                         // the host comes near and finds their Ward
+            s.Wait(WardScan);
+            s.Move("Host", 0, 0);
+            s.Map();
+            s.Press("War Map");
+            s.ClickMap(600, 0);
+            Assert.Contains("Defenders Present - Raid Available", s.Screen());
+            s.TakeShown();
+            Assert.True(s.Press("Initiate Raid"));
+            var shown = s.TakeShown();
+            Assert.Contains("Host (centre): Your raid on [BEAR] has begun!", shown);
+            Assert.Contains("Ann: [WOLF] is raiding your base!", shown);
+            s.Wait(2);
+            Assert.Contains("RAID UNDER WAY", s.Screen());
+
+            s.Map(false);
+            s.Command("Host", "join_war");                  // the raid has made the clan Warbound: its leader may fight in it
+            s.Move("Host", 590, 0);
+            s.Wait(3);
+            Assert.Contains(s.Screen(), t => t.StartsWith("Ward Capture: 0%  -  Contested") && t.Contains("Attackers: 1 | Defenders: 1"));
+            s.Key(KeyCode.F6);
+            Assert.True(s.Press("Your clan is raiding"));
+            Assert.Contains("0%  -  Contested   (1 v 1)", s.Screen());
+        }
+
+        [Fact]
+        public void FollowedDeedAndSeasonCountdownStayOnTheHud()
+        {
+            using var s = StartTests.Start();
+            Assert.Contains("Clan Wars season 1 starts in: 6d 17h", s.Screen());
+            s.Command("Host", "create", "WOLF", "4", "1", "Wolves");
+            s.Wait(10);
+            s.Key(KeyCode.F6);
+            Assert.True(s.Press("Deeds"));
+            s.Wait(2);
+            Assert.True(s.Press("Follow"));
+            Assert.Contains("Following", s.Screen());
+            s.Key(KeyCode.F6);
+            s.Wait(2);
+            Assert.Equal(new[] { "Clan Wars season 1 starts in: 6d 17h", "Find - Eikthyr's altar" }, s.Screen());
+        }
+
         // A language file in the config folder's localization folder, and the game's language switched to it.
         static string Speak(Session s, string language, string json)
         {
@@ -203,6 +293,7 @@ namespace ClanWars.Tests
                 Speak(s, "German", "{\"ui.counter.clans.one\":\"Sippe\",\"ui.counter.clans.few\":\"Sippen\",\"ui.counter.clans.many\":\"Sippen\"," +
                     "\"config.relic.effects.AegirSwimSpeedBonus\":\"Ägirs Schmuck: schneller schwimmen ({share}).\"}");
                 s.Key(KeyCode.F6);
+                Assert.True(s.Press("Roster"));
                 Assert.Contains("SIPPEN", s.Screen());
                 var setting = s.Plugins[0].Config.GetConfigEntries().First(e => e.Definition.Key == "AegirSwimSpeedBonus");
                 Assert.Equal("Ägirs Schmuck: schneller schwimmen (0.25 = 25%).", setting.Description.Description);
