@@ -20,6 +20,8 @@ namespace Host
   screen                    the texts on the host's screen
   press TEXT                the host's player presses the button with that text
   type FIELD TEXT           the host's player types TEXT into the field with that hint (Tag, Name, ...)
+  use NAME X Z              a player uses the object nearest a point (a bed, a chest, a portal)
+  die NAME                  a player dies of the world (a fall)
   say NAME TEXT             a player says a line in chat
   name NAME                 the name the host's player sees over a player
   map [close]               the host's player opens the large map (the War Map), or shuts it
@@ -63,6 +65,8 @@ namespace Host
                         case "screen": foreach (var text in session.Screen()) System.Console.WriteLine("  | " + text); break;
                         case "press": if (!session.Press(string.Join(" ", words.Skip(1)))) System.Console.WriteLine("  (no such button)"); break;
                         case "type": if (!session.Type(words[1], string.Join(" ", words.Skip(2)))) System.Console.WriteLine("  (no such field)"); break;
+                        case "use": if (!session.Use(words[1], F(words[2]), F(words[3]))) System.Console.WriteLine("  (nothing happens)"); break;
+                        case "die": session.Die(words[1]); break;
                         case "say": session.Say(words[1], string.Join(" ", words.Skip(2))); break;
                         case "name": System.Console.WriteLine("  " + session.NameOver(words[1])); break;
                         case "map": session.Map(words.Length < 2 || words[1] != "close"); break;

@@ -141,6 +141,30 @@ namespace Host
             Frames(3);
         }
 
+        // A player uses (the game's Use key) the object nearest a point that can be used: a bed, a chest, a portal.
+        public bool Use(string name, float x, float z)
+        {
+            var peer = Players[name];
+            var at = new Vector3(x, 0f, z);
+            var target = Object.FindObjectsOfType<MonoBehaviour>().Where(m => m is Interactable)
+                .OrderBy(m => Vector3.Distance(m.transform.position, at)).FirstOrDefault();
+            if (target == null) return false;
+            bool used = false;
+            As(peer, () => used = ((Interactable)target).Interact(peer.Character, false, false));
+            Frames(5);
+            return used;
+        }
+
+        // A player dies of the world (a fall, the cold): a blow without an attacker that takes all its health.
+        public void Die(string name)
+        {
+            var peer = Players[name];
+            var hit = new HitData { m_point = peer.Character.transform.position };
+            hit.m_damage.m_damage = peer.Character.GetHealth() + 1000f;
+            As(peer, () => peer.Character.Damage(hit));
+            Frames(3);
+        }
+
         // The host's player opens the game's inventory (Tab), or a chest's window (the chest nearest the player).
         public void OpenInventory(bool chest = false)
         {

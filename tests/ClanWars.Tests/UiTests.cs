@@ -270,6 +270,24 @@ namespace ClanWars.Tests
             Assert.Equal(new[] { "Clan Wars season 1 starts in: 6d 17h", "Find - Eikthyr's altar" }, s.Screen());
         }
 
+        [Fact]
+        public void DeathOpensTheBedRespawnPicker()
+        {
+            using var s = StartTests.Start();
+            s.Command("Host", "create", "WOLF", "4", "1", "Wolves");
+            s.Die("Host");
+            s.Wait(1);
+            var screen = s.Screen();
+            Assert.Contains("CHOOSE WHERE TO RESPAWN", screen);
+            Assert.Contains("You have no claimed beds.", screen);
+            Assert.False(s.Press("Respawn here"));          // nothing chosen yet
+            Assert.True(s.Press("Default spawn"));
+            Assert.True(s.Press("Respawn here"));
+            s.Wait(2);
+            Assert.DoesNotContain("CHOOSE WHERE TO RESPAWN", s.Screen());
+            Assert.False(Player.m_localPlayer.IsDead());
+        }
+
         // A language file in the config folder's localization folder, and the game's language switched to it.
         static string Speak(Session s, string language, string json)
         {

@@ -192,6 +192,8 @@ public class Player : Humanoid
         base.OnDeath();
         m_timeSinceDeath = 0f;
         CreateTombStone();
+        // The local player's death asks the game for a respawn after the death screen.
+        if (this == m_localPlayer && Game.instance != null) Game.instance.RequestRespawn(10f, true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
