@@ -14,6 +14,17 @@ namespace Host
     {
         public InventoryGui Inventory;
 
+        // The host's player plays on a server that does not run the mod: the world runs without its server part.
+        public bool PlainServer;
+
+        public static Session StartOnPlainServer(string folder)
+        {
+            var s = new Session(folder) { PlainServer = true };
+            s.LoadPlugins();
+            s.StartWorld("Midgard", "Host");
+            return s;
+        }
+
         // The game's HUD under the game's main object, built as the game's scene holds it.
         void StartHud(GameObject main)
         {

@@ -93,6 +93,7 @@ namespace Host
             var net = Root("_NetScene");
             var znet = net.AddComponent<ZNet>();
             znet.StartServer(new World(world, 1), HostPeer);
+            if (PlainServer) znet.m_isServer = false;   // the host's game is then a client of a server without the mod
             // The scene's prefabs are in place before its Awake, which the mod's prefab patches follow.
             var sceneObject = Root("_ZNetScene");
             sceneObject.SetActive(false);

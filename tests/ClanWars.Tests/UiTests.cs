@@ -288,6 +288,26 @@ namespace ClanWars.Tests
             Assert.False(Player.m_localPlayer.IsDead());
         }
 
+        [Fact]
+        public void OnAServerWithoutTheModTheGameKeepsItsOwnRules()
+        {
+            using var s = Session.StartOnPlainServer(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "cw-test-" + System.Guid.NewGuid().ToString("N")));
+            try
+            {
+                s.Wait(3);
+                Assert.True(ClanWars.Client.ClanClient.Instance.ServerWithoutClanWars);
+                Assert.DoesNotContain(s.Screen(), t => t.StartsWith("Clan Wars season"));
+                s.OpenInventory();
+                var screen = s.Screen();
+                Assert.Contains("PvP", screen);
+                Assert.DoesNotContain("Hall of Champions", screen);
+                s.Console("nomap");
+                Assert.Contains("Host (console): Map off", s.TakeShown());
+                Assert.True(Game.m_noMap);
+            }
+            finally { Game.m_noMap = false; }
+        }
+
         // A language file in the config folder's localization folder, and the game's language switched to it.
         static string Speak(Session s, string language, string json)
         {
