@@ -75,6 +75,13 @@ namespace Host
             minimap.m_mode = Minimap.MapMode.Small;
             map.gameObject.SetActive(true);
 
+            // The game's words for the items of the world, as its Localization holds them.
+            foreach (var item in ObjectDB.instance.m_items)
+            {
+                var shared = item.GetComponent<ItemDrop>().m_itemData.m_shared;
+                if (shared.m_name.StartsWith("$")) Localization.instance.AddWord(shared.m_name.Substring(1), item.name);
+            }
+
             // The game's own console command that turns the map off.
             new Terminal.ConsoleCommand("nomap", "turns the map off", args =>
             {

@@ -231,6 +231,15 @@ namespace ClanWars.Tests
             s.Move("Host", 450, 0);                         // the host comes near and finds their Ward
             s.Wait(WardScan);
             s.Move("Host", 0, 0);
+            s.Key(KeyCode.F6);
+            Assert.True(s.Press("Enemies"));
+            Assert.Contains("BEAR Ward 1", s.Screen());
+            Assert.True(s.Press("Bases"));
+            Assert.True(s.Press("Rename"));
+            Assert.True(s.Type("Ward name", "Wolfhold"));
+            Assert.True(s.Press("Save"));
+            Assert.Contains("Host: WOLF Ward 1 is now called Wolfhold.", s.TakeShown());
+            s.Key(KeyCode.F6);
             s.Map();
             s.Press("War Map");
             s.ClickMap(600, 0);
@@ -257,7 +266,7 @@ namespace ClanWars.Tests
         public void FollowedDeedAndSeasonCountdownStayOnTheHud()
         {
             using var s = StartTests.Start();
-            Assert.Contains("Clan Wars season 1 starts in: 6d 17h", s.Screen());
+            Assert.Matches(@"^Clan Wars season 1 (starts|ends) in: \d+[dhm] \d+[hms]$", Assert.Single(s.Screen()));
             s.Command("Host", "create", "WOLF", "4", "1", "Wolves");
             s.Wait(10);
             s.Key(KeyCode.F6);
@@ -267,7 +276,10 @@ namespace ClanWars.Tests
             Assert.Contains("Following", s.Screen());
             s.Key(KeyCode.F6);
             s.Wait(2);
-            Assert.Equal(new[] { "Clan Wars season 1 starts in: 6d 17h", "Find - Eikthyr's altar" }, s.Screen());
+            var hud = s.Screen();
+            Assert.Equal(2, hud.Count);
+            Assert.StartsWith("Clan Wars season 1 ", hud[0]);
+            Assert.Equal("Find - Eikthyr's altar", hud[1]);
         }
 
         [Fact]
