@@ -43,6 +43,13 @@ namespace ClanWars.Tests
             Assert.Contains("Leader", screen);
             Assert.Contains("Moss", screen);
 
+            s.Join("Ann");
+            Assert.True(s.Press("Invite"));
+            Assert.Contains("ONLINE AND CLANLESS", s.Screen());
+            s.TakeShown();
+            Assert.True(s.Press("Invite", 1));              // the one beside Ann (the first invites the typed name)
+            Assert.Contains("Ann: [WOLF] Wolves has invited you.", s.TakeShown());
+
             s.Key(KeyCode.F6);
             Assert.DoesNotContain("Clan Roster", s.Screen());
         }
