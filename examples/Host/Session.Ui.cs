@@ -146,6 +146,10 @@ namespace Host
             Frames(3);
         }
 
+        // The marks the mod draws on the small map (its markers' pins), where the player sees them on it.
+        public List<Vector2> MinimapPins() => Minimap.instance.m_mapImageSmall.GetComponentsInChildren<Image>()
+            .Where(i => i.name == "Pin" && i.gameObject.activeInHierarchy).Select(i => i.rectTransform.anchoredPosition).ToList();
+
         // The host's player clicks the open large map over a world point (right: the game's right click, which
         // removes the pin under the pointer).
         public void ClickMap(float x, float z, bool right = false)

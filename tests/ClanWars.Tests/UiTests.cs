@@ -238,6 +238,9 @@ namespace ClanWars.Tests
             s.Move("Host", 450, 0);                         // the host comes near and finds their Ward
             s.Wait(WardScan);
             s.Move("Host", 0, 0);
+            var pins = s.MinimapPins();                     // the small map marks both Wards, theirs east of ours
+            Assert.Equal(2, pins.Count);
+            Assert.True(pins[1].x > pins[0].x && pins[1].y == pins[0].y);
             s.Key(KeyCode.F6);
             Assert.True(s.Press("Enemies"));
             Assert.Contains("BEAR Ward 1", s.Screen());
