@@ -120,7 +120,7 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>();
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };     // a primitive carries its mesh
             go.AddComponent<MeshRenderer>();
             switch (type)
             {
