@@ -20,6 +20,7 @@ namespace Host
   screen                    the texts on the host's screen
   press TEXT                the host's player presses the button with that text
   type FIELD TEXT           the host's player types TEXT into the field with that hint (Tag, Name, ...)
+  look X Z                  the host's player looks at the piece nearest a point (then e.g. key F4)
   use NAME X Z              a player uses the object nearest a point (a bed, a chest, a portal)
   die NAME                  a player dies of the world (a fall)
   say NAME TEXT             a player says a line in chat
@@ -65,6 +66,7 @@ namespace Host
                         case "screen": foreach (var text in session.Screen()) System.Console.WriteLine("  | " + text); break;
                         case "press": if (!session.Press(string.Join(" ", words.Skip(1)))) System.Console.WriteLine("  (no such button)"); break;
                         case "type": if (!session.Type(words[1], string.Join(" ", words.Skip(2)))) System.Console.WriteLine("  (no such field)"); break;
+                        case "look": session.Look(F(words[1]), F(words[2])); break;
                         case "use": if (!session.Use(words[1], F(words[2]), F(words[3]))) System.Console.WriteLine("  (nothing happens)"); break;
                         case "die": session.Die(words[1]); break;
                         case "say": session.Say(words[1], string.Join(" ", words.Skip(2))); break;

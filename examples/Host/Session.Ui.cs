@@ -163,6 +163,15 @@ namespace Host
             Frames(3);
         }
 
+        // The host's player looks at (hovers) the piece nearest a point, as the game's crosshair does.
+        public void Look(float x, float z)
+        {
+            var at = new Vector3(x, 0f, z);
+            var piece = Object.FindObjectsOfType<Piece>().OrderBy(p => Vector3.Distance(p.transform.position, at)).FirstOrDefault();
+            HarmonyLib.Traverse.Create(Me.Character).Field("m_hovering").SetValue(piece != null ? piece.gameObject : null);
+            Frames(1);
+        }
+
         // A player uses (the game's Use key) the object nearest a point that can be used: a bed, a chest, a portal.
         public bool Use(string name, float x, float z)
         {

@@ -293,6 +293,23 @@ namespace ClanWars.Tests
         }
 
         [Fact]
+        public void BattleTableKeyOpensTheClanBattleSetupWithItsSteps()
+        {
+            using var s = StartTests.Start();
+            s.Command("Host", "create", "WOLF", "4", "1", "Wolves");
+            s.Place("Host", "ClanWard", 0, 0);
+            s.Wait(WardScan);
+            s.Place("Host", "piece_cartographytable", 3, 0);
+            s.Move("Host", 2, 0);
+            s.Look(3, 0);
+            s.Key(KeyCode.F4);
+            var screen = s.Screen();
+            Assert.Contains("Arrange a clan battle", screen);
+            Assert.Equal(new[] { "Opponent", "Team", "Wager" }, screen.Where(t => t == "Opponent" || t == "Team" || t == "Wager"));
+            Assert.Contains("There is no other clan to challenge.", screen);
+        }
+
+        [Fact]
         public void DeathOpensTheBedRespawnPicker()
         {
             using var s = StartTests.Start();
