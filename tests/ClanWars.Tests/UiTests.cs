@@ -11,20 +11,6 @@ namespace ClanWars.Tests
         // A placed Ward claims its land at the server's next scan of the Wards.
         const float WardScan = 6f;
 
-        // The host's player founds a clan the way the Roster page offers it: tag, name, a colour and an emblem, then Found clan.
-        static void Found(Session s, string tag, string name, string colour = "Moss", string emblem = "fenrir")
-        {
-            if (!s.Screen().Contains("Clan")) s.Key(KeyCode.F6);
-            Assert.True(s.Press("Roster"));
-            Assert.True(s.Type("Tag", tag));
-            Assert.True(s.Type("Name", name));
-            Assert.True(s.Press("no colour"));
-            Assert.True(s.Press(colour));
-            Assert.True(s.Press("Emblem"));
-            Assert.True(s.Press(emblem));
-            Assert.True(s.Press("Found clan"));
-        }
-
         [Fact]
         public void HotkeyOpensTheClanWindowWhoseRosterButtonsFoundAClan()
         {
@@ -35,7 +21,14 @@ namespace ClanWars.Tests
             Assert.Contains("No clan has been founded yet.", screen);
             Assert.Contains("Found clan", screen);
 
-            Found(s, "WOLF", "Wolves");
+            // Founding as the page offers it: tag, name, a colour and an emblem, then Found clan.
+            Assert.True(s.Type("Tag", "WOLF"));
+            Assert.True(s.Type("Name", "Wolves"));
+            Assert.True(s.Press("no colour"));
+            Assert.True(s.Press("Moss"));
+            Assert.True(s.Press("Emblem"));
+            Assert.True(s.Press("fenrir"));                 // a crest, pressed by its name
+            Assert.True(s.Press("Found clan"));
             Assert.Contains("Host: Clan [WOLF] Wolves founded.", s.TakeShown());
             screen = s.Screen();
             Assert.Contains(screen, t => t.StartsWith("[WOLF]") && t.EndsWith("Wolves"));
@@ -68,7 +61,6 @@ namespace ClanWars.Tests
             Assert.Contains("Found clan", screen);
             Assert.DoesNotContain("Open Clan UI", screen);
         }
-    
 
         [Fact]
         public void DiplomacyButtonsOfferAndAcceptAnAlliance()
