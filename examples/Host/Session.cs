@@ -86,7 +86,7 @@ namespace Host
             var table = Prefabs.AddComponent<PieceTable>();
             table.m_pieces.AddRange(Pieces.Values);
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
-            var items = new List<GameObject> { hammer };
+            var items = new List<GameObject> { hammer, Item("TrinketBronzeStamina", ItemDrop.ItemData.ItemType.Trinket, 1) };
             foreach (var name in new[] { "Coins", "Wood", "Stone", "Feathers", "Resin", "Flint", "LeatherScraps", "DeerHide" })
                 items.Add(Item(name, ItemDrop.ItemData.ItemType.Material, name == "Coins" ? 999 : 50));
 

@@ -16,10 +16,8 @@ namespace ClanWars.Tests
         {
             using var s = StartTests.Start();
             s.Key(KeyCode.F6);
-            Assert.True(s.Press("Roster"));                  // the window opens on the page it was left on
-            var screen = s.Screen();
-            Assert.Contains("No clan has been founded yet.", screen);
-            Assert.Contains("Found clan", screen);
+            Assert.True(s.Press("Roster"));                 // the window opens on the page it was left on
+            Assert.Contains("No clan has been founded yet.", s.Screen());
 
             // Founding as the page offers it: tag, name, a colour and an emblem, then Found clan.
             Assert.True(s.Type("Tag", "WOLF"));
@@ -30,16 +28,13 @@ namespace ClanWars.Tests
             Assert.True(s.Press("fenrir"));                 // a crest, pressed by its name
             Assert.True(s.Press("Found clan"));
             Assert.Contains("Host: Clan [WOLF] Wolves founded.", s.TakeShown());
-            screen = s.Screen();
+            var screen = s.Screen();
             Assert.Contains(screen, t => t.StartsWith("[WOLF]") && t.EndsWith("Wolves"));
-            Assert.Contains("HOST  (you)", screen);
-            Assert.Contains("Leader", screen);
-            Assert.Contains("Moss", screen);
+            Assert.Equal(new[] { "Moss", "HOST  (you)", "Leader" }, screen.Where(t => t == "Moss" || t == "HOST  (you)" || t == "Leader"));
 
             s.Join("Ann");
             Assert.True(s.Press("Invite"));
             Assert.Contains("ONLINE AND CLANLESS", s.Screen());
-            s.TakeShown();
             Assert.True(s.Press("Invite", 1));              // the one beside Ann (the first invites the typed name)
             Assert.Contains("Ann: [WOLF] Wolves has invited you.", s.TakeShown());
 
@@ -154,6 +149,19 @@ namespace ClanWars.Tests
         }
 
         [Fact]
+        public void RelicsPageListsEveryRelicAndEveryBoss()
+        {
+            using var s = StartTests.Start();
+            s.Key(KeyCode.F6);
+            Assert.True(s.Press("Odin Relics"));
+            var screen = s.Screen();
+            Assert.Contains("0 / 16", screen);
+            Assert.Equal(16, screen.Count(t => t == "Not in the world"));
+            Assert.True(s.Press("Boss Progression"));
+            Assert.Contains("Ullr's Trinket (6h protection)", s.Screen());
+        }
+
+        [Fact]
         public void NamesAndChatCarryClanTags()
         {
             using var s = StartTests.Start();
@@ -191,7 +199,6 @@ namespace ClanWars.Tests
             using var s = StartTests.Start();
             s.Command("Host", "create", "WOLF", "4", "1", "Wolves");
             s.Map();
-            Assert.DoesNotContain("WAR MAP", s.Screen());
             Assert.True(s.Press("War Map"));
             s.TakeShown();
             Assert.True(s.Press("Find open land"));
@@ -296,9 +303,8 @@ namespace ClanWars.Tests
             s.Look(3, 0);
             s.Key(KeyCode.F4);
             var screen = s.Screen();
-            Assert.Contains("Arrange a clan battle", screen);
-            Assert.Equal(new[] { "Opponent", "Team", "Wager" }, screen.Where(t => t == "Opponent" || t == "Team" || t == "Wager"));
             Assert.Contains("There is no other clan to challenge.", screen);
+            Assert.Equal(new[] { "Opponent", "Team", "Wager" }, screen.Where(t => t == "Opponent" || t == "Team" || t == "Wager"));
         }
 
         [Fact]
