@@ -22,7 +22,7 @@ namespace Host
   tame NAME                 a wolf is tamed beside a player
   engage NAME               the tamed wolf's AI turns on a player
   look NAME X Z             a player looks at the piece nearest a point
-  map                       the host's player opens the large map: the pins it shows
+  map [close]               the host's player opens the large map (the War Map) and reads its pins, or shuts it
   key KEY                   the host's player presses a key (F6 clan window, F4 battle table, H guide)
   screen                    the texts on the host's screen
   use NAME X Z [alt]        a player uses the thing nearest a point (chest, door, station, portal, map table, cart, ship, grave;
@@ -40,6 +40,13 @@ namespace Host
   look                      the host's player looks at (hovers) the nearest usable thing or piece
   use                       the host's player uses (E) the nearest usable thing (a portal, a Vegvisir, ...)
   moder X Z                 Moder (the boss) dies at a point; the players near are credited
+  fill FIELD TEXT           the host's player types TEXT into the field with that hint (Tag, Name, ...)
+  look X Z                  the host's player looks at the piece nearest a point (then e.g. key F4)
+  die NAME                  a player dies of the world (a fall)
+  say NAME TEXT             a player says a line in chat
+  name NAME                 the name the host's player sees over a player
+  click X Z [right]         the host's player clicks the large map over a world point
+  inventory [chest|close]   the host's player opens the inventory (or the nearest chest's window), or shuts it
   wait SECONDS              time passes
   pass SECONDS              time passes on the wall clock too (caravans, escrow deadlines, answers from the Discord bot)
   chest NAME                the id of the chest nearest a player (as its client sends it: tradepost, trade)
@@ -81,6 +88,7 @@ namespace Host
                         case "engage": session.Engage(wolf, words[1]); break;
                         case "look" when words.Length == 1: System.Console.WriteLine("  (" + (session.Look()?.name ?? "nothing") + ")"); break;
                         case "use" when words.Length == 1: if (!session.Use()) System.Console.WriteLine("  (nothing to use)"); break;
+                        case "look" when words.Length == 3: session.Look(F(words[1]), F(words[2])); break;
                         case "look": session.Look(words[1], F(words[2]), F(words[3])); break;
                         case "hit" when words[2] == "wolf":
                             session.Hit(wolf, words[1] == "nobody" ? null : words[1], F(words[3]));
@@ -91,7 +99,8 @@ namespace Host
                             if (point.Length == 2) session.Hit(words[1], null, F(words[3]), F(point[0]), F(point[1]));
                             else session.Hit(words[1], words[2], F(words[3]));
                             break;
-                        case "map": session.Map(true); foreach (var pin in session.MapPins()) System.Console.WriteLine("  | " + pin); session.Map(false); break;
+                        case "map" when words.Length > 1 && words[1] == "close": session.Map(false); break;
+                        case "map": session.Map(true); foreach (var pin in session.MapPins()) System.Console.WriteLine("  | " + pin); break;
                         case "key": session.Key(Enum.Parse<UnityEngine.KeyCode>(words[1], true)); break;
                         case "use": System.Console.WriteLine(session.Use(words[1], F(words[2]), F(words[3]), words.Length > 4 && words[4] == "alt") ? "  (used)" : "  (refused)"); break;
                         case "grave": session.Grave(words[1], F(words[2]), F(words[3])); break;
@@ -106,6 +115,15 @@ namespace Host
                         case "topit": System.Console.WriteLine("  (at " + session.ToMoshpit(words[1], int.Parse(words[2])) + ")"); break;
                         case "built": session.Built(words[1], words[2], F(words[3]), F(words[4])); break;
                         case "moder": session.ModerFalls(F(words[1]), F(words[2])); break;
+                        case "fill": if (!session.Type(words[1], string.Join(" ", words.Skip(2)))) System.Console.WriteLine("  (no such field)"); break;
+                        case "die": session.Die(words[1]); break;
+                        case "say": session.Say(words[1], string.Join(" ", words.Skip(2))); break;
+                        case "name": System.Console.WriteLine("  " + session.NameOver(words[1])); break;
+                        case "click": session.ClickMap(F(words[1]), F(words[2]), words.Length > 3 && words[3] == "right"); break;
+                        case "inventory":
+                            if (words.Length > 1 && words[1] == "close") session.CloseInventory();
+                            else session.OpenInventory(words.Length > 1 && words[1] == "chest");
+                            break;
                         case "wait": session.Wait(F(words[1])); break;
                         case "pass": session.RealTime(F(words[1])); break;
                         case "chest": System.Console.WriteLine("  chest " + string.Join(" ", Session.ChestId(session.NearestChest(words[1])))); break;

@@ -38,35 +38,10 @@ namespace Host
             Frames(3);
         }
 
-        // The host's screen: the game's HUD (its root, where the clan panel is built) and map.
-        void Screens()
-        {
-            if (Hud.instance == null)
-            {
-                var hud = Root("_Hud").AddComponent<Hud>();
-                hud.m_rootObject = new GameObject("hudroot", typeof(RectTransform));
-                hud.m_rootObject.transform.SetParent(hud.transform, false);
-            }
-            if (Minimap.instance == null) Map();
-        }
-
-        // The game's map: its large view with the map image the pickers draw over.
-        void Map()
-        {
-            var map = Root("_Minimap").AddComponent<Minimap>();
-            map.m_largeRoot = new GameObject("large", typeof(RectTransform));
-            map.m_largeRoot.transform.SetParent(map.transform, false);
-            ((RectTransform)map.m_largeRoot.transform).sizeDelta = new Vector2(UnityEngine.Screen.width, UnityEngine.Screen.height);   // the large map fills the screen
-            map.m_mapImageLarge = new GameObject("map_large", typeof(RectTransform)).AddComponent<UnityEngine.UI.RawImage>();
-            map.m_mapImageLarge.transform.SetParent(map.m_largeRoot.transform, false);
-            map.SetMapMode(Minimap.MapMode.Small);
-        }
-
         // The host's player looks at (hovers) the nearest usable thing or piece within reach, as the game's hover
         // ray finds it; returns it, or null when nothing is there.
         public MonoBehaviour Look()
         {
-            Screens();
             var at = Me.Character.transform.position;
             var seen = Object.FindObjectsOfType<MonoBehaviour>().Where(m => (m is Interactable || m is Piece) && m.gameObject.activeInHierarchy)
                 .OrderBy(m => (m is Interactable ? 0f : 0.01f) + Vector3.Distance(m.transform.position, at))

@@ -25,12 +25,7 @@ namespace Host
         }
 
         // The host's player opens the large map (or closes it), and the pins it shows: "name (x, z)".
-        public void Map(bool open)
-        {
-            Minimap.instance.SetMapMode(open ? Minimap.MapMode.Large : Minimap.MapMode.Small);
-            Frames(1);
-        }
-
+        // The pins the open large map shows: "name (x, z)".
         public List<string> MapPins() => Traverse.Create(Minimap.instance).Field("m_pins").GetValue<List<Minimap.PinData>>()
             .Select(p => p.m_name + " (" + p.m_pos.x + ", " + p.m_pos.z + ")").ToList();
 

@@ -33,10 +33,6 @@ namespace Host
             // The world's lands lie in rings around its centre, as the bosses' relics expect them.
             var lands = new[] { Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain, Heightmap.Biome.Plains, Heightmap.Biome.Mistlands };
             for (int i = 0; i < lands.Length; i++) WorldGenerator.instance.m_rings.Add(new KeyValuePair<float, Heightmap.Biome>(1000f * (i + 1), lands[i]));
-            // The game's HUD, under which the followed deed and the season's countdown show.
-            var hud = Root("_Hud").AddComponent<Hud>();
-            hud.m_rootObject = new GameObject("hudroot");
-            hud.m_rootObject.transform.SetParent(hud.transform);
         }
     
         // A creature of the game's kind comes into the world at a point (the game's bosses by their prefab names).

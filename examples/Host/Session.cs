@@ -99,6 +99,7 @@ namespace Host
             var net = Root("_NetScene");
             var znet = net.AddComponent<ZNet>();
             znet.StartServer(new World(world, 1), HostPeer);
+            if (PlainServer) znet.m_isServer = false;   // the host's game is then a client of a server without the mod
             // The scene's prefabs are in place before its Awake, which the mod's prefab patches follow.
             var sceneObject = Root("_ZNetScene");
             sceneObject.SetActive(false);
@@ -121,19 +122,7 @@ namespace Host
             hud.AddComponent<Chat>();
             hud.AddComponent<global::Console>();
             hud.AddComponent<MessageHud>();
-            // The HUD's root (the clan window is built under it) and the map with the roots and picture it draws on.
-            var hudRoot = new GameObject("hudroot", typeof(RectTransform));
-            hudRoot.transform.SetParent(hud.transform);
-            hud.AddComponent<Hud>().m_rootObject = hudRoot;
-            var map = hud.AddComponent<Minimap>();
-            foreach (var root in new[] { "small", "large" })
-            {
-                var go = new GameObject("map_" + root, typeof(RectTransform));
-                go.transform.SetParent(hud.transform);
-                if (root == "small") map.m_smallRoot = go; else map.m_largeRoot = go;
-            }
-            map.m_mapImageLarge = new GameObject("map_image", typeof(RectTransform), typeof(UnityEngine.UI.RawImage)).GetComponent<UnityEngine.UI.RawImage>();
-            map.m_mapImageLarge.transform.SetParent(map.m_largeRoot.transform);
+            StartHud(hud);
             var game = hud.AddComponent<Game>();
             game.m_playerPrefab = playerPrefab;
             var profile = new PlayerProfile(hostName);   // the character file the game saves
@@ -357,11 +346,19 @@ namespace Host
             .Where(t => t.gameObject.activeInHierarchy && !string.IsNullOrWhiteSpace(t.text))
             .Select(t => Strip(t.text)).ToList();
 
-        // The host's player presses the active button whose text holds the given text.
-        public bool Press(string text)
+        // The host's player presses the active button whose text is the given text, or else holds it (or, for a button
+        // without text such as a crest, whose name holds it).
+        // nth picks among several such buttons, in the order they were made (0 the first).
+        public bool Press(string text, int nth = 0)
         {
-            var button = Object.FindObjectsOfType<UnityEngine.UI.Button>().FirstOrDefault(b => b.gameObject.activeInHierarchy && b.interactable &&
-                b.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => Strip(t.text).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0));
+            var buttons = Object.FindObjectsOfType<UnityEngine.UI.Button>().Where(b => b.gameObject.activeInHierarchy && b.interactable).ToList();
+            var texts = buttons.ToDictionary(b => b, b => b.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => Strip(t.text).Trim()).ToList());
+            var button = new[]
+            {
+                buttons.Where(b => texts[b].Any(t => string.Equals(t, text, StringComparison.OrdinalIgnoreCase))).ToList(),
+                buttons.Where(b => texts[b].Any(t => t.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)).ToList(),
+                buttons.Where(b => b.name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).ToList(),
+            }.FirstOrDefault(found => found.Count > 0)?.ElementAtOrDefault(nth);
             if (button == null) return false;
             button.onClick.Invoke();
             Frames(5);
