@@ -21,7 +21,7 @@ namespace Host
                             or the tamed wolf (TARGET wolf; NAME nobody: a blow with no attacker)
   tame NAME                 a wolf is tamed beside a player
   engage NAME               the tamed wolf's AI turns on a player
-  look NAME X Z             a player looks at the piece nearest a point
+  look NAME X Z             a player looks at the piece nearest a point (then e.g. key F4)
   map [close]               the host's player opens the large map (the War Map) and reads its pins, or shuts it
   key KEY                   the host's player presses a key (F6 clan window, F4 battle table, H guide)
   screen                    the texts on the host's screen
@@ -41,7 +41,6 @@ namespace Host
   use                       the host's player uses (E) the nearest usable thing (a portal, a Vegvisir, ...)
   moder X Z                 Moder (the boss) dies at a point; the players near are credited
   fill FIELD TEXT           the host's player types TEXT into the field with that hint (Tag, Name, ...)
-  look X Z                  the host's player looks at the piece nearest a point (then e.g. key F4)
   die NAME                  a player dies of the world (a fall)
   say NAME TEXT             a player says a line in chat
   name NAME                 the name the host's player sees over a player
@@ -88,7 +87,6 @@ namespace Host
                         case "engage": session.Engage(wolf, words[1]); break;
                         case "look" when words.Length == 1: System.Console.WriteLine("  (" + (session.Look()?.name ?? "nothing") + ")"); break;
                         case "use" when words.Length == 1: if (!session.Use()) System.Console.WriteLine("  (nothing to use)"); break;
-                        case "look" when words.Length == 3: session.Look(F(words[1]), F(words[2])); break;
                         case "look": session.Look(words[1], F(words[2]), F(words[3])); break;
                         case "hit" when words[2] == "wolf":
                             session.Hit(wolf, words[1] == "nobody" ? null : words[1], F(words[3]));

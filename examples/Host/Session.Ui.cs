@@ -163,29 +163,6 @@ namespace Host
             Frames(3);
         }
 
-        // The host's player looks at (hovers) the piece nearest a point, as the game's crosshair does.
-        public void Look(float x, float z)
-        {
-            var at = new Vector3(x, 0f, z);
-            var piece = Object.FindObjectsOfType<Piece>().OrderBy(p => Vector3.Distance(p.transform.position, at)).FirstOrDefault();
-            HarmonyLib.Traverse.Create(Me.Character).Field("m_hovering").SetValue(piece != null ? piece.gameObject : null);
-            Frames(1);
-        }
-
-        // A player uses (the game's Use key) the object nearest a point that can be used: a bed, a chest, a portal.
-        public bool Use(string name, float x, float z)
-        {
-            var peer = Players[name];
-            var at = new Vector3(x, 0f, z);
-            var target = Object.FindObjectsOfType<MonoBehaviour>().Where(m => m is Interactable)
-                .OrderBy(m => Vector3.Distance(m.transform.position, at)).FirstOrDefault();
-            if (target == null) return false;
-            bool used = false;
-            As(peer, () => used = ((Interactable)target).Interact(peer.Character, false, false));
-            Frames(5);
-            return used;
-        }
-
         // A player dies of the world (a fall, the cold): a blow without an attacker that takes all its health.
         public void Die(string name)
         {

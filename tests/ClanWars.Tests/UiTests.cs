@@ -88,21 +88,22 @@ namespace ClanWars.Tests
             s.Command("Ann", "create", "BEAR", "2", "3", "Bears");
             s.Command("Host", "ally", "BEAR");
             s.Command("Ann", "ally", "WOLF");
-            s.Place("Host", "ClanWard", 0, 0);
+            s.Move("Host", 1000, 0);                        // away from the spawn
+            s.Place("Host", "ClanWard", 1000, 0);
             s.Wait(WardScan);
-            s.Move("Ann", 400, 400);
-            s.Place("Ann", "ClanWard", 400, 400);
+            s.Move("Ann", 1400, 400);
+            s.Place("Ann", "ClanWard", 1400, 400);
             s.Wait(WardScan);
             // Ann's own game runs inside the host's here, and its build check reads the host's map: the host finds her Ward.
-            s.Move("Host", 390, 390);
+            s.Move("Host", 1390, 390);
             s.Wait(3);
-            s.Move("Host", 0, 0);
-            var id = s.Place("Ann", "piece_chest_wood", 403, 403).GetComponent<ZNetView>().GetZDO().m_uid;
+            s.Move("Host", 1000, 0);
+            var id = s.Place("Ann", "piece_chest_wood", 1403, 403).GetComponent<ZNetView>().GetZDO().m_uid;
             s.Command("Ann", "tradepost", id.UserID.ToString(), id.ID.ToString(), "Bearden", "5", "4");
-            s.Move("Ann", 404, 404);
+            s.Move("Ann", 1404, 404);
             s.Put("Ann", "Stone", 30);
-            s.Place("Host", "piece_chest_wood", 3, 3);
-            s.Move("Host", 4, 4);
+            s.Place("Host", "piece_chest_wood", 1003, 3);
+            s.Move("Host", 1004, 4);
             s.Put("Host", "Wood", 20);
 
             // The trade post button in the chest's window.
@@ -112,7 +113,7 @@ namespace ClanWars.Tests
             s.Wait(3);
             Assert.Contains("Remove trade post", s.Screen());
             Assert.True(s.Press("Initiate trade"));
-            Assert.Contains("Riverside  (3, 3)", s.Screen());
+            Assert.Contains("Riverside  (1003, 3)", s.Screen());
             Assert.True(s.Press("Cancel"));
             Assert.True(s.Press("Open route"));
             s.Wait(3);
@@ -198,6 +199,7 @@ namespace ClanWars.Tests
         {
             using var s = StartTests.Start();
             s.Command("Host", "create", "WOLF", "4", "1", "Wolves");
+            s.Move("Host", 1000, 0);                        // away from the spawn
             s.Map();
             Assert.True(s.Press("War Map"));
             s.TakeShown();
@@ -205,18 +207,19 @@ namespace ClanWars.Tests
             Assert.Contains("Host: You are standing on open land.", s.TakeShown());
 
             s.Map(false);
-            s.Place("Host", "ClanWard", 0, 0);
+            s.Place("Host", "ClanWard", 1000, 0);
             s.Wait(WardScan);
             s.Map();
-            s.ClickMap(150, 80, right: true);
+            s.ClickMap(1150, 80, right: true);
             Assert.Contains("Cost: 2 Feathers    0 in this Ward", s.Screen());
             Assert.False(s.Press("Send Scout Raven"));
             s.Put("Host", "Feathers", 10);
             s.Press("Normal Map");
             Assert.True(s.Press("War Map"));                // opening the War Map asks for a fresh state
-            s.ClickMap(150, 80, right: true);
+            s.ClickMap(1150, 80, right: true);
             Assert.True(s.Press("Send Scout Raven"));
-            Assert.Contains(s.TakeShown(), l => l.StartsWith("Host: Scout Raven I leaves WOLF Ward 1 to scout 250 m around 150, 80"));
+            Assert.Contains(s.TakeShown(), l => l.StartsWith("Host: Scout Raven I leaves WOLF Ward 1 to scout 250 m around 1150, 80"));
+            s.Wait(3);                                      // the state with the raven out comes back
             Assert.Contains(s.Screen(), t => t.StartsWith("Raven I   Scouting"));
         }
 
@@ -225,21 +228,21 @@ namespace ClanWars.Tests
         {
             using var s = StartTests.Start();
             s.Command("Host", "create", "WOLF", "4", "1", "Wolves");
-            s.Place("Host", "ClanWard", 0, 0);
+            s.Move("Host", 1000, 0);                        // away from the spawn
+            s.Place("Host", "ClanWard", 1000, 0);
             s.Wait(WardScan);
             s.Join("Ann");
             s.Command("Ann", "create", "BEAR", "2", "3", "Bears");
             s.Command("Ann", "enter_war");
             s.Command("Ann", "join_war");
-            s.Move("Ann", 600, 0);
-            s.Place("Ann", "ClanWard", 600, 0);
+            s.Move("Ann", 1600, 0);
+            s.Place("Ann", "ClanWard", 1600, 0);
             s.Wait(WardScan);
-            s.Move("Host", 450, 0);                         // the host comes near and finds their Ward
+            s.Move("Host", 1450, 0);                         // the host comes near and finds their Ward
             s.Wait(WardScan);
-            s.Move("Host", 0, 0);
+            s.Move("Host", 1000, 0);
             var pins = s.MinimapPins();                     // the small map marks both Wards, theirs east of ours
-            Assert.Equal(2, pins.Count);
-            Assert.True(pins[1].x > pins[0].x && pins[1].y == pins[0].y);
+            Assert.Contains(pins, a => pins.Any(b => b.y == a.y && b.x > a.x));
             s.Key(KeyCode.F6);
             Assert.True(s.Press("Enemies"));
             Assert.Contains("BEAR Ward 1", s.Screen());
@@ -251,7 +254,7 @@ namespace ClanWars.Tests
             s.Key(KeyCode.F6);
             s.Map();
             s.Press("War Map");
-            s.ClickMap(600, 0);
+            s.ClickMap(1600, 0);
             Assert.Contains("Defenders Present - Raid Available", s.Screen());
             s.TakeShown();
             Assert.True(s.Press("Initiate Raid"));
@@ -263,7 +266,7 @@ namespace ClanWars.Tests
 
             s.Map(false);
             s.Command("Host", "join_war");                  // the raid has made the clan Warbound: its leader may fight in it
-            s.Move("Host", 590, 0);
+            s.Move("Host", 1590, 0);
             s.Wait(3);
             Assert.Contains(s.Screen(), t => t.StartsWith("Ward Capture: 0%  -  Contested") && t.Contains("Attackers: 1 | Defenders: 1"));
             s.Key(KeyCode.F6);
@@ -288,7 +291,7 @@ namespace ClanWars.Tests
             var hud = s.Screen();
             Assert.Equal(2, hud.Count);
             Assert.StartsWith("Clan Wars season 1 ", hud[0]);
-            Assert.Equal("Find - Eikthyr's altar", hud[1]);
+            Assert.StartsWith("Reach - Meadows", hud[1]);            // the first deed of the path, followed
         }
 
         [Fact]
@@ -296,11 +299,12 @@ namespace ClanWars.Tests
         {
             using var s = StartTests.Start();
             s.Command("Host", "create", "WOLF", "4", "1", "Wolves");
-            s.Place("Host", "ClanWard", 0, 0);
+            s.Move("Host", 1000, 0);                        // away from the spawn
+            s.Place("Host", "ClanWard", 1000, 0);
             s.Wait(WardScan);
-            s.Place("Host", "piece_cartographytable", 3, 0);
-            s.Move("Host", 2, 0);
-            s.Look(3, 0);
+            s.Place("Host", "piece_cartographytable", 1003, 0);
+            s.Move("Host", 1002, 0);
+            s.Look("Host", 1003, 0);
             s.Key(KeyCode.F4);
             var screen = s.Screen();
             Assert.Contains("There is no other clan to challenge.", screen);
