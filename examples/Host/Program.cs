@@ -49,7 +49,6 @@ namespace Host
   wait SECONDS              time passes
   pass SECONDS              time passes on the wall clock too (caravans, escrow deadlines, answers from the Discord bot)
   chest NAME                the id of the chest nearest a player (as its client sends it: tradepost, trade)
-  open / close              the host's player opens the chest nearest it / closes the chest window
   type TEXT                 the host's player types into the focused text box and presses Enter
   save                      the game saves the world
   end                       the world ends (the mod saves)";
@@ -120,13 +119,12 @@ namespace Host
                         case "click": session.ClickMap(F(words[1]), F(words[2]), words.Length > 3 && words[3] == "right"); break;
                         case "inventory":
                             if (words.Length > 1 && words[1] == "close") session.CloseInventory();
-                            else session.OpenInventory(words.Length > 1 && words[1] == "chest");
+                            else if (words.Length > 1 && words[1] == "chest") { if (!session.OpenChest()) System.Console.WriteLine("  (not opened)"); }
+                            else session.OpenInventory();
                             break;
                         case "wait": session.Wait(F(words[1])); break;
                         case "pass": session.RealTime(F(words[1])); break;
                         case "chest": System.Console.WriteLine("  chest " + string.Join(" ", Session.ChestId(session.NearestChest(words[1])))); break;
-                        case "open": if (!session.OpenChest()) System.Console.WriteLine("  (not opened)"); break;
-                        case "close": session.CloseChest(); break;
                         case "type": if (!session.Type(string.Join(" ", words.Skip(1)))) System.Console.WriteLine("  (no text box)"); break;
                         case "save": session.SaveWorld(); break;
                         case "end": session.End(); Print(session); return 0;

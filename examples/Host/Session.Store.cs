@@ -141,16 +141,5 @@ namespace Host
             Frames(5);
             return used;
         }
-
-        // The host's player presses the active button whose text is exactly the given text.
-        public bool PressExact(string text)
-        {
-            var button = Object.FindObjectsOfType<UnityEngine.UI.Button>().FirstOrDefault(b => b.gameObject.activeInHierarchy && b.interactable &&
-                b.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == text));
-            if (button == null) return false;
-            button.onClick.Invoke();
-            Frames(5);
-            return true;
-        }
     }
 }

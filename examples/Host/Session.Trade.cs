@@ -37,49 +37,11 @@ namespace Host
         // The host's player opens the chest nearest it (the game's Interact), which shows the game's chest window.
         public bool OpenChest()
         {
-            if (InventoryGui.instance == null) InventoryWindow();
             var chest = NearestChest(Me.Name);
             bool open = false;
             As(Me, () => open = chest.Interact(Me.Character, false, false));
             Frames(3);
             return open;
-        }
-
-        public void CloseChest()
-        {
-            InventoryGui.instance?.Hide();
-            Frames(3);
-        }
-
-        // The game's inventory window: its container panel with the chest's name and the Take all / Stack all buttons.
-        void InventoryWindow()
-        {
-            var root = Root("_InventoryGui");
-            var gui = root.AddComponent<InventoryGui>();
-            gui.m_container = new GameObject("Container", typeof(RectTransform)).GetComponent<RectTransform>();
-            gui.m_container.SetParent(root.transform, false);
-            gui.m_containerName = Text(gui.m_container, "container_name", "");
-            gui.m_takeAllButton = WindowButton(gui.m_container, "TakeAll", "Take all");
-            gui.m_stackAllButton = WindowButton(gui.m_container, "StackAll", "Stack all");
-        }
-
-        static TMPro.TMP_Text Text(Transform parent, string name, string text)
-        {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            var t = go.AddComponent<TMPro.TextMeshProUGUI>();
-            t.text = text;
-            return t;
-        }
-
-        static UnityEngine.UI.Button WindowButton(Transform parent, string name, string text)
-        {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            go.GetComponent<RectTransform>().sizeDelta = new Vector2(120f, 30f);
-            var button = go.AddComponent<UnityEngine.UI.Button>();
-            Text(go.transform, "Text", text);
-            return button;
         }
 
         // The host's player types into the text box that has the focus, then presses Enter.

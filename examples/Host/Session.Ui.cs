@@ -173,10 +173,10 @@ namespace Host
             Frames(3);
         }
 
-        // The host's player opens the game's inventory (Tab), or a chest's window (the chest nearest the player).
-        public void OpenInventory(bool chest = false)
+        // The host's player opens the game's inventory (Tab).
+        public void OpenInventory()
         {
-            Inventory.Show(chest ? NearestChest(Me.Name) : null);
+            Inventory.Show(null);
             Frames(3);
         }
 

@@ -35,7 +35,7 @@ namespace ClanWars.Tests
             Assert.True(s.Press("Buy for HOST?"));                                     // the confirmation
             s.Wait(1f);
             Assert.True(s.Press("Collect (1)"));
-            Assert.True(s.PressExact("Collect"));
+            Assert.True(s.Press("Collect"));
             var shown = s.TakeShown();
             Assert.Contains("Host: One more member slot costs 12000 Hacksilver; your clan has 9000.", shown);
             Assert.Contains("Host: Host bought Huntsman's Tooth for Host (1500 Hacksilver).", shown);

@@ -72,7 +72,7 @@ namespace ClanWars.Tests
             Assert.Contains("Host: Trade post Dock set at 303, 3. (1/3)", s.TakeShown());
             s.Wait(3);
             Assert.Contains("Remove trade post", s.Screen());
-            s.CloseChest();
+            s.CloseInventory();
 
             s.Command("Host", "tradepost_remove", Session.ChestId(wolf));
             Assert.Contains("Host: Removed trade post Dock.", s.TakeShown());

@@ -107,7 +107,7 @@ namespace ClanWars.Tests
             s.Put("Host", "Wood", 20);
 
             // The trade post button in the chest's window.
-            s.OpenInventory(chest: true);
+            s.OpenChest();
             Assert.True(s.Press("Set trade post 0/3"));
             Assert.True(s.Type("name this post", "Riverside"));
             s.Wait(3);
