@@ -43,6 +43,7 @@ namespace Host
         public GameObject Prefabs;
         public readonly Dictionary<string, GameObject> Pieces = new Dictionary<string, GameObject>(StringComparer.OrdinalIgnoreCase);
         int _chatRead, _centreRead, _consoleRead;
+        long _joined = 1;                                // the host is the first player
 
         public Session(string folder) { Folder = Path.GetFullPath(folder); }
 
@@ -182,7 +183,7 @@ namespace Host
         // spawned, and it registers with the clan server.
         public Peer Join(string name)
         {
-            long n = Players.Count + 1;
+            long n = ++_joined;                          // a peer id of its own, never one still connected
             var profile = Profile(name);
             var peer = new Peer { Name = name, Uid = HostPeer + n, PlayerId = profile.GetPlayerID() };
             peer.NetPeer = ZNet.instance.AddPeer(peer.Uid, name, "player-" + n, ZDOID.None, client =>
