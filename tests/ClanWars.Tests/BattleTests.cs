@@ -14,6 +14,11 @@ namespace ClanWars.Tests
         static (Session s, string pit) Arena()
         {
             var s = StartTests.Start();
+            return (s, Arena(s));
+        }
+
+        internal static string Arena(Session s)
+        {
             s.Biome("Plains");
             s.Wait(20f);
             s.Join("Ann");
@@ -21,7 +26,20 @@ namespace ClanWars.Tests
             string pit = s.ToMoshpit("Host", 1);
             s.ToMoshpit("Ann", 1, 5f);
             s.TakeShown();
-            return (s, pit);
+            return pit;
+        }
+
+        // Ann challenges the host at the pit, both commence, and Ann's blow fells the host: Ann wins.
+        internal static void DuelWonByAnn(Session s, string pit)
+        {
+            s.Command("Ann", "battle_challenge", pit, "1");
+            s.Wait(3f);
+            var battle = ClanClient.Instance.State.battles.Single();
+            s.Command("Host", "battle_accept", battle.id);
+            s.Command("Ann", "battle_commence", battle.id);
+            s.Command("Host", "battle_commence", battle.id);
+            s.Blow("Ann", "Host", 10000f);
+            s.Wait(2f);
         }
 
         [Fact]

@@ -163,9 +163,11 @@ namespace ClanWars.Tests
                 s.Command("Host", "create", "WOLF", "1", "1", "Wolves");
                 s.Console("cw_hacksilver 5000");
                 s.Command("Host", "store_buy", "banners", "1");
-                Assert.True(s.RealTime(20, () => bot.Events().Count >= 2));
+                BattleTests.DuelWonByAnn(s, BattleTests.Arena(s));
+                Assert.True(s.RealTime(20, () => bot.Events().Any(e => e.Kind == "duel.ended")));
                 var fed = bot.Events();
-                Assert.Equal(new[] { "clan.founded", "store.purchase" }, fed.Select(e => e.Kind));
+                Assert.Equal(new[] { "clan.founded", "store.purchase", "clan.boss", "duel.ended" }, fed.Select(e => e.Kind));   // Moder fell before the duel
+                Assert.Equal("Ann beat Host in a duel at Moshpit 1.", fed[3].Text);
                 Assert.Equal("Host bought Clan banners at the clan store for 1500 Hacksilver.", fed[1].Text);
                 Assert.True(fed[0].Seq < fed[1].Seq);
                 Assert.Equal(fed[0].ClanIds, fed[1].ClanIds);
