@@ -36,6 +36,20 @@ namespace ClanWars.Tests
         static Snapshot SnapshotOf(Session.Peer p) => Wire.ReadSnapshot(p.Last[Rpc.Sync]);
 
         [Fact]
+        public void ClansAreSavedWhenTheWorldEndsAndLoadedWhenItStartsAgain()
+        {
+            var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "cw-test-" + System.Guid.NewGuid().ToString("N"));
+            using (var first = Session.Start(folder))
+            {
+                first.Command("Host", "create", "WOLF", "1", "1", "Wolves");
+                first.End();
+            }
+            using var s = Session.Start(folder);
+            s.Command("Host", "info");
+            Assert.Contains(s.TakeShown(), l => l.Contains("[WOLF] Wolves"));
+        }
+
+        [Fact]
         public void FoundingAClanTrimsTheTagAndListsIt()
         {
             using var s = StartTests.Start();
