@@ -11,7 +11,7 @@ namespace Host
   leave NAME                a player leaves
   carry NAME ITEM AMOUNT    a player's character gains items away from this world (its file holds them at the next join)
   version VERSION           the Clan Wars version the games of players joining from now on run
-  NAME VERB [ARGS...]       a player's clan command (e.g. 'Host create WOLF Wolves', 'Ann info')
+  NAME VERB [ARGS...]       a player's clan command (e.g. 'Host create WOLF 1 1 Wolves': tag, colour, emblem, name; 'Ann info')
   console LINE              the host's player types a console command (cw_hacksilver, cw_relic, cw_pardon, cw_discord)
   move NAME X Z             a player walks to a point
   place NAME PIECE X Z      a player places a piece (piece_chest_wood, bed, ClanWard, portal_wood, ...)
