@@ -81,11 +81,7 @@ namespace Host
             var attacker = Players[name];
             var target = Character.GetAllCharacters().Where(c => !c.IsPlayer() && !c.IsDead() && c.name.StartsWith(creature))
                 .OrderBy(c => Vector3.Distance(c.transform.position, attacker.Character.transform.position)).First();
-            var hit = new HitData { m_point = target.transform.position };
-            hit.m_damage.m_slash = damage;
-            hit.SetAttacker(attacker.Character);
-            As(attacker, () => target.Damage(hit));
-            Frames(3);
+            Hit(target, name, damage);
         }
     
         // A player takes up the nearest item of that prefab lying in the world (the game's Interact on it).

@@ -29,8 +29,8 @@ namespace ClanWars.Tests
             return pit;
         }
 
-        // Ann challenges the host at the pit, both commence, and Ann's blow fells the host: Ann wins.
-        internal static void DuelWonByAnn(Session s, string pit)
+        // Ann challenges the host at the pit, the host accepts and both commence.
+        static void DuelBegun(Session s, string pit)
         {
             s.Command("Ann", "battle_challenge", pit, "1");
             s.Wait(3f);
@@ -38,6 +38,12 @@ namespace ClanWars.Tests
             s.Command("Host", "battle_accept", battle.id);
             s.Command("Ann", "battle_commence", battle.id);
             s.Command("Host", "battle_commence", battle.id);
+        }
+
+        // A duel begun, and Ann's blow fells the host: Ann wins.
+        internal static void DuelWonByAnn(Session s, string pit)
+        {
+            DuelBegun(s, pit);
             s.Blow("Ann", "Host", 10000f);
             s.Wait(2f);
         }
@@ -59,12 +65,7 @@ namespace ClanWars.Tests
         {
             var (s, pit) = Arena();
             using var _ = s;
-            s.Command("Ann", "battle_challenge", pit, "1");
-            s.Wait(3f);
-            var battle = ClanClient.Instance.State.battles.Single();
-            s.Command("Host", "battle_accept", battle.id);
-            s.Command("Ann", "battle_commence", battle.id);
-            s.Command("Host", "battle_commence", battle.id);
+            DuelBegun(s, pit);
             var shown = s.TakeShown();
             Assert.Contains(shown, l => l.StartsWith("Host") && l.Contains("ANN challenges you to battle"));
             Assert.Contains("Ann: HOST accepts your challenge!", shown);
