@@ -667,11 +667,12 @@ namespace ClanWars.Model
 
 		// Every other nested collection meets the same element rule: an array of objects,
 		// or an array of scalars, depending on the key.
-		private static bool ValidStoreCollections(JNode node)
+		private static bool ValidStoreCollections(JNode node, string parent = "")
 		{
 			// The keys are pipe-delimited and looked up as "|key|", so a key matches only whole.
 			// For example, "raids" does not match inside "|raidLog|". The rule applies to these
-			// key names at every depth, because each object element is checked again by recursion.
+			// key names at every depth, because each object element is checked again by recursion,
+			// but for a moshpit record's battles, which is its count of duels.
 			const string NodeArrays = "|clans|routes|offers|shipments|raids|claims|outposts|"
 				+ "ravens|raidLog|tradeLog|relics|bossHistory|bossRewards|characters|moshpits|"
 				+ "battles|battleLog|moshpitRecords|clanBattles|clanBattleLog|clanBattleReturns|"
@@ -689,8 +690,10 @@ namespace ClanWars.Model
 				// through to the tolerant readers unchecked.
 				if (!nodes && !ScalarArrays.Contains("|" + kv.Key + "|")) continue;
 				// Only report may be a string instead of an array, to match the two encodings Save
-				// has written. Any other listed key with a non-array value refuses the file.
+				// has written, and a moshpit record's battles is its count. Any other listed key
+				// with a non-array value refuses the file.
 				if (kv.Key == "report" && kv.Value != null && kv.Value.IsString) continue;
+				if (kv.Key == "battles" && parent == "moshpitRecords") continue;
 				if (kv.Value == null || !kv.Value.IsArray) return false;
 				foreach (var item in kv.Value.Items)
 				{
@@ -699,7 +702,7 @@ namespace ClanWars.Model
 						// Object elements are validated recursively, so nested arrays such as a
 						// clan's members or a transaction's payload meet the same rules as
 						// top-level ones.
-						if (item == null || !item.IsObject || !ValidStoreCollections(item)) return false;
+						if (item == null || !item.IsObject || !ValidStoreCollections(item, kv.Key)) return false;
 					}
 					// The scalar form of the same rule: nulls, objects and arrays are refused.
 					else if (item == null || item.IsObject || item.IsArray || item.AsString(null) == null)

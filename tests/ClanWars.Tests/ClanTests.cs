@@ -36,17 +36,20 @@ namespace ClanWars.Tests
         static Snapshot SnapshotOf(Session.Peer p) => Wire.ReadSnapshot(p.Last[Rpc.Sync]);
 
         [Fact]
-        public void ClansAreSavedWhenTheWorldEndsAndLoadedWhenItStartsAgain()
+        public void ClansAndDuelRecordsAreSavedWhenTheWorldEndsAndLoadedWhenItStartsAgain()
         {
             var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "cw-test-" + System.Guid.NewGuid().ToString("N"));
             using (var first = Session.Start(folder))
             {
                 first.Command("Host", "create", "WOLF", "1", "1", "Wolves");
+                BattleTests.DuelWonByAnn(first, BattleTests.Arena(first));
                 first.End();
             }
             using var s = Session.Start(folder);
             s.Command("Host", "info");
             Assert.Contains(s.TakeShown(), l => l.Contains("[WOLF] Wolves"));
+            var ann = ClanServer.Instance.Db.Store.moshpitRecords.Single(r => r.playerId == 2L);
+            Assert.Equal((1, 1), (ann.careerWins, ann.battles));
         }
 
         [Fact]
