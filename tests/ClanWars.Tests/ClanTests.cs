@@ -53,6 +53,36 @@ namespace ClanWars.Tests
         }
 
         [Fact]
+        public void AHandChangedDatabaseLatchesRecoveryUntilTheReleaseScriptSealsIt()
+        {
+            var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "cw-test-" + System.Guid.NewGuid().ToString("N"));
+            using (var first = Session.Start(folder)) first.Command("Host", "create", "WOLF", "1", "1", "Wolves");
+            var file = System.IO.Path.Combine(folder, "BepInEx", "ClanWars", "Midgard.clans.json");
+            System.IO.File.WriteAllText(file, System.IO.File.ReadAllText(file).Replace("\"hacksilver\":0", "\"hacksilver\":5000"));
+            using (var latched = Session.Start(folder)) Assert.True(ClanServer.Instance.Db.EconomicRecoveryRequired);
+
+            Assert.Contains("Disagree: sha256 (seal ", Release(file));
+            Release(file, "-Release");
+            using var s = Session.Start(folder);
+            Assert.False(ClanServer.Instance.Db.EconomicRecoveryRequired);
+            Assert.Contains("Host: [WOLF] now flies Amber.", Do(s, "Host", "colour", "3"));
+        }
+
+        // tools/economy_release.ps1 run on a database, as the README shows (PowerShell from the tool manifest).
+        static string Release(string file, params string[] args)
+        {
+            var root = System.AppContext.BaseDirectory;
+            while (!System.IO.File.Exists(System.IO.Path.Combine(root, "ClanWars.sln"))) root = System.IO.Path.GetDirectoryName(root);
+            var run = new System.Diagnostics.ProcessStartInfo("dotnet") { WorkingDirectory = root, RedirectStandardOutput = true };
+            foreach (var a in new[] { "tool", "run", "pwsh", "-NoProfile", "tools/economy_release.ps1", file }.Concat(args)) run.ArgumentList.Add(a);
+            using var script = System.Diagnostics.Process.Start(run);
+            string output = script.StandardOutput.ReadToEnd();
+            script.WaitForExit();
+            Assert.Equal(0, script.ExitCode);
+            return output;
+        }
+
+        [Fact]
         public void FoundingAClanTrimsTheTagAndListsIt()
         {
             using var s = StartTests.Start();
