@@ -370,10 +370,16 @@ namespace ClanWars.Tests
             try
             {
                 Speak(s, "German", "{\"ui.counter.clans.one\":\"Sippe\",\"ui.counter.clans.few\":\"Sippen\",\"ui.counter.clans.many\":\"Sippen\"," +
-                    "\"config.relic.effects.AegirSwimSpeedBonus\":\"Ägirs Schmuck: schneller schwimmen ({share}).\"}");
+                    "\"config.relic.effects.AegirSwimSpeedBonus\":\"Ägirs Schmuck: schneller schwimmen ({share}).\"," +
+                    "\"ui.clanui.diplomacy\":\"Diplomatie\",\"ui.clanui.clans_on_this_server\":\"Sippen dieser Welt\",\"server.clanserver.you_are_not_in_a_clan\":\"Du bist in keiner Sippe.\"}");
                 s.Key(KeyCode.F6);
                 Assert.True(s.Press("Roster"));
                 Assert.Contains("SIPPEN", s.Screen());
+                Assert.Contains("SIPPEN DIESER WELT", s.Screen());   // a heading of the page
+                s.Command("Host", "info");
+                Assert.Contains("Host: Du bist in keiner Sippe.", s.TakeShown());   // the server's reply
+                Assert.True(s.Press("Diplomatie"));                  // a tab name
+                Assert.True(s.Press("Roster"));
                 var setting = s.Plugins[0].Config.GetConfigEntries().First(e => e.Definition.Key == "AegirSwimSpeedBonus");
                 Assert.Equal("Ägirs Schmuck: schneller schwimmen (0.25 = 25%).", setting.Description.Description);
 
