@@ -17,15 +17,21 @@ namespace Host
   place NAME PIECE X Z      a player places a piece (piece_chest_wood, bed, ClanWard, portal_wood, ...)
   give NAME ITEM AMOUNT     items into a player's inventory
   put NAME ITEM AMOUNT      items into the chest nearest the player
-  hit NAME TARGET DAMAGE    a player hits another player (TARGET a name) or the piece nearest a point (TARGET X,Z),
-                            or the tamed wolf (TARGET wolf; NAME nobody: a blow with no attacker)
+  take NAME ITEM AMOUNT     items out of the chest nearest the player, into the player's inventory
+  hit NAME TARGET DAMAGE [KIND]  a player hits another player (TARGET a name; the blow lands in that player's game)
+                            or the piece nearest a point (TARGET X,Z), of a damage type (KIND: slash, the default,
+                            blunt, pierce, chop, pickaxe, fire, frost, lightning, poison, spirit; pierce and fire are
+                            a bow's arrow), or the tamed wolf (TARGET wolf; NAME nobody: a blow with no attacker)
   tame NAME                 a wolf is tamed beside a player
   engage NAME               the tamed wolf's AI turns on a player
   look NAME X Z             a player looks at the piece nearest a point (then e.g. key F4)
+  table NAME                a remote player opens its clan's cartography table (the nearest), as its F4 does
+  answer NAME               that player answers the clan battle its clan is challenged to, with no wager of its own
   map [close]               the host's player opens the large map (the War Map) and reads its pins, or shuts it
   key KEY                   the host's player presses a key (F6 clan window, F4 battle table, H guide)
   screen                    the texts on the host's screen
-  use NAME X Z [alt]        a player uses the thing nearest a point (chest, door, station, portal, map table, cart, ship, grave;
+  use NAME X Z [alt]        a player uses the thing nearest a point (chest, door, station, portal, map table, cart, ship, grave,
+                            the Viking Quartermaster, the Warlord;
                             alt: with the alternative key, e.g. TargetPortal's mode)
   grave NAME X Z            a player falls there and leaves a grave
   land                      the clan wards and outposts that claim land, with their ids
@@ -82,6 +88,9 @@ namespace Host
                         case "place": System.Console.WriteLine(session.Place(words[1], words[2], F(words[3]), F(words[4])) != null ? "  (placed)" : "  (not placed)"); break;
                         case "give": session.Give(words[1], words[2], int.Parse(words[3])); break;
                         case "put": session.Put(words[1], words[2], int.Parse(words[3])); break;
+                        case "take": session.Take(words[1], words[2], int.Parse(words[3])); break;
+                        case "table": session.OpenTableAs(words[1]); break;
+                        case "answer": session.AnswerAs(words[1]); break;
                         case "tame": wolf = session.Tame(words[1]); break;
                         case "engage": session.Engage(wolf, words[1]); break;
                         case "look" when words.Length == 1: System.Console.WriteLine("  (" + (session.Look()?.name ?? "nothing") + ")"); break;
@@ -93,8 +102,9 @@ namespace Host
                             break;
                         case "hit":
                             var point = words[2].Split(',');
-                            if (point.Length == 2) session.Hit(words[1], null, F(words[3]), F(point[0]), F(point[1]));
-                            else session.Hit(words[1], words[2], F(words[3]));
+                            string kind = words.Length > 4 ? words[4] : null;
+                            if (point.Length == 2) session.Hit(words[1], F(words[3]), F(point[0]), F(point[1]), kind);
+                            else session.Blow(words[1], words[2], F(words[3]), kind);
                             break;
                         case "map" when words.Length > 1 && words[1] == "close": session.Map(false); break;
                         case "map": session.Map(true); foreach (var pin in session.MapPins()) System.Console.WriteLine("  | " + pin); break;

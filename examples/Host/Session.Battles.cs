@@ -27,13 +27,11 @@ namespace Host
 
         // A player's blow as it lands in the struck player's own game (the game runs RPC_Damage on the victim's
         // owner, where the victim is the local player): there a death is the victim's own to handle.
-        public void Blow(string name, string target, float damage)
+        public void Blow(string name, string target, float damage, string kind = null)
         {
             var attacker = Players[name];
             var victim = Players[target];
-            var hit = new HitData { m_point = attacker.Character.transform.position };
-            hit.m_damage.m_slash = damage;
-            hit.SetAttacker(attacker.Character);
+            var hit = Blow(attacker.Character, damage, kind);
             As(victim, () => victim.Character.RPC_Damage(attacker.Uid, hit));
             Frames(3);
         }
@@ -88,26 +86,26 @@ namespace Host
             var table = Object.FindObjectsOfType<MapTable>().OrderBy(t => Vector3.Distance(t.transform.position, at)).First();
             var id = table.GetComponent<ZNetView>().GetZDO().m_uid;
             Command(name, "battle_table_open", id.UserID.ToString(), id.ID.ToString(), Guid.NewGuid().ToString("N"));
+            Command(name, "wager_sync");                 // as the client does once the table is open
+            Command(name, "ui_refresh");
         }
 
         // A remote officer's client answers the challenge its clan was offered, at its table, with no wager of its own:
-        // the setup it sends (battle_setup), then its acknowledgement once the server has reserved it (wager_ack),
-        // with the receipt the server's wager_transfer reply gives that client.
+        // the setup it sends (battle_setup), then its acknowledgement once the server has reserved it (wager_ack). Scope,
+        // sequence and receipt are those of the last wager_transfer reply the server sent that client; the battle and
+        // the challenger those of its state and snapshot.
         public void AnswerAs(string name)
         {
             var peer = Players[name];
-            var store = ClanWars.Server.ClanServer.Instance.Db.Store;
-            var mine = ClanWars.Server.ClanServer.Instance.Db.ByPlayer(peer.PlayerId);
-            var battle = store.clanBattles.First(b => b.Live && b.challengedClan == mine.id);
-            string scope = store.ledgerWorld.ToString(System.Globalization.CultureInfo.InvariantCulture) + "/" + store.ledgerGeneration;
-            var last = store.wagers.transfers.FirstOrDefault(t => t.playerId == peer.PlayerId);
-            string id = Guid.NewGuid().ToString("N");
-            Command(name, "battle_setup", ClanWars.Util.JNode.Object().Set("scope", scope).Set("id", id).Set("sequence", last?.sequence ?? 0L)
-                .Set("previous", last?.id ?? "").Set("target", battle.challengerClan).Set("roster", battle.rosterSize)
-                .Set("picked", "").Set("answer", battle.id).ToJson(false));
-            var reserved = store.wagers.transfers.First(t => t.playerId == peer.PlayerId);
-            Command(name, "wager_ack", ClanWars.Util.JNode.Object().Set("scope", scope).Set("id", reserved.id)
-                .Set("sequence", reserved.sequence).Set("applied", true).ToJson(false));
+            var battle = ClanWars.Model.Wire.ReadState(peer.Last["state"]).clanBattle;
+            string challenger = ClanWars.Model.Wire.ReadSnapshot(peer.Last[ClanWars.Net.Rpc.Sync]).clans.First(c => c.tag == battle.theirTag).id;
+            var last = ClanWars.Util.JNode.Parse(peer.Last["wager_transfer"]);
+            Command(name, "battle_setup", ClanWars.Util.JNode.Object().Set("scope", last.Str("scope", "")).Set("id", Guid.NewGuid().ToString("N"))
+                .Set("sequence", last.Long("sequence", 0L)).Set("previous", last.Str("id", "")).Set("target", challenger)
+                .Set("roster", battle.rosterSize).Set("picked", "").Set("answer", battle.id).ToJson(false));
+            var reserved = ClanWars.Util.JNode.Parse(peer.Last["wager_transfer"]);
+            Command(name, "wager_ack", ClanWars.Util.JNode.Object().Set("scope", reserved.Str("scope", "")).Set("id", reserved.Str("id", ""))
+                .Set("sequence", reserved.Long("sequence", 0L)).Set("applied", true).ToJson(false));
         }
 
         // Moder (the game's boss "Dragon") dies at a point: her object, its health at 0, leaves the world as the game

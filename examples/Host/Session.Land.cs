@@ -111,7 +111,7 @@ namespace Host
 
         // What a player's interact key reaches on an object, the most particular first (a grave before its box).
         static readonly System.Type[] Usable = { typeof(TombStone), typeof(Bed), typeof(Switch), typeof(ShipControlls), typeof(Vagon), typeof(Tameable),
-            typeof(CraftingStation), typeof(TeleportWorld), typeof(Door), typeof(Pickable), typeof(Container) };
+            typeof(CraftingStation), typeof(TeleportWorld), typeof(Door), typeof(Pickable), typeof(Container), typeof(ClanWars.Store.SanctuaryNpc) };
 
         // A player uses (the interact key) the usable thing nearest a point; with alt, as with the alternative key held
         // (e.g. TargetPortal's mode); returns whether the game let it.

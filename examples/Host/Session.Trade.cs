@@ -1,6 +1,6 @@
-// The host example's part for trade: a chest's id as a player's client sends it, goods put into or taken out of a
-// chest, time passing on the wall clock too, the world save the game makes (its autosave, or the console's save),
-// and the chest window the host's player opens on a chest.
+// The host example's part for trade: a chest's id as a player's client sends it, goods put into a chest or taken out
+// of the nearest one, time passing on the wall clock too, the world save the game makes (its autosave, or the
+// console's save), and the chest window the host's player opens on a chest.
 using System.Globalization;
 using System.Linq;
 using UnityEngine;
@@ -24,10 +24,11 @@ namespace Host
             Frames(2);
         }
 
-        // A player takes items out of the given chest.
-        public void TakeFrom(Component chest, string item, int amount)
+        // A player takes items out of the chest nearest it, into its inventory.
+        public void Take(string name, string item, int amount)
         {
-            chest.GetComponent<Container>().GetInventory().RemoveItem(ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name, amount);
+            NearestChest(name).GetInventory().RemoveItem(ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name, amount);
+            Give(name, item, amount);
             Frames(2);
         }
 

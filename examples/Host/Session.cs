@@ -92,7 +92,7 @@ namespace Host
             var table = Prefabs.AddComponent<PieceTable>();
             table.m_pieces.AddRange(Pieces.Values);
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
-            var items = new List<GameObject> { hammer, Item("TrinketBronzeStamina", ItemDrop.ItemData.ItemType.Trinket, 1) };
+            var items = new List<GameObject> { hammer };
             foreach (var name in new[] { "Coins", "Wood", "Stone", "Feathers", "Resin", "Flint", "LeatherScraps", "DeerHide" })
                 items.Add(Item(name, ItemDrop.ItemData.ItemType.Material, name == "Coins" ? 999 : 50));
             StoreContent(items, table);
@@ -175,6 +175,8 @@ namespace Host
         public void Frames(int count)
         {
             for (int i = 0; i < count; i++) MonoBehaviour.RunFrame(FrameSeconds);
+            // After a death the game spawns the host's player a new character.
+            if (Me != null && Player.m_localPlayer != null) Me.Character = Player.m_localPlayer;
         }
 
         public void Wait(float seconds) => Frames(Mathf.Max(1, Mathf.CeilToInt(seconds / FrameSeconds)));
@@ -219,6 +221,7 @@ namespace Host
         public void Leave(string name)
         {
             var peer = Players[name];
+            if (_profiles.TryGetValue(name, out var profile)) profile.Save();   // the player's game saves its character as it quits
             ZNet.instance.Disconnect(peer.NetPeer);
             if (peer.Character != null) Object.Destroy(peer.Character.gameObject);
             Players.Remove(name);
@@ -316,23 +319,29 @@ namespace Host
             Frames(2);
         }
 
-        // A player hits another player, or the piece nearest a point, with a blow of the given damage.
-        public void Hit(string name, string target, float damage, float x = 0f, float z = 0f)
+        // A player hits the piece nearest a point with a blow of the given damage and kind.
+        public void Hit(string name, float damage, float x, float z, string kind = null)
         {
             var attacker = Players[name];
-            var hit = new HitData { m_point = attacker.Character.transform.position };
-            hit.m_damage.m_slash = damage;
-            hit.SetAttacker(attacker.Character);
-            As(attacker, () =>
-            {
-                if (target != null && Players.TryGetValue(target, out var victim)) victim.Character.Damage(hit);
-                else
-                {
-                    var at = new Vector3(x, 0f, z);
-                    Object.FindObjectsOfType<WearNTear>().OrderBy(w => Vector3.Distance(w.transform.position, at)).First().Damage(hit);
-                }
-            });
+            var hit = Blow(attacker.Character, damage, kind);
+            var at = new Vector3(x, 0f, z);
+            var piece = Object.FindObjectsOfType<WearNTear>().OrderBy(w => Vector3.Distance(w.transform.position, at)).First();
+            hit.m_point = piece.transform.position;                  // where the blow lands
+            As(attacker, () => piece.Damage(hit));
             Frames(3);
+        }
+
+        // A blow of the given damage, of one of the game's damage types (slash when none is named); pierce and fire are
+        // an arrow's, shot from a bow.
+        static HitData Blow(Player attacker, float damage, string kind)
+        {
+            var hit = new HitData { m_point = attacker.transform.position };
+            object types = hit.m_damage;
+            (typeof(HitData.DamageTypes).GetField("m_" + (kind ?? "slash").ToLowerInvariant()) ?? throw new ArgumentException("No damage type " + kind)).SetValue(types, damage);
+            hit.m_damage = (HitData.DamageTypes)types;
+            if (kind == "pierce" || kind == "fire") hit.m_skill = Skills.SkillType.Bows;
+            hit.SetAttacker(attacker);
+            return hit;
         }
 
         // The host's player presses a key.
@@ -394,6 +403,7 @@ namespace Host
         // The world ends as the game ends it, so the mod saves.
         public void End()
         {
+            foreach (var profile in _profiles.Values) profile.Save();           // each player's game saves its character
             ZNet.instance?.Shutdown();
             Frames(1);
         }

@@ -146,7 +146,7 @@ namespace ClanWars.Tests
             s.Command("Ann", "battle_accept", id);
             s.Command("Ann", "battle_commence", id);
             s.Command("Host", "battle_commence", id);
-            s.Hit("Host", "Ann", 10000f);
+            s.Blow("Host", "Ann", 10000f);
             s.Wait(8f);
             var shown = s.TakeShown();
             Assert.Contains(shown, l => l.StartsWith("Ann") && l.Contains("HOST has earned the title Pit Fighter!"));
@@ -269,6 +269,7 @@ namespace ClanWars.Tests
             Assert.True(s.Press("Back"));
 
             foreach (var button in new[] { "Select", "Next", "Next", "Confirm" }) Assert.True(s.Press(button), button);
+            s.OpenTableAs("Ann");
             s.AnswerAs("Ann");
             s.Wait(3f);
             Assert.True(s.Press("Take it"));

@@ -50,6 +50,8 @@ namespace ClanWars.Tests
             Assert.Contains(s.TakeShown(), l => l.Contains("[WOLF] Wolves"));
             var ann = ClanServer.Instance.Db.Store.moshpitRecords.Single(r => r.playerId == 2L);
             Assert.Equal((1, 1), (ann.careerWins, ann.battles));
+            Assert.NotEqual(2L, s.Join("Ketil").PlayerId);           // a new character, not Ann's, whose file holds her id
+            Assert.Equal(2L, s.Join("Ann").PlayerId);
         }
 
         [Fact]

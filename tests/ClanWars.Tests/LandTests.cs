@@ -136,13 +136,13 @@ namespace ClanWars.Tests
             using var s = StartTests.Start();
             ModConfig.WardCaptureSeconds.Value = 20f;
             var ward = WarOverAWard(s);
-            s.Hit("Host", null, 100, 320, 300);
+            s.Hit("Host", 100, 320, 300);
             Assert.Equal(100f, Health(320, 300));                         // no raid, no damage
             s.Command("Host", "raid", ward.wardUser.ToString(), ward.wardId.ToString());
             s.Command("Host", "raids");
             s.Wait(30);                                                  // both sides hold it: frozen
             Assert.Equal(0f, Db.Store.raids.Single().captureProgress);
-            s.Hit("Host", null, 100, 320, 300);
+            s.Hit("Host", 100, 320, 300);
             Assert.Equal(90f, Health(320, 300));                          // a plain weapon's share on wood
             s.Move("Ann", 900, 900);
             s.Wait(10);
@@ -182,7 +182,7 @@ namespace ClanWars.Tests
             s.Move("Ann", 300, 300);
             s.Command("Host", "raid", at);
             s.Move("Cid", 318, 300);
-            s.Hit("Cid", null, 100, 320, 300);
+            s.Hit("Cid", 100, 320, 300);
             Assert.Equal(100f, Health(320, 300));                         // not the raid's attackers
             var shown = s.TakeShown();
             Assert.Contains("Host: Raiding is disabled on this server.", shown);
@@ -211,9 +211,7 @@ namespace ClanWars.Tests
             var ward = WarOverAWard(s);
             s.Place("Ann", "wood_wall", 321.5f, 300);
             s.Command("Host", "raid", ward.wardUser.ToString(), ward.wardId.ToString());
-            var arrow = Blow(0, Skills.SkillType.Bows);
-            arrow.m_damage.m_fire = 10f;
-            s.Strike("Host", null, arrow, 320, 300);
+            s.Hit("Host", 10f, 320, 300, "fire");                        // a fire arrow
             s.Wait(5);
             Assert.True(Health(320, 300) < 60f);                          // burning, fire on wood at full share
             Assert.True(Health(321.5f, 300) < 100f);                     // the fire spread to the next wall
@@ -408,10 +406,10 @@ namespace ClanWars.Tests
         {
             using var s = StartTests.Start();
             var ward = WarOverAWard(s);
-            s.Hit("Host", null, 5000, 300, 300);                         // no raid: the ward stands
+            s.Hit("Host", 5000, 300, 300);                               // no raid: the ward stands
             Assert.Single(Db.Store.claims);
             s.Command("Host", "raid", ward.wardUser.ToString(), ward.wardId.ToString());
-            s.Hit("Host", null, 5000, 300, 300);
+            s.Hit("Host", 5000, 300, 300);
             s.Wait(3);
             Assert.Equal(Db.ByTag("WOLF").id, Assert.Single(Db.Store.claims).clanId);
             Assert.Contains("Ann: [WOLF] captured your Ward. The base and everything in it now belong to them.", s.TakeShown());

@@ -245,7 +245,8 @@ namespace ClanWars.Tests
             Assert.Contains(s.TakeShown(), l => l.StartsWith("Ann: The caravan from [WOLF] has arrived, but the chest is full."));
             s.Command("Ann", "deliveries");
             Assert.Contains(s.TakeShown(), l => l.StartsWith("Ann: [WOLF] 10x ") && l.EndsWith(": waiting for space"));
-            s.TakeFrom(bear, "Stone", 50);
+            s.Move("Ann", 823, 3);
+            s.Take("Ann", "Stone", 50);                                    // out of her chest, as from its window
             s.RealTime(6);
             Assert.Contains("Ann: The caravan from [WOLF] unloaded 10x Wood into Harbor.", s.TakeShown());
             Assert.Equal(10, Session.CountIn(bear, "Wood"));

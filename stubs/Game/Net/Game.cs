@@ -43,6 +43,8 @@ public class Game : MonoBehaviour
     {
         GameObject go = Object.Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity);
         Player player = go.GetComponent<Player>();
+        // The character is the profile's: its id and name come from the character file.
+        if (m_playerProfile != null) player.SetPlayerID(m_playerProfile.GetPlayerID(), m_playerProfile.GetName());
         Player.m_localPlayer = player;
         if (ZNet.instance != null) ZNet.instance.SetCharacterID(player.GetZDOID());
         return player;
