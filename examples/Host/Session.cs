@@ -131,7 +131,6 @@ namespace Host
             game.SetPlayerProfile(profile);
             Frames(1);                                   // Game.Start runs before the first Update: the world starts
             var me = game.SpawnPlayer(Vector3.zero);
-            me.SetPlayerID(1, hostName);
             Me = Players[hostName] = new Peer { Name = hostName, Uid = HostPeer, PlayerId = 1, Character = me };
             Frames(10);
         }
