@@ -197,7 +197,8 @@ namespace ClanWars.Tests
             shown = s.TakeShown();
             Assert.Contains("Ann: You held! [WOLF]'s raid is over", shown);
             Assert.Contains(shown, l => l.StartsWith("Ann: Your clan is protected from new raids for 2h 0m"));
-            Assert.Contains(shown, l => l.StartsWith("Cid: [BEAR] has post-raid protection for 2h 0m"));
+            // Counted on the wall clock from the raid's end, so a second may have passed since.
+            Assert.Contains(shown, l => l.StartsWith("Cid: [BEAR] has post-raid protection for 2h 0m") || l.StartsWith("Cid: [BEAR] has post-raid protection for 1h 59m"));
             Assert.Equal(Db.ByTag("BEAR").id, ward.clanId);
         }
 
