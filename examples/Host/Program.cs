@@ -19,9 +19,10 @@ namespace Host
   put NAME ITEM AMOUNT      items into the chest nearest the player
   take NAME ITEM AMOUNT     items out of the chest nearest the player, into the player's inventory
   hit NAME TARGET DAMAGE [KIND]  a player hits another player (TARGET a name; the blow lands in that player's game)
-                            or the piece nearest a point (TARGET X,Z), of a damage type (KIND: slash, the default,
-                            blunt, pierce, chop, pickaxe, fire, frost, lightning, poison, spirit; pierce and fire are
-                            a bow's arrow), or the tamed wolf (TARGET wolf; NAME nobody: a blow with no attacker)
+                            or the piece or creature nearest a point (TARGET X,Z), of a damage type (KIND: slash,
+                            the default, blunt, pierce, chop, pickaxe, fire, frost, lightning, poison, spirit; pierce
+                            and fire are a bow's arrow), or the tamed wolf (TARGET wolf; NAME nobody: a blow with no
+                            attacker)
   tame NAME                 a wolf is tamed beside a player
   engage NAME               the tamed wolf's AI turns on a player
   look NAME X Z             a player looks at the piece nearest a point (then e.g. key F4)

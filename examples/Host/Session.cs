@@ -318,17 +318,9 @@ namespace Host
             Frames(2);
         }
 
-        // A player hits the piece nearest a point with a blow of the given damage and kind.
-        public void Hit(string name, float damage, float x, float z, string kind = null)
-        {
-            var attacker = Players[name];
-            var hit = Blow(attacker.Character, damage, kind);
-            var at = new Vector3(x, 0f, z);
-            var piece = Object.FindObjectsOfType<WearNTear>().OrderBy(w => Vector3.Distance(w.transform.position, at)).First();
-            hit.m_point = piece.transform.position;                  // where the blow lands
-            As(attacker, () => piece.Damage(hit));
-            Frames(3);
-        }
+        // A player hits the piece or creature nearest a point with a blow of the given damage and kind.
+        public void Hit(string name, float damage, float x, float z, string kind = null) =>
+            Strike(name, null, Blow(Players[name].Character, damage, kind), x, z);
 
         // A blow of the given damage, of one of the game's damage types (slash when none is named); pierce and fire are
         // an arrow's, shot from a bow.
