@@ -18,7 +18,8 @@ namespace Host
   give NAME ITEM AMOUNT     items into a player's inventory
   put NAME ITEM AMOUNT      items into the chest nearest the player
   take NAME ITEM AMOUNT     items out of the chest nearest the player, into the player's inventory
-  hit NAME TARGET DAMAGE [KIND]  a player hits another player (TARGET a name; the blow lands in that player's game)
+  hit NAME TARGET DAMAGE [KIND]  a player hits another player (TARGET a name; the blow runs in the attacker's game,
+                            then, when not refused there, in that player's game)
                             or the piece or creature nearest a point (TARGET X,Z), of a damage type (KIND: slash,
                             the default, blunt, pierce, chop, pickaxe, fire, frost, lightning, poison, spirit; pierce
                             and fire are a bow's arrow), or the tamed wolf (TARGET wolf; NAME nobody: a blow with no

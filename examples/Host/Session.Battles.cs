@@ -1,6 +1,6 @@
 // The host example, the game's part for moshpits, duels and clan battles: the world's land (its biome; the
 // moshpits stand on the Plains), Moder's fall (credit for the moshpits), the host's HUD and map, looking at and using
-// things, blows landing in the struck player's game, and what a remote player's own game and client do at a table.
+// things, blows between players, and what a remote player's own game and client do at a table.
 using System;
 using System.Linq;
 using UnityEngine;
@@ -25,16 +25,11 @@ namespace Host
             return pit.id;
         }
 
-        // A player's blow as it lands in the struck player's own game (the game runs RPC_Damage on the victim's
-        // owner, where the victim is the local player): there a death is the victim's own to handle.
-        public void Blow(string name, string target, float damage, string kind = null)
-        {
-            var attacker = Players[name];
-            var victim = Players[target];
-            var hit = Blow(attacker.Character, damage, kind);
-            As(victim, () => victim.Character.RPC_Damage(attacker.Uid, hit));
-            Frames(3);
-        }
+        // A player's blow on another player: it runs in the attacker's game first, and only a blow not refused there
+        // goes on to the struck player's own game (the game routes RPC_Damage to the victim's owner), where a death is
+        // the victim's own to handle.
+        public void Blow(string name, string target, float damage, string kind = null) =>
+            Strike(name, target, Blow(Players[name].Character, damage, kind));
 
         // The host's player looks at (hovers) the nearest usable thing or piece within reach, as the game's hover
         // ray finds it; returns it, or null when nothing is there.

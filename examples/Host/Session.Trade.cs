@@ -24,11 +24,14 @@ namespace Host
             Frames(2);
         }
 
-        // A player takes items out of the chest nearest it, into its inventory.
+        // A player takes items out of the chest nearest it, into its inventory: what left the chest, at most the amount.
         public void Take(string name, string item, int amount)
         {
-            NearestChest(name).GetInventory().RemoveItem(ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name, amount);
-            Give(name, item, amount);
+            var chest = NearestChest(name).GetInventory();
+            string shared = ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            int held = chest.CountItems(shared);
+            chest.RemoveItem(shared, amount);
+            Give(name, item, held - chest.CountItems(shared));
             Frames(2);
         }
 

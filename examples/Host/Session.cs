@@ -232,8 +232,8 @@ namespace Host
         {
             var peer = Players[name];
             if (peer == Me) ClanClient.Instance.Command(verb, args);
-            // The server handles it at once, in its own game, where the host's player is the local one.
-            else As(peer, () => { Player.m_localPlayer = Me.Character; Rpc.SendCommand(new CommandRequest { verb = verb, args = args.ToList(), playerId = peer.PlayerId, playerName = peer.Name }); });
+            // The server handles it at once, in its own game (the routed RPC runs it there).
+            else As(peer, () => Rpc.SendCommand(new CommandRequest { verb = verb, args = args.ToList(), playerId = peer.PlayerId, playerName = peer.Name }));
             Frames(5);
         }
 
@@ -381,7 +381,9 @@ namespace Host
             var chat = Chat.instance.m_chatBuffer;
             for (; _chatRead < chat.Count; _chatRead++) lines.Add(Me.Name + ": " + Strip(chat[_chatRead]));
             var centre = MessageHud.instance.m_centerMessages;
-            for (; _centreRead < centre.Count; _centreRead++) lines.Add(Me.Name + " (centre): " + Strip(centre[_centreRead]));
+            var shownTo = MessageHud.instance.m_centerShownTo;           // under the player in whose game it was shown
+            for (; _centreRead < centre.Count; _centreRead++)
+                lines.Add((string.IsNullOrEmpty(shownTo[_centreRead]) ? Me.Name : shownTo[_centreRead]) + " (centre): " + Strip(centre[_centreRead]));
             var console = global::Console.instance.m_chatBuffer;
             for (; _consoleRead < console.Count; _consoleRead++) lines.Add(Me.Name + " (console): " + Strip(console[_consoleRead]));
             foreach (var p in Players.Values.Where(p => p != Me))

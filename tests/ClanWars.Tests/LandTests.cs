@@ -331,7 +331,9 @@ namespace ClanWars.Tests
             Assert.Equal(10f, Hurt(s, "Host", "Ann", Blow(2)), 3);
             s.Move("Ann", 60, 0);
             s.Move("Host", 40, 0);
-            Assert.Equal(0f, Hurt(s, "Host", "Ann", Blow(2)));           // no blow crosses SpawnSafeRadius's edge
+            s.TakeShown();
+            Assert.Equal(0f, Hurt(s, "Ann", "Host", Blow(2)));           // no blow crosses SpawnSafeRadius's edge,
+            Assert.Contains("Ann (centre): Odin keeps the peace at the sacred stones.", s.TakeShown());   // refused in Ann's game
         }
 
         [Fact]

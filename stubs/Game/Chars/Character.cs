@@ -1,5 +1,7 @@
 // Stand-in for the game's Character (assembly_valheim), written from the mod's calls:
-// health for damage (Damage -> RPC_Damage -> ApplyDamage lowers health; a dead creature leaves the world), the list of live characters, tamed state.
+// health for damage (Damage, in the attacker's game, hands the blow to the game of the character's owner, as the
+// game's routed RPC does; there RPC_Damage -> ApplyDamage lowers health; a dead creature leaves the world), the list
+// of live characters, tamed state.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -27,6 +29,7 @@ public class Character : MonoBehaviour, IDestructible
         m_nview = GetComponent<ZNetView>();
         m_baseAI = GetComponent<BaseAI>();
         m_seman = new SEMan(this, m_nview);
+        if (m_nview != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
         if (!s_characters.Contains(this)) s_characters.Add(this);
     }
 
@@ -96,7 +99,9 @@ public class Character : MonoBehaviour, IDestructible
     public void Damage(HitData hit)
     {
         if (hit == null) return;
-        RPC_Damage(hit.m_attacker.UserID, hit);
+        long owner = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetOwner() : 0L;
+        if (owner == 0L || owner == ZDOMan.GetSessionID() || ZRoutedRpc.instance == null) RPC_Damage(ZDOMan.GetSessionID(), hit);
+        else ZRoutedRpc.instance.InvokeRoutedRPC(owner, GetZDOID(), "RPC_Damage", hit);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

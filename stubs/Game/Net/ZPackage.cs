@@ -103,6 +103,7 @@ public class ZPackage
             case Vector2i v: Write(v); break;
             case Vector2s v: Write(v); break;
             case ZDOID v: Write(v); break;
+            case HitData v: var self = this; v.Serialize(ref self); break;
             case Enum v: Write(Convert.ToInt32(v)); break;
             case null: throw new ArgumentNullException(nameof(o), "RPC argument is null");
             default: throw new NotSupportedException("ZPackage cannot write " + o.GetType());
@@ -131,6 +132,7 @@ public class ZPackage
         if (t == typeof(Vector2i)) return ReadVector2i();
         if (t == typeof(Vector2s)) return ReadVector2s();
         if (t == typeof(ZDOID)) return ReadZDOID();
+        if (t == typeof(HitData)) { var hit = new HitData(); var self = this; hit.Deserialize(ref self); return hit; }
         if (t.IsEnum) return Enum.ToObject(t, ReadInt());
         throw new NotSupportedException("ZPackage cannot read " + t);
     }

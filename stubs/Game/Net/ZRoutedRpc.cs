@@ -3,7 +3,8 @@
 // registry by peer id. A message is written to a ZPackage (id, sender, target, target object, method hash,
 // arguments); a client's message passes through the server's RPC_RoutedRPC (on the server's ZRpc for that peer,
 // found in ZNet.instance's peers) and is then delivered to the target peer, or to every peer for Everybody (0).
-// While a handler runs, ZRoutedRpc.instance is the receiving peer's, so its replies carry that peer's id.
+// While a handler runs, ZRoutedRpc.instance, the session id and the local player (the player whose character the
+// peer owns) are the receiving peer's, as in that peer's own game, so its replies carry that peer's id.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -123,7 +124,11 @@ public class ZRoutedRpc
         int hash = pkg.ReadInt();
         ZPackage args = pkg.ReadPackage();
         ZRoutedRpc before = instance;
+        long session = ZDOMan.GetSessionID();
+        Player local = Player.m_localPlayer;
         instance = this;
+        ZDOMan.instance?.SetSessionID(m_id);
+        Player.m_localPlayer = Player.GetAllPlayers().Find(p => p != null && p.m_nview != null && p.m_nview.IsValid() && p.m_nview.GetZDO().GetOwner() == m_id) ?? local;
         try
         {
             if (!targetZDO.IsNone())
@@ -134,7 +139,7 @@ public class ZRoutedRpc
             }
             else if (m_functions.TryGetValue(hash, out var f)) Call(f, sender, args);
         }
-        finally { instance = before; }
+        finally { instance = before; ZDOMan.instance?.SetSessionID(session); Player.m_localPlayer = local; }
     }
 
     // Runs a handler whose first parameter is the sender id, reading the rest from the package by type.

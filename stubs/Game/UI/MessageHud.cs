@@ -1,4 +1,5 @@
-// Stand-in for the game's MessageHud (assembly_valheim), written from the mod's calls: keeps the messages shown, by place.
+// Stand-in for the game's MessageHud (assembly_valheim), written from the mod's calls: keeps the messages shown, by place,
+// and the name of the local player each centre message was shown to (several players' games share one process).
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -11,6 +12,7 @@ public class MessageHud : MonoBehaviour
     public TMP_Text m_messageCenterText;
     public List<string> m_centerMessages = new List<string>();
     public List<string> m_topLeftMessages = new List<string>();
+    public List<string> m_centerShownTo = new List<string>();
 
     private void Awake()
     {
@@ -24,6 +26,7 @@ public class MessageHud : MonoBehaviour
         if (type == MessageType.Center)
         {
             m_centerMessages.Add(text);
+            m_centerShownTo.Add(Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "");
             if (m_messageCenterText != null) m_messageCenterText.text = text;
         }
         else m_topLeftMessages.Add(text);
