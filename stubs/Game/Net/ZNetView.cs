@@ -15,11 +15,10 @@ public class ZNetView : MonoBehaviour
     public ZDO.ObjectType m_type;
 
     private ZDO m_zdo;
-    private Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+    private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
     private void Awake()
     {
-        m_functions = new Dictionary<int, Delegate>();   // a copy (Instantiate) starts with no handlers of its own
         if (ZNetScene.instance == null || ZDOMan.instance == null || !gameObject.activeInHierarchy) return;
         if (s_nextZDO != null) { m_zdo = s_nextZDO; s_nextZDO = null; }
         else

@@ -93,12 +93,15 @@ namespace UnityEngine
 
         // After MemberwiseClone: references into the copied hierarchy point at the copies; arrays and lists get their own
         // container; [Serializable] class values in serialized (public or [SerializeField]) fields are copied as Unity's
-        // serializer would; UnityEvents start without runtime listeners. Other fields stay shallow copies.
+        // serializer would; UnityEvents start without runtime listeners; a readonly collection Unity does not serialize
+        // (a private table of handlers) starts empty, as the copy's own. Other fields stay shallow copies.
         private static void RemapFields(Component c, Dictionary<Object, Object> map)
         {
             var seen = new Dictionary<object, object>(RefEq.Instance);
             foreach (var f in CopyableFields(c.GetType()))
                 if (!f.IsInitOnly) f.SetValue(c, Copy(f.GetValue(c), IsSerialized(f), map, seen, 0));
+                else if (!IsSerialized(f) && f.GetValue(c) is IEnumerable held && held.GetType().GetConstructor(Type.EmptyTypes) != null)
+                    f.SetValue(c, Activator.CreateInstance(held.GetType()));
         }
 
         private sealed class RefEq : IEqualityComparer<object>
