@@ -205,9 +205,13 @@ namespace ClanWars.Client
             // own choice alone.
             if (hop < 0) return;
 
-            // A target below the active index counts as a step back, any other as a step forward;
+            // A target below the active index counts as a step back, any other as a step forward,
+            // except a cycling wrap between the first and last slots, which keeps its own direction;
             // only the direction of the game's choice is kept, not its target.
-            int steps = hop + (index < active ? -1 : 1);
+            int last = gui.m_uiGroups.Length - 1;
+            bool back = index < active;
+            if (Cycling.Invoke(gui) && ((active == last && index == 0) || (active == 0 && index == last))) back = !back;
+            int steps = hop + (back ? -1 : 1);
             // Double modulo keeps a negative step in range: with 5 entries, -1 becomes (-1 % 5 +
             // 5) % 5 = 4, so stepping back from the first entry wraps to the last. Without cycling
             // the step clamps, so it stops at 0 or Count - 1.
