@@ -25,10 +25,6 @@ namespace ClanWars.Client
             if (a.name != b.name || Kind(a) != Kind(b)) return false;
             // An input field's children belong to the field itself and are not compared.
             if (a.GetComponent<TMP_InputField>() != null) return true;
-            // Buttons that differ in interactability are not the same control.
-            var ba = a.GetComponent<Button>();
-            var bb = b.GetComponent<Button>();
-            if (ba != null && bb != null && ba.interactable != bb.interactable) return false;
             if (a.childCount != b.childCount) return false;
             for (var i = 0; i < a.childCount; i++)
             {
