@@ -40,7 +40,7 @@ namespace ClanWars.Deeds
                 Answer("deed_handed", "trophies", id, 0);
                 return;
             }
-            int remaining = held;
+            int remaining = held, stack = 1;
             // The loop walks over a copy, because RemoveItem changes the inventory's own list
             // while it runs.
             foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(inventory.GetAllItems()))
@@ -48,18 +48,26 @@ namespace ClanWars.Deeds
                 if (remaining <= 0) break;
                 if (!string.Equals(Util.Items.PrefabNameOf(item), prefab, StringComparison.OrdinalIgnoreCase)) continue;
                 int take = Mathf.Min(item.m_stack, remaining);
+                stack = Mathf.Max(1, item.m_shared.m_maxStackSize);
                 inventory.RemoveItem(item, take);
                 remaining -= take;
             }
             // This is the amount actually taken, which can be below held if a stack could not be
             // removed in full.
             int removed = held - remaining;
-            // If the receipt cannot be saved, the trophies are given back.
+            // If the receipt cannot be saved, the trophies are given back in whole stacks, and
+            // the server is told only of those that could not be given back.
             if (removed > 0 && !HandOverReceipts.RecordAndSave(player, "trophies", id, removed))
             {
-                AddWhole(inventory, prefab, removed, 1, 0);
+                int before = Carried(inventory, prefab);
+                for (int given = 0; given < removed; )
+                {
+                    int grant = Mathf.Min(stack, removed - given);
+                    if (AddWhole(inventory, prefab, grant, 1, 0) == null) break;
+                    given += grant;
+                }
                 Compat.ShowCenterMessage("Your character could not be saved; hand in again in a moment.");
-                removed = 0;
+                removed -= Mathf.Clamp(Carried(inventory, prefab) - before, 0, removed);
             }
             // The character report is sent before the answer, so the server sees the new
             // inventory.
