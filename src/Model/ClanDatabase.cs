@@ -139,7 +139,7 @@ namespace ClanWars.Model
                 Util.Log.Error(I18n.LocalizationRuntime.Diagnostic(copy != null ? "diagnostic.database.unreadable_copy" : "diagnostic.database.unreadable",
                     new Dictionary<string, string> { ["path"] = _path, ["detail"] = why, ["copy"] = copy }));
                 var backup = _path + ".bak";
-                store = System.IO.File.Exists(backup) ? ReadFile(backup, out _, out _, out _) : null;
+                store = System.IO.File.Exists(backup) ? ReadFile(backup, out _, out _, out raw) : null;
                 // A store read from .bak counts as sealed state for validation, because the backup
                 // must be the previous save.
                 sealed_ = store != null; // the backup has to be the previous save
