@@ -438,7 +438,7 @@ namespace ClanWars.Server
                 long total,coins=0;
                 foreach(var stack in transaction.payload)
                     if(stack!=null && string.Equals(stack.prefab,"Coins",StringComparison.OrdinalIgnoreCase))
-                        coins=coins>long.MaxValue-stack.amount?long.MaxValue:coins+Math.Max(0,stack.amount);
+                        coins=coins>long.MaxValue-Math.Max(0,stack.amount)?long.MaxValue:coins+Math.Max(0,stack.amount);
                 // Without a clan, or with no Coins, the deposit settles but no gold is credited
                 // and no notice is queued.
                 if(clan!=null && coins>0)
