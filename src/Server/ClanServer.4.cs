@@ -211,7 +211,7 @@ namespace ClanWars.Server
             // Before both clans have arrived the reach is 1.5 times the field radius, so fighters
             // near the edge count as present; once the fight starts the field radius alone
             // applies.
-            float reach = battle.arrivalDeadline != 0L ? battle.fieldRadius : battle.fieldRadius * 1.5f;
+            float reach = battle.arrivalDeadline != 0L ? battle.fieldRadius * 1.5f : battle.fieldRadius;
 
             foreach (var fighter in battle.fighters)
             {

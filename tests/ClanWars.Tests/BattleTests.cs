@@ -220,6 +220,9 @@ namespace ClanWars.Tests
             Assert.Contains(s.TakeShown(), l => l == "Ann: [WOLF] MEETS [BEAR] IN BATTLE");
             Assert.True(UnityEngine.Mathf.Abs(s.Me.Character.transform.position.x - battle.challengerSpawnX) < battle.spawnRadius + 1f);
 
+            s.Move("Ann", battle.fieldX + battle.fieldRadius * 1.2f, battle.fieldZ);  // short of the edge while both arrive
+            s.Wait(2f);
+            Assert.Equal(0L, battle.arrivalDeadline);
             s.Move("Ann", battle.challengedSpawnX, battle.challengedSpawnZ);  // her client takes her to her side
             s.Wait(4f);
             s.Move("Host", battle.fieldX - 2f, battle.fieldZ);                // both walk out from their spawns
