@@ -264,8 +264,7 @@ namespace ClanWars.Server
                         : "there is no trade post to unload into";
                 else
                 {
-                    if (s.State != ShipmentState.PreparedForDeposit &&
-                        !_depositIntentDurable.Contains(DeliveryReceipt(s)))
+                    if (!_depositIntentDurable.Contains(DeliveryReceipt(s)))
                     {
                         s.State = ShipmentState.PreparedForDeposit;
                         s.waitReason = null;
