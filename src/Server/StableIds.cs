@@ -47,7 +47,7 @@ namespace ClanWars.Server
             if (zdo == null || InUse(zdo) || Read(zdo) == 0) return;
             zdo.SetOwner(ZDOMan.GetSessionID());
             // Setting 0 marks the id as gone, since Read treats 0 as none.
-            zdo.Set(Key, 0);
+            zdo.Set(Key, 0L);
             zdo.SetOwner(0);
         }
 
