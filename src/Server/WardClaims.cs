@@ -64,11 +64,11 @@ namespace ClanWars.Server
             var standing = new HashSet<long>(wards.Select(StableIds.Read).Where(t => t != 0));
             // A claim is dropped only when three lookups all fail: its stable tag is not on any
             // standing Ward, its ZDOID no longer resolves, and no untagged Ward stands within 1 m
-            // of its recorded spot. Any one of these keeps the claim, so a reload that renumbers
-            // ZDOIDs does not release land.
+            // of its recorded spot (any Ward, for a claim without a uid). Any one of these keeps the
+            // claim, so a reload that renumbers ZDOIDs does not release land.
             int orphaned = db.Store.claims.RemoveAll(c => (c.uid == 0 || !standing.Contains(c.uid))
                 && ZdoOf(c) == null
-                && !wards.Any(z => StableIds.Read(z) == 0 && StableIds.Near(z, c.x, c.z, 1f)));
+                && !wards.Any(z => (StableIds.Read(z) == 0 || c.uid == 0) && StableIds.Near(z, c.x, c.z, 1f)));
             if (orphaned > 0)
             {
                 Log.Info(orphaned + " Ward claim(s) released: their Ward no longer stands.");
@@ -82,11 +82,12 @@ namespace ClanWars.Server
                 long tag = StableIds.Read(zdo);
 
                 var existing = tag != 0 ? db.Store.claims.FirstOrDefault(c => c.uid == tag) : null;
-                // A Ward with no tag is matched to a claim within 1 m (the squared distance is
-                // under 1), the same tolerance ZdoOf uses.
-                if (existing == null && tag == 0)
-                    existing = db.Store.claims.FirstOrDefault(c =>
-                        (c.x - pos.x) * (c.x - pos.x) + (c.z - pos.z) * (c.z - pos.z) < 1f);
+                // A Ward with no tag, or a tagged Ward with no claim of its tag, is matched to a
+                // claim within 1 m (the squared distance is under 1), the same tolerance ZdoOf
+                // uses; a tagged Ward only to a claim without a uid.
+                if (existing == null)
+                    existing = db.Store.claims.FirstOrDefault(c => (tag == 0 || c.uid == 0)
+                        && (c.x - pos.x) * (c.x - pos.x) + (c.z - pos.z) * (c.z - pos.z) < 1f);
 
                 if (existing != null)
                 {
