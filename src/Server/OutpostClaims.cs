@@ -65,11 +65,11 @@ namespace ClanWars.Server
             var standing = new HashSet<long>(
                 flags.Select(StableIds.Read).Where(t => t != 0));
             // A record survives if its tag is among the standing flags, if its remembered ZDO
-            // still answers to it, or if an untagged flag stands within 1 m of it. Only a record
-            // failing all three is dropped, so an untagged flag awaiting its tag is not mistaken
-            // for a lost one.
+            // still answers to it, or if an untagged flag (any flag, for a record without a tag)
+            // stands within 1 m of it. Only a record failing all three is dropped, so an untagged
+            // flag awaiting its tag is not mistaken for a lost one.
             int released = db.Store.outposts.RemoveAll(o => (o.uid == 0 || !standing.Contains(o.uid))
-                && ZdoOf(o) == null && !flags.Any(z => StableIds.Read(z) == 0 && StableIds.Near(z, o.x, o.z, 1f)));
+                && ZdoOf(o) == null && !flags.Any(z => (StableIds.Read(z) == 0 || o.uid == 0) && StableIds.Near(z, o.x, o.z, 1f)));
             if (released > 0)
             {
                 Log.Info(released + " Clan Outpost(s) released: their Flag no longer stands.");
@@ -80,13 +80,13 @@ namespace ClanWars.Server
                 ZDOID id = zdo.m_uid;
                 Vector3 pos = zdo.GetPosition();
                 long tag = StableIds.Read(zdo);
-                // Tag first, place second: a tagged flag is matched only by its tag, and only an
-                // untagged one may be matched by lying within 1 m (squared distance under 1) of a
-                // record.
+                // Tag first, place second: a tagged flag is matched by its tag, or else only to a
+                // record without a tag; an untagged one may be matched by lying within 1 m
+                // (squared distance under 1) of a record.
                 var matchedTag = tag != 0 ? db.Store.outposts.FirstOrDefault(o => o.uid == tag) : null;
                 var matched = matchedTag
-                    ?? (tag == 0 ? db.Store.outposts.FirstOrDefault(o =>
-                        (o.x - pos.x) * (o.x - pos.x) + (o.z - pos.z) * (o.z - pos.z) < 1f) : null);
+                    ?? db.Store.outposts.FirstOrDefault(o => (tag == 0 || o.uid == 0)
+                        && (o.x - pos.x) * (o.x - pos.x) + (o.z - pos.z) * (o.z - pos.z) < 1f);
                 if (matched != null)
                 {
                     // Found again (after a world close or a marker rebuild): re-file it by
