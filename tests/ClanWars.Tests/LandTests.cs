@@ -56,6 +56,10 @@ namespace ClanWars.Tests
             Assert.Contains(shown, l => l.Contains("WOLF Ward 1 is now called Den."));
             Assert.Contains(shown, l => l.Contains("A Ward or Outpost called Den already exists"));
             Assert.Equal("Lookout", outpost.name);
+            ward.uid = 0; outpost.uid = 0;                                // as a store saved before they carried identities
+            s.Wait(6);
+            Assert.Equal("Den", Assert.Single(Db.Store.claims).name);
+            Assert.Equal("Lookout", Assert.Single(Db.Store.outposts).name);
 
             s.Command("Host", "enter_war");                               // a warbound clan holds MinClanWards
             s.Wait(6);
