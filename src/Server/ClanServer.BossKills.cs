@@ -282,13 +282,13 @@ namespace ClanWars.Server
             int reach = Mathf.Clamp(Mathf.CeilToInt(FindRadius / zone), 1, 4);
             // The shared result lists are cleared before and after the scan so no objects carry
             // over between calls or stay referenced afterward.
-            CorpseNear1.Clear();
-            CorpseNear2.Clear();
-            try { zdos.FindSectorObjects(ZoneSystem.GetZone(p.pos), new SimulationDistance(reach, reach, false), CorpseNear1, CorpseNear2); }
+            CorpseNearBuf.Clear();
+            CorpseFarBuf.Clear();
+            try { zdos.FindSectorObjects(ZoneSystem.GetZone(p.pos), new SimulationDistance(reach, reach, false), CorpseNearBuf, CorpseFarBuf); }
             catch (Exception e) { Log.Warn($"Could not look for a boss's remains: {e.Message}"); return false; }
-            bool found = Corpse(CorpseNear1, prefabs, p.pos) || Corpse(CorpseNear2, prefabs, p.pos);
-            CorpseNear1.Clear();
-            CorpseNear2.Clear();
+            bool found = Corpse(CorpseNearBuf, prefabs, p.pos) || Corpse(CorpseFarBuf, prefabs, p.pos);
+            CorpseNearBuf.Clear();
+            CorpseFarBuf.Clear();
             return found;
         }
 
@@ -353,10 +353,10 @@ namespace ClanWars.Server
         {
             var zs = ZoneSystem.instance;
             if (zs != null && zs.FindClosestLocation("DN_Bossroom", at, out var hall) && Utils.DistanceXZ(hall.m_position, at) < 200f) return true;
-            foreach (var store in KeepAwayPlaces.BossAltars())
-                if (string.Equals(store.key, "DN_Bossroom", StringComparison.OrdinalIgnoreCase))
+            foreach (var altar in KeepAwayPlaces.BossAltars())
+                if (string.Equals(altar.key, "DN_Bossroom", StringComparison.OrdinalIgnoreCase))
                 {
-                    float dx = store.x - at.x, dz = store.z - at.z;
+                    float dx = altar.x - at.x, dz = altar.z - at.z;
                     // Squared distance against 200² avoids a square root; this is the same 200 m
                     // horizontal test as the location check above.
                     if (dx * dx + dz * dz < 200f * 200f) return true;

@@ -108,9 +108,9 @@ namespace ClanWars.Server
             long now = ClanDatabase.Now();
             // Clamped to zero so an expired protection yields a non-positive remainder and the
             // raid can proceed.
-            long bail = System.Math.Max(0L, target.protectedUntil - now);
-            if (bail > 0L) {
-                Rpc.SendText(peer, "<color=red>["+target.tag+"] has post-raid protection for "+FormatSeconds(bail)+", until "+Utc(target.protectedUntil)+".</color>");
+            long protectionLeft = System.Math.Max(0L, target.protectedUntil - now);
+            if (protectionLeft > 0L) {
+                Rpc.SendText(peer, "<color=red>["+target.tag+"] has post-raid protection for "+FormatSeconds(protectionLeft)+", until "+Utc(target.protectedUntil)+".</color>");
                 return;
             }
             // A base needs a defender nearby; a camp may need a defender online.

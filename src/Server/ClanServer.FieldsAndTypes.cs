@@ -241,7 +241,7 @@ namespace ClanWars.Server {
 		static readonly int HealthKey = "health".GetStableHashCode();
 		static readonly byte[] RelicKeyMarker = System.Text.Encoding.UTF8.GetBytes("cw_relic");
 		static readonly HashSet<int> RelicHashMarkers = new(RelicDef.All.Select(d => d.Prefab.GetStableHashCode()));
-		static readonly List<ZDO> CorpseNear1 = new(), CorpseNear2 = new();
+		static readonly List<ZDO> CorpseNearBuf = new(), CorpseFarBuf = new();
 
 		sealed class BattleTableSession {
 			internal ZDOID table;

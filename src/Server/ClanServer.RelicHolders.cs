@@ -182,10 +182,10 @@ namespace ClanWars.Server
                 // A final report that lists this exact key and id means the relic left with the
                 // player, so the deadline is now. Otherwise the world gets 8 s to show where it
                 // was put.
-                var ontruck = last != null && last.final && last.items.Any(i => i.key == rec.key && i.instanceId == rec.instanceId);
-                _leftBehind[rec.instanceId ?? ""] = Time.realtimeSinceStartup + (ontruck ? 0f : 8f);
+                var leftWithPlayer = last != null && last.final && last.items.Any(i => i.key == rec.key && i.instanceId == rec.instanceId);
+                _leftBehind[rec.instanceId ?? ""] = Time.realtimeSinceStartup + (leftWithPlayer ? 0f : 8f);
                 _relicScanNeeded = true;
-                if (!ontruck) Log.Info(rec.holderName + " left, last seen with " + rec.key + "; looking for where they put it.");
+                if (!leftWithPlayer) Log.Info(rec.holderName + " left, last seen with " + rec.key + "; looking for where they put it.");
             }
             Db.Dirty = true; _pushPending = true;
         }

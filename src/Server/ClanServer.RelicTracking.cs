@@ -167,9 +167,9 @@ namespace ClanWars.Server
         {
             // Checks the zone at the spot and at the eight points one reach away on each axis and
             // diagonal, so a crater near a zone edge strikes only once its neighbours exist too.
-            for (int dx2 = -1; dx2 <= 1; ++dx2)
-                for (int dz2 = -1; dz2 <= 1; ++dz2)
-                    if (!made.Contains(ZoneSystem.GetZone(p + new Vector3(dx2 * reach, 0f, dz2 * reach))))
+            for (int dx = -1; dx <= 1; ++dx)
+                for (int dz = -1; dz <= 1; ++dz)
+                    if (!made.Contains(ZoneSystem.GetZone(p + new Vector3(dx * reach, 0f, dz * reach))))
                         return false;
             return true;
         }

@@ -104,12 +104,12 @@ namespace ClanWars.Server
                 {
                     // The distance and travel time use the shortest clan-to-clan distance when one
                     // is found. Otherwise the distance stored on the route is used.
-                    var castle = Db.TryShortestDistance(clan, other, out var shortest) ? shortest : route.distance;
+                    var routeDistance = Db.TryShortestDistance(clan, other, out var shortest) ? shortest : route.distance;
                     view.routes.Add(new UiRoute
                     {
                         tag = other.tag,
-                        distance = Mathf.RoundToInt(castle),
-                        etaSeconds = Mathf.RoundToInt(Db.TransitSeconds(castle)),
+                        distance = Mathf.RoundToInt(routeDistance),
+                        etaSeconds = Mathf.RoundToInt(Db.TransitSeconds(routeDistance)),
                     });
                 }
             }

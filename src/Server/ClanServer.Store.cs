@@ -61,7 +61,7 @@ public partial class ClanServer
 
                 // The bounty standing is read before the pair and renown are recorded, so the
                 // deeds check sees the state from before this win.
-                var grudge = BountyStanding(winner, loser);
+                var bounty = BountyStanding(winner, loser);
                 // The pair is recorded only after every refusal check has passed, so a refused
                 // battle never uses up the pair allowance.
                 RenownBook.RecordPair(book, rules, winner.id, loser.id, RenownPairKind.Battle, now);
@@ -69,7 +69,7 @@ public partial class ClanServer
                 NotifyClan(winner,
                     $"<color=#FFD37A>Your clan earned {earned} renown.</color>");
                 TellHacksilver(winner, MintHacksilver(winner, earned));
-                DeedsOnBattleRenown(winner, grudge, now);
+                DeedsOnBattleRenown(winner, bounty, now);
                 // This drops the cached standings so RenownNow rebuilds them with the new totals.
                 _renownBoard = null;
                 Db.Dirty = true;

@@ -244,11 +244,11 @@ namespace ClanWars.Server
                 if (dest == null) { Rpc.SendText(peer, "<color=red>[" + other.tag + "] has no such trade post.</color>"); return; }
             }
 
-            var give = ParseItems(args[1], out string err1);
-            var want = ParseItems(args[2], out string err2);
+            var give = ParseItems(args[1], out string giveError);
+            var want = ParseItems(args[2], out string wantError);
             // Either list failing stops the offer. The give error is reported first when both
             // fail.
-            if (give == null || want == null) { Rpc.SendText(peer, "<color=red>" + (err1 ?? err2) + "</color>"); return; }
+            if (give == null || want == null) { Rpc.SendText(peer, "<color=red>" + (giveError ?? wantError) + "</color>"); return; }
 
             var offer = new TradeOffer
             {

@@ -385,9 +385,9 @@ public static class PostInventory
             catch (Exception) { return null; }
         }
         var prefab = Items.Prefab(stack.prefab);
-        var piece = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (piece == null) return null;
-        var copy = piece.m_itemData.Clone();
+        var drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+        if (drop == null) return null;
+        var copy = drop.m_itemData.Clone();
         // A fresh item is tied to its prefab and given empty custom data, so its capture matches
         // other fresh items of the same kind.
         copy.m_dropPrefab = prefab;
@@ -758,8 +758,8 @@ public static class PostInventory
             if (keep.Count == count) { result = data; return true; } // nothing matched: byte for byte what it was
             // Whatever follows the last record is copied after them unchanged.
             int dataEnd = zpackage.GetPos();
-            using (var corpse = new MemoryStream(data.Length))
-            using (var writer = new BinaryWriter(corpse))
+            using (var output = new MemoryStream(data.Length))
+            using (var writer = new BinaryWriter(output))
             {
                 writer.Write(version);
                 // The count header is rewritten for the kept records; for example 5 records with 2
@@ -769,7 +769,7 @@ public static class PostInventory
                     writer.Write(data, part.Key, part.Value); // a record copied whole, not rebuilt
                 writer.Write(data, dataEnd, data.Length - dataEnd);
                 writer.Flush();
-                result = corpse.ToArray();
+                result = output.ToArray();
             }
             return true;
         }

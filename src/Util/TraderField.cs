@@ -41,7 +41,7 @@ namespace ClanWars.Util
                 // Every loaded prefab is released unless its field was kept, so the mesh and
                 // material stay loaded only for the camp they came from.
                 loc.m_prefab.Load();
-                bool readable = false;
+                bool kept = false;
                 try
                 {
                     var root = loc.m_prefab.Asset;
@@ -73,7 +73,7 @@ namespace ClanWars.Util
                         }));
                         _searched = true;
                         field = _found;
-                        readable = true;
+                        kept = true;
                         return true;
                     }
                     // Passes through the finally block too, so a camp without a field is released
@@ -91,7 +91,7 @@ namespace ClanWars.Util
                 }
                 finally
                 {
-                    if (!readable) loc.m_prefab.Release();
+                    if (!kept) loc.m_prefab.Release();
                 }
             }
             _searched = true;
