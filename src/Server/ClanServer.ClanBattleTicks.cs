@@ -92,9 +92,8 @@ namespace ClanWars.Server
                 _fieldKeepOut = new List<Vector3>();
                 _fieldKeepOutAt = Time.realtimeSinceStartup;
                 if (zones.m_locationInstances != null)
-                    foreach (var entry in zones.m_locationInstances.Values)
+                    foreach (var instance in zones.m_locationInstances.Values)
                     {
-                        var instance = entry;
                         if (instance.m_location == null) continue;
                         _fieldKeepOut.Add(new Vector3(instance.m_position.x, instance.m_position.z,
                             Mathf.Max(instance.m_location.m_exteriorRadius,

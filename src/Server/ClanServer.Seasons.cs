@@ -128,7 +128,7 @@ namespace ClanWars.Server
             // When the high water is more than a week ahead, it is reset to now. Otherwise every
             // later reading would stay behind it, and the season would wait until that future time
             // came around.
-            if (st.clockHighWater - now > (long)RenownBook.Week)
+            if (st.clockHighWater - now > RenownBook.Week)
             {
                 //A latest time more than a week ahead is taken for a clock that ran ahead rather than one running behind.
                 Log.Warn("The server clock reads " + Utc(now) + ", more than a week before " + Utc(st.clockHighWater) + ", the latest time Clan Wars has seen it show. That time is taken for a clock that ran ahead, and the season goes by the clock as it is now.");
@@ -163,13 +163,13 @@ namespace ClanWars.Server
             long start = st.seasonStartsAt;
             // Example: a season due on a Monday, started nine days later, begins from this week's
             // Monday. Its end is then counted from there, not from a date already mostly gone.
-            if (now - start >= (long)RenownBook.Week)
+            if (now - start >= RenownBook.Week)
             {
                 //A season marked to begin a week or more ago starts from this week's Monday instead.
                 start = RenownBook.ThisMonday(now);
             }
             st.seasonStartsAt = start;
-            st.seasonEndsAt = start + rules.SeasonWeeks * (long)RenownBook.Week;
+            st.seasonEndsAt = start + rules.SeasonWeeks * RenownBook.Week;
             // With SeasonWeeks at zero or below, the computed end is not after now. The season
             // then ends next Monday instead of ending on the next tick.
             if (st.seasonEndsAt <= now) st.seasonEndsAt = RenownBook.NextMonday(now);
@@ -490,7 +490,7 @@ namespace ClanWars.Server
                 // With renown off and no season running, the reward's end is estimated as the next
                 // start plus at least one season length. This keeps the join or leave notice alive
                 // until then.
-                long off_until = st.seasonRunning ? st.seasonEndsAt : st.seasonStartsAt + Math.Max(1, rules.SeasonWeeks) * (long)RenownBook.Week;
+                long off_until = st.seasonRunning ? st.seasonEndsAt : st.seasonStartsAt + Math.Max(1, rules.SeasonWeeks) * RenownBook.Week;
                 if (ClanDatabase.Now() >= off_until)
                 {
                     return;

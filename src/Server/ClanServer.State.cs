@@ -153,7 +153,6 @@ namespace ClanWars.Server
                 });
             }
 
-            long tNow = now;
             Vector3 here = Compat.Flat(PositionOfPlayer(playerId));
             float wardRun = Mathf.Max(1f, ModConfig.WardClaimRadius.Value);
             float outpostRun = Mathf.Max(1f, ModConfig.ClanOutpostFlagTerritoryClaim.Value);
@@ -172,7 +171,7 @@ namespace ClanWars.Server
                 // the clan takes a side there.
                 if (!mine && !(here_ && side != RaidSide.None)) continue;
                 // Finished raids stay visible for 1800 seconds after they end.
-                if (raid.Finished && tNow - raid.endsAt > 1800) continue; // fell unclaimed: gone after half an hour
+                if (raid.Finished && now - raid.endsAt > 1800) continue; // fell unclaimed: gone after half an hour
 
                 var attacker = Db.ById(raid.attackerClan);
                 var defender = Db.ById(raid.defenderClan);
@@ -186,7 +185,7 @@ namespace ClanWars.Server
                     attackerTag = attacker != null ? attacker.tag : "?",
                     defenderTag = defender != null ? defender.tag : "?",
                     state = raid.state,
-                    secondsLeft = raid.State == RaidState.Active ? Math.Max(0L, raid.endsAt - tNow) : 0L,
+                    secondsLeft = raid.State == RaidState.Active ? Math.Max(0L, raid.endsAt - now) : 0L,
                     wardX = Mathf.RoundToInt(raid.wardX),
                     wardZ = Mathf.RoundToInt(raid.wardZ),
                     captureProgress = raid.captureProgress,
@@ -198,7 +197,7 @@ namespace ClanWars.Server
                     defenders = here_ ? raid.defendersNow : 0,
                     contested = raid.stateNow == 3,
                     onOutpost = raid.onOutpost,
-                    shieldSecondsLeft = (int)Math.Max(0L, raid.shieldUntil - tNow),
+                    shieldSecondsLeft = (int)Math.Max(0L, raid.shieldUntil - now),
                 });
             }
             // Known wards of other clans: allied ones, and raid targets with whether a defender is present.
@@ -251,7 +250,7 @@ namespace ClanWars.Server
                     tag = theirs.tag, name = theirs.name, wardUser = kw.wardUser, wardId = kw.wardId,
                     wardName = hold.named ? hold.name : "", label = (peaceful ? "Peaceful " : "Enemy ") + hold.What,
                     onOutpost = hold.camp, defenderPresent = defender,
-                    protectionLeft = Math.Max(0L, theirs.protectedUntil - tNow),
+                    protectionLeft = Math.Max(0L, theirs.protectedUntil - now),
                     x = Mathf.RoundToInt(hold.x), z = Mathf.RoundToInt(hold.z),
                 });
             }
@@ -286,7 +285,7 @@ namespace ClanWars.Server
                     // A duration of at least 1 keeps any fraction the browser works out from
                     // dividing by zero.
                     raven.duration = Math.Max(1L, show.endsAt - show.startedAt);
-                    raven.secondsLeft = mission != null ? Math.Max(0L, show.endsAt - tNow) : 0L;
+                    raven.secondsLeft = mission != null ? Math.Max(0L, show.endsAt - now) : 0L;
                     raven.found = show.found.Count; raven.radius = Mathf.RoundToInt(show.radius);
                 }
                 view.ravens.Add(raven);
@@ -316,7 +315,7 @@ namespace ClanWars.Server
                 });
             }
 
-            view.raidCooldownLeft = Math.Max(0L, clan.protectedUntil - tNow);
+            view.raidCooldownLeft = Math.Max(0L, clan.protectedUntil - now);
             view.canDeclareRaid = ModConfig.RaidingEnabled.Value && Db.RaidInvolving(clan.id) == null;
             view.firstRaidLeaderOnly = FirstRaidLeaderOnly(clan);
             foreach (var proposal in clan.allyProposals)
