@@ -381,14 +381,14 @@ namespace ClanWars.Client
             {
                 UiBed bed = _beds[i];
                 Vector3 at = new Vector3(bed.x, bed.y, bed.z);
-                bool reviewed = bed == _selected;
+                bool selected = bed == _selected;
                 // Resting beds are drawn greyed, yet still marked.
-                _map.Marker(at, "Bed " + (i + 1), false, bed, reviewed, ClanArt.Pin("cw_pin_bed_green"), Resting(bed) > 0 ? new Color(0.42f, 0.42f, 0.42f, 0.7f) : Color.white);
+                _map.Marker(at, "Bed " + (i + 1), false, bed, selected, ClanArt.Pin("cw_pin_bed_green"), Resting(bed) > 0 ? new Color(0.42f, 0.42f, 0.42f, 0.7f) : Color.white);
 
                 if (window.Holds(i))
                 {
                     long rest = Resting(bed);
-                    Button button = UiStyle.MakeChoice("BedChoice", _map.Body, 348f, "Bed " + (i + 1), false, null, rest > 0 ? "Resting: " + Wait(rest) : "Available", reviewed, _pending == null && !_bedRequestTimedOut && !(rest > 0), () => Select(bed, true), "ui.travel.coordinates_distance", new Dictionary<string, LocalizedArgument>
+                    Button button = UiStyle.MakeChoice("BedChoice", _map.Body, 348f, "Bed " + (i + 1), false, null, rest > 0 ? "Resting: " + Wait(rest) : "Available", selected, _pending == null && !_bedRequestTimedOut && !(rest > 0), () => Select(bed, true), "ui.travel.coordinates_distance", new Dictionary<string, LocalizedArgument>
                     {
                         ["x"] = LocalizedArgument.Literal(Mathf.RoundToInt(bed.x).ToString(CultureInfo.InvariantCulture)),
                         ["z"] = LocalizedArgument.Literal(Mathf.RoundToInt(bed.z).ToString(CultureInfo.InvariantCulture)),

@@ -34,7 +34,7 @@ namespace ClanWars.Client
         private static GameObject _myGuard;
 
         private static ShieldWall _myGuardWall;
-        private static ShieldWall _theirGuard;
+        private static ShieldWall _theirGuardWall;
 
         /// <summary>The opposite spawn's dome.</summary>
         private static GameObject _theirDome;
@@ -121,7 +121,7 @@ namespace ClanWars.Client
             Drop(ref _wall);
             Drop(ref _myGuard);
             Drop(ref _myGuardWall);
-            Drop(ref _theirGuard);
+            Drop(ref _theirGuardWall);
             Drop(ref _theirDome);
             foreach (Material m in _painted)
                 if (m != null) UnityEngine.Object.Destroy(m);
@@ -291,9 +291,9 @@ namespace ClanWars.Client
             // A watcher standing on the field has the fence taken down around them.
             if (!b.meFighting)
             {
-                bool fought = Utils.DistanceXZ(player.transform.position, _centre) <= _radius;
+                bool onField = Utils.DistanceXZ(player.transform.position, _centre) <= _radius;
                 // Toggled only when it differs, so SetActive is not called each frame.
-                if (_wall.Root.activeSelf == fought) _wall.Root.SetActive(!fought);
+                if (_wall.Root.activeSelf == onField) _wall.Root.SetActive(!onField);
                 return;
             }
 
@@ -309,8 +309,8 @@ namespace ClanWars.Client
                 if (_myGuardWall == null || _myGuardWall.Root == null)
                     _myGuardWall = RaiseWall("CW_BattleSpawnMineWall", _mySide, _guardRadius,
                         GuardSegments, WallHeight);
-                if (_theirGuard == null || _theirGuard.Root == null)
-                    _theirGuard = RaiseWall("CW_BattleSpawnWall", _theirSide, _guardRadius,
+                if (_theirGuardWall == null || _theirGuardWall.Root == null)
+                    _theirGuardWall = RaiseWall("CW_BattleSpawnWall", _theirSide, _guardRadius,
                         GuardSegments, WallHeight);
                 if (_theirDome == null)
                 {
@@ -321,7 +321,7 @@ namespace ClanWars.Client
                 if (settle)
                 {
                     _myGuardWall.Settle();
-                    _theirGuard.Settle();
+                    _theirGuardWall.Settle();
                     Seat(_myGuard, _mySide, _guardRadius);
                     Seat(_theirDome, _theirSide, _guardRadius);
                 }
@@ -443,21 +443,21 @@ namespace ClanWars.Client
 
         /// <summary>
         /// Writes the kept death timer into the player for the save; the cleared value is handed back in
-        /// <paramref name="wound"/> for <see cref="TakeClockBackAfterSave"/>.
+        /// <paramref name="clearedSinceDeath"/> for <see cref="TakeClockBackAfterSave"/>.
         /// </summary>
-        internal static bool LendClockForSave(Player player, out float wound)
+        internal static bool LendClockForSave(Player player, out float clearedSinceDeath)
         {
-            wound = 0f;
+            clearedSinceDeath = 0f;
             if (player == null || SinceDeathF == null || (object)player != _clockOf) return false;
 
             try
             {
-                wound = SinceDeathF(player);
+                clearedSinceDeath = SinceDeathF(player);
                 // Below the cooldown means a hard death is pending that NoCorpseRun has not yet
                 // cleared, so the save gets the real value and nothing is lent.
-                if (wound < player.m_hardDeathCooldown) return false;
+                if (clearedSinceDeath < player.m_hardDeathCooldown) return false;
                 // Same sum as GiveBackDeathClock, but only for the save; the cleared value goes
-                // out in wound so the Finalizer can restore it and the fighter stays cleared in
+                // out in clearedSinceDeath so the Finalizer can restore it and the fighter stays cleared in
                 // play.
                 SinceDeathF(player) = _keptSinceDeath + Mathf.Max(0f, Time.time - _keptAt);
                 return true;
@@ -469,11 +469,11 @@ namespace ClanWars.Client
             }
         }
 
-        internal static void TakeClockBackAfterSave(Player player, float wound)
+        internal static void TakeClockBackAfterSave(Player player, float clearedSinceDeath)
         {
             try
             {
-                SinceDeathF(player) = wound;
+                SinceDeathF(player) = clearedSinceDeath;
             }
             catch (Exception e)
             {
@@ -615,13 +615,13 @@ namespace ClanWars.Client
             ClanClient client = ClanClient.Instance;
             string mine = client.State.clanId;
             string theirs = client.ClanIdOfTag(b.theirTag);
-            string wA = client.ClanIdOf(Compat.GetPlayerId(who));
-            string wV = client.ClanIdOf(Compat.GetPlayerId(victim));
+            string attackerClan = client.ClanIdOf(Compat.GetPlayerId(who));
+            string victimClan = client.ClanIdOf(Compat.GetPlayerId(victim));
             // A player of unknown clan never counts as a fighter.
-            if (string.IsNullOrEmpty(wA) || string.IsNullOrEmpty(wV)) return true;
-            if (wA == wV) return true;
+            if (string.IsNullOrEmpty(attackerClan) || string.IsNullOrEmpty(victimClan)) return true;
+            if (attackerClan == victimClan) return true;
             // Both must belong to one of the two clans in this battle.
-            if (!((wA == mine || wA == theirs) && (wV == mine || wV == theirs))) return true;
+            if (!((attackerClan == mine || attackerClan == theirs) && (victimClan == mine || victimClan == theirs))) return true;
             List<long> fighters = b.fighterIds;
             if (fighters == null || !fighters.Contains(Compat.GetPlayerId(who)) ||
                 !fighters.Contains(Compat.GetPlayerId(victim))) return true;
@@ -765,9 +765,9 @@ namespace ClanWars.Client
     {
         private static void Prefix(Player __instance, out float __state)
         {
-            // -1 marks "nothing lent"; a real wound is never negative, so the Finalizer can tell
+            // -1 marks "nothing lent"; a real clearedSinceDeath is never negative, so the Finalizer can tell
             // the two apart.
-            __state = ClanBattleField.LendClockForSave(__instance, out float wound) ? wound : -1f;
+            __state = ClanBattleField.LendClockForSave(__instance, out float clearedSinceDeath) ? clearedSinceDeath : -1f;
         }
 
         /// <summary>

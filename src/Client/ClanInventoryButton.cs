@@ -200,10 +200,10 @@ namespace ClanWars.Client
             // fixed place behind the container.
             for (int i = 2; i < gui.m_uiGroups.Length; i++) if (i != own && i != tradeManager) order.Add(i);
 
-            int hop = order.IndexOf(active);
+            int at = order.IndexOf(active);
             // An active group outside the order, such as a hidden trade post, leaves the game's
             // own choice alone.
-            if (hop < 0) return;
+            if (at < 0) return;
 
             // A target below the active index counts as a step back, any other as a step forward,
             // except a cycling wrap between the first and last slots, which keeps its own direction;
@@ -211,12 +211,12 @@ namespace ClanWars.Client
             int last = gui.m_uiGroups.Length - 1;
             bool back = index < active;
             if (Cycling.Invoke(gui) && ((active == last && index == 0) || (active == 0 && index == last))) back = !back;
-            int steps = hop + (back ? -1 : 1);
+            int next = at + (back ? -1 : 1);
             // Double modulo keeps a negative step in range: with 5 entries, -1 becomes (-1 % 5 +
             // 5) % 5 = 4, so stepping back from the first entry wraps to the last. Without cycling
             // the step clamps, so it stops at 0 or Count - 1.
-            steps = Cycling.Invoke(gui) ? (steps % order.Count + order.Count) % order.Count : Mathf.Clamp(steps, 0, order.Count - 1);
-            index = order[steps];
+            next = Cycling.Invoke(gui) ? (next % order.Count + order.Count) % order.Count : Mathf.Clamp(next, 0, order.Count - 1);
+            index = order[next];
         }
 
         /// Logs the inventory's window groups and their priorities, once per session.

@@ -27,8 +27,8 @@ namespace ClanWars.Client
 
         static bool Lockable(Container container)
         {
-            ClanClient clan = ClanClient.Instance;
-            if (container == null || !clan.Rules.chestsNeedClanGround) return false;
+            ClanClient client = ClanClient.Instance;
+            if (container == null || !client.Rules.chestsNeedClanGround) return false;
             Piece piece = container.GetComponent<Piece>();
             // Chests the world generated, rather than a player placed, are never locked.
             if (piece == null || !piece.IsPlacedByPlayer()) return false;
@@ -90,11 +90,11 @@ namespace ClanWars.Client
 
         static bool CargoKept(Container container, long playerId)
         {
-            ClanClient clan = ClanClient.Instance;
-            if (!clan.Rules.chestsNeedClanGround) return false;
+            ClanClient client = ClanClient.Instance;
+            if (!client.Rules.chestsNeedClanGround) return false;
             Component vehicle = ClaimLock.Vehicle(container);
             return vehicle != null
-                && clan.ClanHolding(vehicle.transform.position, 0f) == null
+                && client.ClanHolding(vehicle.transform.position, 0f) == null
                 && ClaimLock.ShutFor(container, playerId);
         }
 
@@ -153,7 +153,7 @@ namespace ClanWars.Client
         /// </summary>
         public static bool ShutFor(Component thing, long playerId)
         {
-            ClanClient clan = ClanClient.Instance;
+            ClanClient client = ClanClient.Instance;
             // A player id of 0, which means no known player, is never shut out.
             if (thing == null || playerId == 0L) return false;
 
@@ -161,7 +161,7 @@ namespace ClanWars.Client
             {
                 case Owner.Clan:
                     // Shut to anyone who is not in that clan.
-                    return clan.ClanIdOf(playerId) != builderClan;
+                    return client.ClanIdOf(playerId) != builderClan;
                 case Owner.Builder:
                     // With no clan known, only the builder personally may use it.
                     return builder != playerId;
@@ -169,10 +169,10 @@ namespace ClanWars.Client
 
             // No owner recorded: judge it by where it stands. Until the claims have
             // arrived it stays shut.
-            if (!clan.ClaimsKnown) return true;
-            string holder = clan.ClanHolding(thing.transform.position, 0f);
+            if (!client.ClaimsKnown) return true;
+            string holder = client.ClanHolding(thing.transform.position, 0f);
             if (holder == null) return false;
-            return clan.ClanIdOf(playerId) != holder;
+            return client.ClanIdOf(playerId) != holder;
         }
 
         /// <summary>The cart or ship this stands on, or null.</summary>
@@ -186,7 +186,7 @@ namespace ClanWars.Client
 
         static Owner OwnerOf(Component thing, out string clan, out long builder)
         {
-            ClanClient self = ClanClient.Instance;
+            ClanClient client = ClanClient.Instance;
 
             clan = null;
             builder = 0L;
@@ -201,7 +201,7 @@ namespace ClanWars.Client
             clan = Written(vehicle);
             // The builder's clan is a fallback for vehicles that have not been stamped yet. It can
             // differ from a stamp that was written earlier.
-            if (string.IsNullOrEmpty(clan)) clan = builder != 0L ? self.ClanIdOf(builder) : null;
+            if (string.IsNullOrEmpty(clan)) clan = builder != 0L ? client.ClanIdOf(builder) : null;
 
             if (clan != null)
             {
@@ -209,7 +209,7 @@ namespace ClanWars.Client
                 // disbanded, standing ground decides instead, so that a boat facing an
                 // extinct clan is not locked forever. Only after the clan list has
                 // arrived: until then "no such clan" means "not fetched yet".
-                if (!self.HasClanTable || self.ClanById(clan) != null) return Owner.Clan;
+                if (!client.HasClanTable || client.ClanById(clan) != null) return Owner.Clan;
                 return Owner.Ground;
             }
 
@@ -219,7 +219,7 @@ namespace ClanWars.Client
         /// <summary>The clan a boat answers to, for the claim note and nothing else.</summary>
         public static string ClanOf(Component vehicle)
         {
-            return OwnerOf(vehicle, out string tag, out _) == Owner.Clan ? tag : null;
+            return OwnerOf(vehicle, out string clanId, out _) == Owner.Clan ? clanId : null;
         }
 
         static string Written(Component vehicle)
@@ -254,7 +254,7 @@ namespace ClanWars.Client
             if (Time.time < _nextStamp) return;
             _nextStamp = Time.time + StampEvery;
 
-            ClanClient clan = ClanClient.Instance;
+            ClanClient client = ClanClient.Instance;
 
             _gone.Clear();
             foreach (Component vehicle in _vehicles)
@@ -266,7 +266,7 @@ namespace ClanWars.Client
                 }
                 // Dead entries are still collected before this skip, so the set is pruned even
                 // before the table arrives.
-                if (!clan.HasClanTable) continue;
+                if (!client.HasClanTable) continue;
 
                 ZNetView view = vehicle.GetComponent<ZNetView>();
                 // Only the ZDO owner writes, so two machines never race to stamp the same vehicle.
@@ -279,8 +279,8 @@ namespace ClanWars.Client
                 // Its own owner's clan, which is what every other machine reads back.
                 Piece piece = vehicle.GetComponentInParent<Piece>();
                 long builder = piece != null ? piece.GetCreator() : 0L;
-                string tag = builder != 0L ? clan.ClanIdOf(builder) : null;
-                if (tag != null) zdo.Set(ClanKey, tag);
+                string clanId = builder != 0L ? client.ClanIdOf(builder) : null;
+                if (clanId != null) zdo.Set(ClanKey, clanId);
             }
             // Removal is deferred to this second loop because a HashSet cannot be changed while it
             // is being enumerated.
@@ -290,9 +290,9 @@ namespace ClanWars.Client
         /// <summary>The clan tag holding the ground here, or "?" where none is known.</summary>
         public static string HolderTag(Component thing)
         {
-            ClanClient clan = ClanClient.Instance;
-            string id = thing != null ? clan.ClanHolding(thing.transform.position, 0f) : null;
-            SyncClan sc = id != null ? clan.ClanById(id) : null;
+            ClanClient client = ClanClient.Instance;
+            string id = thing != null ? client.ClanHolding(thing.transform.position, 0f) : null;
+            SyncClan sc = id != null ? client.ClanById(id) : null;
             return sc != null ? sc.tag : "?";
         }
 

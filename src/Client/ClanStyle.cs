@@ -138,10 +138,10 @@ namespace ClanWars.Client
         // Textures drained of their own hue - see Drain.
         private static readonly Dictionary<string, Texture2D> Drained = new Dictionary<string, Texture2D>();
 
-        // Body textures baked with a clan colour - see Baked_.
+        // Body textures baked with a clan colour - see Bake.
         private static readonly Dictionary<string, Texture2D> Baked = new Dictionary<string, Texture2D>();
         /// <summary>
-        /// Keys of Drain and Baked_ that threw once, so a texture that cannot be read back is not
+        /// Keys of Drain and Bake that threw once, so a texture that cannot be read back is not
         /// retried every refresh.
         /// </summary>
         private static readonly HashSet<string> Failed = new HashSet<string>();
@@ -479,13 +479,13 @@ namespace ClanWars.Client
             Texture texture = material.GetTexture(property);
             if (texture == null) return;
             // Uses armour drain and strength regardless of what the piece over it gets.
-            Texture2D baked = colour.HasValue ? Baked_(texture, ArmourDrain, ArmourStrength, colour.Value) : null;
+            Texture2D baked = colour.HasValue ? Bake(texture, ArmourDrain, ArmourStrength, colour.Value) : null;
             _block.SetTexture(property, baked != null ? baked : texture);
         }
 
         // A body texture drained of its own hue and multiplied by the clan colour, cached per
         // texture, drain and colour.
-        private static Texture2D Baked_(Texture source, float drain, float strength, Color colour)
+        private static Texture2D Bake(Texture source, float drain, float strength, Color colour)
         {
             // Drain is rounded to hundredths and colour to its RGB hex, so two colours that differ
             // only in alpha share an entry.

@@ -93,14 +93,14 @@ public static class DeedHud
             small.GetWorldCorners(corners);
             RectTransform hud = Hud.instance.m_rootObject.GetComponent<RectTransform>();
             Vector2 bottomLeft = hud.InverseTransformPoint(corners[0]);
-            // Corner 0 is bottom left and corner 3 is top right of the minimap in world space;
+            // Corner 0 is bottom left and corner 3 is bottom right of the minimap in world space;
             // both are moved into the HUD's space.
-            Vector2 topRight = hud.InverseTransformPoint(corners[3]);
+            Vector2 bottomRight = hud.InverseTransformPoint(corners[3]);
 
-            width = Mathf.Max(260f, topRight.x - bottomLeft.x);
+            width = Mathf.Max(260f, bottomRight.x - bottomLeft.x);
             // Pinned to the HUD's top right with the block's top 6 units below the minimap's
             // bottom edge.
-            position = new Vector2(topRight.x - hud.rect.xMax, topRight.y - hud.rect.yMax - 6f);
+            position = new Vector2(bottomRight.x - hud.rect.xMax, bottomRight.y - hud.rect.yMax - 6f);
         }
         else
         {

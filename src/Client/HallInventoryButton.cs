@@ -262,23 +262,23 @@ namespace ClanWars.Client
             Selectable right = at < line.Count - 1 ? line[at + 1] : null;
             // Tend keeps at least two entries on the line and the door is one of them, so at least
             // one of left and right is not null here.
-            Selectable widest = left ?? right;
+            Selectable model = left ?? right;
 
-            if (widest.navigation.mode != Navigation.Mode.Explicit)
+            if (model.navigation.mode != Navigation.Mode.Explicit)
             {
                 // A new Navigation also clears any explicit links the cloned button carried over
                 // from its model.
-                _button.navigation = new Navigation { mode = widest.navigation.mode, wrapAround = widest.navigation.wrapAround };
+                _button.navigation = new Navigation { mode = model.navigation.mode, wrapAround = model.navigation.wrapAround };
                 return;
             }
 
             var nav = _button.navigation;
             nav.mode = Navigation.Mode.Explicit;
-            nav.wrapAround = widest.navigation.wrapAround;
+            nav.wrapAround = model.navigation.wrapAround;
             nav.selectOnLeft = left;
             nav.selectOnRight = right;
-            nav.selectOnUp = widest.navigation.selectOnUp;
-            nav.selectOnDown = widest.navigation.selectOnDown;
+            nav.selectOnUp = model.navigation.selectOnUp;
+            nav.selectOnDown = model.navigation.selectOnDown;
             _button.navigation = nav;
 
             // Rewire is used rather than a direct write because Navigation is a struct: it has to

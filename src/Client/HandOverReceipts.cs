@@ -126,7 +126,7 @@ namespace ClanWars.Client
             if (p == null || state == null) return;
             float now = Time.realtimeSinceStartup;
 
-            var trophies = new List<string>();
+            var collectedTrinkets = new List<string>();
             foreach (string one in state.handOversOpen)
             {
                 int at = one.IndexOf('|');
@@ -139,7 +139,7 @@ namespace ClanWars.Client
                     // Trinkets are reported from what is in the bag, not from receipts. The due
                     // key here is the whole entry, which for these entries is the same "kind|id"
                     // key that Answered writes.
-                    if (id.Length > 0 && StoreWindow.HoldsPurchase(p.GetInventory(), id) && Due(one, now)) trophies.Add(id);
+                    if (id.Length > 0 && StoreWindow.HoldsPurchase(p.GetInventory(), id) && Due(one, now)) collectedTrinkets.Add(id);
                     continue;
                 }
                 // Coins and trophies are resent only when a receipt exists on this character.
@@ -150,7 +150,7 @@ namespace ClanWars.Client
                 else if (kind == Trophies) ClanClient.Instance.Command("deed_handed", new[] { id, amount });
             }
             // trinkets already in the bag are reported as collected
-            if (trophies.Count > 0) ClanClient.Instance.Command("store_collected", trophies.ToArray());
+            if (collectedTrinkets.Count > 0) ClanClient.Instance.Command("store_collected", collectedTrinkets.ToArray());
 
             // the Warlord's kits waiting: those already in the bag are reported as collected
             var kits = new List<string>();

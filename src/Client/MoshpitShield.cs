@@ -130,11 +130,11 @@ namespace ClanWars.Client
             if (!Nearest(position, out centre, out distance)) return;
 
             bool inside = distance < radius;
-            bool creditFree = ClanClient.Instance.State.moderCredit;
+            bool hasModerCredit = ClanClient.Instance.State.moderCredit;
 
             // Someone without the credit is stepped back out. Anyone else is
             // only told, when they are at the rim and facing across it.
-            if (inside && !creditFree)
+            if (inside && !hasModerCredit)
             {
                 // Nothing is said if the step out failed, so the notice never claims a move that
                 // did not happen.
@@ -161,7 +161,7 @@ namespace ClanWars.Client
             }
             if (!inside && facing < -0.5f)
             {
-                Tell(creditFree ? "Nobody walks into a moshpit. Use a Moshpit Portal." : "Only those who were there when Moder fell may enter a moshpit.");
+                Tell(hasModerCredit ? "Nobody walks into a moshpit. Use a Moshpit Portal." : "Only those who were there when Moder fell may enter a moshpit.");
             }
         }
 
@@ -191,9 +191,9 @@ namespace ClanWars.Client
 
             foreach (SyncMoshpit pit in ClanClient.Instance.AllMoshpits())
             {
-                float fx = position.x - pit.x;
-                float fzz = position.z - pit.z;
-                if (fx * fx + fzz * fzz > within) continue;
+                float dx = position.x - pit.x;
+                float dz = position.z - pit.z;
+                if (dx * dx + dz * dz > within) continue;
 
                 // The key is the centre rounded to whole units, so a pit that moves by less than
                 // one unit keeps its wall, and two pits that round to the same key share one.

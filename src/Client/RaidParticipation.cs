@@ -24,8 +24,8 @@ namespace ClanWars.Client
             if (player == null || player.InInterior()) return;
 
             ClanClient client = ClanClient.Instance;
-            long key = Compat.GetPlayerId(player);
-            if (!client.IsPeaceful(key)) return;
+            long playerId = Compat.GetPlayerId(player);
+            if (!client.IsPeaceful(playerId)) return;
 
             foreach (SyncRaid raid in client.AllRaids())
             {

@@ -168,9 +168,9 @@ namespace ClanWars.Client
         /// take it down for a player it lets in.</summary>
         private static void KeepWall(string key, SyncRaid shield, Vector3 at, float radius, Player player)
         {
-            bool down = !MayEnter(shield, player);
+            bool keptOut = !MayEnter(shield, player);
             Walls.TryGetValue(key, out ShieldWall wall);
-            if (!down)
+            if (!keptOut)
             {
                 // A player the shield lets in sees no wall, so any wall already raised is taken
                 // down.
@@ -240,10 +240,10 @@ namespace ClanWars.Client
             if (shield != null)
             {
                 if (MayEnter(shield, player)) return;
-                var mine = new Vector3(shield.x, at.y, shield.z);
+                var centre = new Vector3(shield.x, at.y, shield.z);
                 // The player is put 1.5 m beyond the edge; the notice is shown only when the move
                 // succeeds.
-                if (SafeStep.Outside(player, mine, Radius, clearance: StepOutside)) Tell(shield);
+                if (SafeStep.Outside(player, centre, Radius, clearance: StepOutside)) Tell(shield);
                 return;
             }
 

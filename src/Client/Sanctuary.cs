@@ -328,7 +328,7 @@ namespace ClanWars.Client
                     if (!complete && !zones.IsZoneLoaded(heightmap.transform.position)) continue;
                     int width = heightmap.m_width;
                     float spacing = heightmap.m_scale;
-                    Vector3 status = heightmap.transform.position;
+                    Vector3 origin = heightmap.transform.position;
                     // The heightmap's position is its middle, so the grid starts half its width
                     // back; there are width + 1 vertices a side, hence <=.
                     float start = width * spacing * 0.5f;
@@ -336,11 +336,11 @@ namespace ClanWars.Client
                     {
                         for (int column = 0; column <= width; column++)
                         {
-                            float x = status.x - start + column * spacing;
-                            float z = status.z - start + row * spacing;
+                            float x = origin.x - start + column * spacing;
+                            float z = origin.z - start + row * spacing;
                             float dx = x - centre.x;
                             float dz = z - centre.z;
-                            float height = heightmap.GetHeight(column, row) + status.y;
+                            float height = heightmap.GetHeight(column, row) + origin.y;
                             if (ShieldGround.IncludeVertex(radius, dx, dz, height, ref lowest)) finite = true;
                         }
                     }

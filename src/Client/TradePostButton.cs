@@ -320,12 +320,12 @@ namespace ClanWars.Client
             {
                 _loggedFor = id;
                 List<UiTradePost> known = ClanClient.Instance.State.tradePosts;
-                System.Text.StringBuilder known2 = new System.Text.StringBuilder();
+                System.Text.StringBuilder knownIds = new System.Text.StringBuilder();
                 foreach (UiTradePost p in known)
                 {
-                    known2.Append(" [").Append(p.zdoUser).Append('/').Append(p.zdoId).Append(']');
+                    knownIds.Append(" [").Append(p.zdoUser).Append('/').Append(p.zdoId).Append(']');
                 }
-                Log.Debug("Chest " + id.UserID + "/" + id.ID + " is not a known post. Known (" + known.Count + "):" + (known2.Length == 0 ? " " + I18n.LocalizationRuntime.ByKey("diagnostic.object.none") : known2.ToString()));
+                Log.Debug("Chest " + id.UserID + "/" + id.ID + " is not a known post. Known (" + known.Count + "):" + (knownIds.Length == 0 ? " " + I18n.LocalizationRuntime.ByKey("diagnostic.object.none") : knownIds.ToString()));
             }
             return matched;
         }

@@ -449,14 +449,14 @@ namespace ClanWars.Client
                 edge.raycastTarget = false;
                 var rt = edge.rectTransform;
                 var horizontal = side < 2;
-                var top = side == 0 || side == 3;
+                var farEdge = side == 0 || side == 3;
                 // For example, with width 3, side 0 is anchored across the top with offsets
                 // running from -3 to 0, which makes a 3-unit strip hugging the top inside the
                 // rect.
-                rt.anchorMin = horizontal ? new Vector2(0f, top ? 1f : 0f) : new Vector2(top ? 1f : 0f, 0f);
-                rt.anchorMax = horizontal ? new Vector2(1f, top ? 1f : 0f) : new Vector2(top ? 1f : 0f, 1f);
-                rt.offsetMin = horizontal ? new Vector2(0f, top ? -width : 0f) : new Vector2(top ? -width : 0f, 0f);
-                rt.offsetMax = horizontal ? new Vector2(0f, top ? 0f : width) : new Vector2(top ? 0f : width, 0f);
+                rt.anchorMin = horizontal ? new Vector2(0f, farEdge ? 1f : 0f) : new Vector2(farEdge ? 1f : 0f, 0f);
+                rt.anchorMax = horizontal ? new Vector2(1f, farEdge ? 1f : 0f) : new Vector2(farEdge ? 1f : 0f, 1f);
+                rt.offsetMin = horizontal ? new Vector2(0f, farEdge ? -width : 0f) : new Vector2(farEdge ? -width : 0f, 0f);
+                rt.offsetMax = horizontal ? new Vector2(0f, farEdge ? 0f : width) : new Vector2(farEdge ? 0f : width, 0f);
             }
         }
 

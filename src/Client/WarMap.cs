@@ -1156,34 +1156,34 @@ namespace ClanWars.Client
         /// it back.</summary>
         private static void LockSharing(Minimap map)
         {
-            Toggle near = map.m_publicPosition;
-            if (near == null) return;
+            Toggle sharingToggle = map.m_publicPosition;
+            if (sharingToggle == null) return;
             bool opened = false;
             bool switchChanged = false;
             // A different toggle, or the first one seen, means a new map or a rebuilt one. The old
             // switch is restored first, then this one's look is captured once. Later frames only
             // re-enforce the lock.
-            if (!ReferenceEquals(_lockedToggle, near))
+            if (!ReferenceEquals(_lockedToggle, sharingToggle))
             {
                 RestoreUiState();
                 opened = true;
                 _lockedMap = map;
-                _lockedToggle = near;
+                _lockedToggle = sharingToggle;
                 _sharingCaptured = true;
-                _sharingWasActive = near.gameObject.activeSelf;
-                _sharingWasInteractable = near.interactable;
-                _sharingWasOn = near.isOn;
-                switchChanged = CaptureSharingLabel(near);
+                _sharingWasActive = sharingToggle.gameObject.activeSelf;
+                _sharingWasInteractable = sharingToggle.interactable;
+                _sharingWasOn = sharingToggle.isOn;
+                switchChanged = CaptureSharingLabel(sharingToggle);
             }
             else if (_lockedLabel == null)
-                switchChanged = CaptureSharingLabel(near);
+                switchChanged = CaptureSharingLabel(sharingToggle);
             // Each property is set only when it differs, so the lock costs nothing on frames where
             // it already holds.
-            if (near.gameObject.activeSelf) near.gameObject.SetActive(false);
+            if (sharingToggle.gameObject.activeSelf) sharingToggle.gameObject.SetActive(false);
             // SetIsOnWithoutNotify keeps the toggle's listeners from firing; the server is told
             // once below instead.
-            if (!near.isOn) near.SetIsOnWithoutNotify(true);
-            if (near.interactable) near.interactable = false;
+            if (!sharingToggle.isOn) sharingToggle.SetIsOnWithoutNotify(true);
+            if (sharingToggle.interactable) sharingToggle.interactable = false;
             if (switchChanged)
             {
                 ClanWars.I18n.LocalizationRuntime.RegisterText(_lockedLabel);
@@ -1342,7 +1342,7 @@ namespace ClanWars.Client
         /// container always; shows the icons' containers again otherwise.</summary>
         private static void VanillaPanels(Minimap map)
         {
-            Transform near = map.m_publicPosition != null ? map.m_publicPosition.transform : null;
+            Transform sharingToggle = map.m_publicPosition != null ? map.m_publicPosition.transform : null;
             // The containers are searched for again when the map object changed, or when any found
             // container has since been destroyed.
             if (!ReferenceEquals(_panelsFor, map) || _iconPanels != null && _iconPanels.Exists(t => t == null))
@@ -1369,25 +1369,25 @@ namespace ClanWars.Client
                 _iconPanels = new List<Transform>();
                 foreach (Transform icon in _iconSources)
                 {
-                    Transform pin = Container(map, icon, near);
+                    Transform panel = Container(map, icon, sharingToggle);
                     // Several icons can share one container, so each container is listed once.
-                    if (pin != null && !_iconPanels.Contains(pin)) _iconPanels.Add(pin);
+                    if (panel != null && !_iconPanels.Contains(panel)) _iconPanels.Add(panel);
                 }
             }
             // The public-position container is searched for once per map. A search that found
             // nothing is not repeated every frame.
-            if (_sharingPanel == null && near != null && !_sharingLooked)
+            if (_sharingPanel == null && sharingToggle != null && !_sharingLooked)
             {
                 // The icon sources count as things to avoid, so the climb stops below any parent
                 // shared with the pin icons and only the switch's own group is hidden.
-                _sharingPanel = Container(map, near, _iconSources);
+                _sharingPanel = Container(map, sharingToggle, _iconSources);
                 _sharingLooked = true;
             }
-            foreach (Transform pin in _iconPanels)
-                if (pin != null)
+            foreach (Transform panel in _iconPanels)
+                if (panel != null)
                 {
-                    if (WarMode || BedRespawn.Active || MoshpitTravel.Active) HideBorrowed(pin.gameObject);
-                    else RestoreBorrowed(pin.gameObject);
+                    if (WarMode || BedRespawn.Active || MoshpitTravel.Active) HideBorrowed(panel.gameObject);
+                    else RestoreBorrowed(panel.gameObject);
                 }
             // The public-position container is hidden in both modes. It is skipped when it is the
             // same container as an icon group, which the loop above already shows or hides by
@@ -2056,14 +2056,14 @@ namespace ClanWars.Client
             // RebuildPanelBody points _panelBody at the raids panel's body. The clan panel's body
             // is held here and put back below, so later clicks that rebuild rows go to the right
             // panel.
-            RectTransform contracts = _panelBody;
+            RectTransform clanPanelBody = _panelBody;
             RebuildPanelBody(_raidScroll, BuildActiveRaids);
             // The raids panel is between 80 and PanelW (330) tall. PanelW is used as a height
             // here, which keeps that panel square at most.
             float raidHeight = Mathf.Clamp(_y + 32f, 80f, PanelW);
             _raidPanel.rectTransform.SetSizeWithCurrentAnchors(
                 RectTransform.Axis.Vertical, raidHeight);
-            _panelBody = contracts;
+            _panelBody = clanPanelBody;
             _panelState = state;
             // Rules are recorded as null when the clan table has not arrived. PanelStale reports a
             // rebuild as long as HasClanTable is false.
@@ -2114,13 +2114,13 @@ namespace ClanWars.Client
             if (state.ownWards == null || state.ownWards.Count == 0)
             {
                 Text("OPEN LAND", 15, UiStyle.Gold, 24f);
-                float secondsAsked = UnityEngine.Time.realtimeSinceStartup;
-                float remainingCooldown = _openLandReady - secondsAsked;
+                float now = UnityEngine.Time.realtimeSinceStartup;
+                float remainingCooldown = _openLandReady - now;
                 // A running cooldown or a pending request counts as a countdown, so the button's
                 // label and state refresh every second.
-                if (remainingCooldown > 0f || secondsAsked < _openLandAskedUntil) _panelTicks = true;
+                if (remainingCooldown > 0f || now < _openLandAskedUntil) _panelTicks = true;
                 Button find = Button("Find open land", remainingCooldown <= 0f
-                    && secondsAsked >= _openLandAskedUntil, () =>
+                    && now >= _openLandAskedUntil, () =>
                 {
                     ClanClient.Instance.Command("open_land");
                     // After a request the button stays off for 5 s, or until the answer arrives
@@ -2179,10 +2179,10 @@ namespace ClanWars.Client
                 // When the server reserves the first raid for leaders, only the leader may start
                 // it; otherwise officers and up may.
                 bool leaderLock = state.firstRaidLeaderOnly;
-                bool first = leaderLock
+                bool mayRaid = leaderLock
                     ? client.MyRankAtLeast(ClanRank.Leader)
                     : officer;
-                WardSection(state, first, leaderLock);
+                WardSection(state, mayRaid, leaderLock);
                 return;
             }
             if (_hasPoint) { PointSection(state, officer); return; }
@@ -2208,8 +2208,8 @@ namespace ClanWars.Client
                 Text("Raid Time Remaining: " + ClanServer.FormatSeconds((long) Mathf.Max(0f, raid.secondsLeft - sinceState)), 14, UiStyle.Parchment, 22f);
                 float progress = raid.captureTotal > 0f ? Mathf.Clamp01(raid.captureProgress / raid.captureTotal) : 0f;
                 // A camp shield that still has time left replaces the capture line.
-                long camped = (long) Mathf.Max(0f, raid.shieldSecondsLeft - sinceState);
-                if (camped > 0L) Text("Camp shielded: " + ClanServer.FormatSeconds(camped)
+                long shieldLeft = (long) Mathf.Max(0f, raid.shieldSecondsLeft - sinceState);
+                if (shieldLeft > 0L) Text("Camp shielded: " + ClanServer.FormatSeconds(shieldLeft)
                     + " remaining", 14, UiStyle.Allied, 22f);
                 else Text((raid.onOutpost ? "Flag Capture: " : "Ward Capture: ")
                     + Mathf.RoundToInt(progress * 100f) + "%  -  "
@@ -2520,7 +2520,7 @@ namespace ClanWars.Client
             Text("An ally's " + (t.onOutpost ? "camp" : "base") + " cannot be raided.", 13, UiStyle.Dim, 22f);
         }
 
-        private static void WardSection(ClanStateView state, bool officer, bool firstRaid)
+        private static void WardSection(ClanStateView state, bool mayRaid, bool firstRaid)
         {
             UiRaidTarget target = state.raidTargets.FirstOrDefault(t => t.wardUser == _wardUser && t.wardId == _wardId);
             if (target == null) { _hasWard = false; return; }
@@ -2537,13 +2537,13 @@ namespace ClanWars.Client
             else Text("Raid Status: <color=#FF6060>Unavailable</color>", 14, UiStyle.Parchment, 22f);
             Text(blocker ?? (target.onOutpost ? "Defenders Online - Raid Available" : "Defenders Present - Raid Available"), 13, UiStyle.Dim, 40f);
 
-            Button("Initiate Raid", officer && blocker == null, () =>
+            Button("Initiate Raid", mayRaid && blocker == null, () =>
             {
                 ClanClient.Instance.Command("raid", target.wardUser.ToString(CultureInfo.InvariantCulture),
                     target.wardId.ToString(CultureInfo.InvariantCulture));
                 _nextRefresh = 0f;
             });
-            if (!officer) Text(firstRaid
+            if (!mayRaid) Text(firstRaid
                     ? "Only the clan leader can initiate the first raid."
                     : "Only officers and the leader can start a raid.", 12, UiStyle.Dim, 20f);
         }
