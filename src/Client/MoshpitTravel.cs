@@ -381,7 +381,7 @@ namespace ClanWars.Client
                 && Mathf.Abs(Mathf.DeltaAngle(place.yaw, yaw)) < 0.01f;
         }
 
-        // ----- Map hooks (called from ClanHud patches) --------------------
+        // ----- Map hooks (MapTick is called from Minimap_Update_MoshpitTravel in Patches/MoshpitTravelPatch.cs) -----
 
         // Closes when the player dies or walks away from the gate, or when
         // the map is closed; otherwise draws the map and the list.
