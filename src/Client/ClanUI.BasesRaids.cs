@@ -88,8 +88,8 @@ namespace ClanWars.Client
                     // An item already used in another slot is shown but cannot be chosen.
                     bool duplicate = existing != null && taken.Contains(existing.prefab);
                     string pick = existing?.prefab;
-                    // A blank or duplicate cell gets no pick action at all. Line 87 relies on this
-                    // null to disable the cell.
+                    // A blank or duplicate cell gets no pick action at all. The interactable check below
+                    // relies on this null to disable the cell.
                     Action onPick = existing == null || duplicate ? (Action)null : delegate
                     {
                         // The slot is remembered before FillSlot, so the redraw can return focus
@@ -99,29 +99,29 @@ namespace ClanWars.Client
                         TradeComposer.FillSlot(send, TradeComposer.PickingSlot, pick);
                         _dirty = true;
                     };
-                    Button cell_ = UiStyle.MakeSlot("Cell" + cx + "_" + cy, blk.rectTransform,
+                    Button cellButton = UiStyle.MakeSlot("Cell" + cx + "_" + cy, blk.rectTransform,
                         existing != null ? ClanClient.IconFor(existing.prefab) : null,
                         existing != null ? existing.amount : 0,
                         false, onPick);
-                    cell_.interactable = onPick != null;
+                    cellButton.interactable = onPick != null;
                     // Stopping at the shown lines, if the plus mark is not found it is left as it
                     // is, without error.
                     if (existing == null)
                     {
                         // A blank cell shows no plus mark.
-                        Transform plus = cell_.transform.Find("Fill/Plus");
+                        Transform plus = cellButton.transform.Find("Fill/Plus");
                         if (plus != null) plus.gameObject.SetActive(false);
                     }
                     if (duplicate)
                     {
                         // A duplicate is faded to 30% opacity so it stays visible while reading as
                         // unavailable.
-                        CanvasGroup g = cell_.gameObject.AddComponent<CanvasGroup>();
+                        CanvasGroup g = cellButton.gameObject.AddComponent<CanvasGroup>();
                         g.alpha = 0.3f;
                     }
                     // Cells start 16 units down plus the measured header height, so a taller
                     // heading pushes the whole grid down.
-                    UiStyle.Place(cell_.GetComponent<RectTransform>(),
+                    UiStyle.Place(cellButton.GetComponent<RectTransform>(),
                         gridX + x * cell, 16f + headerH + y * cell, avail, avail);
                 }
 
@@ -193,10 +193,10 @@ namespace ClanWars.Client
             }
             else
             {
-                UiTradePost mine = TradeComposer.MyPost(), allies = TradeComposer.AllyPost();
-                if (mine == null || allies == null) { ClanClient.Print("<color=red>Choose a trade post on both sides.</color>"); return; }
+                UiTradePost mine = TradeComposer.MyPost(), allyPost = TradeComposer.AllyPost();
+                if (mine == null || allyPost == null) { ClanClient.Print("<color=red>Choose a trade post on both sides.</color>"); return; }
                 Cmd("trade", new[] { TradeComposer.AllyTag, TradeComposer.SendSpec(), TradeComposer.WantSpec(),
-                    mine.zdoUser.ToString(), mine.zdoId.ToString(), allies.zdoUser.ToString(), allies.zdoId.ToString() });
+                    mine.zdoUser.ToString(), mine.zdoId.ToString(), allyPost.zdoUser.ToString(), allyPost.zdoId.ToString() });
             }
             // This is reached only after a command was issued. The early returns above leave the
             // composer unsent, so the player can fix the choice and send again.
@@ -214,7 +214,7 @@ namespace ClanWars.Client
             // The outpost cap is the number of wards times the per-ward rule, and a negative rule
             // counts as 0. For example, 3 wards with 2 outposts per ward allow 6 sites.
             int maxSites = state.ownWards.Count * Mathf.Max(0, client.Rules.outpostsPerWard);
-            int fills = client.OutpostPieceLimit(state.clanId);
+            int pieceLimit = client.OutpostPieceLimit(state.clanId);
             // A cap of 0 or less means there is no ward limit, so the counter reads "3" rather
             // than "3 / 5".
             string wardCounter = state.ownWards.Count + (state.maxClanWards > 0 ? " / " + state.maxClanWards : "");
@@ -265,7 +265,7 @@ namespace ClanWars.Client
                     SyncOutpost camp = camps[i];
                     // A limit of 0 or less means no piece cap, so no outpost is ever shown as
                     // full.
-                    bool full = fills > 0 && camp.pieces >= fills;
+                    bool full = pieceLimit > 0 && camp.pieces >= pieceLimit;
                     bool renaming = officer && _renamingOutpost != 0L && _renamingOutpost == camp.uid;
                     TableLine(rows, i, i == camps.Count - 1, y =>
                     {
@@ -281,7 +281,7 @@ namespace ClanWars.Client
                             // Outpost coordinates are floats and are rounded for display. Ward
                             // coordinates are shown as they are.
                             Label(y, 276f, 110f, Mathf.RoundToInt(camp.x) + ", " + Mathf.RoundToInt(camp.z), UiStyle.Dim);
-                            Label(y, 396f, 100f, camp.pieces + (fills > 0 ? " / " + fills : ""), full ? UiStyle.Rival : UiStyle.Parchment);
+                            Label(y, 396f, 100f, camp.pieces + (pieceLimit > 0 ? " / " + pieceLimit : ""), full ? UiStyle.Rival : UiStyle.Parchment);
                             HoldingButtons(y, officer, () => { _renamingOutpost = camp.uid; _outpostName = camp.name ?? ""; _dirty = true; }, () => WarMap.FocusOwn(camp.flagUser, camp.flagId, true));
                         }
                     }, false);
@@ -290,30 +290,30 @@ namespace ClanWars.Client
 
             // Allied bases: an ally with no known ward or outpost still gets a
             // line saying so.
-            List<SyncClan> pacts = clan.allies.Select(client.ClanById).Where(c => c != null).OrderBy(c => c.tag, StringComparer.OrdinalIgnoreCase).ToList();
+            List<SyncClan> allies = clan.allies.Select(client.ClanById).Where(c => c != null).OrderBy(c => c.tag, StringComparer.OrdinalIgnoreCase).ToList();
             int known = state.alliedWards.Count;
             // The counter is the number of known allied holdings, not the number of allies.
             Section(rows, "pennants", "Allied Wards and Outposts", known.ToString());
-            if (pacts.Count == 0) { EmptyCard(rows, "pennants", "No allies yet."); }
+            if (allies.Count == 0) { EmptyCard(rows, "pennants", "No allies yet."); }
             else
             {
                 List<Action<float>> alliedRows = new List<Action<float>>();
-                foreach (SyncClan ally in pacts)
+                foreach (SyncClan ally in allies)
                 {
                     // Wards come before outposts because false sorts before true, then holdings
                     // are ordered by name ignoring case.
-                    List<UiRaidTarget> alliances = state.alliedWards.Where(t => t.tag == ally.tag)
+                    List<UiRaidTarget> holdings = state.alliedWards.Where(t => t.tag == ally.tag)
                         .OrderBy(t => t.onOutpost).ThenBy(t => t.wardName, StringComparer.OrdinalIgnoreCase).ToList();
                     // An ally with no known holding still gets a single line saying so.
-                    if (alliances.Count == 0) alliedRows.Add(y =>
+                    if (holdings.Count == 0) alliedRows.Add(y =>
                     {
                         Label(y, CardPad, 110f, client.DecoratedTag(ally.tag), UiStyle.Allied, false);
                         Label(y, 136f, 600f, "None of their bases or camps are known yet.", UiStyle.Dim, false);
                     });
-                    foreach (UiRaidTarget alliance in alliances)
+                    foreach (UiRaidTarget holding in holdings)
                     {
                         // This is a per-iteration copy for the row lambda.
-                        UiRaidTarget target = alliance;
+                        UiRaidTarget target = holding;
                         alliedRows.Add(y =>
                         {
                             Label(y, CardPad, 110f, client.DecoratedTag(ally.tag), UiStyle.Allied, false);

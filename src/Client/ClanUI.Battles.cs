@@ -150,16 +150,16 @@ namespace ClanWars.Client {
             for (int i = 0; i < online.Count; i++) {
                 UiPlayer member = online[i];
                 TableLine(rows, i, i == online.Count - 1, y => {
-                    bool named = _picked.Contains(member.id);
+                    bool picked = _picked.Contains(member.id);
                     // A picked fighter can always be unpicked; an unpicked one can be added only
                     // while there is room under the limit.
-                    bool acceptState = enabled && (named || _picked.Count < limit);
-                    Label(y, CardPad, 400f, member.name, named ? UiStyle.OwnClan : UiStyle.Parchment, true);
-                    Btn(y, 654f, StoreRowH, FlowText(named ? "selected" : "select"), () => {
-                        if (named) _picked.Remove(member.id);
+                    bool acceptState = enabled && (picked || _picked.Count < limit);
+                    Label(y, CardPad, 400f, member.name, picked ? UiStyle.OwnClan : UiStyle.Parchment, true);
+                    Btn(y, 654f, StoreRowH, FlowText(picked ? "selected" : "select"), () => {
+                        if (picked) _picked.Remove(member.id);
                         else if (_picked.Count < limit) _picked.Add(member.id);
                         _dirty = true;
-                    }, named ? UiStyle.Gold : (Color?)null, acceptState);
+                    }, picked ? UiStyle.Gold : (Color?)null, acceptState);
                 }, i == 0);
             }
         }
@@ -392,15 +392,15 @@ namespace ClanWars.Client {
                         // reach and the 1000 m tests and falls to the generic hint.
                         float distance = me != null ? FlatDistance(me.transform.position, battle.x, battle.z) : float.MaxValue;
                         bool near = me != null && !me.IsDead() && distance <= radius;
-                        string bigYell = battle.meReady ? "You have commenced"
+                        string myStatus = battle.meReady ? "You have commenced"
                                          : near ? "You are in the moshpit: press Commence"
                                          : distance < 1000f
                                              ? "You are " + Mathf.CeilToInt(distance).ToString() + " m from the Vegvisir at " + where + ": stand within " + radius.ToString() + " m to commence"
                                              : "Stand within " + radius.ToString() + " m of the Vegvisir at " + where + " to commence";
-                        string smallThey = who + (battle.themReady ? " has commenced" : " has not commenced yet");
+                        string theirStatus = who + (battle.themReady ? " has commenced" : " has not commenced yet");
                         TableLine(rows, i, last, y => {
-                            Label(y, CardPad, 420f, bigYell, battle.meReady ? UiStyle.OwnClan : UiStyle.Parchment, false);
-                            Label(RowBottom(y + 22f), CardPad, 420f, smallThey, battle.themReady ? UiStyle.OwnClan : UiStyle.Dim, false);
+                            Label(y, CardPad, 420f, myStatus, battle.meReady ? UiStyle.OwnClan : UiStyle.Parchment, false);
+                            Label(RowBottom(y + 22f), CardPad, 420f, theirStatus, battle.themReady ? UiStyle.OwnClan : UiStyle.Dim, false);
                             Label(y, 440f, 120f, LocalizationRuntime.FormatText("ui.clanui.you_time_remaining", null, new Dictionary<string, string> { ["left"] = RelicTime.Clock(timeLeft) }), UiStyle.Dim, false);
                             // Commence stays off once this side has commenced, so the command is not sent twice.
                             Btn(y, 568f, 110f, "Commence", () => client.Command("battle_commence", battle.id), UiStyle.Gold, !battle.meReady);

@@ -18,7 +18,7 @@ public static partial class ClanUI
     private static void BuildDeedsPage(List<Action<float>> rows, SyncClan clan, ClanStateView state,
         bool atWarlord)
     {
-        List<Counter> across = new()
+        List<Counter> counters = new()
         {
             new Counter(LocalizationRuntime.Term(DeedCatalogue.Biomes[Mathf.Clamp(
                 state.age, 0, 7)].ToString(), "relic.biome."), "age"),
@@ -28,12 +28,12 @@ public static partial class ClanUI
         // deed always offers "Turn in" first.
         bool ready = state.deeds.Any(d => d.State == DeedState.Ready);
         if (atWarlord && !ready && state.coinsWaiting > 0)
-            PageHead(rows, "deeds", "Deeds", across.ToArray(), "Collect Coins", DeedExchange.CollectCoins,
+            PageHead(rows, "deeds", "Deeds", counters.ToArray(), "Collect Coins", DeedExchange.CollectCoins,
                 UiStyle.OwnClan);
         else if (atWarlord)
-            PageHead(rows, "deeds", "Deeds", across.ToArray(), "Turn in",
+            PageHead(rows, "deeds", "Deeds", counters.ToArray(), "Turn in",
                 () => ClanClient.Instance.Command("deed_turnin"), UiStyle.OwnClan);
-        else PageHead(rows, "deeds", "Deeds", across.ToArray());
+        else PageHead(rows, "deeds", "Deeds", counters.ToArray());
 
         DeedSection(rows, "Clan path",
             state.deeds.Where(d => !d.mine && d.List == DeedList.ClanPath).ToList(),

@@ -13,11 +13,11 @@ namespace ClanWars.Client
     public static partial class ClanUI
     {
         /// <summary>
-        /// Fills now with the help text for the page and returns its title. Lines starting with #
+        /// Fills lines with the help text for the page and returns its title. Lines starting with #
         /// are section headings, and an empty string is a blank line. Page-specific notes gather in
         /// notes and are added under a single Right now heading at the end, only if there are any.
         /// </summary>
-        private static string GuideText(GuidePage page, SyncClan clan, ClanStateView state, List<string> now)
+        private static string GuideText(GuidePage page, SyncClan clan, ClanStateView state, List<string> lines)
         {
             var cfg = ClanClient.Instance.Rules;
             var notes = new List<string>();
@@ -26,96 +26,96 @@ namespace ClanWars.Client
             {
                 case GuidePage.NoClan:
                     title = "Roster";
-                    now.Add("You are not in a clan yet. Found your own, or join one you are invited to.");
-                    now.Add("");
-                    now.Add("#Found a clan");
-                    now.Add("1. Type a short tag, such as WOLF, and your clan's name.");
-                    now.Add("2. Pick a clan colour. It marks your Wards and your people on sight.");
-                    now.Add("3. Pick an emblem to go with it. It stands before your tag wherever the tag is shown, and no two clans bear the same emblem in the same colour.");
-                    now.Add("4. Press Found clan. You become its leader.");
-                    now.Add("");
-                    now.Add("#Join a clan");
-                    now.Add("Ask an officer or the leader of a clan to invite you. The invitation appears here: press Join to accept it, or Decline.");
-                    now.Add("");
-                    now.Add("#Clans on this server");
-                    now.Add("Every clan on the server, with how many members it has.");
+                    lines.Add("You are not in a clan yet. Found your own, or join one you are invited to.");
+                    lines.Add("");
+                    lines.Add("#Found a clan");
+                    lines.Add("1. Type a short tag, such as WOLF, and your clan's name.");
+                    lines.Add("2. Pick a clan colour. It marks your Wards and your people on sight.");
+                    lines.Add("3. Pick an emblem to go with it. It stands before your tag wherever the tag is shown, and no two clans bear the same emblem in the same colour.");
+                    lines.Add("4. Press Found clan. You become its leader.");
+                    lines.Add("");
+                    lines.Add("#Join a clan");
+                    lines.Add("Ask an officer or the leader of a clan to invite you. The invitation appears here: press Join to accept it, or Decline.");
+                    lines.Add("");
+                    lines.Add("#Clans on this server");
+                    lines.Add("Every clan on the server, with how many members it has.");
                     break;
                 case GuidePage.Roster:
                     title = "Roster";
-                    now.Add("Your clan: its colour, its members, their ranks and who is online.");
-                    now.Add("");
-                    now.Add("#Ranks");
-                    now.Add("The leader runs the clan, officers help run it, and members play for it.");
-                    now.Add("Officers and the leader invite players who have no clan. Officers can kick members of a lower rank.");
-                    now.Add("Only the leader promotes and demotes, changes the clan's colour, disbands the clan and makes or breaks alliances.");
-                    now.Add("Make leader hands the leadership to an officer, and the old leader becomes an officer.");
-                    now.Add("The leader also picks the clan's emblem, shown before its tag wherever the tag appears.");
-                    now.Add("");
-                    now.Add("#Invite a player");
-                    now.Add("Press Invite beside Members, then pick someone online without a clan, or type their name.");
-                    now.Add("");
-                    now.Add("#Leave the clan");
-                    now.Add("Press Leave to leave the clan. The leader can end the clan for everyone with Disband.");
-                    now.Add("The last member to leave ends the clan, as Disband does.");
+                    lines.Add("Your clan: its colour, its members, their ranks and who is online.");
+                    lines.Add("");
+                    lines.Add("#Ranks");
+                    lines.Add("The leader runs the clan, officers help run it, and members play for it.");
+                    lines.Add("Officers and the leader invite players who have no clan. Officers can kick members of a lower rank.");
+                    lines.Add("Only the leader promotes and demotes, changes the clan's colour, disbands the clan and makes or breaks alliances.");
+                    lines.Add("Make leader hands the leadership to an officer, and the old leader becomes an officer.");
+                    lines.Add("The leader also picks the clan's emblem, shown before its tag wherever the tag appears.");
+                    lines.Add("");
+                    lines.Add("#Invite a player");
+                    lines.Add("Press Invite beside Members, then pick someone online without a clan, or type their name.");
+                    lines.Add("");
+                    lines.Add("#Leave the clan");
+                    lines.Add("Press Leave to leave the clan. The leader can end the clan for everyone with Disband.");
+                    lines.Add("The last member to leave ends the clan, as Disband does.");
                     // The Discord section is shown only when the server state says the link is on.
                     // A null state skips it.
-                    if (state != null && state.discordEnabled) { now.Add(""); now.Add("#Discord"); now.Add("Link this character to your Discord account: type your Discord username and press Send me a code, then type the code the bot sends you by private message and press Confirm code."); now.Add("No message? The Discord link channel gives you the code too."); }
+                    if (state != null && state.discordEnabled) { lines.Add(""); lines.Add("#Discord"); lines.Add("Link this character to your Discord account: type your Discord username and press Send me a code, then type the code the bot sends you by private message and press Confirm code."); lines.Add("No message? The Discord link channel gives you the code too."); }
                     RosterNow(clan, state, notes);
                     break;
                 case GuidePage.Invite:
                     title = "Invite a player";
-                    now.Add("Choose who to invite into your clan.");
-                    now.Add("");
-                    now.Add("1. Type the player's name and press Invite.");
-                    now.Add("2. Or press Invite beside someone in the list of players online without a clan.");
-                    now.Add("");
-                    now.Add("They see the invitation on their own Roster, and choose to join or decline.");
-                    now.Add("Players already in a clan cannot be invited, and that includes you.");
-                    now.Add("");
-                    now.Add("Press Back to return to your clan.");
+                    lines.Add("Choose who to invite into your clan.");
+                    lines.Add("");
+                    lines.Add("1. Type the player's name and press Invite.");
+                    lines.Add("2. Or press Invite beside someone in the list of players online without a clan.");
+                    lines.Add("");
+                    lines.Add("They see the invitation on their own Roster, and choose to join or decline.");
+                    lines.Add("Players already in a clan cannot be invited, and that includes you.");
+                    lines.Add("");
+                    lines.Add("Press Back to return to your clan.");
                     break;
                 case GuidePage.Diplomacy:
                     title = "Diplomacy";
                     // With no clan, these pages give only a pointer to the Roster tab. This also
                     // keeps the clan-only lines from running.
-                    if (clan == null) { now.Add("Join a clan before dealing with other clans."); now.Add("Found or join one on the Roster tab."); }
+                    if (clan == null) { lines.Add("Join a clan before dealing with other clans."); lines.Add("Found or join one on the Roster tab."); }
                     else
                     {
-                        now.Add("How your clan stands with every other clan.");
-                        now.Add("");
-                        now.Add("#Allies");
-                        now.Add(AllianceRule(cfg));
-                        now.Add("Your allies are listed first, with their trade route if one is open. The leader can press Break to end an alliance.");
-                        now.Add("Open a route from the Trade tab.");
-                        now.Add("");
-                        now.Add("#Make an alliance");
-                        now.Add("1. Find the clan under Other clans. Your leader presses Offer alliance.");
-                        now.Add("2. Their leader answers under Alliance offers, with Accept or Reject.");
-                        now.Add("");
-                        now.Add("Clans raiding each other cannot ally until the raid is over.");
+                        lines.Add("How your clan stands with every other clan.");
+                        lines.Add("");
+                        lines.Add("#Allies");
+                        lines.Add(AllianceRule(cfg));
+                        lines.Add("Your allies are listed first, with their trade route if one is open. The leader can press Break to end an alliance.");
+                        lines.Add("Open a route from the Trade tab.");
+                        lines.Add("");
+                        lines.Add("#Make an alliance");
+                        lines.Add("1. Find the clan under Other clans. Your leader presses Offer alliance.");
+                        lines.Add("2. Their leader answers under Alliance offers, with Accept or Reject.");
+                        lines.Add("");
+                        lines.Add("Clans raiding each other cannot ally until the raid is over.");
                     }
                     break;
                 case GuidePage.Trade:
                     title = "Trade";
-                    if (clan == null) { now.Add("Join a clan to trade."); now.Add("Found or join one on the Roster tab."); }
+                    if (clan == null) { lines.Add("Join a clan to trade."); lines.Add("Found or join one on the Roster tab."); }
                     else
                     {
-                        now.Add(TradeRule());
-                        now.Add("");
-                        now.Add("#1. Set up a trade post");
-                        now.Add("Open a chest and press Set trade post in its window. Its goods are what you trade from.");
-                        now.Add("");
-                        now.Add("#2. Open a route");
-                        now.Add("Ally with a clan on the Diplomacy tab. It then appears under Routes: press Open route.");
-                        now.Add("");
-                        now.Add("#3. Make an offer");
-                        now.Add("Press New offer on a route, or Initiate trade on one of your trade posts.");
-                        now.Add("");
-                        now.Add("#4. Answer offers");
-                        now.Add("Offers to your clan appear under Offers. Accept them, Counter with other terms, or Decline.");
-                        now.Add("");
-                        now.Add("#5. Caravans");
-                        now.Add("Once a trade is agreed, caravans carry the goods. Caravans shows each one on its way and when it arrives.");
+                        lines.Add(TradeRule());
+                        lines.Add("");
+                        lines.Add("#1. Set up a trade post");
+                        lines.Add("Open a chest and press Set trade post in its window. Its goods are what you trade from.");
+                        lines.Add("");
+                        lines.Add("#2. Open a route");
+                        lines.Add("Ally with a clan on the Diplomacy tab. It then appears under Routes: press Open route.");
+                        lines.Add("");
+                        lines.Add("#3. Make an offer");
+                        lines.Add("Press New offer on a route, or Initiate trade on one of your trade posts.");
+                        lines.Add("");
+                        lines.Add("#4. Answer offers");
+                        lines.Add("Offers to your clan appear under Offers. Accept them, Counter with other terms, or Decline.");
+                        lines.Add("");
+                        lines.Add("#5. Caravans");
+                        lines.Add("Once a trade is agreed, caravans carry the goods. Caravans shows each one on its way and when it arrives.");
                         // This reads state without a null check, so the Trade page in a clan
                         // expects a state to be present.
                         if (state.tradePosts.Any(p => p.locked)) notes.Add("<color=#9A8C74>A post is locked while an offer or caravan uses it.</color>");
@@ -130,298 +130,298 @@ namespace ClanWars.Client
                     break;
                 case GuidePage.Composer:
                     title = "New offer";
-                    now.Add("Build the offer your clan sends to an ally.");
-                    now.Add("");
-                    now.Add("1. Trade with: choose the ally.");
-                    now.Add("2. From: choose which of your trade posts the goods leave from.");
-                    now.Add("3. To: choose which of their trade posts to trade with.");
-                    now.Add("4. Under You send, click a slot, pick an item from your chest, and set how many.");
-                    now.Add("5. Under You want, fill the slots from their chest the same way.");
-                    now.Add("6. Press Send offer. They accept it, decline it or counter it.");
-                    now.Add("");
-                    now.Add("A single trade can carry up to " + cfg.maxAmountPerStack + " of each item.");
-                    now.Add("Cancel throws the offer away.");
+                    lines.Add("Build the offer your clan sends to an ally.");
+                    lines.Add("");
+                    lines.Add("1. Trade with: choose the ally.");
+                    lines.Add("2. From: choose which of your trade posts the goods leave from.");
+                    lines.Add("3. To: choose which of their trade posts to trade with.");
+                    lines.Add("4. Under You send, click a slot, pick an item from your chest, and set how many.");
+                    lines.Add("5. Under You want, fill the slots from their chest the same way.");
+                    lines.Add("6. Press Send offer. They accept it, decline it or counter it.");
+                    lines.Add("");
+                    lines.Add("A single trade can carry up to " + cfg.maxAmountPerStack + " of each item.");
+                    lines.Add("Cancel throws the offer away.");
                     if (TradeComposer.TradableAllies().Count == 0) notes.Add("You have no allies to trade with - ally with a clan and open a route.");
                     if (TradeComposer.MyPost()?.locked == true) notes.Add("<color=#9A8C74>A post is locked while an offer or caravan uses it.</color>");
                     break;
                 case GuidePage.Counter:
                     title = "Counter";
-                    now.Add("They asked for certain goods. A counter offers them something else in return.");
-                    now.Add("");
-                    now.Add("1. Under Your counter, click a slot, pick an item from your chest, and set how many.");
-                    now.Add("2. Press Send counter. They accept or reject it.");
-                    now.Add("");
-                    now.Add("Cancel leaves their offer as it was.");
+                    lines.Add("They asked for certain goods. A counter offers them something else in return.");
+                    lines.Add("");
+                    lines.Add("1. Under Your counter, click a slot, pick an item from your chest, and set how many.");
+                    lines.Add("2. Press Send counter. They accept or reject it.");
+                    lines.Add("");
+                    lines.Add("Cancel leaves their offer as it was.");
                     break;
                 case GuidePage.ChestPick:
                     title = "Choose an item";
-                    now.Add("This is the chest behind the trade post.");
-                    now.Add("");
+                    lines.Add("This is the chest behind the trade post.");
+                    lines.Add("");
                     // PickingSlot is zero-based, and the +1 turns it into the number the player
                     // sees. Slot 0 reads as slot 1.
-                    now.Add("Click an item to put it in slot " + (TradeComposer.PickingSlot + 1) + ".");
-                    now.Add("Items already in the deal are greyed out.");
-                    now.Add("");
-                    now.Add("Close goes back to the offer.");
+                    lines.Add("Click an item to put it in slot " + (TradeComposer.PickingSlot + 1) + ".");
+                    lines.Add("Items already in the deal are greyed out.");
+                    lines.Add("");
+                    lines.Add("Close goes back to the offer.");
                     break;
                 case GuidePage.Bases:
                     title = "Bases";
-                    if (clan == null) { now.Add("Join a clan before making enemies."); now.Add("Found or join one on the Roster tab."); }
+                    if (clan == null) { lines.Add("Join a clan before making enemies."); lines.Add("Found or join one on the Roster tab."); }
                     else
                     {
-                        now.Add("Everything your clan holds, and the bases of your allies that you know of.");
-                        now.Add("");
-                        now.Add("#Clan Wards");
-                        now.Add("A Clan Ward claims the land around it for your clan. Build one with the hammer.");
-                        now.Add("");
-                        now.Add("#Outposts");
-                        now.Add("An Outpost is a camp away from home: raise a Clan Outpost Flag to make one.");
+                        lines.Add("Everything your clan holds, and the bases of your allies that you know of.");
+                        lines.Add("");
+                        lines.Add("#Clan Wards");
+                        lines.Add("A Clan Ward claims the land around it for your clan. Build one with the hammer.");
+                        lines.Add("");
+                        lines.Add("#Outposts");
+                        lines.Add("An Outpost is a camp away from home: raise a Clan Outpost Flag to make one.");
                         // A negative setting is shown as 0. The singular or plural text is chosen
                         // from the clamped count, and it is printed with the invariant culture so
                         // the digits do not change with the locale.
-                        now.Add("Every Clan Ward you hold is worth " + LocalizationRuntime.SourceText(Mathf.Max(0, cfg.outpostsPerWard) == 1 ? "ui.format.count.outposts.one" : "ui.format.count.outposts.many", new Dictionary<string, string> { ["number"] = Mathf.Max(0, cfg.outpostsPerWard).ToString(System.Globalization.CultureInfo.InvariantCulture) }) + ".");
-                        now.Add("The pieces count shows how full each camp is.");
-                        now.Add("");
-                        now.Add("#What you can do");
-                        now.Add("Officers can Rename a Ward or an Outpost. View on War Map shows it on the map.");
+                        lines.Add("Every Clan Ward you hold is worth " + LocalizationRuntime.SourceText(Mathf.Max(0, cfg.outpostsPerWard) == 1 ? "ui.format.count.outposts.one" : "ui.format.count.outposts.many", new Dictionary<string, string> { ["number"] = Mathf.Max(0, cfg.outpostsPerWard).ToString(System.Globalization.CultureInfo.InvariantCulture) }) + ".");
+                        lines.Add("The pieces count shows how full each camp is.");
+                        lines.Add("");
+                        lines.Add("#What you can do");
+                        lines.Add("Officers can Rename a Ward or an Outpost. View on War Map shows it on the map.");
                     }
                     break;
                 case GuidePage.Raids:
                     title = "Raids";
-                    now.Add("Every raid your clan is fighting, attacking or defending: who is fighting whom, where, how long is left and how far the capture has gone.");
-                    now.Add("");
-                    now.Add("While your clan is raiding or being raided, the alert above the clan panel's buttons opens this page. It is red for a raid on your clan and amber for one by it.");
+                    lines.Add("Every raid your clan is fighting, attacking or defending: who is fighting whom, where, how long is left and how far the capture has gone.");
+                    lines.Add("");
+                    lines.Add("While your clan is raiding or being raided, the alert above the clan panel's buttons opens this page. It is red for a raid on your clan and amber for one by it.");
                     foreach (var raid in LiveRaids()) notes.Add(RaidTactics(raid));
                     break;
                 case GuidePage.Enemies:
                     title = "Enemies";
-                    if (clan == null) { now.Add("Join a clan before making enemies."); now.Add("Found or join one on the Roster tab."); }
+                    if (clan == null) { lines.Add("Join a clan before making enemies."); lines.Add("Found or join one on the Roster tab."); }
                     else
                     {
-                        now.Add("Every enemy Clan Ward and Clan Outpost Flag your clan has found.");
-                        now.Add("");
-                        now.Add("1. Send Scout Ravens from the War Map to search the land.");
-                        now.Add("2. What they find is listed here, with where it is and whether its defenders are near.");
-                        now.Add("3. Press View on War Map to see it up close.");
-                        now.Add("");
-                        now.Add(RaidStartRule(cfg));
+                        lines.Add("Every enemy Clan Ward and Clan Outpost Flag your clan has found.");
+                        lines.Add("");
+                        lines.Add("1. Send Scout Ravens from the War Map to search the land.");
+                        lines.Add("2. What they find is listed here, with where it is and whether its defenders are near.");
+                        lines.Add("3. Press View on War Map to see it up close.");
+                        lines.Add("");
+                        lines.Add(RaidStartRule(cfg));
                         var warded = WardDiscoveryRule(cfg);
-                        if (warded != null) now.Add(warded);
-                        now.Add("A Peaceful clan's bases cannot be raided.");
+                        if (warded != null) lines.Add(warded);
+                        lines.Add("A Peaceful clan's bases cannot be raided.");
                     }
                     break;
                 case GuidePage.Relics:
                     title = "Odin Relics";
-                    now.Add("Odin-Sent Relics are powerful items that fall from the sky when a boss is defeated.");
-                    now.Add("");
-                    now.Add("#Active Relics");
-                    now.Add("Every relic in the world, where it is now and which boss sent it. Every relic is on everyone's War Map.");
-                    now.Add("A new relic is guarded for a while: Protection Remaining shows how long before it can be taken.");
-                    now.Add("View on War Map shows where a relic is.");
-                    now.Add("");
-                    now.Add("#Boss Progression");
-                    now.Add("For each boss: where to look for it, which relics it sends, and any remaining reward cooldown.");
+                    lines.Add("Odin-Sent Relics are powerful items that fall from the sky when a boss is defeated.");
+                    lines.Add("");
+                    lines.Add("#Active Relics");
+                    lines.Add("Every relic in the world, where it is now and which boss sent it. Every relic is on everyone's War Map.");
+                    lines.Add("A new relic is guarded for a while: Protection Remaining shows how long before it can be taken.");
+                    lines.Add("View on War Map shows where a relic is.");
+                    lines.Add("");
+                    lines.Add("#Boss Progression");
+                    lines.Add("For each boss: where to look for it, which relics it sends, and any remaining reward cooldown.");
                     var reward = (long)ClanWars.Relics.RelicConfig.Value("BossRelicRewardCooldownSeconds");
                     // A cooldown of 0 or less means no cooldown, so the line is left out.
-                    if (reward > 0) now.Add("A boss that has sent relics sends no more for " + ClanWars.Relics.RelicTime.Hours(reward) + ".");
+                    if (reward > 0) lines.Add("A boss that has sent relics sends no more for " + ClanWars.Relics.RelicTime.Hours(reward) + ".");
                     break;
                 case GuidePage.Duels:
                     title = "Battles";
-                    now.Add("Challenge any player online to a one-on-one fight at a moshpit.");
-                    now.Add("");
-                    now.Add("#Challenge a player");
-                    now.Add("1. Go to a moshpit through a Moshpit Portal. Every moshpit is on the War Map.");
-                    now.Add("2. Use the Vegvisir in its middle. This page opens with everyone online.");
-                    now.Add("3. Press Challenge beside the player you want to fight.");
-                    now.Add("");
-                    now.Add("#Answer a challenge");
-                    now.Add("Challenges to you appear under Your Battles. Press Accept or Decline.");
-                    now.Add("");
-                    now.Add("#The fight");
-                    now.Add("Once accepted, both of you stand in the moshpit and press Commence. The fight starts when you both have.");
-                    now.Add("Neither of you can leave the moshpit until one of you falls. Nobody else can harm either of you. Your rival has a red arrow overhead.");
-                    now.Add("The first to fall loses. They kneel where they fell for a moment, then get up. The fall costs no items and no skills.");
-                    now.Add("The loser's relics go to the winner, as many as the winner can carry; the rest stay with the loser.");
-                    now.Add("Leaving the server or the moshpit during a battle loses it.");
-                    now.Add("");
-                    now.Add("#Moshpit Portals");
-                    now.Add("Nobody walks into or out of a moshpit. Moshpit Portals are the way in and out.");
-                    now.Add("Be within 100 metres when Moder falls to learn the Moshpit Portal. Only those who have can use one.");
-                    now.Add("Build it on your clan's land, one on each territory. Every moshpit has its own in the room at its north gate.");
-                    now.Add("Step into a portal and the map opens. Choose where to go, then Travel.");
-                    now.Add("No portal takes you out of a battle.");
+                    lines.Add("Challenge any player online to a one-on-one fight at a moshpit.");
+                    lines.Add("");
+                    lines.Add("#Challenge a player");
+                    lines.Add("1. Go to a moshpit through a Moshpit Portal. Every moshpit is on the War Map.");
+                    lines.Add("2. Use the Vegvisir in its middle. This page opens with everyone online.");
+                    lines.Add("3. Press Challenge beside the player you want to fight.");
+                    lines.Add("");
+                    lines.Add("#Answer a challenge");
+                    lines.Add("Challenges to you appear under Your Battles. Press Accept or Decline.");
+                    lines.Add("");
+                    lines.Add("#The fight");
+                    lines.Add("Once accepted, both of you stand in the moshpit and press Commence. The fight starts when you both have.");
+                    lines.Add("Neither of you can leave the moshpit until one of you falls. Nobody else can harm either of you. Your rival has a red arrow overhead.");
+                    lines.Add("The first to fall loses. They kneel where they fell for a moment, then get up. The fall costs no items and no skills.");
+                    lines.Add("The loser's relics go to the winner, as many as the winner can carry; the rest stay with the loser.");
+                    lines.Add("Leaving the server or the moshpit during a battle loses it.");
+                    lines.Add("");
+                    lines.Add("#Moshpit Portals");
+                    lines.Add("Nobody walks into or out of a moshpit. Moshpit Portals are the way in and out.");
+                    lines.Add("Be within 100 metres when Moder falls to learn the Moshpit Portal. Only those who have can use one.");
+                    lines.Add("Build it on your clan's land, one on each territory. Every moshpit has its own in the room at its north gate.");
+                    lines.Add("Step into a portal and the map opens. Choose where to go, then Travel.");
+                    lines.Add("No portal takes you out of a battle.");
                     DuelsNow(state, notes);
                     break;
                 case GuidePage.ClanBattles:
                     title = "Clan Battles";
-                    now.Add("Your clan against another clan, with a wager on the outcome.");
-                    now.Add("");
-                    now.Add("#Before you start");
-                    now.Add("Clan battles are arranged at a cartography table on your clan's own land. One player uses a table at a time.");
-                    now.Add("Only an officer or the leader may challenge another clan, answer a challenge or commence.");
-                    now.Add("");
-                    now.Add("#Challenge a clan");
-                    now.Add("1. Opponent: select the clan and press Next. A clan without a cartography table cannot be challenged.");
-                    now.Add("2. Team: set how many fighters each clan brings and select yours, then press Next. Select nobody and your clan's first able members are taken when the battle starts.");
-                    now.Add("3. Wager: pick items from your inventory and set how many of each, or wager nothing. Equipped items and trinkets cannot be wagered, and an amount of zero takes an item out.");
-                    now.Add("4. Press Confirm challenge. The items stay in your inventory until then, and Cancel throws the challenge away.");
-                    now.Add("Each step opens under the last. Back returns to an earlier one, where your choices can still be changed.");
-                    now.Add("Until they answer, Withdraw calls the challenge off, and its wager waits under Claim items.");
-                    now.Add("");
-                    now.Add("#Answer a challenge");
-                    now.Add("A challenge shows the challenger's wager. Press Prepare answer to choose your fighters and your own wager, then Confirm challenge, or press Decline.");
-                    now.Add("The challenger then sees your wager and takes it or walks away.");
-                    now.Add("");
-                    now.Add("#The battle");
-                    now.Add("When both clans press Commence, your fighters are taken to the battlefield. Until the battle starts either clan can Cancel, and both wagers go back.");
-                    now.Add("The clan with the most kills takes both wagers. A draw sends each wager home.");
-                    now.Add("");
-                    now.Add("#Claim items");
-                    now.Add("Winnings and returned wagers wait at the table. Press Claim items, then pick an item and how many to take into your inventory.");
-                    now.Add("They are kept apart from the challenge you are preparing, and never go into a wager by themselves.");
+                    lines.Add("Your clan against another clan, with a wager on the outcome.");
+                    lines.Add("");
+                    lines.Add("#Before you start");
+                    lines.Add("Clan battles are arranged at a cartography table on your clan's own land. One player uses a table at a time.");
+                    lines.Add("Only an officer or the leader may challenge another clan, answer a challenge or commence.");
+                    lines.Add("");
+                    lines.Add("#Challenge a clan");
+                    lines.Add("1. Opponent: select the clan and press Next. A clan without a cartography table cannot be challenged.");
+                    lines.Add("2. Team: set how many fighters each clan brings and select yours, then press Next. Select nobody and your clan's first able members are taken when the battle starts.");
+                    lines.Add("3. Wager: pick items from your inventory and set how many of each, or wager nothing. Equipped items and trinkets cannot be wagered, and an amount of zero takes an item out.");
+                    lines.Add("4. Press Confirm challenge. The items stay in your inventory until then, and Cancel throws the challenge away.");
+                    lines.Add("Each step opens under the last. Back returns to an earlier one, where your choices can still be changed.");
+                    lines.Add("Until they answer, Withdraw calls the challenge off, and its wager waits under Claim items.");
+                    lines.Add("");
+                    lines.Add("#Answer a challenge");
+                    lines.Add("A challenge shows the challenger's wager. Press Prepare answer to choose your fighters and your own wager, then Confirm challenge, or press Decline.");
+                    lines.Add("The challenger then sees your wager and takes it or walks away.");
+                    lines.Add("");
+                    lines.Add("#The battle");
+                    lines.Add("When both clans press Commence, your fighters are taken to the battlefield. Until the battle starts either clan can Cancel, and both wagers go back.");
+                    lines.Add("The clan with the most kills takes both wagers. A draw sends each wager home.");
+                    lines.Add("");
+                    lines.Add("#Claim items");
+                    lines.Add("Winnings and returned wagers wait at the table. Press Claim items, then pick an item and how many to take into your inventory.");
+                    lines.Add("They are kept apart from the challenge you are preparing, and never go into a wager by themselves.");
                     ClanBattlesNow(state, notes);
                     break;
     case GuidePage.Store:
                     title = "Viking Quartermaster";
-                    now.Add("What the Viking Quartermaster sells for your clan's Hacksilver, which the clan earns with its renown.");
-                    now.Add("");
-                    now.Add("#Upgrades");
-                    now.Add("Upgrades for the whole clan, each bought once or in steps. Its card shows what the clan has now and after buying it.");
-                    now.Add("");
-                    now.Add("#Trinkets");
-                    now.Add("Trinkets for any member of the clan. Choose on its card who it is for.");
-                    now.Add("");
-                    now.Add("#Collect");
-                    now.Add("Trinkets bought for you wait here until you collect them, standing by the Quartermaster.");
-                    now.Add("");
-                    now.Add("#Buying");
-                    now.Add("The leader and officers buy, standing by the Quartermaster. Pick an item to see it on the card.");
+                    lines.Add("What the Viking Quartermaster sells for your clan's Hacksilver, which the clan earns with its renown.");
+                    lines.Add("");
+                    lines.Add("#Upgrades");
+                    lines.Add("Upgrades for the whole clan, each bought once or in steps. Its card shows what the clan has now and after buying it.");
+                    lines.Add("");
+                    lines.Add("#Trinkets");
+                    lines.Add("Trinkets for any member of the clan. Choose on its card who it is for.");
+                    lines.Add("");
+                    lines.Add("#Collect");
+                    lines.Add("Trinkets bought for you wait here until you collect them, standing by the Quartermaster.");
+                    lines.Add("");
+                    lines.Add("#Buying");
+                    lines.Add("The leader and officers buy, standing by the Quartermaster. Pick an item to see it on the card.");
                     break;
     case GuidePage.Deeds:
                     title = "Deeds";
-                    now.Add("Deeds show your clan and you the next steps from the age you are in. The clan's age moves when its next boss falls to a member's, a tame's or a summon's blows.");
-                    now.Add("");
-                    now.Add("#Clan path");
-                    now.Add("Five steps for the whole clan, leading to the next boss. Each pays clan gold when turned in to the Warlord; all five pay more.");
-                    now.Add("");
-                    now.Add("#My path");
-                    now.Add("Five steps of your own for the clan's age. Each pays Coins when you turn it in to the Warlord.");
-                    now.Add("");
-                    now.Add("#This season");
-                    now.Add("War deeds dealt to Warbound clans each Monday, and a Blood Feud when a rival takes a base or a camp. They pay renown the moment they are done.");
-                    now.Add("");
-                    now.Add("#Follow");
-                    now.Add("Follow one deed and it shows under your minimap. Trophies are the only thing a deed asks you to give up; everything else is counted where it lies.");
+                    lines.Add("Deeds show your clan and you the next steps from the age you are in. The clan's age moves when its next boss falls to a member's, a tame's or a summon's blows.");
+                    lines.Add("");
+                    lines.Add("#Clan path");
+                    lines.Add("Five steps for the whole clan, leading to the next boss. Each pays clan gold when turned in to the Warlord; all five pay more.");
+                    lines.Add("");
+                    lines.Add("#My path");
+                    lines.Add("Five steps of your own for the clan's age. Each pays Coins when you turn it in to the Warlord.");
+                    lines.Add("");
+                    lines.Add("#This season");
+                    lines.Add("War deeds dealt to Warbound clans each Monday, and a Blood Feud when a rival takes a base or a camp. They pay renown the moment they are done.");
+                    lines.Add("");
+                    lines.Add("#Follow");
+                    lines.Add("Follow one deed and it shows under your minimap. Trophies are the only thing a deed asks you to give up; everything else is counted where it lies.");
                     break;
     case GuidePage.Warlord:
                     title = "Bjorn the Great";
-                    now.Add("The Warlord takes the clan's deeds and sells what its age allows, standing in the Sanctuary at the world spawn.");
-                    now.Add("");
-                    now.Add("#Deeds");
-                    now.Add("Turn in collects every ready deed at once. Hand in gives him trophies a deed asks for: your own deed first, then the clan path.");
-                    now.Add("");
-                    now.Add("#Armoury");
-                    now.Add("Gear of the clan's age and every age before, for your own Coins, at its first quality.");
-                    now.Add("");
-                    now.Add("#Workshop");
-                    now.Add("Crafting-station upgrades as kits, for clan gold, bought by the leader and officers. Carry a kit and its upgrade stands ready in your hammer costing only the kit; taking it down gives the kit back.");
-                    now.Add("");
-                    now.Add("#Sell");
-                    now.Add("He buys valuables exactly as Haldor does.");
-                    now.Add("");
-                    now.Add("#Clan gold");
-                    now.Add("Earned by the clan's deeds, and by Coins any member puts in a Clan Ward's store. It cannot be taken back out.");
+                    lines.Add("The Warlord takes the clan's deeds and sells what its age allows, standing in the Sanctuary at the world spawn.");
+                    lines.Add("");
+                    lines.Add("#Deeds");
+                    lines.Add("Turn in collects every ready deed at once. Hand in gives him trophies a deed asks for: your own deed first, then the clan path.");
+                    lines.Add("");
+                    lines.Add("#Armoury");
+                    lines.Add("Gear of the clan's age and every age before, for your own Coins, at its first quality.");
+                    lines.Add("");
+                    lines.Add("#Workshop");
+                    lines.Add("Crafting-station upgrades as kits, for clan gold, bought by the leader and officers. Carry a kit and its upgrade stands ready in your hammer costing only the kit; taking it down gives the kit back.");
+                    lines.Add("");
+                    lines.Add("#Sell");
+                    lines.Add("He buys valuables exactly as Haldor does.");
+                    lines.Add("");
+                    lines.Add("#Clan gold");
+                    lines.Add("Earned by the clan's deeds, and by Coins any member puts in a Clan Ward's store. It cannot be taken back out.");
                     break;
                 case GuidePage.Hall:
                     title = "Milestones";
-                    now.Add("Your moshpit record and the milestones it earns.");
-                    now.Add("");
-                    now.Add("#Qualifying wins");
-                    now.Add("Every moshpit battle goes on your record. A win counts towards milestones as a qualifying win, up to a limit over the same player in a set time. The Battles rules give the numbers.");
-                    now.Add("");
-                    now.Add("#Milestones");
-                    now.Add("Each milestone gives a permanent combat reward and a permanent economic reward, and every one earned adds to the rest.");
-                    now.Add("The card beside the medallions shows what the selected milestone needs and what it gives. The ones you have earned shine; the rest are dark.");
-                    now.Add("Combat rewards are off during your own moshpit battles. Economic rewards never are.");
-                    now.Add("See what yours give in the Valheim Compendium, under Active effects. It opens from the inventory.");
-                    now.Add("");
-                    now.Add("#Opening the Hall");
-                    now.Add("Use the Hall of Champions button in the inventory, or the one on the Battles tab of the clan panel.");
+                    lines.Add("Your moshpit record and the milestones it earns.");
+                    lines.Add("");
+                    lines.Add("#Qualifying wins");
+                    lines.Add("Every moshpit battle goes on your record. A win counts towards milestones as a qualifying win, up to a limit over the same player in a set time. The Battles rules give the numbers.");
+                    lines.Add("");
+                    lines.Add("#Milestones");
+                    lines.Add("Each milestone gives a permanent combat reward and a permanent economic reward, and every one earned adds to the rest.");
+                    lines.Add("The card beside the medallions shows what the selected milestone needs and what it gives. The ones you have earned shine; the rest are dark.");
+                    lines.Add("Combat rewards are off during your own moshpit battles. Economic rewards never are.");
+                    lines.Add("See what yours give in the Valheim Compendium, under Active effects. It opens from the inventory.");
+                    lines.Add("");
+                    lines.Add("#Opening the Hall");
+                    lines.Add("Use the Hall of Champions button in the inventory, or the one on the Battles tab of the clan panel.");
                     break;
                 case GuidePage.HallBoard:
                     title = "Leaderboard";
-                    now.Add("Every player's moshpit record, ranked.");
-                    now.Add("");
-                    now.Add("QW: qualifying wins. Ranked by qualifying wins, then career wins, then fewest losses.");
-                    now.Add("Your own row is highlighted.");
+                    lines.Add("Every player's moshpit record, ranked.");
+                    lines.Add("");
+                    lines.Add("QW: qualifying wins. Ranked by qualifying wins, then career wins, then fewest losses.");
+                    lines.Add("Your own row is highlighted.");
                     break;
                 case GuidePage.HallClans:
                     var ren = ClanClient.Instance.Rules;
                     title = "Clan Leaderboard";
-                    now.Add("Every clan's renown this season, best first, with the time the season has left.");
-                    now.Add("");
-                    now.Add("#Earning renown");
-                    now.Add("Raids, holding Odin-Sent Relics and clan battles earn renown. The Renown rules give the numbers.");
+                    lines.Add("Every clan's renown this season, best first, with the time the season has left.");
+                    lines.Add("");
+                    lines.Add("#Earning renown");
+                    lines.Add("Raids, holding Odin-Sent Relics and clan battles earn renown. The Renown rules give the numbers.");
                     // This line appears only when renown is limited to Warbound clans and peaceful
                     // clans exist.
-                    if (ren.renownWarboundOnly && ren.peacefulClansEnabled) now.Add("Peaceful clans don't earn renown. Enter the War to be ranked.");
-                    now.Add("");
-                    now.Add("#Ranking");
-                    now.Add("Ranked by renown, then raids won and held, then whoever reached it first. Clans need " + ren.renownMinimumToPlace + " renown to place.");
-                    now.Add("Clans shown dimmed have not reached it yet.");
-                    now.Add("Bonus is a clan's season reward against creatures, earned by finishing in the top 3.");
-                    now.Add("");
-                    now.Add("#Seasons");
-                    now.Add("Seasons run from Monday to Monday, 00:00 UTC. Renown only counts while a season runs, and every clan starts each season at nothing.");
-                    now.Add("The top three at a season's end take a bonus against creatures for the next season, which grows while a clan keeps finishing in the top three. The champion wears a crown beside its tag.");
-                    now.Add("Earlier seasons are in the Season Log, under Logs.");
-                    now.Add("");
-                    now.Add("#Opening the Hall");
-                    now.Add("Use the Hall of Champions button in the inventory, or the one on the Battles tab of the clan panel.");
+                    if (ren.renownWarboundOnly && ren.peacefulClansEnabled) lines.Add("Peaceful clans don't earn renown. Enter the War to be ranked.");
+                    lines.Add("");
+                    lines.Add("#Ranking");
+                    lines.Add("Ranked by renown, then raids won and held, then whoever reached it first. Clans need " + ren.renownMinimumToPlace + " renown to place.");
+                    lines.Add("Clans shown dimmed have not reached it yet.");
+                    lines.Add("Bonus is a clan's season reward against creatures, earned by finishing in the top 3.");
+                    lines.Add("");
+                    lines.Add("#Seasons");
+                    lines.Add("Seasons run from Monday to Monday, 00:00 UTC. Renown only counts while a season runs, and every clan starts each season at nothing.");
+                    lines.Add("The top three at a season's end take a bonus against creatures for the next season, which grows while a clan keeps finishing in the top three. The champion wears a crown beside its tag.");
+                    lines.Add("Earlier seasons are in the Season Log, under Logs.");
+                    lines.Add("");
+                    lines.Add("#Opening the Hall");
+                    lines.Add("Use the Hall of Champions button in the inventory, or the one on the Battles tab of the clan panel.");
                     break;
                 case GuidePage.SeasonLog:
                     title = "Season Log";
-                    now.Add("The final rankings of the last three seasons, newest first.");
-                    now.Add("");
-                    now.Add("Each clan shows under the name it had then. The champion wears the crown; clans shown dimmed did not have the renown to place.");
+                    lines.Add("The final rankings of the last three seasons, newest first.");
+                    lines.Add("");
+                    lines.Add("Each clan shows under the name it had then. The champion wears the crown; clans shown dimmed did not have the renown to place.");
                     break;
                 case GuidePage.TradeLog:
                     title = "Trade Log";
-                    now.Add("Everything your clan's trading has done, newest first: offers, deals, caravans, and routes opened and closed.");
-                    now.Add("");
-                    now.Add("A delivered caravan leaves the Trade tab after a while, but stays here.");
+                    lines.Add("Everything your clan's trading has done, newest first: offers, deals, caravans, and routes opened and closed.");
+                    lines.Add("");
+                    lines.Add("A delivered caravan leaves the Trade tab after a while, but stays here.");
                     break;
                 case GuidePage.RaidLog:
                     title = "Raid Log";
-                    now.Add("Every raid your clan has fought, attacking or defending, newest first.");
-                    now.Add("");
-                    now.Add("Each line shows the clan you fought, what you fought over and how it ended.");
+                    lines.Add("Every raid your clan has fought, attacking or defending, newest first.");
+                    lines.Add("");
+                    lines.Add("Each line shows the clan you fought, what you fought over and how it ended.");
                     break;
                 case GuidePage.BattleLog:
                     title = "Battle Log";
-                    now.Add("Your own moshpit battles, newest first: who you fought, where, and how it ended.");
-                    now.Add("");
-                    now.Add("Clan battles are not listed here.");
+                    lines.Add("Your own moshpit battles, newest first: who you fought, where, and how it ended.");
+                    lines.Add("");
+                    lines.Add("Clan battles are not listed here.");
                     break;
                 case GuidePage.BossHistory:
                     title = "Boss History";
-                    now.Add("Every boss defeated on this server, newest first.");
-                    now.Add("");
-                    now.Add("Each shows the day it fell, who was there, and which relics it sent.");
+                    lines.Add("Every boss defeated on this server, newest first.");
+                    lines.Add("");
+                    lines.Add("Each shows the day it fell, who was there, and which relics it sent.");
                     break;
                 default:
                     // Any page not listed above is a rules page. Its title and summary follow the
                     // selected rule tab, and _ruleTab must index into RuleTabNames.
                     title = RuleTabNames[(int)_ruleTab];
-                    now.Add("The rules of this server, with the numbers its owner has set.");
-                    now.Add("");
-                    now.Add(RuleSummary(_ruleTab));
-                    now.Add("");
-                    now.Add("Pick another section above to read it.");
+                    lines.Add("The rules of this server, with the numbers its owner has set.");
+                    lines.Add("");
+                    lines.Add(RuleSummary(_ruleTab));
+                    lines.Add("");
+                    lines.Add("Pick another section above to read it.");
                     break;
             }
             // Detail not worth a permanent line: printed only while it applies.
-            if (notes.Count > 0) { now.Add(""); now.Add("#Right now"); foreach (var n in notes) now.Add(n); }
+            if (notes.Count > 0) { lines.Add(""); lines.Add("#Right now"); foreach (var n in notes) lines.Add(n); }
             return title;
         }
 
@@ -489,10 +489,10 @@ namespace ClanWars.Client
             // A state of 0 is read here as an outgoing challenge still waiting for an answer, and
             // states 1 and 2 as a battle already on. A battle on takes priority over a waiting
             // challenge, so only one note shows.
-            var out_ = state.battles.Any(b => b.outgoing && b.state == 0);
+            var challengeWaiting = state.battles.Any(b => b.outgoing && b.state == 0);
             if (state.battles.Any(b => b.state == 1 || b.state == 2))
                 now.Add("You already have a battle to fight. Fight it, or call it off below, before challenging again.");
-            else if (out_) now.Add("You already have a challenge waiting for an answer. Cancel it below to send another.");
+            else if (challengeWaiting) now.Add("You already have a challenge waiting for an answer. Cancel it below to send another.");
         }
 
         /// <summary>Notes for the clan battles guide page, by the clan's table and its current battle.</summary>

@@ -134,9 +134,9 @@ namespace ClanWars.Client
             var inlay = Art("CardInlay", "single", Inlay, 16f);
             UiStyle.Place(inlay.rectTransform, px, y, CardW, 1f);
             Picture(y + 10f, px + 12f, 42f, Medallion(pick.Key), got ? Color.white : Unearned);
-            var step = Txt(y + CardPad, px + 64f, 232f, 30f, pick.Name, got ? Bright : UiStyle.Parchment, 18f, TextAlignmentOptions.Top, true);
-            ReserveChoices(step, ladder.Select(m => m.Name));
-            var milestoneWins = Txt(Below(step), px + 12f, 284f, 20f, LocalizationRuntime.Count(pick.Wins, "qualifying_wins"), UiStyle.Dim, 14f, TextAlignmentOptions.Top, literal: true);
+            var nameText = Txt(y + CardPad, px + 64f, 232f, 30f, pick.Name, got ? Bright : UiStyle.Parchment, 18f, TextAlignmentOptions.Top, true);
+            ReserveChoices(nameText, ladder.Select(m => m.Name));
+            var milestoneWins = Txt(Below(nameText), px + 12f, 284f, 20f, LocalizationRuntime.Count(pick.Wins, "qualifying_wins"), UiStyle.Dim, 14f, TextAlignmentOptions.Top, literal: true);
             ReserveChoices(milestoneWins, ladder.Select(m => LocalizationRuntime.Count(m.Wins, "qualifying_wins")));
             var progress = Txt(Below(milestoneWins), px + 12f, 284f, 20f,
                 got ? "<color=#7CFC00>UNLOCKED</color>" : mine.qualifyingWins + " / " + pick.Wins, got ? UiStyle.Parchment : Bright, size: 15f, align: TextAlignmentOptions.Top, literal: !got);

@@ -119,15 +119,15 @@ namespace ClanWars.Client
                         delegate { Hide(); WarMap.FocusRelic(r.key); }, null, true);
                     // The source line and the protection line go on a second line under the row,
                     // 26 units below the first.
-                    float base2 = RowBottom(y + 26f);
-                    Txt(base2 - 3f, CardPad, 230f, GuidePad,
+                    float secondLine = RowBottom(y + 26f);
+                    Txt(secondLine - 3f, CardPad, 230f, GuidePad,
                         "Source: " + RelicText.Boss(r.sourceBoss),
                         UiStyle.Dim, GuideGap, TextAlignmentOptions.TopLeft);
                     // The protection clock is shown only for place 0, the same condition the
                     // guarded counter uses, and it is clamped at zero so it never shows a negative
                     // time.
                     if (r.place == 0)
-                        Label(base2, 356f, 280f, "Protection Remaining: " + RelicTime.Clock((long)Mathf.Max(0f, r.protectionLeft - since)), new Color32(0xFF, 0xD3, 0x7A, 0xFF));
+                        Label(secondLine, 356f, 280f, "Protection Remaining: " + RelicTime.Clock((long)Mathf.Max(0f, r.protectionLeft - since)), new Color32(0xFF, 0xD3, 0x7A, 0xFF));
                 });
             }
         }
@@ -207,24 +207,24 @@ namespace ClanWars.Client
                         LocalizationRuntime.FormatText("ui.clanui.boss_day_time", "Day {day} - {time}",
                             new Dictionary<string, string> { ["day"] = k.day.ToString(CultureInfo.InvariantCulture), ["time"] = when }),
                         Caption, 13f, TextAlignmentOptions.TopRight, italic: true, wrap: true);
-                    // x moves down row by row, so the optional Present line pushes the relic lines
-                    // down below it.
-                    float x = RowBottom(y + 28f);
+                    // lineY moves down row by row, so the optional Present line pushes the relic
+                    // lines down below it.
+                    float lineY = RowBottom(y + 28f);
                     if (!string.IsNullOrEmpty(k.present))
                     {
-                        Label(x, CardPad, 780f, "Present: " + k.present, UiStyle.Dim);
-                        x = RowBottom(x + 22f);
+                        Label(lineY, CardPad, 780f, "Present: " + k.present, UiStyle.Dim);
+                        lineY = RowBottom(lineY + 22f);
                     }
                     // If either relic spawned, both relics are listed with their state; only when
                     // neither spawned does the outcome text show, falling back to "none" when it
                     // is empty.
                     if (k.militarySpawned || k.economicSpawned)
                     {
-                        Label(x, CardPad, 780f, "Military Relic: " + RelicText.Relic(k.military) + (k.militarySpawned ? " - Spawned" : " - not sent") + "     Economic Relic: " + RelicText.Relic(k.economic) + (k.economicSpawned ? " - Spawned" : " - not sent"), UiStyle.Parchment);
-                        Label(RowBottom(x + 22f), CardPad, 780f, "Destination: " + k.destination, UiStyle.Dim);
+                        Label(lineY, CardPad, 780f, "Military Relic: " + RelicText.Relic(k.military) + (k.militarySpawned ? " - Spawned" : " - not sent") + "     Economic Relic: " + RelicText.Relic(k.economic) + (k.economicSpawned ? " - Spawned" : " - not sent"), UiStyle.Parchment);
+                        Label(RowBottom(lineY + 22f), CardPad, 780f, "Destination: " + k.destination, UiStyle.Dim);
                     }
                     else
-                        Label(x, CardPad, 780f, "Relic Reward: " + (string.IsNullOrEmpty(k.outcome) ? "none" : k.outcome) + ". No new relics generated.", UiStyle.Dim);
+                        Label(lineY, CardPad, 780f, "Relic Reward: " + (string.IsNullOrEmpty(k.outcome) ? "none" : k.outcome) + ". No new relics generated.", UiStyle.Dim);
                 }, first: i == 0);
             }
         }

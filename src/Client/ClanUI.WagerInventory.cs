@@ -45,16 +45,16 @@ public static partial class ClanUI
 		}
 		HRule(top + 2f, left + 16f, 276f, RuleSoft, 1.5f);
 		top += 12f;
-		bool sellMode = _storePage == StorePage.Collect;
+		bool collectMode = _storePage == StorePage.Collect;
 		bool buyer = clan != null && instance.MyRankAtLeast(ClanRank.Officer);
 		int owned = StoreWindow.Owned(pick, clan, state);
-		bool done = !sellMode && !pick.IsTrinket && owned >= pick.Steps;
+		bool done = !collectMode && !pick.IsTrinket && owned >= pick.Steps;
 		// A trinket is always priced as its first step; an upgrade is priced at the step after
 		// those already owned, e.g. owned 2 prices step 3. Done upgrades and the collect page
 		// carry no price.
-		long price = ((done || sellMode) ? 0 : StoreConfig.Price(pick, pick.IsTrinket ? 1 : (owned + 1)));
-		Txt(top, left + 16f, 130f, 22f, sellMode ? "Waiting" : "Price", Caption, 13f, TextAlignmentOptions.TopLeft, false, false, true);
-		if (sellMode)
+		long price = ((done || collectMode) ? 0 : StoreConfig.Price(pick, pick.IsTrinket ? 1 : (owned + 1)));
+		Txt(top, left + 16f, 130f, 22f, collectMode ? "Waiting" : "Price", Caption, 13f, TextAlignmentOptions.TopLeft, false, false, true);
+		if (collectMode)
 		{
 			Txt(top, left + 150f, 142f, 22f, "× " + state.trinketsWaiting.Count((string s) => s == pick.Key), Bright, 16f, TextAlignmentOptions.TopLeft, false, true, false);
 		}
@@ -88,20 +88,20 @@ public static partial class ClanUI
 		}
 		// On the collect page the only blocker is distance; on the other pages the reasons are
 		// checked in the order WhyNot lists them.
-		string text = (sellMode ? (StoreWindow.Near() ? "" : "Stand closer to the Quartermaster.") : WhyNot(pick, clan, state, buyer, done, price));
+		string text = (collectMode ? (StoreWindow.Near() ? "" : "Stand closer to the Quartermaster.") : WhyNot(pick, clan, state, buyer, done, price));
 		TMP_Text reasonText = Txt(top, left + 16f, 276f, 20f, text, UiStyle.Rival, 13f, TextAlignmentOptions.TopLeft, false, false, false);
-		ReserveChoices(reasonText, sellMode ? new string[1] { "Stand closer to the Quartermaster." } : WhyNotChoices(items));
+		ReserveChoices(reasonText, collectMode ? new string[1] { "Stand closer to the Quartermaster." } : WhyNotChoices(items));
 		top = Below(reasonText, 4f);
 		// The button is live only when no reason is shown and the upgrade is not finished; buying
 		// also needs the store switched on, while collecting does not.
-		bool enabled = text.Length == 0 && !done && (sellMode || StoreConfig.On);
-		string label = (sellMode ? "Collect" : (done ? "Owned" : "Buy"));
-		Action sell;
+		bool enabled = text.Length == 0 && !done && (collectMode || StoreConfig.On);
+		string label = (collectMode ? "Collect" : (done ? "Owned" : "Buy"));
+		Action onPress;
 		// A purchase asks first, on the button itself; collecting does not.
 		string ask = null;
-		if (sellMode)
+		if (collectMode)
 		{
-			sell = StoreWindow.Collect;
+			onPress = StoreWindow.Collect;
 		}
 		else if (pick.IsTrinket)
 		{
@@ -111,7 +111,7 @@ public static partial class ClanUI
 			// server refuses it when the balance has changed since, so a confirm raised against an
 			// older balance buys nothing.
 			long seen = state.hacksilver;
-			sell = delegate
+			onPress = delegate
 			{
 				StoreWindow.BuyTrinket(pick, forId, seen);
 			};
@@ -119,14 +119,14 @@ public static partial class ClanUI
 		}
 		else
 		{
-			sell = delegate
+			onPress = delegate
 			{
 				StoreWindow.BuyUpgrade(pick, owned);
 			};
 			ask = "Confirm purchase?";
 		}
-		if (ask == null) Btn(top, left + 16f, 276f, label, sell, UiStyle.OwnClan, enabled, false);
-		else ConfirmBtn(top, left + 16f, 276f, "store_buy:" + pick.Key, label, ask, sell, UiStyle.OwnClan, enabled);
+		if (ask == null) Btn(top, left + 16f, 276f, label, onPress, UiStyle.OwnClan, enabled, false);
+		else ConfirmBtn(top, left + 16f, 276f, "store_buy:" + pick.Key, label, ask, onPress, UiStyle.OwnClan, enabled);
 		top += 34f;
 		UiStyle.Place(inlay, left, y, 308f, top - y + 6f);
 	}
@@ -623,11 +623,11 @@ public static partial class ClanUI
 
 	private static void BuildWarlord(List<Action<float>> rows, SyncClan clan, ClanStateView state)
 	{
-		Counter[] metals = new List<Counter>
+		Counter[] counters = new List<Counter>
 		{
 			new Counter(ClanWars.I18n.LocalizationRuntime.Term(ClanWars.Deeds.DeedCatalogue.Biomes[Mathf.Clamp(state.age, 0, 7)].ToString(), "relic.biome."), "age")
 		}.ToArray();
-		PageHead(rows, "warlord", (clan != null) ? ("[" + clan.tag + "] " + clan.name) : "Bjorn the Great", metals, null, null, default(Color?), null, null, clan != null);
+		PageHead(rows, "warlord", (clan != null) ? ("[" + clan.tag + "] " + clan.name) : "Bjorn the Great", counters, null, null, default(Color?), null, null, clan != null);
 		SubTabs(rows, WarlordPageNames, (int)_warlordPage, delegate(int i)
 		{
 			_warlordPage = (WarlordPage)i;

@@ -99,10 +99,10 @@ namespace ClanWars.Client
         {
             float card = PageW - CardW;
             var plate = Art("StoreInlay", "single", Inlay, 16f);
-            var plateRow = plate.rectTransform;
+            var plateRect = plate.rectTransform;
             // The plate is first placed 1 unit tall and resized at the end, once the card's full
             // height is known.
-            UiStyle.Place(plateRow, card, y, CardW, 1f);
+            UiStyle.Place(plateRect, card, y, CardW, 1f);
             Picture(y + GuideGap, card + GuideGap, EmblemCell, ClanClient.IconFor(pick.Prefab), Color.white);
             // Reserving every item name keeps the name line the same size whichever cell is
             // selected.
@@ -137,7 +137,7 @@ namespace ClanWars.Client
             Btn(yy, card + 16f, CardW - 32f, "Buy", () => { if (ClanWars.Deeds.DeedExchange.BuyGear(pick)) _dirty = true; }, colour: UiStyle.OwnClan, enabled: reason.Length == 0);
             yy += SectionH;
             // Final height is the content height plus 6 units of bottom padding.
-            UiStyle.Place(plateRow, card, y, CardW, yy - y + 6f);
+            UiStyle.Place(plateRect, card, y, CardW, yy - y + 6f);
         }
 
         // The Workshop: building kits, paid from clan gold.
@@ -196,8 +196,8 @@ namespace ClanWars.Client
         {
             float card = PageW - CardW;
             var plate = Art("StoreInlay", "single", Inlay, 16f);
-            var plateRow = plate.rectTransform;
-            UiStyle.Place(plateRow, card, y, CardW, 1f);
+            var plateRect = plate.rectTransform;
+            UiStyle.Place(plateRect, card, y, CardW, 1f);
             Picture(y + GuideGap, card + GuideGap, EmblemCell, ClanArt.LoadSprite("kits/kit.png"), Color.white);
             var name = Txt(y + CardPad, card + 86f, CardW - 98f, 26f, PieceLabel(pick.Extension), Bright, GuidePad, TMPro.TextAlignmentOptions.TopLeft, bold: true); ReserveChoices(name, kits.Select(k => PieceLabel(k.Extension)));
             var station = Txt(Below(name, 2f), card + 86f, CardW - 98f, GuidePad, PieceLabel(pick.Station), Caption, 13f, TMPro.TextAlignmentOptions.TopLeft, italic: true);
@@ -229,24 +229,24 @@ namespace ClanWars.Client
             // as plain digits whatever the player's locale.
             Btn(yy, card + 16f, CardW - 32f, "Buy", () => ClanClient.Instance.Command("workshop_buy", pick.Key, shownGold.ToString(System.Globalization.CultureInfo.InvariantCulture)), colour: UiStyle.OwnClan, enabled: reason.Length == 0);
             yy += SectionH;
-            UiStyle.Place(plateRow, card, y, CardW, yy - y + 6f);
+            UiStyle.Place(plateRect, card, y, CardW, yy - y + 6f);
         }
 
         // Every kind the Warlord buys, with the carried stacks of it.
         private static void BuildSell(System.Collections.Generic.List<Action<float>> rows, SyncClan clan, ClanStateView state)
         {
-            var coins = ClanWars.Deeds.DeedExchange.Valuables();
-            var asked = ClanWars.Deeds.DeedExchange.Buys();
+            var valuables = ClanWars.Deeds.DeedExchange.Valuables();
+            var wanted = ClanWars.Deeds.DeedExchange.Buys();
             // The card is empty only when the Warlord buys nothing and nothing valuable is
             // carried.
-            if (asked.Count == 0 && coins.Count == 0) { EmptyCard(rows, "sell", "You carry nothing the Warlord buys."); return; }
+            if (wanted.Count == 0 && valuables.Count == 0) { EmptyCard(rows, "sell", "You carry nothing the Warlord buys."); return; }
 
-            foreach (var kind in asked)
+            foreach (var kind in wanted)
             {
                 var prefab = kind.Key;
                 // One row per carried stack. A kind with no carried stack still
                 // gets one row, shown as missing.
-                var matching = coins.Where(v => Util.Items.PrefabNameOf(v) == prefab).ToList();
+                var matching = valuables.Where(v => Util.Items.PrefabNameOf(v) == prefab).ToList();
                 // A null entry stands for a kind not carried; it still gets a row, with the
                 // catalogue's shared data used for its name and icon.
                 if (matching.Count == 0) matching.Add(null);
