@@ -368,7 +368,7 @@ namespace ClanWars.Client
             _told = true;
             // This is logged only once per session, even across rebuilds, because _told is never
             // reset.
-            string cells = string.Join(", ", line.Select(s => ((UnityEngine.Object)s).name + " " + s.navigation.mode.ToString() + " " + Size((RectTransform)s.transform)));
+            string cells = string.Join(", ", line.Select(s => s.name + " " + s.navigation.mode.ToString() + " " + Size((RectTransform)s.transform)));
             Log.Debug("Hall of Champions button joined the inventory row " + row.name +
                 " (layout group: " + (row.GetComponent<LayoutGroup>() != null) + "): " + cells +
                 "; emblem " + (_emblem != null ? Size(_emblem.rectTransform) : LocalizationRuntime.ByKey("diagnostic.object.none")));

@@ -499,7 +499,6 @@ namespace ClanWars.Client
         /// one being left; the same control when there is no such row.
         private static int RowStep(int at, int dy)
         {
-            const float eps = RowEps;
             var y = Where(_found[at]).y;
             var x = Where(_found[at]).x;
 
@@ -511,7 +510,7 @@ namespace ClanWars.Client
                 row += dy;
                 if (row < 0 || row >= _found.Count) { return at; }
             }
-            while (Mathf.Abs(Where(_found[row]).y - y) <= eps);
+            while (Mathf.Abs(Where(_found[row]).y - y) <= RowEps);
 
             // Sorted rows run down the page, so Unity's own positions (upwards from the bottom)
             // decrease as dy increases.
@@ -519,11 +518,11 @@ namespace ClanWars.Client
             var best = row;
             var bestX = Mathf.Abs(Where(_found[row]).x - x);
             // Controls of the target row are contiguous in the sorted list, so the walk goes on in
-            // the move's direction until the y changes by more than eps. Ties keep the first
+            // the move's direction until the y changes by more than RowEps. Ties keep the first
             // control met.
             for (int i = row; i >= 0 && i < _found.Count; i += dy)
             {
-                if (Mathf.Abs(Where(_found[i]).y - ry) > eps) { break; }
+                if (Mathf.Abs(Where(_found[i]).y - ry) > RowEps) { break; }
                 var dist = Mathf.Abs(Where(_found[i]).x - x);
                 if (dist < bestX) { bestX = dist; best = i; }
             }

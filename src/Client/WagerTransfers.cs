@@ -181,11 +181,10 @@ namespace ClanWars.Client
             string scope = m.Str("scope", "");
             string[] scopeParts = scope.Split('/');
             long scopePlayer;
-            Guid scopeBattle;
             // The scope must be "<non-zero player id>/<32-digit id without dashes>", or the
             // message is ignored.
             if (scopeParts.Length != 2 || !long.TryParse(scopeParts[0], out scopePlayer) || scopePlayer == 0 ||
-                !Guid.TryParseExact(scopeParts[1], "N", out scopeBattle))
+                !Guid.TryParseExact(scopeParts[1], "N", out _))
             {
                 return;
             }
@@ -213,7 +212,7 @@ namespace ClanWars.Client
                     ClanUI.InvalidateWagers();
                     return;
                 }
-                if (!Guid.TryParseExact(id, "N", out scopeBattle) || m.Get("completed")?.IsBoolean != true)
+                if (!Guid.TryParseExact(id, "N", out _) || m.Get("completed")?.IsBoolean != true)
                 {
                     return;
                 }
@@ -523,7 +522,6 @@ namespace ClanWars.Client
                 return true;
             }
             _asyncDrain.Invoke(null, null);
-            bool busy;
             // The profile is saved synchronously only when AsyncSave reports no background write.
             // Otherwise this returns false, the save check fails and a later message retries.
             if ((_asyncBusy == null || !(_asyncBusy.GetValue(null, null) is bool) || !(bool)_asyncBusy.GetValue(null, null)))
@@ -534,8 +532,7 @@ namespace ClanWars.Client
                 try { Game.instance.SavePlayerProfile(false, false); } finally { _asyncForceSync.SetValue(null, previous); }
                 return true;
             }
-            busy = false;
-            return busy;
+            return false;
         }
         private static void FindAsyncSave()
         {

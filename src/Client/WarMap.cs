@@ -1640,10 +1640,9 @@ namespace ClanWars.Client
                     var at = new Vector3(outpost.x, 0f, outpost.z);
                     Circle(() => at, client.Rules.outpostRadius, Painted, Area("cw_area_claim_green"));
                 }
-                foreach (var raid in state.raids.Where(r => r.state == 1))
+                foreach (var r in state.raids.Where(r => r.state == 1))
                 {
-                    UiRaid r = raid;
-                    var at = new Vector3(raid.wardX, 0f, raid.wardZ);
+                    var at = new Vector3(r.wardX, 0f, r.wardZ);
                     // Progress is a 0..1 share of the capture total. A total of zero shows an
                     // empty fill rather than dividing by zero.
                     float progress = r.captureTotal > 0f ? Mathf.Clamp01(r.captureProgress / r.captureTotal) : 0f;
@@ -1679,9 +1678,8 @@ namespace ClanWars.Client
                            Area("cw_area_scout_green"));
                 }
                 // Caravans with state 2, or with no known route, get no line.
-                foreach (var d in state.deliveries.Where(d => d.state != 2 && d.routeKnown))
+                foreach (var del in state.deliveries.Where(d => d.state != 2 && d.routeKnown))
                 {
-                    UiDelivery del = d;
                     var from = new Vector3(del.fromX, 0f, del.fromZ);
                     var to = new Vector3(del.toX, 0f, del.toZ);
                     // The caravan's current place is worked out from the state's age, so the split
@@ -2145,9 +2143,9 @@ namespace ClanWars.Client
             }
 
             bool officer = client.MyRankAtLeast(ClanRank.Officer);
-            // This is the same age as SinceState, used to count the server's second counts down
+            // The state's age, used to count the server's second counts down
             // between updates.
-            float sinceState = Time.realtimeSinceStartup - _stateTime;
+            float sinceState = SinceState;
 
             Text("SCOUT RAVENS", 15, UiStyle.Gold, 24f);
             foreach (var r in state.ravens)
