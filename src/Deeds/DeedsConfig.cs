@@ -172,12 +172,12 @@ namespace ClanWars.Deeds
                     Parsed.Clear();
                     foreach (string pair in s.Split(';'))
                     {
-                        int i2 = pair.IndexOf('=');
+                        int eq = pair.IndexOf('=');
                         // A pair without '=', with an empty key, or with an unparsable, NaN or
                         // infinite number is skipped. That key then uses its fallback.
-                        if (i2 > 0 && double.TryParse(pair.Substring(i2 + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out double v)
+                        if (eq > 0 && double.TryParse(pair.Substring(eq + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out double v)
                                 && !double.IsNaN(v) && !double.IsInfinity(v))
-                            Parsed[pair.Substring(0, i2)] = v;
+                            Parsed[pair.Substring(0, eq)] = v;
                     }
                     // The reference is recorded only after the parse is complete.
                     _parsedFrom = s;

@@ -437,19 +437,19 @@ namespace ClanWars.Deeds {
             foreach (string entry in lines) {
                 // Example: "p42|forge_ext1" splits into id "p42" and extension "forge_ext1". An
                 // entry that is null or has no bar is skipped.
-                string[] line = (entry ?? "").Split('|');
-                if (line.Length < 2 || string.IsNullOrEmpty(line[0])) {
+                string[] fields = (entry ?? "").Split('|');
+                if (fields.Length < 2 || string.IsNullOrEmpty(fields[0])) {
                     continue;
                 }
                 // Checked before the space check, so a kit already held is acknowledged even when
                 // the pack is full.
-                if (Holds(inventory, line[0])) {
+                if (Holds(inventory, fields[0])) {
                     // Already collected (the server did not know, but this client
                     // did): acknowledged, so it stops offering.
-                    collected.Add(line[0]);
+                    collected.Add(fields[0]);
                     continue;
                 }
-                GameObject asset = Kit(line[1]);
+                GameObject asset = Kit(fields[1]);
                 if (asset == null) {
                     // The upgrade's prefab is not in this build: there is no item
                     // to hold; the delivery is not cleared for that kit.
@@ -466,9 +466,9 @@ namespace ClanWars.Deeds {
                 // The custom data is copied into a new dictionary so the purchase id is not
                 // written into the prefab's item data.
                 item.m_customData = new Dictionary<string, string>(item.m_customData
-                    ?? new Dictionary<string, string>()) { [PurchaseKey] = line[0] };
+                    ?? new Dictionary<string, string>()) { [PurchaseKey] = fields[0] };
                 if (inventory.AddItem(item)) {
-                    collected.Add(line[0]);
+                    collected.Add(fields[0]);
                     count++;
                 }
             }

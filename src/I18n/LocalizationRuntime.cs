@@ -284,9 +284,9 @@ namespace ClanWars.I18n
             string tag = clanTag ?? _serverClanLabel;
             // The number is invariant-formatted, so a hold named "Ward 12" reads the same whatever
             // the culture.
-            string ordinal = number.ToString(CultureInfo.InvariantCulture);
+            string numberText = number.ToString(CultureInfo.InvariantCulture);
             return HoldNamePlaceholder.Replace(outpost ? _serverOutpostTemplate : _serverWardTemplate,
-                match => match.Groups[1].Value == "clantag" ? tag : ordinal);
+                match => match.Groups[1].Value == "clantag" ? tag : numberText);
         }
 
         /// <summary>
@@ -604,7 +604,7 @@ namespace ClanWars.I18n
                 LiteralTexts.Remove(destinationInstance);
             TrackedText trackedSource;
             TMP_Text target;
-            WeakReference<TMP_Text> distinct;
+            WeakReference<TMP_Text> ownerRef;
             TMP_Text owner;
             // Tracking is copied only when the source is tracked for this same object and the
             // destination is owned; otherwise the destination just takes the text and stays
@@ -612,8 +612,8 @@ namespace ClanWars.I18n
             if (!Tracked.TryGetValue(sourceInstance, out trackedSource) ||
                 !trackedSource.Target.TryGetTarget(out target) ||
                 !object.ReferenceEquals(target, source) ||
-                !OwnedTexts.TryGetValue(destinationInstance, out distinct) ||
-                !distinct.TryGetTarget(out owner) || !object.ReferenceEquals(owner, destination))
+                !OwnedTexts.TryGetValue(destinationInstance, out ownerRef) ||
+                !ownerRef.TryGetTarget(out owner) || !object.ReferenceEquals(owner, destination))
             {
                 destination.text = source.text;
                 return;
@@ -642,13 +642,13 @@ namespace ClanWars.I18n
             // translation.
             if (_catalog == null || text == null || _relocalizing) return;
             int instanceId = text.GetInstanceID();
-            WeakReference<TMP_Text> distinct;
+            WeakReference<TMP_Text> ownerRef;
             TMP_Text owner;
             // An instance ID can be reused after a component is destroyed, so ownership counts
             // only when the weak reference still points at this very object; otherwise all stale
             // state for the ID is dropped.
-            if (!OwnedTexts.TryGetValue(instanceId, out distinct) ||
-                !distinct.TryGetTarget(out owner) || owner == null || !object.ReferenceEquals(owner, text))
+            if (!OwnedTexts.TryGetValue(instanceId, out ownerRef) ||
+                !ownerRef.TryGetTarget(out owner) || owner == null || !object.ReferenceEquals(owner, text))
             {
                 OwnedTexts.Remove(instanceId);
                 LiteralTexts.Remove(instanceId);

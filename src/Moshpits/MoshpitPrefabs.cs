@@ -91,7 +91,7 @@ public static class MoshpitPrefabs
         // This is captured before anything is built. If the prefabs came from an earlier scene, a
         // failure here only unregisters them. Only prefabs built by this very call are torn down
         // through Shutdown.
-        bool ownedRegistration = _arena != null;
+        bool hadPrefabs = _arena != null;
         try
         {
             if (!ReferenceEquals(_attemptedScene, scene))
@@ -140,7 +140,7 @@ public static class MoshpitPrefabs
         {
             try { UnregisterFrom(scene); }
             catch (Exception cleanup) { Log.Error(cleanup.ToString()); }
-            if (!ownedRegistration)
+            if (!hadPrefabs)
             {
                 // Half a moshpit is worse than none at all: roll back whatever this call made.
                 try { Shutdown(); }
@@ -474,7 +474,7 @@ public static class MoshpitPrefabs
     /// </summary>
     internal static List<KeyValuePair<Mesh, int>> Meshes(Dictionary<int, StoneBatch> batches, string name)
     {
-        int shades = StoneShades.Length * StoneVariants;
+        int materialCount = StoneShades.Length * StoneVariants;
         var meshes = new List<KeyValuePair<Mesh, int>>();
         try
         {
@@ -499,7 +499,7 @@ public static class MoshpitPrefabs
                     mesh.UploadMeshData(true);
                     // The key modulo 12 is the material index, which is where the group number
                     // drops out.
-                    meshes.Add(new KeyValuePair<Mesh, int>(mesh, group.Key % shades));
+                    meshes.Add(new KeyValuePair<Mesh, int>(mesh, group.Key % materialCount));
                 }
                 catch
                 {

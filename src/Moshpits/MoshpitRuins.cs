@@ -94,12 +94,12 @@ namespace ClanWars.Moshpits
             Dice dice = new Dice(seed * 31 + 7);
             // The split radius between the two rings; each ring stops 1.25 short of it, leaving a
             // 2.5 wide walk between them.
-            float handOut = dice.Range(12f, 14.5f);
+            float splitRadius = dice.Range(12f, 14.5f);
 
             List<Room> rooms = new List<Room>();
             // Inner ring of 3 or 4 rooms, outer ring of 7 to 9.
-            Ring(rooms, dice, CentreClear, handOut - 1.25f, 3 + dice.Int(2));
-            Ring(rooms, dice, handOut + 1.25f, OuterReach, 7 + dice.Int(3));
+            Ring(rooms, dice, CentreClear, splitRadius - 1.25f, 3 + dice.Int(2));
+            Ring(rooms, dice, splitRadius + 1.25f, OuterReach, 7 + dice.Int(3));
 
             // The share of the middle the ruins cover; one room may be dropped when the rest
             // still cover well over it.

@@ -56,8 +56,8 @@ namespace ClanWars.Patches
             if (Time.time < _nextNotice) return;
             // The refusal message is limited to once every 2 seconds.
             _nextNotice = Time.time + 2f;
-            var piece = station != null && Localization.instance != null ? Localization.instance.Localize(station.m_name) : LocalizationRuntime.ByKey("message.station.fallback_name");
-            Compat.ShowCenterMessage(LocalizationRuntime.FormatText(ownerTag == null ? "message.station.unknown_owner" : "message.clanrulespatches.this_belongs_to_only_its_clan_and_their_allies", null, new System.Collections.Generic.Dictionary<string, string> { ["what"] = piece, ["ownertag"] = ownerTag }));
+            var stationName = station != null && Localization.instance != null ? Localization.instance.Localize(station.m_name) : LocalizationRuntime.ByKey("message.station.fallback_name");
+            Compat.ShowCenterMessage(LocalizationRuntime.FormatText(ownerTag == null ? "message.station.unknown_owner" : "message.clanrulespatches.this_belongs_to_only_its_clan_and_their_allies", null, new System.Collections.Generic.Dictionary<string, string> { ["what"] = stationName, ["ownertag"] = ownerTag }));
         }
 
         private static readonly FieldInfo AllStations = AccessTools.Field(typeof(CraftingStation), "m_allStations");

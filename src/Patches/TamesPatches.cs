@@ -220,15 +220,15 @@ namespace ClanWars.Patches
                 typeof(ValheimPlusTameBypass), nameof(Skip));
             foreach (string name in new[] { "Prefix", "Postfix" })
             {
-                System.Reflection.MethodBase mine =
+                System.Reflection.MethodBase target =
                     HarmonyLib.AccessTools.Method(scaler, name);
-                if (mine == null)
+                if (target == null)
                 {
                     Log.Warn("Valheim Plus's " + name + " for tame damage was not found; its tame settings may soften clan war blows.");
                     continue;
                 }
                 // A failure is logged and the other method is still patched.
-                try { Plugin.Patcher.Patch(mine, prefix: skip); }
+                try { Plugin.Patcher.Patch(target, prefix: skip); }
                 catch (System.Exception e)
                 {
                     Log.Warn("Could not pass Valheim Plus's tame damage " + name + " over for clan war blows: " + e.Message);

@@ -80,18 +80,18 @@ namespace ClanWars.Patches
             if (sender == ZDOMan.GetSessionID()) return true;
 
             var point = __instance.transform.position;
-            var server_clan = ClanWars.Server.ClanServer.Instance;
+            var server = ClanWars.Server.ClanServer.Instance;
 
-            if (ZNet.instance != null && ZNet.instance.IsServer() && server_clan != null)
+            if (ZNet.instance != null && ZNet.instance.IsServer() && server != null)
             {
-                var holder = server_clan.HolderOfGround(point);
+                var holder = server.HolderOfGround(point);
                 if (holder == null)
                 {
-                    if (ChestLock.KeptOnServer(__instance, server_clan.ClanIdOfPeer(sender))) return false;
+                    if (ChestLock.KeptOnServer(__instance, server.ClanIdOfPeer(sender))) return false;
                     return true;
                 }
 
-                return server_clan.ClanIdOfPeer(sender) == holder;
+                return server.ClanIdOfPeer(sender) == holder;
             }
 
             var client = ClanClient.Instance;

@@ -105,11 +105,11 @@ namespace ClanWars.Relics
             if (!RelicModels.CordEnd(i => i < _verts.Count ? root.InverseTransformPoint(f.Copy.TransformPoint(_verts[i])) : new Vector3(0f, float.MaxValue, 0f), _cordVerts, out var end))
                 return;
 
-            var necklace = RelicModels.HangingFacing(root, _tilt);
-            _pendant.rotation = necklace;
+            var facing = RelicModels.HangingFacing(root, _tilt);
+            _pendant.rotation = facing;
             // Subtracts the rotated top offset so the pendant's top, not its pivot, sits at the
             // loop point on the cord.
-            _pendant.position = root.TransformPoint(end + RelicModels.LoopOnCord) - necklace * _pendantTop;
+            _pendant.position = root.TransformPoint(end + RelicModels.LoopOnCord) - facing * _pendantTop;
         }
 
         private void OnDestroy()

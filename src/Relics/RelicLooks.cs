@@ -165,7 +165,7 @@ namespace ClanWars.Relics
         {
             // The pendant is centred on the mesh bounds of the hidden item; with no meshes it sits
             // at the item's origin.
-            var all = LocalBounds(item.transform, item.transform, out var coin) ? coin.center : Vector3.zero;
+            var centre = LocalBounds(item.transform, item.transform, out var itemBounds) ? itemBounds.center : Vector3.zero;
             foreach (var r in item.GetComponentsInChildren<Renderer>(true))
             {
                 // Particle renderers stay on so the item's effects remain visible while its meshes
@@ -175,7 +175,7 @@ namespace ClanWars.Relics
             }
             var pendant = new GameObject("Pendant").transform;
             pendant.SetParent(item.transform, false);
-            pendant.localPosition = all;
+            pendant.localPosition = centre;
             pendant.gameObject.layer = item.layer;
             var enamel = Enamel(gold, def.Category);
             // A Unity cylinder stands along Y; rotating 90 degrees about X lays it so its faces

@@ -191,14 +191,14 @@ namespace ClanWars.Relics
             if (necklace == null && visual != null && ObjectDB.instance != null)
             {
                 GameObject prefab = ObjectDB.instance.GetItemPrefab(hash);
-                Transform size = prefab != null ? prefab.transform.Find(AttachChild) : null;
+                Transform template = prefab != null ? prefab.transform.Find(AttachChild) : null;
                 // Bones are tried from the neck downward. The first name found anywhere in the
                 // hierarchy wins.
                 Transform bone = FindBone(visual.transform, "Neck", "Spine2", "Spine1", "Spine", "Hips");
                 // Without a worn template or a usable bone, nothing is mounted.
-                if (size == null || bone == null) return;
+                if (template == null || bone == null) return;
 
-                GameObject copy = Object.Instantiate(size.gameObject, bone, false);
+                GameObject copy = Object.Instantiate(template.gameObject, bone, false);
                 // The template is stored inactive, so the copy must be switched on.
                 copy.SetActive(true);
                 instances.Add(copy);
@@ -246,9 +246,9 @@ namespace ClanWars.Relics
             necklace.rotation = facing;
 
             /// <summary>Undo the chest's scale so the necklace keeps its own size.</summary>
-            Vector3 parent = chest.lossyScale;
+            Vector3 chestScale = chest.lossyScale;
             necklace.localScale = new Vector3(
-                1f / Mathf.Max(1e-4f, parent.x), 1f / Mathf.Max(1e-4f, parent.y), 1f / Mathf.Max(1e-4f, parent.z));
+                1f / Mathf.Max(1e-4f, chestScale.x), 1f / Mathf.Max(1e-4f, chestScale.y), 1f / Mathf.Max(1e-4f, chestScale.z));
 
             // Both ends are pushed out by 1.2 cm so the cord clears the skin.
             float from = front + Clearance;
@@ -336,15 +336,15 @@ namespace ClanWars.Relics
         /// </summary>
         static ChainPart Bake(SkinnedMeshRenderer smr, Transform root)
         {
-            Mesh head = new Mesh(), column = new Mesh();
-            smr.BakeMesh(head, false);
-            smr.BakeMesh(column, true);
+            Mesh unscaledBake = new Mesh(), scaledBake = new Mesh();
+            smr.BakeMesh(unscaledBake, false);
+            smr.BakeMesh(scaledBake, true);
 
             Vector3 pos = smr.transform.position;
             Quaternion turn = smr.transform.rotation;
             Vector3 scale = smr.transform.lossyScale;
 
-            Vector3[] authored = head.vertices, baked = column.vertices;
+            Vector3[] authored = unscaledBake.vertices, baked = scaledBake.vertices;
             // Reading one is the unskinned bake placed by position and rotation only. Reading two
             // adds the renderer's lossy scale. Reading three is the bake that already includes
             // scale. Index 2 is the scaled bake throughout.
@@ -379,8 +379,8 @@ namespace ClanWars.Relics
 
             // Only the bake behind the chosen reading is kept. The other is freed here, and the
             // kept one is owned by the ChainPart until HangOnChain destroys or hands it on.
-            Mesh kept = best == 2 ? column : head;
-            Object.Destroy(best == 2 ? head : column);
+            Mesh kept = best == 2 ? scaledBake : unscaledBake;
+            Object.Destroy(best == 2 ? unscaledBake : scaledBake);
 
             return new ChainPart
             {
@@ -529,19 +529,18 @@ namespace ClanWars.Relics
                 return of.At[v].y < low.y + 0.07f && Mathf.Abs(of.At[v].x - low.x) < 0.06f;
             }
 
-            float bottom = low.y, zHigh = low.z, zLow = low.z, xLow = low.x, xHigh = low.x;
+            float top = low.y, zHigh = low.z, zLow = low.z, xLow = low.x, xHigh = low.x;
             var span = new List<Vector3>();
             foreach (ChainPart part in chain)
             {
                 for (int i = 0; i < part.At.Length; i++)
                 {
-                    bool mine = InPendant(part, i);
-                    if (!mine) continue;
+                    if (!InPendant(part, i)) continue;
                     Vector3 p = part.At[i];
                     span.Add(p);
                     // Y grows upward, so the max y is the top of the pendant, where it meets the
                     // chain. The anchor sits at that height, centred in x and z.
-                    bottom = Mathf.Max(bottom, p.y);
+                    top = Mathf.Max(top, p.y);
                     zHigh = Mathf.Max(zHigh, p.z);
                     zLow = Mathf.Min(zLow, p.z);
                     xLow = Mathf.Min(xLow, p.x);
@@ -549,7 +548,7 @@ namespace ClanWars.Relics
                 }
             }
 
-            Vector3 anchor = new Vector3((xLow + xHigh) * 0.5f, bottom, (zHigh + zLow) * 0.5f);
+            Vector3 anchor = new Vector3((xLow + xHigh) * 0.5f, top, (zHigh + zLow) * 0.5f);
 
             // Width is the largest distance between any two pendant vertices. This compares every
             // pair, so the cost grows with the square of the pendant's vertex count. Squared
@@ -648,10 +647,10 @@ namespace ClanWars.Relics
                     copy.layer = necklace.gameObject.layer;
                     copy.transform.SetParent(necklace, false);
                     copy.transform.SetPositionAndRotation(part.Pos, part.Turn);
-                    Vector3 parent = necklace.lossyScale;
+                    Vector3 necklaceScale = necklace.lossyScale;
                     Vector3 copyScale = part.CopyScale;
                     copy.transform.localScale = new Vector3(
-                        copyScale.x / Mathf.Max(1e-4f, parent.x), copyScale.y / Mathf.Max(1e-4f, parent.y), copyScale.z / Mathf.Max(1e-4f, parent.z));
+                        copyScale.x / Mathf.Max(1e-4f, necklaceScale.x), copyScale.y / Mathf.Max(1e-4f, necklaceScale.y), copyScale.z / Mathf.Max(1e-4f, necklaceScale.z));
                     copy.GetComponent<MeshFilter>().sharedMesh = mesh;
                     renderer = copy.GetComponent<MeshRenderer>();
                     renderer.sharedMaterials = part.Renderer.sharedMaterials;
@@ -685,17 +684,17 @@ namespace ClanWars.Relics
             if (slot == null) return false;
 
             float worn = WornPendantScale;
-            float span2 = 0.08f;
-            var floor = Vector3.zero;
+            float pendantSize = 0.08f;
+            var hangPoint = Vector3.zero;
             if (RelicLooks.LocalBounds(slot, slot, out Bounds pendant) && pendant.size.y > 1e-4f)
             {
-                span2 = Mathf.Max(pendant.size.x, Mathf.Max(pendant.size.y, pendant.size.z));
+                pendantSize = Mathf.Max(pendant.size.x, Mathf.Max(pendant.size.y, pendant.size.z));
                 // The pendant is scaled so its largest side matches the removed pendant's width,
                 // clamped to 0.3–6. For example, width 0.05 m and a 0.04 m side give 1.25.
-                worn = Mathf.Clamp(width / span2, 0.3f, 6f);
+                worn = Mathf.Clamp(width / pendantSize, 0.3f, 6f);
 
                 /// <summary>The pendant hangs from the top centre of its own bounds.</summary>
-                floor = new Vector3(pendant.center.x, pendant.max.y, pendant.center.z);
+                hangPoint = new Vector3(pendant.center.x, pendant.max.y, pendant.center.z);
             }
             // When nothing was cut, the original pendant is still drawn. The relic is enlarged 15%
             // so it covers it.
@@ -703,7 +702,7 @@ namespace ClanWars.Relics
 
             // The tilt puts the face 1.5 cm forward over the pendant's worn size. For example,
             // 0.04 m × 1.25 = 0.05 m gives atan(0.015/0.05) ≈ 16.7°.
-            float hanging = Mathf.Atan2(PendantForward, Mathf.Max(0.01f, span2 * worn)) * Mathf.Rad2Deg;
+            float hanging = Mathf.Atan2(PendantForward, Mathf.Max(0.01f, pendantSize * worn)) * Mathf.Rad2Deg;
             Quaternion facing = HangingFacing(root, hanging);
 
             int[] survivors = new int[lowKept.Count];
@@ -720,12 +719,12 @@ namespace ClanWars.Relics
                 worn / Mathf.Max(1e-4f, parentScale.x), worn / Mathf.Max(1e-4f, parentScale.y), worn / Mathf.Max(1e-4f, parentScale.z));
             // The pendant's top centre, scaled, is placed on the hanging point, so the pendant
             // hangs from that point rather than from its pivot.
-            slot.position = root.TransformPoint(end + LoopOnCord) - facing * (floor * worn);
+            slot.position = root.TransformPoint(end + LoopOnCord) - facing * (hangPoint * worn);
 
             // Only a skinned strand moves with the body, so only then does the fit keep re-hanging
             // the pendant each frame.
             if (lowPart.Renderer is SkinnedMeshRenderer knotMesh && fit != null && survivors.Length > 0)
-                fit.HangFrom(knotMesh, survivors, slot, floor * worn, hanging);
+                fit.HangFrom(knotMesh, survivors, slot, hangPoint * worn, hanging);
 
             // Once set, Fit returns early on later calls and never falls back to the cord.
             if (fit != null) fit.OnChain = true;

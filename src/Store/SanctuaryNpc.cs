@@ -251,7 +251,7 @@ public abstract class SanctuaryNpc : MonoBehaviour, Hoverable, Interactable
         _nview.InvokeRPC(TalkRpc, me.transform.position);
     }
 
-    private void RPC_Talk(long sender, Vector3 who)
+    private void RPC_Talk(long sender, Vector3 talkerPosition)
     {
         // Only the owner keeps talk state, since only it runs Walk.
         if (!_nview.IsOwner()) return;
@@ -259,7 +259,7 @@ public abstract class SanctuaryNpc : MonoBehaviour, Hoverable, Interactable
         if (Time.time >= _talkUntil || _talker == sender || _talker == 0)
         {
             _talker = sender;
-            _faceAt = who;
+            _faceAt = talkerPosition;
         }
         _talkUntil = Time.time + TalkHold;
     }

@@ -169,11 +169,11 @@ public static class StoreConfig
     public static float Fx(string trinketKey)
     {
         var item = StoreCatalog.ByKey(trinketKey);
-        var serverDefault = item != null ? item.DefaultAmount : 0f;
+        var shippedDefault = item != null ? item.DefaultAmount : 0f;
         // The server uses its own configured strength as fallback; clients fall back to the
         // shipped default until the sync arrives.
         var fallback = ZNet.instance != null && ZNet.instance.IsServer() && Effects.TryGetValue(trinketKey, out var e)
-            ? (float)e.Value : serverDefault;
+            ? (float)e.Value : shippedDefault;
         // Built once per trinket key.
         if (!FxKeys.TryGetValue(trinketKey, out var k)) FxKeys[trinketKey] = k = "fx." + trinketKey;
         var v = (float)Value(k, fallback);

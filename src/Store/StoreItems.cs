@@ -322,12 +322,12 @@ namespace ClanWars.Store
         // -------------------------------------------------------------------------------------
         //  The lantern's light: a point light on an inactive child, with its glow behaviour.
         // -------------------------------------------------------------------------------------
-        const string LanternLight = "attach_Spine2";
+        const string LanternAttachChild = "attach_Spine2";
 
         private static void Light(GameObject item)
         {
             // RefreshTexts finds this child by the same name, so the two must stay the same.
-            GameObject holder = new GameObject(LanternLight);
+            GameObject holder = new GameObject(LanternAttachChild);
             holder.transform.SetParent(item.transform, false);
             // Inactive, so the light shows only once something activates this child.
             holder.SetActive(false);
@@ -381,7 +381,7 @@ namespace ClanWars.Store
                 {
                     // Transform.Find and GetComponentInChildren(true) both reach the inactive
                     // child.
-                    Light light = go.transform.Find(LanternLight)?.GetComponentInChildren<Light>(true);
+                    Light light = go.transform.Find(LanternAttachChild)?.GetComponentInChildren<Light>(true);
                     if (light != null)
                     {
                         float radius = StoreConfig.Fx("lantern");
