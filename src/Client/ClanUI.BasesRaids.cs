@@ -28,7 +28,7 @@ namespace ClanWars.Client
             UiStyle.Stretch(shade.rectTransform, 0);
             Button dim = shade.gameObject.AddComponent<Button>();
             dim.transition = Selectable.Transition.None;
-            dim.onClick.AddListener((UnityEngine.Events.UnityAction)ClosePopup);
+            dim.onClick.AddListener(ClosePopup);
 
             int cols = Mathf.Max(1, post.width), rows = Mathf.Max(1, post.height);
             float headerH = SectionH;

@@ -45,36 +45,36 @@ public static partial class ClanUI
     {
         Button button = Reuse("EmblemDropdown", () => UiStyle.MakeButton("B_EmblemDropdown",
             _content, "", width, 28f, null));
-        TMP_Text label = ((MonoBehaviour)button).GetComponentInChildren<TMP_Text>(true);
+        TMP_Text label = button.GetComponentInChildren<TMP_Text>(true);
         LocalizationRuntime.SetLocalizedText(label, ClanEmblems.IsEmblem(selected)
             ? ClanEmblems.NameOf(selected) : "Emblem");
-        ((Graphic)label).color = ClanEmblems.IsEmblem(selected) ? UiStyle.Parchment : UiStyle.Dim;
-        UiStyle.Place(((Component)button).GetComponent<RectTransform>(), x, y, width, 28f);
+        label.color = ClanEmblems.IsEmblem(selected) ? UiStyle.Parchment : UiStyle.Dim;
+        UiStyle.Place(button.GetComponent<RectTransform>(), x, y, width, 28f);
         // The button is reused across redraws, so old listeners are cleared first or one click
         // would open the picker several times.
         button.onClick.RemoveAllListeners();
         button.onClick.AddListener(() => OpenEmblemPicker(selected, colourId, pick, ownClanId, false, button));
         // The mark and arrow children are found by name and only made once, so redraws do not
         // stack copies.
-        RectTransform mark = ((Component)button).transform.Find("EmblemMark") as RectTransform;
+        RectTransform mark = button.transform.Find("EmblemMark") as RectTransform;
         if (mark == null)
         {
-            mark = UiStyle.MakeRect("EmblemMark", ((Component)button).transform);
-            Image markArt = ((Component)mark).gameObject.AddComponent<Image>();
+            mark = UiStyle.MakeRect("EmblemMark", button.transform);
+            Image markArt = mark.gameObject.AddComponent<Image>();
             markArt.preserveAspect = true;
             markArt.raycastTarget = false;
         }
-        Image img = ((Component)mark).GetComponent<Image>();
+        Image img = mark.GetComponent<Image>();
         img.sprite = EmblemSprite(selected);
-        ((Graphic)img).color = ClanColours.Of(colourId, UiStyle.Parchment);
-        ((Behaviour)img).enabled = img.sprite != null;
+        img.color = ClanColours.Of(colourId, UiStyle.Parchment);
+        img.enabled = img.sprite != null;
         UiStyle.Place(mark, 6f, 2f, 24f, 24f);
         UiStyle.Stretch(label.rectTransform, 0f);
         label.rectTransform.offsetMin = new Vector2(ChallengeReach, 2f);
         label.rectTransform.offsetMax = new Vector2(-24f, -2f);
-        RectTransform arrow = ((Component)button).transform.Find("DropdownArrow") as RectTransform;
+        RectTransform arrow = button.transform.Find("DropdownArrow") as RectTransform;
         if (arrow == null)
-            arrow = UiStyle.MakeText("DropdownArrow", ((Component)button).transform, "▼",
+            arrow = UiStyle.MakeText("DropdownArrow", button.transform, "▼",
                 12, UiStyle.Parchment, false, TextAlignmentOptions.Left).rectTransform;
         UiStyle.Place(arrow, width - GuidePad - 3f, 6f, 16f, GuidePad);
     }
@@ -103,12 +103,12 @@ public static partial class ClanUI
         Image dismiss = UiStyle.MakeBlock("Dismiss", _emblemPicker,
             new Color(0f, 0f, 0f, asked ? 0.55f : 0.3f));
         UiStyle.Stretch(dismiss.rectTransform, 0f);
-        ((MonoBehaviour)dismiss).gameObject.AddComponent<Button>().onClick.AddListener(CloseEmblemPicker);
+        dismiss.gameObject.AddComponent<Button>().onClick.AddListener(CloseEmblemPicker);
         // Six crests per row, rounded up: 13 crests give 3 rows.
         int rows = (ClanEmblems.Count + 6 - 1) / 6;
         float w = 424f + MsgH;
         float h = 92f + rows * EmblemCell + (rows - 1) * 8f + 20f;
-        RectTransform box = ((Graphic)UiStyle.MakePanel("Emblems", _emblemPicker)).rectTransform;
+        RectTransform box = UiStyle.MakePanel("Emblems", _emblemPicker).rectTransform;
         // The box is centred but kept at least GuideGap from the top when the panel is shorter
         // than it.
         UiStyle.Place(box, (parent.rect.width - w) / 2f,
@@ -140,18 +140,18 @@ public static partial class ClanUI
             Button cell = UiStyle.MakeButton($"B_Emblem_{e.Key}", box, "", EmblemCell, EmblemCell,
                 () => { CloseEmblemPicker(); pick(e.Id); });
             cell.interactable = available;
-            UiStyle.Place(((Component)cell).GetComponent<RectTransform>(), x, ty, EmblemCell, EmblemCell);
-            RectTransform iconRT = UiStyle.MakeRect("Art", ((Component)cell).transform);
-            Image icon = ((Component)iconRT).gameObject.AddComponent<Image>();
+            UiStyle.Place(cell.GetComponent<RectTransform>(), x, ty, EmblemCell, EmblemCell);
+            RectTransform iconRT = UiStyle.MakeRect("Art", cell.transform);
+            Image icon = iconRT.gameObject.AddComponent<Image>();
             icon.sprite = EmblemSprite(e.Id);
             icon.preserveAspect = true;
             icon.raycastTarget = false;
-            ((Graphic)icon).color = available ? tint
+            icon.color = available ? tint
                 : new Color(tint.r * 0.3f, tint.g * 0.3f, tint.b * 0.3f, 0.6f);
             UiStyle.Place(iconRT, 6f, 6f, EmblemCell - 12f, EmblemCell - 12f);
             // The id is copied so the hover closure names this cell's crest.
             int id = e.Id;
-            EventTrigger hover = ((Component)cell).gameObject.AddComponent<EventTrigger>();
+            EventTrigger hover = cell.gameObject.AddComponent<EventTrigger>();
             EventTrigger.Entry preview = new() { eventID = EventTriggerType.PointerEnter };
             preview.callback.AddListener(_ => caption.text = LocalizationRuntime.Render(ClanEmblems.NameOf(id)));
             hover.triggers.Add(preview);
@@ -187,7 +187,7 @@ public static partial class ClanUI
         Selectable back = _emblemPickerFrom;
         _emblemPickerFrom = null;
         PadNav.Forget();
-        UnityEngine.Object.Destroy(((Component)_emblemPicker).gameObject);
+        UnityEngine.Object.Destroy(_emblemPicker.gameObject);
         _emblemPicker = null;
         if (IsVisible) OpenToPad(back);
         _dirty = true;
@@ -238,14 +238,14 @@ public static partial class ClanUI
         // The lesson scrolls inside a mask with the arrow buttons rather than resizing to fit.
         _guideViewport = UiStyle.MakeRect("GuideViewport", _guide);
         _guideViewport.gameObject.AddComponent<RectMask2D>();
-        ((Graphic)_guideViewport.gameObject.AddComponent<Image>()).color = Color.clear;
+        _guideViewport.gameObject.AddComponent<Image>().color = Color.clear;
         _guideBody = UiStyle.MakeText("Body", _guideViewport, "", 15, UiStyle.Parchment, false,
                                       TextAlignmentOptions.Left);
-        ((TMP_Text)_guideBody).alignment = TextAlignmentOptions.TopLeft;
+        _guideBody.alignment = TextAlignmentOptions.TopLeft;
         BoundedTextFit.Wrap(_guideBody);
         _guideScroll = _guideViewport.gameObject.AddComponent<ScrollRect>();
         _guideScroll.viewport = _guideViewport;
-        _guideScroll.content = ((TMP_Text)_guideBody).rectTransform;
+        _guideScroll.content = _guideBody.rectTransform;
         _guideScroll.horizontal = false;
         _guideScroll.movementType = ScrollRect.MovementType.Clamped;
         // Zero sensitivity turns off wheel scrolling; only the arrow buttons move the lesson.
@@ -264,7 +264,7 @@ public static partial class ClanUI
     {
         // Overflow is how much taller the lesson is than the view; when it fits, the buttons do
         // nothing.
-        float overflow = ((TMP_Text)_guideBody).rectTransform.rect.height - _guideViewport.rect.height;
+        float overflow = _guideBody.rectTransform.rect.height - _guideViewport.rect.height;
         if (overflow > 0f)
             _guideScroll.verticalNormalizedPosition = Mathf.Clamp01(_guideScroll.verticalNormalizedPosition
                 + direction * _guideViewport.rect.height * 0.75f / overflow);
@@ -274,7 +274,7 @@ public static partial class ClanUI
     {
         _guideToggle = UiStyle.MakeButton("GuideButton", parent, "Guide", HeaderW, 30f,
                                           ToggleGuide);
-        RectExtensions.SetPositionTopRight(((Component)_guideToggle).GetComponent<RectTransform>(),
+        RectExtensions.SetPositionTopRight(_guideToggle.GetComponent<RectTransform>(),
             PanelW, 26f + fromClose * 84f, GuidePad, HeaderW, 30f);
         BoundedTextFit.AttachButton(_guideToggle, RequestLayout, true);
     }

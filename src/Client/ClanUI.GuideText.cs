@@ -356,7 +356,6 @@ namespace ClanWars.Client
                     lines.Add("Your own row is highlighted.");
                     break;
                 case GuidePage.HallClans:
-                    var ren = ClanClient.Instance.Rules;
                     title = "Clan Leaderboard";
                     lines.Add("Every clan's renown this season, best first, with the time the season has left.");
                     lines.Add("");
@@ -364,10 +363,10 @@ namespace ClanWars.Client
                     lines.Add("Raids, holding Odin-Sent Relics and clan battles earn renown. The Renown rules give the numbers.");
                     // This line appears only when renown is limited to Warbound clans and peaceful
                     // clans exist.
-                    if (ren.renownWarboundOnly && ren.peacefulClansEnabled) lines.Add("Peaceful clans don't earn renown. Enter the War to be ranked.");
+                    if (cfg.renownWarboundOnly && cfg.peacefulClansEnabled) lines.Add("Peaceful clans don't earn renown. Enter the War to be ranked.");
                     lines.Add("");
                     lines.Add("#Ranking");
-                    lines.Add("Ranked by renown, then raids won and held, then whoever reached it first. Clans need " + ren.renownMinimumToPlace + " renown to place.");
+                    lines.Add("Ranked by renown, then raids won and held, then whoever reached it first. Clans need " + cfg.renownMinimumToPlace + " renown to place.");
                     lines.Add("Clans shown dimmed have not reached it yet.");
                     lines.Add("Bonus is a clan's season reward against creatures, earned by finishing in the top 3.");
                     lines.Add("");

@@ -45,8 +45,8 @@ namespace ClanWars.Client {
         if (popupScroll == null || popupScroll.content == null || popupScroll.viewport == null) return;
         Vector3[] popupCorners = new Vector3[4];
         ((RectTransform)s.transform).GetWorldCorners(popupCorners);
-        float popupAbove = ((Transform)popupScroll.viewport).InverseTransformPoint(popupCorners[1]).y - popupScroll.viewport.rect.yMax;
-        float popupBelow = ((Transform)popupScroll.viewport).InverseTransformPoint(popupCorners[0]).y - popupScroll.viewport.rect.yMin;
+        float popupAbove = popupScroll.viewport.InverseTransformPoint(popupCorners[1]).y - popupScroll.viewport.rect.yMax;
+        float popupBelow = popupScroll.viewport.InverseTransformPoint(popupCorners[0]).y - popupScroll.viewport.rect.yMin;
         float popupRange = popupScroll.content.rect.height - popupScroll.viewport.rect.height;
         if (popupRange > 0f) {
           float adjust = popupAbove > 0f ? popupAbove : (popupBelow < 0f ? popupBelow : 0f);
@@ -60,8 +60,8 @@ namespace ClanWars.Client {
       if (widget == null) return;
       Vector3[] corners = new Vector3[4];
       widget.GetWorldCorners(corners);
-      float above = ((Transform)_bodyViewport).InverseTransformPoint(corners[1]).y;
-      float below = ((Transform)_bodyViewport).InverseTransformPoint(corners[0]).y;
+      float above = _bodyViewport.InverseTransformPoint(corners[1]).y;
+      float below = _bodyViewport.InverseTransformPoint(corners[0]).y;
       float viewportHeight = _bodyViewport.rect.height;
       int steps = 0;
       // Steps are in the same 26-unit scroll units. A widget 30 units above the top needs -2

@@ -623,10 +623,10 @@ public static partial class ClanUI
 
 	private static void BuildWarlord(List<Action<float>> rows, SyncClan clan, ClanStateView state)
 	{
-		Counter[] counters = new List<Counter>
+		Counter[] counters = new[]
 		{
 			new Counter(ClanWars.I18n.LocalizationRuntime.Term(ClanWars.Deeds.DeedCatalogue.Biomes[Mathf.Clamp(state.age, 0, 7)].ToString(), "relic.biome."), "age")
-		}.ToArray();
+		};
 		PageHead(rows, "warlord", (clan != null) ? ("[" + clan.tag + "] " + clan.name) : "Bjorn the Great", counters, null, null, default(Color?), null, null, clan != null);
 		SubTabs(rows, WarlordPageNames, (int)_warlordPage, delegate(int i)
 		{

@@ -250,9 +250,8 @@ namespace ClanWars.Client
                 // A null entry stands for a kind not carried; it still gets a row, with the
                 // catalogue's shared data used for its name and icon.
                 if (matching.Count == 0) matching.Add(null);
-                foreach (var entry in matching)
+                foreach (var item in matching)
                 {
-                    ItemDrop.ItemData item = entry;
                     // Carried stacks use their own shared data; missing ones use the data held for
                     // the kind.
                     var itemShared = item != null ? item.m_shared : kind.Value.m_shared;
