@@ -28,7 +28,7 @@ namespace ClanWars.Client
         {
             if (state == null || state.raids == null) return null;
             foreach (UiRaid r in state.raids)
-                if (r.countsVisible && r.state == 1) return r;
+                if (r.countsVisible && r.state == SyncRaid.Active) return r;
             return null;
         }
 
@@ -59,7 +59,7 @@ namespace ClanWars.Client
             UiClanBattle cb = ClanClient.Instance.State.clanBattle;
             // A clan battle in state 2 that the local player is fighting takes the band over from
             // any raid.
-            if (cb != null && cb.state == 2 && cb.meFighting && hud != null && hud.m_rootObject != null && Player.m_localPlayer != null)
+            if (cb != null && cb.state == (int)ClanBattleState.Fighting && cb.meFighting && hud != null && hud.m_rootObject != null && Player.m_localPlayer != null)
             {
                 // Build can throw and clear _text. The second check stops a frame from touching a
                 // half-built band.

@@ -109,7 +109,7 @@ namespace ClanWars.Client
             get
             {
                 UiClanBattle b = ClanClient.Instance.State.clanBattle;
-                return b != null && b.state == 2 && b.meFighting;
+                return b != null && b.state == (int)ClanBattleState.Fighting && b.meFighting;
             }
         }
 
@@ -264,7 +264,7 @@ namespace ClanWars.Client
 
             // Any gap in the battle state tears everything down, so nothing of a past battle stays
             // raised.
-            if (b == null || b.state != 2 || b.fieldRadius <= 0f || player == null)
+            if (b == null || b.state != (int)ClanBattleState.Fighting || b.fieldRadius <= 0f || player == null)
             {
                 if (_wall != null || _dome != null) Forget();
                 return;
@@ -283,7 +283,7 @@ namespace ClanWars.Client
             bool settle = Time.time >= _settleAt;
             if (settle)
             {
-                _settleAt = Time.time + 0.5f;
+                _settleAt = Time.time + SettleSeconds;
                 _wall.Settle();
                 Seat(_dome, _centre, _radius);
             }
@@ -565,7 +565,7 @@ namespace ClanWars.Client
         {
             UiClanBattle b = ClanClient.Instance.State.clanBattle;
             return player != null && b != null &&
-                   b.id == _battleId && b.state == 2 && !b.arrivalPending &&
+                   b.id == _battleId && b.state == (int)ClanBattleState.Fighting && !b.arrivalPending &&
                    OnField(player) &&
                    b.fighterIds != null && b.fighterIds.Contains(Compat.GetPlayerId(player));
         }
@@ -576,7 +576,7 @@ namespace ClanWars.Client
         public static bool Rostered(Player player)
         {
             UiClanBattle b = ClanClient.Instance.State.clanBattle;
-            return player != null && b != null && b.state == 2 && OnField(player) &&
+            return player != null && b != null && b.state == (int)ClanBattleState.Fighting && OnField(player) &&
                    b.fighterIds != null && b.fighterIds.Contains(Compat.GetPlayerId(player));
         }
 
@@ -598,7 +598,7 @@ namespace ClanWars.Client
         public static bool? Judge(Player victim, Character attacker)
         {
             UiClanBattle b = ClanClient.Instance.State.clanBattle;
-            if (b == null || b.state != 2) return null;
+            if (b == null || b.state != (int)ClanBattleState.Fighting) return null;
             if (victim == null || attacker == null) return null;
             // Hits wholly off the field are left to the game; one side on the field is enough.
             if (!OnField(victim) && !OnField(attacker)) return null;

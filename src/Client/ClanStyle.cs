@@ -335,8 +335,8 @@ namespace ClanWars.Client
                 bool leftShield = IsShield(HashOf(LeftItemHash, vis));
                 bool leftBackShield = IsShield(HashOf(LeftBackItemHash, vis));
                 // A shield takes accent strength and drain (1 and 0.75), so it matches the cloth.
-                PaintOne(LeftInstance, vis, clan, leftShield ? 1f : WeaponStrength, leftShield ? 0.75f : WeaponDrain, 0f, false);
-                PaintOne(LeftBackInstance, vis, clan, leftBackShield ? 1f : WeaponStrength, leftBackShield ? 0.75f : WeaponDrain, 0f, false);
+                PaintOne(LeftInstance, vis, clan, leftShield ? AccentStrength : WeaponStrength, leftShield ? AccentDrain : WeaponDrain, 0f, false);
+                PaintOne(LeftBackInstance, vis, clan, leftBackShield ? AccentStrength : WeaponStrength, leftBackShield ? AccentDrain : WeaponDrain, 0f, false);
                 PaintOne(RightInstance, vis, clan, WeaponStrength, WeaponDrain, 0f, false);
                 PaintOne(RightBackInstance, vis, clan, WeaponStrength, WeaponDrain, 0f, false);
 

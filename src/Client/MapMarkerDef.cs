@@ -15,7 +15,7 @@ namespace ClanWars.Client
         public readonly int Priority;
 
         /// <summary>
-        /// Big matches the 1.5 base scale written out in the table below.
+        /// Big is the 1.5 base scale used in the table below.
         /// </summary>
         private const float Big = 1.5f;
 
@@ -37,23 +37,23 @@ namespace ClanWars.Client
         private static readonly Dictionary<MapMarkerType, MapMarkerDef> Defs =
             new Dictionary<MapMarkerType, MapMarkerDef>
         {
-            { MapMarkerType.OwnWard,          new MapMarkerDef("cw_pin_ward",           10, 1.5f) },
+            { MapMarkerType.OwnWard,          new MapMarkerDef("cw_pin_ward",           10, Big) },
             { MapMarkerType.AlliedWard,       new MapMarkerDef("cw_pin_ward",           10, 1.425f) },
-            { MapMarkerType.EnemyWard,        new MapMarkerDef("cw_pin_ward",           12, 1.5f) },
-            { MapMarkerType.OwnOutpost,       new MapMarkerDef("cw_pin_outpost",         9, 1.5f  * 0.85f) },
-            { MapMarkerType.AlliedOutpost,    new MapMarkerDef("cw_pin_outpost",          9, 1.5f  * 0.80f) },
-            { MapMarkerType.EnemyOutpost,     new MapMarkerDef("cw_pin_outpost",        11, 1.5f  * 0.85f) },
-            { MapMarkerType.TradePost,        new MapMarkerDef("cw_pin_tradepost",      14, 1.5f  * 0.85f) },
-            { MapMarkerType.AllyTradePost,    new MapMarkerDef("cw_pin_tradepost",      14, 1.5f  * 0.80f) },
-            { MapMarkerType.Caravan,          new MapMarkerDef("cw_pin_caravan",        30, 1.5f  * 0.9f) },
-            { MapMarkerType.Raven,            new MapMarkerDef("cw_pin_raven",          40, 1.5f  * 0.9f) },
-            { MapMarkerType.Raid,             new MapMarkerDef("cw_pin_raid",           80, 1.5f  * 1.15f) },
+            { MapMarkerType.EnemyWard,        new MapMarkerDef("cw_pin_ward",           12, Big) },
+            { MapMarkerType.OwnOutpost,       new MapMarkerDef("cw_pin_outpost",         9, Big  * 0.85f) },
+            { MapMarkerType.AlliedOutpost,    new MapMarkerDef("cw_pin_outpost",          9, Big  * 0.80f) },
+            { MapMarkerType.EnemyOutpost,     new MapMarkerDef("cw_pin_outpost",        11, Big  * 0.85f) },
+            { MapMarkerType.TradePost,        new MapMarkerDef("cw_pin_tradepost",      14, Big  * 0.85f) },
+            { MapMarkerType.AllyTradePost,    new MapMarkerDef("cw_pin_tradepost",      14, Big  * 0.80f) },
+            { MapMarkerType.Caravan,          new MapMarkerDef("cw_pin_caravan",        30, Big  * 0.9f) },
+            { MapMarkerType.Raven,            new MapMarkerDef("cw_pin_raven",          40, Big  * 0.9f) },
+            { MapMarkerType.Raid,             new MapMarkerDef("cw_pin_raid",           80, Big  * 1.15f) },
             { MapMarkerType.RelicMilitary,    new MapMarkerDef("cw_pin_relic_military",100, 1.15f) },
             { MapMarkerType.RelicEconomic,    new MapMarkerDef("cw_pin_relic_economic",100, 1.15f) },
-            { MapMarkerType.Moshpit,          new MapMarkerDef("cw_pin_moshpit",        20, 1.5f) },
-            { MapMarkerType.ClanPortal,       new MapMarkerDef("cw_pin_portal",         13, 1.5f  * 0.8f) },
-            { MapMarkerType.WorldSpawn,       new MapMarkerDef("cw_pin_fallback",        2, 1.5f) },
-            { MapMarkerType.BossAltar,        new MapMarkerDef("cw_pin_fallback",        3, 1.5f) },
+            { MapMarkerType.Moshpit,          new MapMarkerDef("cw_pin_moshpit",        20, Big) },
+            { MapMarkerType.ClanPortal,       new MapMarkerDef("cw_pin_portal",         13, Big  * 0.8f) },
+            { MapMarkerType.WorldSpawn,       new MapMarkerDef("cw_pin_fallback",        2, Big) },
+            { MapMarkerType.BossAltar,        new MapMarkerDef("cw_pin_fallback",        3, Big) },
         };
 
         /// <summary>The area an overlay paints, by its icon. Null for icons that are not overlays.</summary>

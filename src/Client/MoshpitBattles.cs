@@ -296,7 +296,7 @@ public static class MoshpitBattles
         long his = fight.a == mine ? fight.b : fight.a;
 
         // Only while the duel stands on the player's own list of battles, whose record marks the ground.
-        UiBattle battle = ClanClient.Instance.State.battles.FirstOrDefault(b => b.state == 2 && b.opponentId == his);
+        UiBattle battle = ClanClient.Instance.State.battles.FirstOrDefault(b => b.state == (int)BattleState.Fighting && b.opponentId == his);
         if (battle == null) return;
 
         // The ground's radius is held between 5 and 25 m whatever the rules say.

@@ -143,7 +143,7 @@ namespace ClanWars.Client
             }
             // Past here the player is within two units of the rim, on either side; farther than
             // that, nobody is told anything.
-            if (Mathf.Abs(distance - radius) > 2f) return;
+            if (Mathf.Abs(distance - radius) > AtTheWall) return;
 
             Vector3 flat = position - centre;
             flat.y = 0f;
@@ -215,7 +215,7 @@ namespace ClanWars.Client
                 // Without a known ground height the wall stays at the player's height.
                 if (zones != null && zones.GetGroundHeight(at, out ground)) at.y = ground;
 
-                Walls[key] = ShieldWall.Raise("ClanWars_MoshpitWall_" + key, at, radius, 0, 30f);
+                Walls[key] = ShieldWall.Raise("ClanWars_MoshpitWall_" + key, at, radius, 0, ShieldWall.Height);
             }
 
             // Walls are dropped after the walk, not during it, since a dictionary may not be

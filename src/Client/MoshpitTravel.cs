@@ -466,7 +466,7 @@ namespace ClanWars.Client
             {
                 // With 400 available, six rows fit without scrolling; if there are more, (400 -
                 // 36) / 60 leaves room for the two 18-unit "more" lines and still fits six.
-                fits = Mathf.FloorToInt((available - 36f) / Row);
+                fits = Mathf.FloorToInt((available - MoreLine * 2f) / Row);
             }
 
             ListWindow window = _map.Window;

@@ -184,7 +184,7 @@ namespace ClanWars.Client
             var centre = new Vector3(at.x, player.transform.position.y, at.z);
             if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(centre, out float ground))
                 centre.y = ground;
-            Walls[key] = ShieldWall.Raise("ClanWars_RaidWall_" + key, centre, radius, 0, 30f);
+            Walls[key] = ShieldWall.Raise("ClanWars_RaidWall_" + key, centre, radius, 0, ShieldWall.Height);
         }
 
         private static string Key(SyncRaid r) => r.wardUser.ToString() + ":" + r.wardId.ToString();

@@ -468,7 +468,7 @@ namespace ClanWars.Client
                 float realtime = Time.realtimeSinceStartup;
                 if (realtime < _next) return;
                 // Checks once a second until the reading is complete.
-                _next = realtime + 1f;
+                _next = realtime + GroundRetrySeconds;
                 if (!TryLowestGround(_centre, _radius, out float lowest, out bool complete)) return;
                 // Once the whole footprint is read the height is trusted either way, and checks
                 // slow to every 10 s.

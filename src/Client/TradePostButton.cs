@@ -361,7 +361,7 @@ namespace ClanWars.Client
             }
             else
             {
-                rt.sizeDelta = new Vector2(250f, rt.sizeDelta.y);
+                rt.sizeDelta = new Vector2(Width, rt.sizeDelta.y);
                 rt.anchoredPosition = new Vector2(_slotX, _slotY);
                 if (_tradeButton != null)
                 {
@@ -504,10 +504,10 @@ namespace ClanWars.Client
                     frameRt.pivot = anchor.pivot;
                     // Moves the frame just clear of Take all for any pivot: with pivot.x 0 the
                     // shift is the button's width plus 12, with pivot.x 1 it is 250 plus 12.
-                    float dx = anchor.rect.width * (1f - anchor.pivot.x) + 250f * anchor.pivot.x + 12f;
+                    float dx = anchor.rect.width * (1f - anchor.pivot.x) + Width * anchor.pivot.x + 12f;
                     frameRt.anchoredPosition = anchor.anchoredPosition + new Vector2(dx, 0f);
                 }
-                frameRt.sizeDelta = new Vector2(250f, anchor.rect.height);
+                frameRt.sizeDelta = new Vector2(Width, anchor.rect.height);
 
                 clone = UnityEngine.Object.Instantiate(gui.m_takeAllButton.gameObject, frameRt);
                 clone.name = "ClanWars_SetTradePost";
@@ -531,7 +531,7 @@ namespace ClanWars.Client
                 rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
                 rt.pivot = new Vector2(0.5f, 0.5f);
                 rt.anchoredPosition = Vector2.zero;
-                rt.sizeDelta = new Vector2(250f, anchor.rect.height);
+                rt.sizeDelta = new Vector2(Width, anchor.rect.height);
                 // The set button starts centred in the frame; LayOut moves it relative to this
                 // slot.
                 _slotX = 0f;

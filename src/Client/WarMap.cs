@@ -458,7 +458,7 @@ namespace ClanWars.Client
         {
             if (state == null || state.raids == null) return false;
             foreach (UiRaid r in state.raids)
-                if (r.state == 1) return true;
+                if (r.state == SyncRaid.Active) return true;
             return false;
         }
 
@@ -1619,7 +1619,7 @@ namespace ClanWars.Client
                 RelicDef def = RelicDef.ByKey(relic.key);
                 // Only relics with place 0 get a search area. Their radius comes from config, and
                 // Circle keeps it at least 1 m.
-                if (!relic.exists || def == null || relic.place != 0) continue;
+                if (!relic.exists || def == null || relic.place != SyncRelic.InPit) continue;
                 var at = new Vector3(relic.x, 0f, relic.z);
                 Circle(() => at, Mathf.Max(1f, RelicConfig.Value("RelicSearchAreaRadius")), Painted, Area("cw_area_relic_white"));
             }
@@ -1640,7 +1640,7 @@ namespace ClanWars.Client
                     var at = new Vector3(outpost.x, 0f, outpost.z);
                     Circle(() => at, client.Rules.outpostRadius, Painted, Area("cw_area_claim_green"));
                 }
-                foreach (var r in state.raids.Where(r => r.state == 1))
+                foreach (var r in state.raids.Where(r => r.state == SyncRaid.Active))
                 {
                     var at = new Vector3(r.wardX, 0f, r.wardZ);
                     // Progress is a 0..1 share of the capture total. A total of zero shows an
@@ -1668,7 +1668,7 @@ namespace ClanWars.Client
                         Area("cw_area_capture_" + CaptureText.Variant(r)));
                 }
 
-                foreach (var r in state.ravens.Where(r => r.state == 1))
+                foreach (var r in state.ravens.Where(r => r.state == SyncRaven.Flying))
                 {
                     var from = new Vector3(r.originX, 0f, r.originZ);
                     var to = new Vector3(r.destX, 0f, r.destZ);
@@ -1678,7 +1678,7 @@ namespace ClanWars.Client
                            Area("cw_area_scout_green"));
                 }
                 // Caravans with state 2, or with no known route, get no line.
-                foreach (var del in state.deliveries.Where(d => d.state != 2 && d.routeKnown))
+                foreach (var del in state.deliveries.Where(d => d.state != SyncDelivery.Done && d.routeKnown))
                 {
                     var from = new Vector3(del.fromX, 0f, del.fromZ);
                     var to = new Vector3(del.toX, 0f, del.toZ);
@@ -2151,7 +2151,7 @@ namespace ClanWars.Client
             foreach (var r in state.ravens)
             {
                 string status;
-                if (r.state == 1)
+                if (r.state == SyncRaven.Flying)
                 {
                     _panelTicks = true;
                     // A scouting raven's time left is the server's value minus the state's age,
@@ -2197,7 +2197,7 @@ namespace ClanWars.Client
             ClanClient client = ClanClient.Instance;
             ClanStateView state = client.State;
             float sinceState = SinceState;
-            foreach (var raid in state.raids.Where(r => r.state == 1))
+            foreach (var raid in state.raids.Where(r => r.state == SyncRaid.Active))
             {
                 _panelTicks = true;
                 _y += 10f;
@@ -2247,7 +2247,7 @@ namespace ClanWars.Client
 
             Text("Source: " + RelicText.Boss(relic.sourceBoss), 13, UiStyle.Dim, 20f);
             Text(RelicText.Where(relic), 14, UiStyle.Parchment, 22f);
-            if (relic.place == 0)
+            if (relic.place == SyncRelic.InPit)
             {
                 _panelTicks = true;
                 Text("Protection Remaining: "
@@ -2381,7 +2381,7 @@ namespace ClanWars.Client
             Text("Cost: " + cost + " " + state.ravenFeatherItem + "    <color=" + (affordable ? "#7CFC00" : "#FF6060") + ">"
                     + ward.feathers + " in this Ward</color>", 14, UiStyle.Parchment, 22f);
             // Every raven not in state 1 counts as free, including those just back.
-            int freeSlots = state.ravens.Count(r => r.state != 1);
+            int freeSlots = state.ravens.Count(r => r.state != SyncRaven.Flying);
             Text("Ravens Available: " + freeSlots + " / " + state.ravenSlots, 14, UiStyle.Parchment, 24f);
 
             // Sending needs an officer, a free raven and enough feathers in the launch Ward.
@@ -2389,7 +2389,7 @@ namespace ClanWars.Client
             Button("Send Scout Raven", canSend, () =>
             {
                 // The slot is picked again when clicked, from the state the panel was built with.
-                UiRaven free = state.ravens.FirstOrDefault(r => r.state != 1);
+                UiRaven free = state.ravens.FirstOrDefault(r => r.state != SyncRaven.Flying);
                 if (free == null) return;
                 ClanClient.Instance.Command("raven", free.slot.ToString(CultureInfo.InvariantCulture),
                     spot.x.ToString("F0", CultureInfo.InvariantCulture),
@@ -2554,7 +2554,7 @@ namespace ClanWars.Client
             SyncClan mine = ClanClient.Instance.MyClan();
             // The checks run from the clan's own tag to the server switch and then to the target's
             // state. The first reason that applies is the one shown.
-            if (mine != null && state.raids.Any(r => r.state == 1 && (r.attackerTag == mine.tag || r.defenderTag == mine.tag)))
+            if (mine != null && state.raids.Any(r => r.state == SyncRaid.Active && (r.attackerTag == mine.tag || r.defenderTag == mine.tag)))
                 return "Your clan is already in a raid.";
             string target = ClanClient.Instance.ClanIdOfTag(t.tag);
             // The target clan is checked against every raid the client knows, not only those in

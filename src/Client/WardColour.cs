@@ -78,16 +78,16 @@ namespace ClanWars.Client
             foreach (var claim in client.State.claims)
             {
                 float dx = claim.x - at.x, dz = claim.z - at.z;
-                // 4 is SameSpot squared, that is within 2 units in the horizontal plane only;
+                // SameSpot squared, that is within 2 units in the horizontal plane only;
                 // height is ignored. The first claim that matches wins, and claims are checked
                 // before outposts.
-                if (dx * dx + dz * dz <= 4f)
+                if (dx * dx + dz * dz <= SameSpot * SameSpot)
                     return client.ColourIdOfClan(claim.clanId);
             }
             foreach (var outpost in client.State.outposts)
             {
                 float dx = outpost.x - at.x, dz = outpost.z - at.z;
-                if (dx * dx + dz * dz <= 4f)
+                if (dx * dx + dz * dz <= SameSpot * SameSpot)
                     return client.ColourIdOfClan(outpost.clanId);
             }
             return 0;
