@@ -264,16 +264,15 @@ namespace ClanWars.Deeds
             // This is the coin capacity before the item is removed. The extra stack added in the
             // next test allows for the slot the sold stack frees.
             int room = RoomForCoins(inventory, out int stack);
-            int whole = item.m_stack;
-            if (Pay(whole) > (long)room + stack)
+            int sold = item.m_stack;
+            if (Pay(sold) > (long)room + stack)
             {
                 // As many as the room for Coins can pay for.
-                whole = Mathf.Min(item.m_stack - 1, (int)(room / (price * (1f + share))));
-                while (whole > 0 && Pay(whole) > room) whole--;
-                while (whole + 1 < item.m_stack && Pay(whole + 1) <= room) whole++;
+                sold = Mathf.Min(item.m_stack - 1, (int)(room / (price * (1f + share))));
+                while (sold > 0 && Pay(sold) > room) sold--;
+                while (sold + 1 < item.m_stack && Pay(sold + 1) <= room) sold++;
             }
             // Sold is 0 when not even one item fits, and the sale is then refused.
-            int sold = whole;
             if (sold <= 0)
             {
                 Compat.ShowCenterMessage("Make room in your pack first.");

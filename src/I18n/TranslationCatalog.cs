@@ -941,8 +941,7 @@ public sealed class TranslationCatalog
         {
             if (pair.Value == null || !pair.Value.IsString)
                 throw new FormatException("localization entry '" + pair.Key + "' is not a string");
-            var value = pair.Value.AsString("");
-            result[pair.Key] = value;
+            result[pair.Key] = pair.Value.AsString("");
         }
         return result;
     }

@@ -92,7 +92,7 @@ namespace ClanWars.Patches
             var attacker = hit.GetAttacker();
             if (attacker == Player.m_localPlayer && TameWar.IsClanCreature(__instance) && TameWar.WrittenClan(__instance) == TameWar.MyClan())
             {
-                var held = ((Humanoid)Player.m_localPlayer).GetCurrentWeapon();
+                var held = Player.m_localPlayer.GetCurrentWeapon();
                 if (held != null && held.m_shared != null && held.m_shared.m_tamedOnly)
                     hit.m_hitType = TamedOnlyHit;
             }

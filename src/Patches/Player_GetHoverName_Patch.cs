@@ -91,8 +91,7 @@ namespace ClanWars.Patches
 
             string c = ColourFor(viewer, id);
             string crown = ClanClient.Instance.WearsCrown(id) ? CrownSprite.Tag : "";
-            string topline = $"{crown}<color={c}>[{tag}]</color>{ClanClient.Instance.StatusIcon(ClanClient.Instance.ClanIdOf(id))} {text}";
-            return topline;
+            return $"{crown}<color={c}>[{tag}]</color>{ClanClient.Instance.StatusIcon(ClanClient.Instance.ClanIdOf(id))} {text}";
         }
 
         static string ColourFor(long viewer, long otherPlayerId)

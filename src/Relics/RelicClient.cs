@@ -72,7 +72,7 @@ public static class RelicClient
     private static string BuildReport(Player p)
     {
         List<string> offers = new List<string>();
-        foreach (ItemDrop.ItemData item in ((Humanoid)p).GetInventory().GetAllItems())
+        foreach (ItemDrop.ItemData item in p.GetInventory().GetAllItems())
         {
             RelicDef def = RelicItems.DefOf(item);
             if (def == null) { continue; }
@@ -118,7 +118,7 @@ public static class RelicClient
         Player p = Player.m_localPlayer;
         if (p != null)
         {
-            Inventory inventory = ((Humanoid)p).GetInventory();
+            Inventory inventory = p.GetInventory();
             foreach (ItemDrop.ItemData item in Stripped)
             {
                 try
@@ -282,7 +282,7 @@ public static class RelicClient
     /// <summary>Drops the relics carried beyond the allowed count.</summary>
     private static void DropExcess(Player p)
     {
-        Inventory inventory = ((Humanoid)p).GetInventory();
+        Inventory inventory = p.GetInventory();
         // A count within the limit drops nothing, and the refusal message is only shown when
         // something is dropped.
         int over = RelicCarry.Count(inventory) - RelicCarry.Max();
@@ -296,7 +296,7 @@ public static class RelicClient
         {
             // The count is checked before it is decreased, so exactly `over` relics are dropped.
             if (over-- <= 0) { break; }
-            ((Humanoid)p).DropItem(inventory, item, item.m_stack);
+            p.DropItem(inventory, item, item.m_stack);
         }
 
         // Refuse is called once after the drops, not once for each relic.
@@ -366,7 +366,7 @@ public static class RelicClient
         Player p = Player.m_localPlayer;
         if (p == null || lines == null) { return; }
 
-        Inventory inventory = ((Humanoid)p).GetInventory();
+        Inventory inventory = p.GetInventory();
         foreach (string line in lines)
         {
             string[] f = (line ?? "").Split('|');
@@ -437,7 +437,7 @@ public static class RelicClient
             // Said here, before the strip below takes these relics out of the
             // report, so the server learns the player is leaving with them.
             bool isServer = ZNet.instance != null && ZNet.instance.IsServer();
-            Inventory bag = ((Humanoid)p).GetInventory();
+            Inventory bag = p.GetInventory();
             bool carrying = bag.GetAllItems().Exists(i => RelicItems.DefOf(i) != null);
             // A host does not report to itself; a client without a ready connection cannot report.
             if (!isServer && Rpc.Ready)
@@ -520,7 +520,7 @@ public static class RelicClient
         try
         {
             bool dropped = false;
-            Inventory bag = ((Humanoid)p).GetInventory();
+            Inventory bag = p.GetInventory();
             foreach (ItemDrop.ItemData item in bag.GetAllItems().ToList())
             {
                 if (RelicItems.DefOf(item) == null) { continue; }
@@ -613,7 +613,7 @@ public static class RelicClient
         {
             if (player == null) { continue; }
             // The character is matched to the peer by the owner of its ZDOID.
-            if (((Character)player).GetZDOID().UserID != peer) { continue; }
+            if (player.GetZDOID().UserID != peer) { continue; }
             return player.GetPlayerID();
         }
         return 0L;

@@ -173,7 +173,7 @@ public static class StoreConfig
         // The server uses its own configured strength as fallback; clients fall back to the
         // shipped default until the sync arrives.
         var fallback = ZNet.instance != null && ZNet.instance.IsServer() && Effects.TryGetValue(trinketKey, out var e)
-            ? (float)e.Value : shippedDefault;
+            ? e.Value : shippedDefault;
         // Built once per trinket key.
         if (!FxKeys.TryGetValue(trinketKey, out var k)) FxKeys[trinketKey] = k = "fx." + trinketKey;
         var v = (float)Value(k, fallback);
