@@ -189,9 +189,9 @@ internal static class ShieldVisual
     private static Color Brighter(Color colour)
     {
         return new Color(
-            Mathf.Lerp(colour.r, 1f, PeacefulWhole),
-            Mathf.Lerp(colour.g, 1f, PeacefulWhole),
-            Mathf.Lerp(colour.b, 1f, PeacefulWhole),
+            Mathf.Lerp(colour.r, 1f, 0.45f),
+            Mathf.Lerp(colour.g, 1f, 0.45f),
+            Mathf.Lerp(colour.b, 1f, 0.45f),
             colour.a);
     }
 

@@ -2231,7 +2231,7 @@ namespace ClanWars.Client
             // The title column leaves room for the 72 px picture and a 12 px gap at the right: 330
             // − 32 − 84 = 214 px.
             float textWidth = PanelW - 32f - (picture != null ? 84f : 0f);
-            Text(def.Name, 16, def.Category == RelicCategory.Military ? MapEvents.RelicMilitary : MapEvents.RelicEconomic, PinPx, width: textWidth);
+            Text(def.Name, 16, def.Category == RelicCategory.Military ? MapEvents.RelicMilitary : MapEvents.RelicEconomic, 26f, width: textWidth);
             Text("Odin-Sent " + def.Category + " Relic", 14, UiStyle.Parchment, 22f, width: textWidth);
             // The text beside the picture may be shorter than the picture, so the next row goes at
             // least 76 px below the section's top.
@@ -2484,7 +2484,7 @@ namespace ClanWars.Client
                 // default text.
                 if (camp == null) { _hasOwn = false; return; }
                 int pieces = ClanClient.Instance.OutpostPieceLimit(state.clanId);
-                Text(tag, 16, UiStyle.OwnClan, PinPx, literal: own != null);
+                Text(tag, 16, UiStyle.OwnClan, 26f, literal: own != null);
                 Text(string.IsNullOrEmpty(camp.name) ? "Clan Outpost" : camp.name, 14, UiStyle.Parchment, 22f, literal: !string.IsNullOrEmpty(camp.name));
                 Text("Our Clan Outpost", 14, UiStyle.Parchment, 22f);
                 Text("Pieces: " + camp.pieces + (pieces > 0 ? " / " + pieces : ""), 14, UiStyle.Parchment, 22f);
@@ -2493,7 +2493,7 @@ namespace ClanWars.Client
             }
             UiWard ward = state.ownWards.FirstOrDefault(w => w.wardUser == _wardUser && w.wardId == _wardId);
             if (ward == null) { _hasOwn = false; return; }
-            Text(tag, 16, UiStyle.OwnClan, PinPx, literal: own != null);
+            Text(tag, 16, UiStyle.OwnClan, 26f, literal: own != null);
             Text(string.IsNullOrEmpty(ward.name) ? "Clan Ward" : ward.name, 14, UiStyle.Parchment, 22f, literal: !string.IsNullOrEmpty(ward.name));
             Text("Our Clan Ward", 14, UiStyle.Parchment, 22f);
             Text("Raven store: " + ward.feathers + " " + state.ravenFeatherItem, 14, UiStyle.Parchment, 22f);
@@ -2507,7 +2507,7 @@ namespace ClanWars.Client
             UiRaidTarget t = state.alliedWards.FirstOrDefault(x => x.wardUser == _wardUser && x.wardId == _wardId);
             if (t == null) { _hasWard = false; return; }
             Vector3 at = new Vector3(t.x, 0f, t.z);
-            Text(ClanClient.Instance.DecoratedTag(t.tag) + " " + t.name, 16, UiStyle.Allied, PinPx, literal: true);
+            Text(ClanClient.Instance.DecoratedTag(t.tag) + " " + t.name, 16, UiStyle.Allied, 26f, literal: true);
             if (!string.IsNullOrEmpty(t.wardName)) Text(t.wardName, 14, UiStyle.Parchment, 22f, literal: true);
             Text(string.IsNullOrEmpty(t.label) ? "Allied Ward" : t.label, 14, UiStyle.Parchment, 22f);
             Vector3? near = NearestOwnWard(at);
@@ -2523,7 +2523,7 @@ namespace ClanWars.Client
             UiRaidTarget target = state.raidTargets.FirstOrDefault(t => t.wardUser == _wardUser && t.wardId == _wardId);
             if (target == null) { _hasWard = false; return; }
 
-            Text(ClanClient.Instance.DecoratedTag(target.tag) + " " + target.name, 16, UiStyle.Rival, PinPx, literal: true);
+            Text(ClanClient.Instance.DecoratedTag(target.tag) + " " + target.name, 16, UiStyle.Rival, 26f, literal: true);
             if (!string.IsNullOrEmpty(target.wardName)) Text(target.wardName, 14, UiStyle.Parchment, 22f, literal: true);
             Text(string.IsNullOrEmpty(target.label) ? "Enemy Ward" : target.label, 14, UiStyle.Parchment, 22f);
             Vector3? near = NearestOwnWard(new Vector3(target.x, 0f, target.z));
