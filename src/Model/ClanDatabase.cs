@@ -514,11 +514,11 @@ namespace ClanWars.Model
                 // Coverage may run up to 120 s past the last activity, capped by the future limit.
                 // For example, last activity at 1000 allows coverage up to 1120; a stored 1200 is
                 // reset to 0.
-                long clanObserved = Math.Min(futureLimit, c.lastMemberActiveAt > long.MaxValue - 120 ? long.MaxValue : c.lastMemberActiveAt + 120);
+                long clanObserved = Math.Min(futureLimit, c.lastMemberActiveAt > long.MaxValue - Clan.ActivityCoverageSeconds ? long.MaxValue : c.lastMemberActiveAt + Clan.ActivityCoverageSeconds);
                 if (c.activityCoveredThrough < 0 || c.activityCoveredThrough > clanObserved) { c.activityCoveredThrough = 0; Dirty = true; repaired = true; }
                 foreach (var memberCoverage in c.members)
                 {
-                    long memberObserved = Math.Min(futureLimit, memberCoverage.lastActiveAt > long.MaxValue - 120 ? long.MaxValue : memberCoverage.lastActiveAt + 120);
+                    long memberObserved = Math.Min(futureLimit, memberCoverage.lastActiveAt > long.MaxValue - Clan.ActivityCoverageSeconds ? long.MaxValue : memberCoverage.lastActiveAt + Clan.ActivityCoverageSeconds);
                     if (memberCoverage.activityCoveredThrough < 0 || memberCoverage.activityCoveredThrough > memberObserved) { memberCoverage.activityCoveredThrough = 0; Dirty = true; repaired = true; }
                 }
             }
@@ -839,7 +839,7 @@ namespace ClanWars.Model
             // An emblem id of 0 matches any emblem in the same colour, so a clan with no emblem
             // claims the whole colour.
             return Store.clans.FirstOrDefault(c => c != except && c.colourId == colourId &&
-                (c.emblemId == emblemId || c.emblemId == 0 || emblemId == 0));
+                (c.emblemId == emblemId || c.emblemId == ClanEmblems.None || emblemId == ClanEmblems.None));
         }
 
         public void Disband(Clan clan)

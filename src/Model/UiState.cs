@@ -455,7 +455,7 @@ public class ClanStateView
             // Any delivery whose state is not 2 counts as still on its way. An empty list
             // therefore means nothing is inbound.
             foreach (var d in deliveries)
-                if (d.state != 2)
+                if (d.state != SyncDelivery.Done)
                     return true;
             return false;
         }

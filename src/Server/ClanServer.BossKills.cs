@@ -16,7 +16,7 @@ namespace ClanWars.Server
         void SendOpenLand(long peer, long playerId, Vector3 at, bool quiet)
         {
             var now = Time.realtimeSinceStartup;
-            var cooldown = Mathf.Max(10f, ModConfig.OpenLandCooldownSeconds.Value);
+            var cooldown = Mathf.Max(OpenLandLeastWait, ModConfig.OpenLandCooldownSeconds.Value);
             // The cooldown is per player and never shorter than 10 s whatever the config says. A
             // refused request still answers with the remaining wait and "keep" so the client keeps
             // its current marks.

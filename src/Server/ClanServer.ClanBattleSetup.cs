@@ -332,7 +332,7 @@ namespace ClanWars.Server {
             if (_tablesFrame != Time.frameCount) {
                 _tablesFrame = Time.frameCount;
                 _tablesByHolder.Clear();
-                foreach (var zdo in StableIds.Recent(TablePrefab, 10f))
+                foreach (var zdo in StableIds.Recent(TablePrefab, TablesReadSeconds))
                 {
                     if (zdo == null) continue;
                     var holder = HolderOfGround(zdo.GetPosition());
@@ -363,11 +363,11 @@ namespace ClanWars.Server {
         }
 
         // A clan's age, capped at the fifth; no clan stands at age 0.
-        private static int AgeOf(Clan clan) => clan == null ? 0 : Mathf.Min(ClanAges.Clamp(clan.age), 5);
+        private static int AgeOf(Clan clan) => clan == null ? 0 : Mathf.Min(ClanAges.Clamp(clan.age), BossDef.BattleAges);
 
         // An age is keyed by the boss that brought it; age 0 has no key.
         private static string AgeKey(int age) => age <= 0 ? "" :
-            ClanWars.Model.BossDef.All[Mathf.Min(age, Mathf.Min(5, ClanWars.Model.BossDef.All.Length)) - 1].Key;
+            ClanWars.Model.BossDef.All[Mathf.Min(age, Mathf.Min(BossDef.BattleAges, ClanWars.Model.BossDef.All.Length)) - 1].Key;
 
         // The biome an age's boss comes from, Meadows when there is none.
         private static Heightmap.Biome BiomeOfAge(string ageKey) {

@@ -294,7 +294,7 @@ namespace ClanWars.Server
             _fieldEmptyBeats.TryGetValue(key, out int beats);
             // The count goes up once per beat while the whole clan is off the field, and any
             // return resets it, so three beats in a row are needed.
-            return (_fieldEmptyBeats[key] = beats + 1) >= 3;
+            return (_fieldEmptyBeats[key] = beats + 1) >= FieldEmptyBeats;
         }
 
         void EndClanBattle(ClanBattle battle, ClanBattleOutcome outcome, string winnerClan = null,

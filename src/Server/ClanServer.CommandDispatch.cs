@@ -372,11 +372,11 @@ namespace ClanWars.Server
         private void TellNotReady(long peer, string message)
         {
             var now = UnityEngine.Time.realtimeSinceStartup;
-            if (_notReadyTold.TryGetValue(peer, out var last) && last.Key == message && now - last.Value < 5f)
+            if (_notReadyTold.TryGetValue(peer, out var last) && last.Key == message && now - last.Value < NotReadyQuietSeconds)
                 return;
             // Entries 5 seconds old or older are pruned on each send, so the table holds only
             // peers told something recently.
-            foreach (var k in _notReadyTold.Where(kv => now - kv.Value.Value >= 5f).Select(kv => kv.Key).ToList())
+            foreach (var k in _notReadyTold.Where(kv => now - kv.Value.Value >= NotReadyQuietSeconds).Select(kv => kv.Key).ToList())
                 _notReadyTold.Remove(k);
             _notReadyTold[peer] = new KeyValuePair<string, float>(message, now);
             Rpc.SendText(peer, message);

@@ -109,7 +109,7 @@ namespace ClanWars.Server
             if (over != null) { error = "Amount for '" + over.prefab + "' must be 1-" + limit + "."; return null; }
             // The type count is checked after merging, so Wood:1,Wood:1 counts as one type, not
             // two.
-            if (list.Count > 5) { error = "At most " + 5 + " item types per side."; return null; }
+            if (list.Count > ItemKindsPerSide) { error = "At most " + ItemKindsPerSide + " item types per side."; return null; }
             return list;
         }
 

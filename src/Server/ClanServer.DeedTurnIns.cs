@@ -450,7 +450,7 @@ namespace ClanWars.Server
         {
             // A send older than twenty seconds no longer counts as out.
             return _handOversOut.TryGetValue(HandOverKey(playerId, kind), out float at) &&
-                   Time.realtimeSinceStartup - at < 20f;
+                   Time.realtimeSinceStartup - at < HandOverWait;
         }
 
         private void HandOverSent(long playerId, string kind)
@@ -762,7 +762,7 @@ namespace ClanWars.Server
             // Only a watch that is new or has run out sends the state at once. A refresh within
             // the window just extends it by twenty seconds.
             bool fresh = !_hallWatchers.TryGetValue(playerId, out float until) || now > until;
-            _hallWatchers[playerId] = now + 20f;
+            _hallWatchers[playerId] = now + HallWatchSeconds;
             if (fresh) { Rpc.SendState(peer, BuildStateFor(playerId)); }
         }
 

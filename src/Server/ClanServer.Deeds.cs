@@ -105,7 +105,7 @@ namespace ClanWars.Server
             if (Time.realtimeSinceStartup < _nextDeedsTick) return;
             // The next tick is scheduled before the checks, so the sweep runs at most every five
             // seconds even while it is disabled.
-            _nextDeedsTick = Time.realtimeSinceStartup + 5f;
+            _nextDeedsTick = Time.realtimeSinceStartup + DeedsTickSeconds;
             if (!DeedsConfig.ServerEnabled || Db.EconomicRecoveryRequired) return;
             long now = ClanDatabase.Now();
             bool any = false;
@@ -123,7 +123,7 @@ namespace ClanWars.Server
                 _deedsMeasuredAt.TryGetValue(clan.id, out float at);
                 // At most one measuring per clan per minute on the tick; MeasureDeedsFor allows
                 // one every ten seconds on demand. A clan never measured reads 0.
-                if (Time.realtimeSinceStartup - at < 60f) continue;
+                if (Time.realtimeSinceStartup - at < DeedsMeasureSeconds) continue;
                 if (MeasureDeeds(clan, now))
                     any = true;
             }
@@ -136,7 +136,7 @@ namespace ClanWars.Server
         {
             if (clan == null || !DeedsConfig.ServerEnabled || Db.EconomicRecoveryRequired) return;
             _deedsMeasuredAt.TryGetValue(clan.id, out float at);
-            if (Time.realtimeSinceStartup - at < 10f) return;
+            if (Time.realtimeSinceStartup - at < DeedsMeasureOnOpenSeconds) return;
             if (MeasureDeeds(clan, ClanDatabase.Now())) { Db.Dirty = true; _pushPending = true; }
         }
 

@@ -511,7 +511,7 @@ namespace ClanWars.Server
             float now=Time.realtimeSinceStartup;
             // Retries run at most every 10 seconds unless _returnsDue forces an earlier pass.
             if(!_returnsDue && now<_nextReturnsTry)return;
-            _returnsDue=false;_nextReturnsTry=now+10f;
+            _returnsDue=false;_nextReturnsTry=now+ReturnsRetrySeconds;
             // A held return is revisited after a while or when the ground
             // fingerprint changes.
             int fingerprint=_returnsAwaitingPost.Count>0
@@ -552,7 +552,7 @@ namespace ClanWars.Server
                     if(!RehomeReturn(held,clan,
                             gone?PostTakenDown:PostGroundLost))
                         _returnsAwaitingPost[held.id]=(GroundFingerprint(),
-                            now + 600f);
+                            now + AwaitingPostRetrySeconds);
                     continue;
                 }
                 // A container that is not gone but cannot be found yet ends the whole pass, not

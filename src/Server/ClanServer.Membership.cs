@@ -232,7 +232,7 @@ namespace ClanWars.Server
                         // Activity is covered for 120 from the handover, going by SafeDeadline's
                         // arguments. Math.Max keeps the clan-wide timestamps from moving
                         // backwards.
-                        target.activityCoveredThrough = SafeDeadline(clan.leaderSince, 120);
+                        target.activityCoveredThrough = SafeDeadline(clan.leaderSince, Clan.ActivityCoverageSeconds);
                         clan.lastMemberActiveAt = Math.Max(clan.lastMemberActiveAt, clan.leaderSince);
                         clan.activityCoveredThrough = Math.Max(clan.activityCoveredThrough, target.activityCoveredThrough);
                     }

@@ -598,7 +598,7 @@ namespace ClanWars.Server
         {
             // Results are cached for 5 seconds of real time. Callers receive the shared list,
             // which the next refresh clears in place.
-            if (Time.realtimeSinceStartup - _clanPortalsReadAt < 5f)
+            if (Time.realtimeSinceStartup - _clanPortalsReadAt < ClanPortalReadSeconds)
                 return _clanPortals;
             _clanPortalsReadAt = Time.realtimeSinceStartup;
             _clanPortals.Clear();
@@ -610,7 +610,7 @@ namespace ClanWars.Server
 
             // Ordered by uid before stamping, so portals first seen together receive stamps in a
             // stable order.
-            var fresh = StableIds.Recent("ClanWars_MoshpitPortal", 10f).OrderBy(z => z.m_uid.UserID)
+            var fresh = StableIds.Recent("ClanWars_MoshpitPortal", ClanPortalSweptWithin).OrderBy(z => z.m_uid.UserID)
                 .ThenBy(z => z.m_uid.ID).ToList();
             foreach (var z in fresh)
                 if (z.GetLong(PortalSince) == 0)

@@ -47,7 +47,7 @@ namespace ClanWars.Server
             {
                 // Another connection already holds this character. If the asker truly plays it and the holder's
                 // connection has gone quiet, the holder is taken to be gone.
-                if (truePlayer == claimed && holder.m_rpc != null && holder.m_rpc.GetTimeSinceLastPing() > 10f)
+                if (truePlayer == claimed && holder.m_rpc != null && holder.m_rpc.GetTimeSinceLastPing() > QuietConnectionSeconds)
                 {
                     return true;   // the holder is gone
                 }
@@ -67,9 +67,9 @@ namespace ClanWars.Server
             // Within 30 seconds of the last refusal the peer is still forgotten but no warning or
             // message is sent again. A peer refused at 0s and again at 20s is told once; at 31s it
             // is told again.
-            if (_refusedAt.TryGetValue(peer, out last) && now - last < 30f) return;   // told once, not at every ping
+            if (_refusedAt.TryGetValue(peer, out last) && now - last < RefusedQuietSeconds) return;   // told once, not at every ping
             // The table is pruned as it is written to, so a peer that has since gone is not left in it.
-            foreach (long gone in System.Linq.Enumerable.Where(_refusedAt, kv => now - kv.Value >= 30f).Select(kv => kv.Key).ToList())
+            foreach (long gone in System.Linq.Enumerable.Where(_refusedAt, kv => now - kv.Value >= RefusedQuietSeconds).Select(kv => kv.Key).ToList())
                 _refusedAt.Remove(gone);
             _refusedAt[peer] = now;
             Log.Warn("Refused a clan message: connection " + peer + " " + why + ".");
@@ -223,7 +223,7 @@ namespace ClanWars.Server
             float now = Time.realtimeSinceStartup;
             float last;
             // The recovery notice goes to a peer at most once a minute.
-            if (_recoveryToldAt.TryGetValue(peer, out last) && now - last < 60f) return;
+            if (_recoveryToldAt.TryGetValue(peer, out last) && now - last < TellRecoveryEverySeconds) return;
             _recoveryToldAt[peer] = now;
             Rpc.SendText(peer, "Clan changes are paused because economic save recovery is required. Ask the server administrator to inspect the database and its economic seal.");
         }

@@ -299,7 +299,7 @@ namespace ClanWars.Server
         {
             // A non-owner sees a claim out to 400 beyond the claim radius; e.g. radius 30 gives
             // 430.
-            float radius = Mathf.Max(1f, ModConfig.WardClaimRadius.Value) + 400f;
+            float radius = Mathf.Max(1f, ModConfig.WardClaimRadius.Value) + VisibleClaimMargin;
             bool have = _playerToPeer.TryGetValue(playerId, out var peer);
             Vector3 p = Vector3.zero;
             if (have)
@@ -320,7 +320,7 @@ namespace ClanWars.Server
                 if (own) view.ownWards.Add(new UiWard { wardUser = c.wardUser, wardId = c.wardId, x = Mathf.RoundToInt(c.x), z = Mathf.RoundToInt(c.z), name = c.name ?? "", uid = c.uid, feathers = FeathersIn(c) });
             }
 
-            float oRadius = Mathf.Max(1f, ModConfig.ClanOutpostFlagTerritoryClaim.Value) + 400f;
+            float oRadius = Mathf.Max(1f, ModConfig.ClanOutpostFlagTerritoryClaim.Value) + VisibleClaimMargin;
             if (!ClanOutpostFlag.HasRegistrationCollision) foreach (var o in Db.Store.outposts)
             {
                 bool own = clan != null && o.clanId == clan.id;

@@ -148,7 +148,7 @@ namespace ClanWars.Server
                     // A holder whose fresh report does not show the relic after start gets 8
                     // seconds before the relic is laid down. The check runs only once per server
                     // run.
-                    _leftBehind[r.instanceId ?? ""] = Time.realtimeSinceStartup + 8f;
+                    _leftBehind[r.instanceId ?? ""] = Time.realtimeSinceStartup + LeftBehindWait;
                     _relicScanNeeded = true;
                 }
             }
@@ -183,7 +183,7 @@ namespace ClanWars.Server
                 // player, so the deadline is now. Otherwise the world gets 8 s to show where it
                 // was put.
                 var leftWithPlayer = last != null && last.final && last.items.Any(i => i.key == rec.key && i.instanceId == rec.instanceId);
-                _leftBehind[rec.instanceId ?? ""] = Time.realtimeSinceStartup + (leftWithPlayer ? 0f : 8f);
+                _leftBehind[rec.instanceId ?? ""] = Time.realtimeSinceStartup + (leftWithPlayer ? 0f : LeftBehindWait);
                 _relicScanNeeded = true;
                 if (!leftWithPlayer) Log.Info(rec.holderName + " left, last seen with " + rec.key + "; looking for where they put it.");
             }

@@ -578,7 +578,7 @@ namespace ClanWars.Server
 						float dx = p.x - round.at.x;
 						float dz = p.z - round.at.z;
 						// Within 140 m of an unsettled shrine.
-						if (dx * dx + dz * dz < 140f * 140f)
+						if (dx * dx + dz * dz < SettleGather * SettleGather)
 						{ round.nearby.Add(zdo); }
 					}
 				}

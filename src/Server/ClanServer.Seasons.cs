@@ -93,7 +93,7 @@ namespace ClanWars.Server
             if (!st.seasonRunning && now >= st.seasonStartsAt && SeasonChangeSaveable())
             {
                 //A season that begins right after one ended is announced a little later, after the end
-                StartSeason(rules, now, wasRunning ? 10f : 0f);
+                StartSeason(rules, now, wasRunning ? SeasonAnnounceGap : 0f);
             }
         }
 
@@ -210,7 +210,7 @@ namespace ClanWars.Server
             // blocks retries until 110.
             if (Time.realtimeSinceStartup < _seasonSaveRetryAt) return false;
             if (Db.Save(true)) return true;
-            _seasonSaveRetryAt = Time.realtimeSinceStartup + 10f;
+            _seasonSaveRetryAt = Time.realtimeSinceStartup + SeasonSaveRetrySeconds;
             return false;
         }
 
@@ -267,7 +267,7 @@ namespace ClanWars.Server
             {
                 // The recap is sent a few seconds after the end and reward lines, so it arrives
                 // after them.
-                Later(4f, delegate { SendRecapToAll(season, recap); });
+                Later(RecapAfterSeconds, delegate { SendRecapToAll(season, recap); });
             }
             if (rec.placings.Count > 0 || recap.Count > 0)
             {
@@ -594,7 +594,7 @@ namespace ClanWars.Server
             TellHacksilver(winner, MintHacksilver(winner, amount));
             DeedsOnRaidRenown(winner, loser, raid, attackerWon, standing, now);
             //The clans that helped the winning side get half the award, rounded down.
-            int helperAmount = Mathf.FloorToInt(amount * 0.5f);
+            int helperAmount = Mathf.FloorToInt(amount * RenownRules.AllyShare);
             RaidSide winSide = attackerWon ? RaidSide.Attacker : RaidSide.Defender;
             // Duplicates are removed, and each helper's side is checked again at award time. A
             // clan that switched sides since being noted gets nothing.

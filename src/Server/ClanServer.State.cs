@@ -144,7 +144,7 @@ namespace ClanWars.Server
                     items = Describe(s.items),
                     duration = System.Math.Max(0L, s.arriveAt - s.departedAt),
                     secondsLeft = System.Math.Max(0L, s.arriveAt - now),
-                    state = s.State == ShipmentState.AwaitingWorldSave ? 2 : s.state,
+                    state = s.State == ShipmentState.AwaitingWorldSave ? SyncDelivery.Done : s.state,
                     toPost = s.toPostLabel ?? "",
                     toPostUser = s.toPostUser, toPostId = s.toPostId,
                     routeKnown = s.routeKnown, fromX = s.fromX, fromZ = s.fromZ,
@@ -195,7 +195,7 @@ namespace ClanWars.Server
                     countsVisible = here_,
                     attackers = here_ ? raid.attackersNow : 0,
                     defenders = here_ ? raid.defendersNow : 0,
-                    contested = raid.stateNow == 3,
+                    contested = raid.stateNow == (int)CaptureState.Contested,
                     onOutpost = raid.onOutpost,
                     shieldSecondsLeft = (int)Math.Max(0L, raid.shieldUntil - now),
                 });
@@ -276,7 +276,7 @@ namespace ClanWars.Server
                 var raven = new UiRaven
                 {
                     slot = slot,
-                    state = mission != null ? 1 : (last != null ? 2 : 0),
+                    state = mission != null ? SyncRaven.Flying : (last != null ? 2 : 0),
                 };
                 if (show != null)
                 {
@@ -354,7 +354,7 @@ namespace ClanWars.Server
         {
             // The portal list is rebuilt at most every ten seconds of real time. Callers in
             // between get the same list object, which the next rebuild clears in place.
-            if (Time.realtimeSinceStartup - _portalsReadAt < 10f) return _portalsInto;
+            if (Time.realtimeSinceStartup - _portalsReadAt < PortalReadSeconds) return _portalsInto;
             _portalsReadAt = Time.realtimeSinceStartup;
             _portalsInto.Clear();
             var zm = ZDOMan.instance;
@@ -426,7 +426,7 @@ namespace ClanWars.Server
             bool full = forced || now >= _nextFullPush;
             // The next full push is scheduled only when one happens, so a forced push also delays
             // the timed one by thirty seconds.
-            if (full) _nextFullPush = now + 30f;
+            if (full) _nextFullPush = now + FullPushEverySeconds;
             uint posts = PostsRevision();
             foreach (var pair in _peerToPlayer)
             {

@@ -312,7 +312,7 @@ namespace ClanWars.Server
             _outboxSaveTimer += dt;
             // Saved at most every five seconds outside NextSeq and SendFeed, so many events cost
             // one write.
-            if (_outboxDirty && _outboxSaveTimer >= 5f) SaveOutbox();
+            if (_outboxDirty && _outboxSaveTimer >= OutboxSaveSeconds) SaveOutbox();
 
             _sinceOnline += dt;
             if (_sinceOnline >= OnlineRefreshSeconds)
@@ -472,7 +472,7 @@ namespace ClanWars.Server
                 {
                     // The member with rank 2 is the leader; a new clan without one is credited to
                     // "?".
-                    var leader = clan.members.Values.FirstOrDefault(m => m.rank == 2);
+                    var leader = clan.members.Values.FirstOrDefault(m => m.rank == (int)ClanRank.Leader);
                     Record("clan.founded", "public", One(id), "server.discord.clan_founded",
                         "The clan [{tag}] {name} was founded by {by}.",
                         Args("tag", clan.tag, "name", clan.name, "by", leader?.name ?? "?"), null);
@@ -520,7 +520,7 @@ namespace ClanWars.Server
                         Record("member.joined", "clan", One(id), "server.discord.member_joined", "{player} joined the clan.", Args("player", m.Value.name), null);
                     else if (before.rank != m.Value.rank)
                     {
-                        if (m.Value.rank == 2)
+                        if (m.Value.rank == (int)ClanRank.Leader)
                             Record("member.leader", "clan", One(id), "server.discord.member_leader", "{player} is the clan's leader now.", Args("player", m.Value.name), null);
                         else
                             Record("member.rank", "clan", One(id), "server.discord.member_rank", "{player} is now {rank}.",

@@ -25,7 +25,7 @@ namespace ClanWars.Server
             // Contract 1 is the payload version the bot reads; the same value is written in
             // Common.
             var payload = JNode.Object()
-                .Set("contract", 1)
+                .Set("contract", DiscordFeed.Contract)
                 .Set("clanWarsVersion", version)
                 .Set("worldId", worldId)
                 .Set("worldName", worldName)
@@ -113,7 +113,7 @@ namespace ClanWars.Server
         /// </summary>
         private static JNode Common(string worldId)
             => JNode.Object()
-                .Set("contract", 1)
+                .Set("contract", DiscordFeed.Contract)
                 .Set("worldId", worldId ?? "")
                 .Set("sentAt", ClanDatabase.Now());
     }
