@@ -142,9 +142,9 @@ namespace ClanWars.Server {
                 }
                 if (verb == "battle_table_close") _battleTableSessions.Remove(existing.table);
                 else {
-                    // Each keep extends the session by ClearanceReach from now, so the client has
+                    // Each keep extends the session by 15 seconds from now, so the client has
                     // to keep renewing it while the table window is open.
-                    existing.until = Time.realtimeSinceStartup + ClearanceReach;
+                    existing.until = Time.realtimeSinceStartup + 15f;
                     SendBattleTableSession(existing);
                 }
                 return;
@@ -177,7 +177,7 @@ namespace ClanWars.Server {
             var session = new BattleTableSession {
                 table = table, peer = peer, player = playerId, clan = clan.id, request = args[2],
                 token = System.Guid.NewGuid().ToString("N"),
-                until = Time.realtimeSinceStartup + ClearanceReach
+                until = Time.realtimeSinceStartup + 15f
             };
             _battleTableSessions[table] = session;
             SendBattleTableSession(session);

@@ -44,8 +44,8 @@ namespace ClanWars.Server
                 hi = Mathf.Max(hi, h);
             }
             // The ground is refused when its highest and lowest samples differ by more than
-            // PitSettleSeconds.
-            if (hi - lo > PitSettleSeconds) return false;
+            // 12 m.
+            if (hi - lo > 12f) return false;
 
             // The field height is the highest sample, so the field sits at or above every sampled
             // point.
@@ -62,14 +62,14 @@ namespace ClanWars.Server
                 if (Utils.DistanceXZ(at, new Vector3(mp.x, 0f, mp.z)) < radius + 200f) return false;
             foreach (var r in Db.Store.relics)
                 if (Utils.DistanceXZ(at, new Vector3(r.lastX, 0f, r.lastZ)) <
-                    radius + ModerCreditReach) return false;
+                    radius + 100f) return false;
             // Only fighting battles keep the new field away, by both radii plus 50 m, so two live
             // fields do not overlap.
             foreach (var battle in Db.Store.clanBattles)
                 if (battle.State == ClanBattleState.Fighting && battle.fieldRadius > 0f &&
                     Utils.DistanceXZ(at, new Vector3(battle.fieldX, 0f, battle.fieldZ)) <
                     radius + battle.fieldRadius + 50f) return false;
-            if (KeepAwayPlaces.TooClose(x, z, radius + ModerCreditReach)) return false;
+            if (KeepAwayPlaces.TooClose(x, z, radius + 100f)) return false;
             if (LocationUnder(x, z, radius)) return false;
             if (PlayerMarksNear(x, z, radius)) return false;
             // height is set only on success; every early return leaves it at zero.
@@ -97,7 +97,7 @@ namespace ClanWars.Server
                         if (instance.m_location == null) continue;
                         _fieldKeepOut.Add(new Vector3(instance.m_position.x, instance.m_position.z,
                             Mathf.Max(instance.m_location.m_exteriorRadius,
-                                      instance.m_location.m_interiorRadius) + PitSettleSeconds));
+                                      instance.m_location.m_interiorRadius) + 12f));
                     }
             }
             foreach (var keep in _fieldKeepOut)

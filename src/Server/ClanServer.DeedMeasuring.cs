@@ -135,11 +135,10 @@ namespace ClanWars.Server
             // Negative and zero durations show as 0s; fractional seconds round to the nearest
             // whole second.
             long t = s <= 0.0 ? 0 : (long)Math.Round(s);
-            if (t < InactivityPollSeconds) return t + "s";
-            // Minutes and seconds both come from division by InactivityPollSeconds, so the output
-            // reads as minutes only when that constant is 60; e.g. 3725 with 60 gives "1h 2m".
-            if (t < 60 * InactivityPollSeconds) return (t / InactivityPollSeconds) + "m " + (t % InactivityPollSeconds) + "s";
-            return (t / (60 * InactivityPollSeconds)) + "h " + ((t / InactivityPollSeconds) % InactivityPollSeconds) + "m";
+            if (t < 60L) return t + "s";
+            // Minutes and seconds both come from division by 60; e.g. 3725 gives "1h 2m".
+            if (t < 60 * 60L) return (t / 60L) + "m " + (t % 60L) + "s";
+            return (t / (60 * 60L)) + "h " + ((t / 60L) % 60L) + "m";
         }
 
         static bool TryFloat(string s, out float f) => float.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out f);

@@ -586,7 +586,7 @@ namespace ClanWars.Server
             if (WorldLoaded) return true;
             // A load error keeps the world not ready even if objects exist.
             if (ZNet.m_loadError) return false;
-            return ZDOMan.instance != null && ZDOMan.instance.NrOfObjects() > 0 && Time.realtimeSinceStartup - _startedAt > ClearanceReach;
+            return ZDOMan.instance != null && ZDOMan.instance.NrOfObjects() > 0 && Time.realtimeSinceStartup - _startedAt > 15f;
         }
 
         private bool RefuseDuringRaid(long peer, Clan clan, string what)

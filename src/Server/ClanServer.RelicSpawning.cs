@@ -23,7 +23,7 @@ namespace ClanWars.Server
 			// A pit must fit inside the world's radius, with the search area and a margin
 			// kept clear of the edge.
 			var worldLimit = 10000f - Mathf.Max(1f, RelicConfig.SearchAreaRadius.Value)
-				- ModerCreditReach;
+				- 100f;
 			var traders = TraderCamps();
 			var candidates = new List<Vector3>();
 			// Stops at twelve candidates so a generous attempt count does not spend every try once
@@ -249,7 +249,7 @@ namespace ClanWars.Server
 						// Packs x and z into the first two fields and the keep-out radius into the
 						// third; the check below reads them back that way.
 						_keepOut.Add(new Vector3(instance.m_position.x, instance.m_position.z,
-							Mathf.Max(instance.m_location.m_exteriorRadius, instance.m_location.m_interiorRadius) + PitSettleSeconds));
+							Mathf.Max(instance.m_location.m_exteriorRadius, instance.m_location.m_interiorRadius) + 12f));
 					}
 				}
 			}

@@ -224,8 +224,8 @@ namespace ClanWars.Server
         /// <summary>Is a player's report of their own gear recent enough to act on (see <see cref="_relicReports"/>)?</summary>
         bool ReportFresh(Report r) => r != null && (r.final || ClanDatabase.Now() - r.at <= ReportFreshSeconds);
 
-        /// <summary>How many seconds a holder's report of their gear stays fresh: twice the tracking interval and five more, and never less than <see cref="ClearanceReach"/>.</summary>
-        static long ReportFreshSeconds => (long)Mathf.Ceil(Mathf.Max(ClearanceReach, 2 * Mathf.Max(1f, RelicConfig.TrackingIntervalSeconds.Value) + 5f));
+        /// <summary>How many seconds a holder's report of their gear stays fresh: twice the tracking interval and five more, and never less than 15.</summary>
+        static long ReportFreshSeconds => (long)Mathf.Ceil(Mathf.Max(15f, 2 * Mathf.Max(1f, RelicConfig.TrackingIntervalSeconds.Value) + 5f));
 
         void TrackRelics(long now)
         {

@@ -39,7 +39,7 @@ namespace ClanWars.Server
             bool wasRunning;
             // This only acts when the reading is at or above every earlier one. A reading that is
             // merely behind is handled by the wait above, not by moving the season.
-            if (atHighest && st.seasonRunning && st.seasonStartsAt - now > ReturnKeptSeconds)
+            if (atHighest && st.seasonRunning && st.seasonStartsAt - now > RenownBook.Day)
             {
                 //a running season that starts more than a day ahead of a clock at its highest yet
                 //can only come from a clock that ran ahead and is back, so it is pulled in to this week

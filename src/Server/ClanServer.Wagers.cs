@@ -54,8 +54,8 @@ namespace ClanWars.Server
         /// <summary>Requires durable storage before the caller reports success.</summary>
         private bool SaveWagers ()
         {
-            if (Db.Store.version < MinEscrowTimeoutSeconds)
-                Db.Store.version = MinEscrowTimeoutSeconds;
+            if (Db.Store.version < 10)
+                Db.Store.version = 10;
             Db.Dirty = true;
             // A failed save puts the economy into recovery and returns false, so callers never
             // report success without durable storage.
@@ -271,8 +271,8 @@ namespace ClanWars.Server
                 // reports failure if the save does not land.
                 w.migrated = true;
                 Db.Store.wagers = w;
-                if (Db.Store.version < MinEscrowTimeoutSeconds)
-                    Db.Store.version = MinEscrowTimeoutSeconds;
+                if (Db.Store.version < 10)
+                    Db.Store.version = 10;
                 Db.Store.inventoryTransactions.RemoveAll(LegacyWagerTransaction);
                 Db.Store.inventoryReturns.RemoveAll(r => heldReturns.ContainsKey(r.id));
                 Db.Store.clanBattleWinnings.Clear();
