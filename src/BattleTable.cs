@@ -154,9 +154,7 @@ namespace ClanWars
         /// <summary>Whether a table still holds stored items that the wager ledger has not taken over yet.</summary>
         internal static bool Holding(GameObject go)
         {
-            // The name is written out rather than taken from BattleTable.PrefabName, so the two
-            // must be changed together.
-            if (go == null || Utils.GetPrefabName(go) != "piece_cartographytable") return false;
+            if (go == null || Utils.GetPrefabName(go) != BattleTable.PrefabName) return false;
             // On the server, once the stored wagers are migrated, no table is held back, whatever
             // the client state says.
             if (ZNet.instance != null && ZNet.instance.IsServer() &&

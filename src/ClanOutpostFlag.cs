@@ -44,7 +44,7 @@ namespace ClanWars
         /// This must hash the same text as PrefabName. FindCollision compares it with other
         /// prefabs' name hashes, and m_namedPrefabs is keyed by it.
         /// </summary>
-        public static readonly int Hash = StringExtensionMethods.GetStableHashCode("ClanOutpostFlag");
+        public static readonly int Hash = StringExtensionMethods.GetStableHashCode(PrefabName);
 
         /// <summary>
         /// Both are looked up once by name. If either is missing the lookup gives null:

@@ -29,7 +29,7 @@ namespace ClanWars
         private static readonly FieldInfo NamedPrefabs = AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs");
         private static readonly MethodInfo LearnPieces = AccessTools.Method(typeof(Player), "UpdateKnownRecipesList");
 
-        public static readonly int Hash = "ClanWard".GetStableHashCode();
+        public static readonly int Hash = PrefabName.GetStableHashCode();
         public static float VanillaRadius = 32f;
         private static readonly MethodInfo CloneM = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
         private static readonly FieldInfo AllAreas = AccessTools.Field(typeof(PrivateArea), "m_allAreas");

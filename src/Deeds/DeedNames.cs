@@ -245,9 +245,9 @@ namespace ClanWars.Deeds
                 case "Mistlands_DvergrBossEntrance1":      return "The Queen's lair";
                 case "FaderLocation":                      return "Fader's altar";
                 case "DN_Bossroom":                        return "Kall Fimbulbringer's hall";
-                case "Vendor_BlackForest":                 return "Haldor";
-                case "Hildir_camp":                        return "Hildir";
-                case "BogWitch_Camp":                      return "The Bog Witch";
+                case DeedCatalogue.Haldor:                 return "Haldor";
+                case DeedCatalogue.Hildir:                 return "Hildir";
+                case DeedCatalogue.BogWitch:               return "The Bog Witch";
                 default:                                   return prefab;
             }
         }

@@ -75,7 +75,7 @@ namespace ClanWars.Deeds {
 
         public string Key => Extension;
 
-        public string ItemPrefab => "CW_Kit_" + Extension;
+        public string ItemPrefab => KitItems.Prefix + Extension;
     }
 
     // What the Warlord stocks, by clan age.

@@ -56,7 +56,7 @@ namespace ClanWars.Moshpits
         }
 
         public const float AreaRadius = 25f;
-        public static float Area { get { return 25f * 25f * Mathf.PI; } }
+        public static float Area { get { return AreaRadius * AreaRadius * Mathf.PI; } }
         // The furthest edge of any plot.
         public const float OuterReach = 24f;
         // Where the inner ring of plots starts.

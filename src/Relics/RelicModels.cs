@@ -526,7 +526,7 @@ namespace ClanWars.Relics
                 if (!oneMesh) return of == lowPart && piece.Contains(v);
                 // In the one-mesh case the pendant is taken as everything within 7 cm above the
                 // lowest point and 6 cm to either side of it, across every part.
-                return of.At[v].y < low.y + 0.07f && Mathf.Abs(of.At[v].x - low.x) < 0.06f;
+                return of.At[v].y < low.y + ChainPendantReach && Mathf.Abs(of.At[v].x - low.x) < 0.06f;
             }
 
             float top = low.y, zHigh = low.z, zLow = low.z, xLow = low.x, xHigh = low.x;

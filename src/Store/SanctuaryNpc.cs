@@ -164,7 +164,7 @@ public abstract class SanctuaryNpc : MonoBehaviour, Hoverable, Interactable
         if (!Sanctuary.Centre(out var centre)) centre = _home;
         // A meadow over 12 m keeps targets 8 m inside its wall, e.g. radius 30 gives 22; a smaller
         // one or none uses the fixed 8 m.
-        var within = Sanctuary.Radius > 12f ? Sanctuary.Radius - 8f : Margin;
+        var within = Sanctuary.Radius > 12f ? Sanctuary.Radius - Margin : Margin;
         // A few tries at a spot that is dry and not crowded, then wait a while rather than loop.
         for (var i = 0; i < 6; i++)
         {

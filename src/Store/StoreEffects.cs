@@ -27,7 +27,7 @@ namespace ClanWars.Store {
             if (string.IsNullOrWhiteSpace(weapon.m_shared.m_ammoType)) return true;
             Skills.SkillType skill = weapon.m_shared.m_skillType;
             if (skill != Skills.SkillType.Bows && skill != Skills.SkillType.Crossbows) return true;     // ammo users only
-            float chance = StoreTrinkets.Bonus("fletcher");
+            float chance = StoreTrinkets.Bonus(StoreCatalog.Fletcher);
             // Random.value lies in [0, 1], so a bonus of 0.25 saves about one shot in four, and a
             // bonus of 1 or more saves every shot.
             if (chance <= 0f || Random.value >= chance) return true;                          // off, or just unlucky
@@ -58,14 +58,14 @@ namespace ClanWars.Store {
             // A zero or negative time is left alone, so scaling never turns it into a larger
             // reduction.
             if (time <= 0f) return;
-            float fx = StoreConfig.Fx("tamer");
+            float fx = StoreConfig.Fx(StoreCatalog.Tamer);
             if (fx <= 0f) return;
             // The list is shared between calls and cleared first so players from the last lookup
             // are not counted twice.
             Around.Clear();
             Player.GetPlayersInRange(__instance.transform.position, Near, Around);
             foreach (Player player in Around) {
-                if (player == null || !StoreTrinkets.Wears(player, "tamer")) continue;
+                if (player == null || !StoreTrinkets.Wears(player, StoreCatalog.Tamer)) continue;
                 // Each wearer multiplies again, so with a bonus of 0.5 two wearers give 1.5 × 1.5
                 // = 2.25 times the time taken off.
                 time *= 1f + fx;

@@ -268,7 +268,7 @@ namespace ClanWars.Store
 
                     // Only the trinket with this key gets the light. The key must match the one
                     // RefreshTexts checks.
-                    if (trinket.Key == "lantern")
+                    if (trinket.Key == StoreCatalog.Lantern)
                     {
                         Light(go);
                     }
@@ -341,7 +341,7 @@ namespace ClanWars.Store
             point.color = new Color(1f, 0.86f, 0.62f);
             // Range stays at least 0.01 even for a configured 0 or below. A radius of 0 is handled
             // by disabling the light in RefreshTexts instead.
-            point.range = Mathf.Max(0.01f, StoreConfig.Fx("lantern"));
+            point.range = Mathf.Max(0.01f, StoreConfig.Fx(StoreCatalog.Lantern));
             point.intensity = 1.2f;
             point.shadows = LightShadows.None;
 
@@ -377,14 +377,14 @@ namespace ClanWars.Store
                     statusEffect.m_tooltip = effect;
                 }
 
-                if (trinket.Key == "lantern")
+                if (trinket.Key == StoreCatalog.Lantern)
                 {
                     // Transform.Find and GetComponentInChildren(true) both reach the inactive
                     // child.
                     Light light = go.transform.Find(LanternAttachChild)?.GetComponentInChildren<Light>(true);
                     if (light != null)
                     {
-                        float radius = StoreConfig.Fx("lantern");
+                        float radius = StoreConfig.Fx(StoreCatalog.Lantern);
                         light.range = Mathf.Max(0.01f, radius);
                         // For example, a radius of 0 gives range 0.01 and enabled false.
                         light.enabled = radius > 0f; // a radius of 0 turns the light off

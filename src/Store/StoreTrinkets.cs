@@ -334,7 +334,7 @@ namespace ClanWars.Store
             // Only hits the local player lands on creatures are boosted.
             if (hit == null || player == null || hit.m_attacker != player.GetZDOID()
                 || !SeasonRewards.IsCreature(__instance)) return;
-            float bonus = StoreTrinkets.Bonus("huntsman");
+            float bonus = StoreTrinkets.Bonus(StoreCatalog.Huntsman);
             // For example, a bonus of 0.25 multiplies the damage by 1.25.
             if (bonus > 0f) hit.ApplyModifier(1f + bonus);
         }
@@ -350,12 +350,12 @@ namespace ClanWars.Store
             // bonus.
             if (RelicClassifiers.IsForestry(target))
             {
-                float bonus = StoreTrinkets.Bonus("ironbark");
+                float bonus = StoreTrinkets.Bonus(StoreCatalog.Ironbark);
                 if (bonus > 0f) hit.m_damage.m_chop *= 1f + bonus;
             }
             else if (RelicClassifiers.IsMineable(target))
             {
-                float bonus = StoreTrinkets.Bonus("miner");
+                float bonus = StoreTrinkets.Bonus(StoreCatalog.Miner);
                 if (bonus > 0f) hit.m_damage.m_pickaxe *= 1f + bonus;
             }
         }
@@ -400,7 +400,7 @@ namespace ClanWars.Store
         {
             // The single | still evaluates forceUpdate, and the result matches ||.
             if (FoodTimer == null | forceUpdate || dt <= 0f || __instance != Player.m_localPlayer) return;
-            float bonus = StoreTrinkets.Bonus("hearth");
+            float bonus = StoreTrinkets.Bonus(StoreCatalog.Hearth);
             if (bonus <= 0f) return;
             float seconds = (float)FoodTimer.GetValue(__instance);
             // The extra subtraction slows the timer's advance by a factor of 1+bonus; with bonus
@@ -416,7 +416,7 @@ namespace ClanWars.Store
         {
             __state = 0f;
             if (player == null || player != Player.m_localPlayer || __instance.m_foodTime == null || Game.m_foodRate <= 0f) return;
-            float bonus = StoreTrinkets.Bonus("hearth");
+            float bonus = StoreTrinkets.Bonus(StoreCatalog.Hearth);
             // Idunn's bonus is used only when no hearth bonus applies; the two never stack.
             if (bonus <= 0f && RelicClient.LocalEquipped("Idunn")) bonus = Fx.V("IdunnFoodDurationBonus");
             if (bonus <= 0f) return;
@@ -446,11 +446,11 @@ namespace ClanWars.Store
             // Zero means nobody holds the controls.
             if (driver == 0) return;
             var p = Player.GetPlayer(driver);
-            if (p == null || !StoreTrinkets.Wears(p, "sailor")) return;
+            if (p == null || !StoreTrinkets.Wears(p, StoreCatalog.Sailor)) return;
             // The fight check applies to the driver, and for the local driver the local
             // battlefield is also consulted.
             if (MoshpitHonours.CombatOff(p) || (p == Player.m_localPlayer && ClanBattleField.Fighting)) return;
-            float bonus = StoreConfig.Fx("sailor");
+            float bonus = StoreConfig.Fx(StoreCatalog.Sailor);
             if (bonus > 0f) __result *= 1f + bonus;
         }
     }

@@ -13,7 +13,7 @@ namespace ClanWars.Store {
         public static bool IsWardStore(Container container) {
             // The store is told apart from other containers only by this inventory name, so
             // renaming the inventory breaks the match.
-            return container != null && container.GetInventory() != null && container.GetInventory().GetName() == "Clan Ward Feathers";
+            return container != null && container.GetInventory() != null && container.GetInventory().GetName() == ClanWard.FeatherStoreName;
         }
 
         private static int RowsFor(Vector3 at) {

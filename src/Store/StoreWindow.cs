@@ -109,9 +109,9 @@ namespace ClanWars.Store
         {
             var limits = ClanClient.Instance.Rules;
             // A limit of zero or below means no limit, so these two upgrades would buy nothing.
-            if (item.Key == "member_slot" && limits.maxClanSize <= 0)
+            if (item.Key == StoreCatalog.MemberSlot && limits.maxClanSize <= 0)
                 return "No member limit on this server.";
-            if (item.Key == "bigger_camps" && limits.outpostPieceLimit <= 0)
+            if (item.Key == StoreCatalog.BiggerCamps && limits.outpostPieceLimit <= 0)
                 return "No camp piece limit on this server.";
             return null;
         }
@@ -124,17 +124,17 @@ namespace ClanWars.Store
             {
                 // Ravens and trade posts are counted from the client state; the other upgrades are
                 // counted from the clan record.
-                case "fourth_raven":
+                case StoreCatalog.FourthRaven:
                     return state.storeRavens;
-                case "trade_post":
+                case StoreCatalog.TradePost:
                     return state.storeTradePosts;
-                case "bigger_camps":
+                case StoreCatalog.BiggerCamps:
                     return clan.storeCamps;
-                case "ward_store":
+                case StoreCatalog.WardStore:
                     return clan.storeWardStore;
-                case "member_slot":
+                case StoreCatalog.MemberSlot:
                     return clan.storeMembers;
-                case "banners":
+                case StoreCatalog.Banners:
                     // Banners are bought once, so ownership is reported as one or zero.
                     return clan.storeBanners ? 1 : 0;
                 default:
@@ -146,19 +146,19 @@ namespace ClanWars.Store
         {
             switch (item.Key)
             {
-                case "fourth_raven":
+                case StoreCatalog.FourthRaven:
                     return "One more Scout Raven for the clan.";
-                case "trade_post":
+                case StoreCatalog.TradePost:
                     return "One more trade post for the clan.";
-                case "bigger_camps":
+                case StoreCatalog.BiggerCamps:
                     return StoreConfig.CampStep + " more pieces in every camp"
                         + (clan == null || clan.warbound || !ClanClient.Instance.Rules.peacefulClansEnabled
                             ? "." : ", once the clan enters the war.");
-                case "ward_store":
+                case StoreCatalog.WardStore:
                     return "Five more feather slots in every Clan Ward.";
-                case "member_slot":
+                case StoreCatalog.MemberSlot:
                     return "Room for one more member.";
-                case "banners":
+                case StoreCatalog.Banners:
                     return "Members can build clan banners on the clan's land.";
                 default:
                     return "";
@@ -321,7 +321,7 @@ namespace ClanWars.Store
             // The light is rechecked only twice a second.
             if (_light == null || Time.time < _next) return;
             _next = Time.time + 0.5f;
-            float range = StoreConfig.Fx("lantern");
+            float range = StoreConfig.Fx(StoreCatalog.Lantern);
             // The range is kept above zero even when the configured value turns the light off.
             _light.range = Mathf.Max(0.01f, range);
             _light.enabled = range > 0 && _wearer != null && !Fighting(_wearer);
@@ -334,7 +334,7 @@ namespace ClanWars.Store
             // synced clan battle, where state 2 marks a fight in progress.
             if (p == Player.m_localPlayer) return ClanBattleField.Fighting;
             var cb = ClanClient.Instance.State.clanBattle;
-            return cb != null && cb.state == 2 && cb.fighterIds != null && cb.fighterIds.Contains(p.GetPlayerID());
+            return cb != null && cb.state == (int)ClanBattleState.Fighting && cb.fighterIds != null && cb.fighterIds.Contains(p.GetPlayerID());
         }
     }
 }
