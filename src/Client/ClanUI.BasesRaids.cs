@@ -352,7 +352,7 @@ namespace ClanWars.Client
             if (state == null || state.raids == null || clan == null) return new List<UiRaid>();
             // Only raids in state 1 that involve our tag are kept. Because false sorts first,
             // raids on us come before raids by us, and each group is ordered by time left.
-            return state.raids.Where(r => r.state == 1 && (r.attackerTag == clan.tag || r.defenderTag == clan.tag))
+            return state.raids.Where(r => r.state == SyncRaid.Active && (r.attackerTag == clan.tag || r.defenderTag == clan.tag))
                 .OrderBy(r => r.weAreAttacker).ThenBy(r => r.secondsLeft).ToList();
         }
 

@@ -194,7 +194,7 @@ namespace ClanWars.Client {
             // Past the three checks above, state.clanBattle is not null here: the flow branch only
             // hands control back when a battle exists.
             UiClanBattle battle = state.clanBattle;
-            bool officer = state.myRank >= 1;
+            bool officer = state.myRank >= (int)ClanRank.Officer;
             string them = "[" + battle.theirTag + "]";
             // secondsLeft was counted when the state arrived; taking off the time since keeps the
             // clock running between updates, floored at zero so a late update never shows a
@@ -207,7 +207,7 @@ namespace ClanWars.Client {
             // State 0 with outgoing set means our own challenge is waiting; the same state without
             // it is a challenge made to us, handled next. The order of these checks matters
             // because each later test drops the outgoing condition.
-            if (battle.state == 0 && battle.outgoing) {
+            if (battle.state == (int)ClanBattleState.Offered && battle.outgoing) {
                 if (!battle.inventoryPending)
                     rows.Add(y => Label(y, 0f, 780f,
                         "Challenge sent to " + them + ", " + battle.rosterSize.ToString() + " against " + battle.rosterSize.ToString() + ". They have " + left + " to answer.",
@@ -218,7 +218,7 @@ namespace ClanWars.Client {
                 rows.Add(y => Btn(y, 0f, 200f, "Withdraw", () => client.Command("clanbattle_withdraw"), null, officer));
                 return;
             }
-            if (battle.state == 0) {
+            if (battle.state == (int)ClanBattleState.Offered) {
                 if (!battle.inventoryPending)
                     rows.Add(y => Label(y, 0f, 780f,
                         them + " challenges your clan: " + battle.rosterSize.ToString() + " against " + battle.rosterSize.ToString() + ". " + left + " to answer.",
@@ -234,7 +234,7 @@ namespace ClanWars.Client {
                 });
                 return;
             }
-            if (battle.state == 4 && battle.outgoing) {
+            if (battle.state == (int)ClanBattleState.Countered && battle.outgoing) {
                 if (!battle.inventoryPending)
                     rows.Add(y => Label(y, 0f, 780f,
                         them + " answers your challenge. " + left + " to take it.", UiStyle.Parchment, false));
@@ -248,7 +248,7 @@ namespace ClanWars.Client {
                 });
                 return;
             }
-            if (battle.state == 4) {
+            if (battle.state == (int)ClanBattleState.Countered) {
                 if (!battle.inventoryPending)
                     rows.Add(y => Label(y, 0f, 780f,
                         "Your clan answered " + them + ". They have " + left + " to take the wager.", UiStyle.Parchment, false));
@@ -257,7 +257,7 @@ namespace ClanWars.Client {
                 RosterLine(rows, battle);
                 return;
             }
-            if (battle.state == 1) {
+            if (battle.state == (int)ClanBattleState.Accepted) {
                 if (!battle.inventoryPending)
                     rows.Add(y => Label(y, 0f, 780f,
                         "Battle with " + them + " is set: " + battle.rosterSize.ToString() + " against " + battle.rosterSize.ToString() + ". " + left + " to commence.",
@@ -278,7 +278,7 @@ namespace ClanWars.Client {
                 });
                 return;
             }
-            if (battle.state == 2) {
+            if (battle.state == (int)ClanBattleState.Fighting) {
                 rows.Add(y => Label(y, 0f, 780f,
                     "Battle on the " + battle.ageName + ": " + battle.ourKills.ToString() + " - " + battle.theirKills.ToString() + " against " + them + ", " + left + " left.",
                     UiStyle.Parchment, false));
@@ -313,10 +313,10 @@ namespace ClanWars.Client {
             long myId = me ? me.GetPlayerID() : 0;
             int radius = Mathf.RoundToInt(client.Rules.moshpitRadius);
             float since = WarMap.SinceState;  // seconds since the last state arrived, to keep the countdowns moving
-            bool waiting = state.battles.Any(b => b.outgoing && b.state == 0);
-            bool committed = state.battles.Any(b => b.state == 1 || b.state == 2);
+            bool waiting = state.battles.Any(b => b.outgoing && b.state == (int)BattleState.Challenged);
+            bool committed = state.battles.Any(b => b.state == (int)BattleState.Accepted || b.state == (int)BattleState.Fighting);
 
-            PageHead(rows, "swords", "Your Battles", new[] { new Counter(state.battles.Count(b => b.state == 0), "ui.counter.challenges"), new Counter(state.battles.Count(b => b.state != 0), "ui.counter.battles_set") },
+            PageHead(rows, "swords", "Your Battles", new[] { new Counter(state.battles.Count(b => b.state == (int)BattleState.Challenged), "ui.counter.challenges"), new Counter(state.battles.Count(b => b.state != (int)BattleState.Challenged), "ui.counter.battles_set") },
                 client.Honours.Enabled || client.Rules.renownEnabled ? "Hall of Champions" : null,
                 OpenHall, UiStyle.Gold);
 

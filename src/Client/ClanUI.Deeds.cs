@@ -106,7 +106,7 @@ public static partial class ClanUI
     private static void DeedRow(float y, UiDeed deed, bool atWarlord, ClanStateView state)
     {
         _drawingRow.Placed = true;
-        _drawingRow.Height = 66f;
+        _drawingRow.Height = DeedRowH;
         Inlaid(0f, PageW, CardPart.Single);
         // Ready and Done both count as finished for dimming; only Active deeds draw bright.
         bool done = deed.State != DeedState.Active;

@@ -105,9 +105,9 @@ public static partial class ClanUI
         UiStyle.Stretch(dismiss.rectTransform, 0f);
         dismiss.gameObject.AddComponent<Button>().onClick.AddListener(CloseEmblemPicker);
         // Six crests per row, rounded up: 13 crests give 3 rows.
-        int rows = (ClanEmblems.Count + 6 - 1) / 6;
+        int rows = (ClanEmblems.Count + EmblemCols - 1) / EmblemCols;
         float w = 424f + MsgH;
-        float h = 92f + rows * EmblemCell + (rows - 1) * 8f + 20f;
+        float h = 92f + rows * EmblemCell + (rows - 1) * EmblemGap + 20f;
         RectTransform box = UiStyle.MakePanel("Emblems", _emblemPicker).rectTransform;
         // The box is centred but kept at least GuideGap from the top when the panel is shorter
         // than it.
@@ -128,8 +128,8 @@ public static partial class ClanUI
         for (int i = 0; i < ClanEmblems.Count; i++)
         {
             var e = ClanEmblems.All[i];
-            float x = 20f + (i % 6) * (EmblemCell + 8f);
-            float ty = 84f + (i / 6) * (EmblemCell + 8f);
+            float x = 20f + (i % EmblemCols) * (EmblemCell + EmblemGap);
+            float ty = 84f + (i / EmblemCols) * (EmblemCell + EmblemGap);
             if (e.Id == selected)
             {
                 Image halo = UiStyle.MakeBlock("Picked", box, UiStyle.Gold);

@@ -121,7 +121,7 @@ namespace ClanWars.Client
                         if (state.tradePosts.Any(p => p.locked)) notes.Add("<color=#9A8C74>A post is locked while an offer or caravan uses it.</color>");
                         // Only waiting deliveries (state 1) are read, grouped by their reason, so
                         // each distinct reason is printed once however many caravans share it.
-                        foreach (var d in state.deliveries.Where(d => d.state == 1).GroupBy(d => d.waitReason).Select(r => r.First()))
+                        foreach (var d in state.deliveries.Where(d => d.state == (int)ShipmentState.WaitingForSpace).GroupBy(d => d.waitReason).Select(r => r.First()))
                         {
                             // A delivery with no reason adds no note.
                             if (!string.IsNullOrEmpty(d.waitReason)) notes.Add(LocalizationRuntime.SourceText("ui.clanui.the_goods_are_held_safe_and_unload_by_themselves", new Dictionary<string, string> { ["waitreason"] = d.waitReason }));
@@ -488,8 +488,8 @@ namespace ClanWars.Client
             // A state of 0 is read here as an outgoing challenge still waiting for an answer, and
             // states 1 and 2 as a battle already on. A battle on takes priority over a waiting
             // challenge, so only one note shows.
-            var challengeWaiting = state.battles.Any(b => b.outgoing && b.state == 0);
-            if (state.battles.Any(b => b.state == 1 || b.state == 2))
+            var challengeWaiting = state.battles.Any(b => b.outgoing && b.state == (int)BattleState.Challenged);
+            if (state.battles.Any(b => b.state == (int)BattleState.Accepted || b.state == (int)BattleState.Fighting))
                 now.Add("You already have a battle to fight. Fight it, or call it off below, before challenging again.");
             else if (challengeWaiting) now.Add("You already have a challenge waiting for an answer. Cancel it below to send another.");
         }
@@ -513,8 +513,8 @@ namespace ClanWars.Client
             var b = state.clanBattle;
             if (b == null) return;
             // Only the challenger sees this, at the step where they weigh the other clan's wager.
-            if (b.state == 4 && b.outgoing) now.Add("Take it and the battle is set. Walk away and both wagers go back, to be claimed at each clan's table.");
-            if (b.state == 1) now.Add("When both clans commence, your fighters are taken to a field of the age both clans have reached, each clan on its own guarded ground at one end of it. Nothing is lost there: no items, no skills. A fighter who falls waits " + Mathf.RoundToInt(cl.Rules.clanBattleRespawnSeconds) + " seconds on your ground, then is back in the battle.");
+            if (b.state == (int)ClanBattleState.Countered && b.outgoing) now.Add("Take it and the battle is set. Walk away and both wagers go back, to be claimed at each clan's table.");
+            if (b.state == (int)ClanBattleState.Accepted) now.Add("When both clans commence, your fighters are taken to a field of the age both clans have reached, each clan on its own guarded ground at one end of it. Nothing is lost there: no items, no skills. A fighter who falls waits " + Mathf.RoundToInt(cl.Rules.clanBattleRespawnSeconds) + " seconds on your ground, then is back in the battle.");
         }
 
         /// <summary>Every page the hall holds, in the order the arrows turn them. Only
@@ -595,7 +595,7 @@ namespace ClanWars.Client
             if (!inLog && !ClanClient.Instance.Honours.Enabled && !ClanClient.Instance.Rules.renownEnabled) return;
             // The next send time is set before sending, so a send that fails still waits the full
             // eight seconds before trying again.
-            _hallWatchAt = Time.time + 8f;
+            _hallWatchAt = Time.time + HallWatchEvery;
             ClanClient.Instance.Send("hall_watch", new List<string>());
         }
 

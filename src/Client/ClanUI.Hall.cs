@@ -130,7 +130,7 @@ namespace ClanWars.Client
         private static void Card(float y, Milestone pick, UiHonours mine, int economyLines, List<Milestone> ladder)
         {
             var got = mine.milestones.Contains(pick.Key);
-            const float px = 500f;
+            const float px = CardX;
             var inlay = Art("CardInlay", "single", Inlay, 16f);
             UiStyle.Place(inlay.rectTransform, px, y, CardW, 1f);
             Picture(y + 10f, px + 12f, 42f, Medallion(pick.Key), got ? Color.white : Unearned);

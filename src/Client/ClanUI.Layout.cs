@@ -66,8 +66,8 @@ namespace ClanWars.Client {
       int steps = 0;
       // Steps are in the same 26-unit scroll units. A widget 30 units above the top needs -2
       // steps; one below the bottom needs enough steps to bring its lower edge into view.
-      if (above > 0.5f) steps = -Mathf.CeilToInt(above / 26f);
-      else if (below < -viewportHeight - 0.5f) steps = Mathf.CeilToInt((-viewportHeight - below) / 26f);
+      if (above > 0.5f) steps = -Mathf.CeilToInt(above / RowH);
+      else if (below < -viewportHeight - 0.5f) steps = Mathf.CeilToInt((-viewportHeight - below) / RowH);
       if (steps == 0) return;
       _scroll = Mathf.Max(0, _scroll + steps);
       ScrollRows();
@@ -148,7 +148,7 @@ namespace ClanWars.Client {
 
         _title = UiStyle.MakeText("Title", rt, "Clan", 30, UiStyle.Gold, heading: true,
           align: TextAlignmentOptions.Left);
-        UiStyle.Place(_title.rectTransform, 26f, 16f, 466f, 38f);
+        UiStyle.Place(_title.rectTransform, Pad, 16f, 466f, 38f);
         BoundedTextFit.Attach(_title, 30f, RequestLayout);
         Button close = UiStyle.MakeButton("Close", rt, "Close", HeaderW, 30f, Hide);
         close.GetComponent<RectTransform>().SetPositionTopRight(PanelW, 26f, GuidePad, HeaderW, 30f);
@@ -157,7 +157,7 @@ namespace ClanWars.Client {
         Image rule = UiStyle.MakeBlock("Sep", rt, Rule);
         rule.sprite = ClanArt.LoadSprite("ui/cards/rule.png");
         rule.raycastTarget = false;
-        UiStyle.Place(rule.rectTransform, 26f, 96f, PageW, 2f);
+        UiStyle.Place(rule.rectTransform, Pad, 96f, PageW, 2f);
         MakeTab(rt, Tab.Roster, "Roster", 0);
         MakeTab(rt, Tab.Diplomacy, "Diplomacy", 1);
         MakeTab(rt, Tab.Trade, "Trade", 2);
@@ -175,19 +175,19 @@ namespace ClanWars.Client {
         BuildRaidAlert(rt);
 
         _content = UiStyle.MakeRect("Content", rt);
-        UiStyle.Place(_content, 26f, ContentTop, PageW, PanelH - ContentTop - 94f);
+        UiStyle.Place(_content, Pad, ContentTop, PageW, PanelH - ContentTop - 94f);
         Image msgRule = UiStyle.MakeBlock("MsgSep", rt, RuleSoft);
         msgRule.sprite = ClanArt.LoadSprite("ui/cards/rule.png");
         msgRule.raycastTarget = false;
-        UiStyle.Place(msgRule.rectTransform, 26f, PanelH - 92f, PageW, 1f);
+        UiStyle.Place(msgRule.rectTransform, Pad, PanelH - 92f, PageW, 1f);
         _messages = UiStyle.MakeText("Messages", rt, "", 14, UiStyle.Parchment, false,
           TextAlignmentOptions.Left);
         _messages.alignment = TextAlignmentOptions.BottomLeft;
-        UiStyle.Place(_messages.rectTransform, 26f, PanelH - 84f, PageW, MsgH);
+        UiStyle.Place(_messages.rectTransform, Pad, PanelH - 84f, PageW, MsgH);
         _messages.enableWordWrapping = true;
         _messages.overflowMode = TextOverflowModes.Ellipsis;
         _footer = UiStyle.MakeText("Footer", rt, "", 13, UiStyle.Dim, false, TextAlignmentOptions.Left);
-        UiStyle.Place(_footer.rectTransform, 26f, PanelH - 36f, PageW, 24f);
+        UiStyle.Place(_footer.rectTransform, Pad, PanelH - 36f, PageW, 24f);
         BoundedTextFit.Attach(_footer, 13f, RequestLayout);
         _builtComplete = UiStyle.IsComplete;
         Log.Debug("Clan panel built (styled=" + _builtComplete + ").");
@@ -209,7 +209,7 @@ namespace ClanWars.Client {
       // Eight tabs share the page width with six-unit gaps between them.
       const float width = (PageW - 42f) / 8f;
       Button b = UiStyle.MakeButton("Tab_" + tab, parent, label, width, 30f, () => { _tab = tab; _scroll = 0; _dirty = true; });
-      UiStyle.Place(b.GetComponent<RectTransform>(), 26f + index * (width + 6f), HeadH, width, 30f);
+      UiStyle.Place(b.GetComponent<RectTransform>(), Pad + index * (width + 6f), HeadH, width, 30f);
       BoundedTextFit.AttachButton(b, RequestLayout);
       _tabButtons[tab] = b;
     }
@@ -309,7 +309,7 @@ namespace ClanWars.Client {
       float contentTop = OwnPanel || BattleTableView ? action + 20f : tabTop + tabHeight + 20f;
 
       RectTransform separator = frame.Find("Sep") as RectTransform;
-      if (separator != null) UiStyle.Place(separator, 26f, contentTop - 10f, PageW, 2f);
+      if (separator != null) UiStyle.Place(separator, Pad, contentTop - 10f, PageW, 2f);
 
       BoundedTextFit.Reflow(_footer.transform);
       const float footerHeight = 22f;
@@ -322,11 +322,11 @@ namespace ClanWars.Client {
 
       float footerTop = frameHeight - footerHeight - footerGap;
       float messageTop = footerTop - MsgH - 8f;
-      UiStyle.Place(_footer.rectTransform, 26f, footerTop, PageW, footerHeight);
-      UiStyle.Place(_messages.rectTransform, 26f, messageTop, PageW, MsgH);
+      UiStyle.Place(_footer.rectTransform, Pad, footerTop, PageW, footerHeight);
+      UiStyle.Place(_messages.rectTransform, Pad, messageTop, PageW, MsgH);
       RectTransform bottomSeparator = frame.Find("MsgSep") as RectTransform;
-      if (bottomSeparator != null) UiStyle.Place(bottomSeparator, 26f, messageTop - 6f, PageW, 1f);
-      UiStyle.Place(_content, 26f, contentTop, PageW,
+      if (bottomSeparator != null) UiStyle.Place(bottomSeparator, Pad, messageTop - 6f, PageW, 1f);
+      UiStyle.Place(_content, Pad, contentTop, PageW,
         Mathf.Max(26f, messageTop - contentTop - 8f));
       PlaceGuide(frame, frameHeight);
     }
@@ -397,8 +397,8 @@ namespace ClanWars.Client {
       // than 104.
       float available = Mathf.Max(26f, _content.rect.height - _pinnedHeight);
       float range = Mathf.Max(0f, _bodyHeight - available);
-      _scroll = Mathf.Clamp(_scroll, 0, Mathf.CeilToInt(range / 26f));
-      float offset = Mathf.Min(_scroll * 26f, range);
+      _scroll = Mathf.Clamp(_scroll, 0, Mathf.CeilToInt(range / RowH));
+      float offset = Mathf.Min(_scroll * RowH, range);
       UiStyle.Place(_bodyViewport, 0f, _pinnedHeight, _content.rect.width, available);
       UiStyle.Place(_body, 0f, -offset, _content.rect.width, _bodyHeight);
       PlaceScrollBar(available, offset, range);

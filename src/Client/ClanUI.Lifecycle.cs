@@ -200,7 +200,7 @@ public static partial class ClanUI
             float viewportHeight = _bodyViewport != null ? _bodyViewport.rect.height : 26f;
             // One wheel step moves a page of rows minus one, so one row stays in view. Example: a
             // 260 high viewport gives 10 - 1 = 9 rows. At least 1 row is always moved.
-            int visibleRows = Mathf.Max(1, Mathf.FloorToInt(viewportHeight / 26f) - 1);
+            int visibleRows = Mathf.Max(1, Mathf.FloorToInt(viewportHeight / RowH) - 1);
             _scroll          = Mathf.Max(0, _scroll - Math.Sign(wheelSteps) * visibleRows);
             ScrollRows();
         }
@@ -459,9 +459,9 @@ private static void BuildBattleDraftWager(List<Action<float>> rows) {
         // with a max stack of 50 use 3 slots.
         foreach (ItemStack queued in _battleDraftItems.Where(x => !x.Matches(stack))) {
             int stackLimit = PostInventory.RestoreEscrowItem(queued)?.m_shared.m_maxStackSize ?? 0;
-            slotsUsed += stackLimit > 0 ? (queued.amount + stackLimit - 1L) / stackLimit : 6;
+            slotsUsed += stackLimit > 0 ? (queued.amount + stackLimit - 1L) / stackLimit : WagerTransfers.MaxSetupItems;
         }
-        long slotsLeft = Math.Max(0, 6L - slotsUsed);
+        long slotsLeft = Math.Max(0, WagerTransfers.MaxSetupItems - slotsUsed);
         // The cap is the smaller of the amount held and the slots left times the max stack. An
         // item that cannot be restored gets 0.
         int maximum = item == null ? 0 :

@@ -96,7 +96,7 @@ namespace ClanWars.Client
             int guarded = shown.Count(r => r.exists);
             // A relic only counts as guarded while it exists, has place 0 and still has protection
             // left after the time passed since the state arrived.
-            int protectedRelics = shown.Count(r => r.exists && r.place == 0 && r.protectionLeft - since > 0f);
+            int protectedRelics = shown.Count(r => r.exists && r.place == SyncRelic.InPit && r.protectionLeft - since > 0f);
             PageHead(rows, "knot", "Odin Relics",
                 new[] { new Counter(guarded.ToString() + " / " + shown.Count.ToString(), "in the world"), new Counter(protectedRelics.ToString(), "guarded") });
 
@@ -126,7 +126,7 @@ namespace ClanWars.Client
                     // The protection clock is shown only for place 0, the same condition the
                     // guarded counter uses, and it is clamped at zero so it never shows a negative
                     // time.
-                    if (r.place == 0)
+                    if (r.place == SyncRelic.InPit)
                         Label(secondLine, 356f, 280f, "Protection Remaining: " + RelicTime.Clock((long)Mathf.Max(0f, r.protectionLeft - since)), new Color32(0xFF, 0xD3, 0x7A, 0xFF));
                 });
             }

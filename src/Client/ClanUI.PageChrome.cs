@@ -290,7 +290,7 @@ namespace ClanWars.Client
         {
             // The drag starts from the current row's pixel offset, capped at the maximum because
             // the last row may be partial.
-            _dragOffset = Mathf.Min(_scroll * 26f, _scrollMaximum);
+            _dragOffset = Mathf.Min(_scroll * RowH, _scrollMaximum);
         }
 
         /// <summary>Dragging the thumb scrolls whole rows forward and back.</summary>
@@ -307,8 +307,8 @@ namespace ClanWars.Client
             // Scrolling works in whole rows of 26. At the very end it rounds up so the last
             // partial row is reachable; anywhere else it snaps to the nearest row.
             var row = _dragOffset >= _scrollMaximum - 0.5f
-                ? Mathf.CeilToInt(_scrollMaximum / 26f)
-                : Mathf.RoundToInt(_dragOffset / 26f);
+                ? Mathf.CeilToInt(_scrollMaximum / RowH)
+                : Mathf.RoundToInt(_dragOffset / RowH);
             // Rows are only re-laid when the snapped row changes, so small drags within one row
             // cost nothing.
             if (row == _scroll) return;

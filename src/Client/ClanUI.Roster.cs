@@ -210,7 +210,7 @@ namespace ClanWars.Client
                     if (Time.unscaledTime - _confirmArmedAt < ConfirmGapSeconds) return;  // the same press never lands on both stages
                     _confirming = null; act();
                 }
-                else { _confirming = id; _confirmArmedAt = Time.unscaledTime; _confirmUntil = Time.unscaledTime + 4f; }
+                else { _confirming = id; _confirmArmedAt = Time.unscaledTime; _confirmUntil = Time.unscaledTime + ConfirmSeconds; }
                 _dirty = true;
             }, colour, enabled);
         }

@@ -429,7 +429,7 @@ namespace ClanWars.Client
         {
             // Wide text wraps and the row takes the room it needs. A control that cannot
             // wrap keeps the fixed height the layout has always used.
-            if (w >= 500f)
+            if (w >= ProseW)
             {
                 return Prose(y, x, w, text, colour, literal);
             }

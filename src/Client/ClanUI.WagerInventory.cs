@@ -16,9 +16,9 @@ public static partial class ClanUI
 	private static void StoreCard(float y, StoreItem pick, List<StoreItem> items, SyncClan clan, ClanStateView state)
 	{
 		ClanClient instance = ClanClient.Instance;
-		float left = 500f;
+		float left = CardX;
 		RectTransform inlay = Art("StoreInlay", "single", Inlay, 16f).rectTransform;
-		UiStyle.Place(inlay, left, y, 308f, 1f);
+		UiStyle.Place(inlay, left, y, CardW, 1f);
 		Picture(y + 12f, left + 12f, 64f, StoreIcon(pick, SoldOut(pick, clan, state)), Color.white);
 		TMP_Text nameText = Txt(y + 14f, left + 86f, 210f, 26f, pick.Name, Bright, 18f, TextAlignmentOptions.TopLeft, true, false, false);
 		// Reserving the widest of all item names keeps the layout from jumping as different items
@@ -79,7 +79,7 @@ public static partial class ClanUI
 				_dirty = true;
 			}, null, canSwitch, true);
 			Txt(top + 3f, left + 96f, 160f, 22f, (member != null) ? Names.Caps(member.name) : "-", Bright, 15f, TextAlignmentOptions.Top, false, true, false);
-			Btn(top, left + 308f - 46f, 30f, ">", delegate
+			Btn(top, left + CardW - 46f, 30f, ">", delegate
 			{
 				StoreWindow.TurnRecipient(clan, 1);
 				_dirty = true;
@@ -128,7 +128,7 @@ public static partial class ClanUI
 		if (ask == null) Btn(top, left + 16f, 276f, label, onPress, UiStyle.OwnClan, enabled, false);
 		else ConfirmBtn(top, left + 16f, 276f, "store_buy:" + pick.Key, label, ask, onPress, UiStyle.OwnClan, enabled);
 		top += 34f;
-		UiStyle.Place(inlay, left, y, 308f, top - y + 6f);
+		UiStyle.Place(inlay, left, y, CardW, top - y + 6f);
 	}
 
 	private static string KindOf(StoreItem item)
@@ -393,14 +393,14 @@ public static partial class ClanUI
 			return;
 		}
 		// Slots are laid out twelve per row, 58 units apart.
-		for (int start = 0; start < slots.Count; start += 12)
+		for (int start = 0; start < slots.Count; start += WagerAcross)
 		{
 			int from = start;
 			rows.Add(delegate(float y)
 			{
 				_drawingRow.Placed = true;
 				_drawingRow.Height = 58f;
-				for (int i = from; i < Math.Min(from + 12, slots.Count); i++)
+				for (int i = from; i < Math.Min(from + WagerAcross, slots.Count); i++)
 				{
 					WagerInventorySlot entry = slots[i];
 					// The reuse key includes everything the slot draws, so a change in amount,

@@ -97,7 +97,7 @@ namespace ClanWars.Client
         // The selected item's card: name, biome, price, the player's Coins and the buy button.
         private static void ArmouryCard(float y, ClanWars.Deeds.ArmouryItem pick, List<ClanWars.Deeds.ArmouryItem> items, ClanStateView state)
         {
-            float card = PageW - CardW;
+            float card = CardX;
             var plate = Art("StoreInlay", "single", Inlay, 16f);
             var plateRect = plate.rectTransform;
             // The plate is first placed 1 unit tall and resized at the end, once the card's full
@@ -194,7 +194,7 @@ namespace ClanWars.Client
 
         private static void WorkshopCard(float y, ClanWars.Deeds.WorkshopKit pick, List<ClanWars.Deeds.WorkshopKit> kits, SyncClan clan, ClanStateView state)
         {
-            float card = PageW - CardW;
+            float card = CardX;
             var plate = Art("StoreInlay", "single", Inlay, 16f);
             var plateRect = plate.rectTransform;
             UiStyle.Place(plateRect, card, y, CardW, 1f);

@@ -439,7 +439,7 @@ namespace ClanWars.Client
                 BattleClaimsAction(rows, state);
                 return;
             }
-            if (state.myRank < 1)
+            if (state.myRank < (int)ClanRank.Officer)
             {
                 EmptyCard(rows, "shieldwall", FlowText("officer_required"));
                 BattleClaimsAction(rows, state);
@@ -716,7 +716,7 @@ namespace ClanWars.Client
                 {
                     // The slot cap is checked before adding, so a draft needing a seventh slot
                     // fails as a whole rather than being truncated.
-                    if (result.Count >= 6)
+                    if (result.Count >= WagerTransfers.MaxSetupItems)
                     {
                         return null;
                     }
