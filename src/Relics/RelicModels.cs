@@ -135,7 +135,7 @@ namespace ClanWars.Relics
             {
                 BoxCollider box = item.AddComponent<BoxCollider>();
                 box.center = body.center;
-                box.size = new Vector3(Mathf.Max(0.1f, body.size.x), Mathf.Max(NeckHigh, body.size.y), Mathf.Max(0.1f, body.size.z));
+                box.size = new Vector3(Mathf.Max(0.1f, body.size.x), Mathf.Max(0.06f, body.size.y), Mathf.Max(0.1f, body.size.z));
             }
 
             GameObject attach = new GameObject(AttachChild);
@@ -905,8 +905,8 @@ namespace ClanWars.Relics
 
             // When a measurement finds no vertices, fixed defaults stand in. Found values are
             // clamped to plausible ranges, such as a half width of 4–13 cm.
-            neckHalf = haveNeck ? Mathf.Clamp(half, 0.04f, 0.13f) : ChainPendantReach;
-            neckBack = haveBack ? Mathf.Clamp(rear, -0.15f, -0.02f) : PendantHigh;
+            neckHalf = haveNeck ? Mathf.Clamp(half, 0.04f, 0.13f) : 0.07f;
+            neckBack = haveBack ? Mathf.Clamp(rear, -0.15f, -0.02f) : -0.06f;
             chestFront = haveFront ? Mathf.Clamp(chestOut, 0.04f, 0.3f) : 0.13f;
         }
 

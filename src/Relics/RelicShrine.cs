@@ -315,14 +315,14 @@ namespace ClanWars.Relics
       var motes = Particles("Motes", new Vector3(0f, 0.2f, 0f), Quaternion.Euler(-90f, 0f, 0f), 300);
       var main = motes.main;
       main.startLifetime = new ParticleSystem.MinMaxCurve(3f, 5.5f);
-      main.startSpeed = new ParticleSystem.MinMaxCurve(.8f, GlowSize);
+      main.startSpeed = new ParticleSystem.MinMaxCurve(.8f, 2.2f);
       main.startSize = new ParticleSystem.MinMaxCurve(.07f, .2f);
       main.startColor = PaleGold;
 
       var shape = motes.shape;
       shape.shapeType = ParticleSystemShapeType.Cone;
       shape.angle = 6f;
-      shape.radius = BeamFade;
+      shape.radius = 2.6f;
 
       // A slow orbit around the beam.
       var velocity = motes.velocityOverLifetime;
