@@ -32,22 +32,22 @@ namespace ClanWars.Client
 
             int cols = Mathf.Max(1, post.width), rows = Mathf.Max(1, post.height);
             float headerH = SectionH;
-            float footerH = AlertLift;
+            float footerH = 42f;
             // The cell edge is the smallest of three limits: CellSize, the width share and the
-            // height share. Each share first takes off the margins, AlertH and the 6-unit gaps
+            // height share. Each share first takes off the margins, 32 more and the 6-unit gaps
             // between cells. For example, with a 5-column chest, an 800-wide content area and an
-            // AlertH of 32, the width share is (800 - 20 - 32 - 4*6) / 5 = 144.8. A large chest
+            // extra 32, the width share is (800 - 20 - 32 - 4*6) / 5 = 144.8. A large chest
             // shrinks its cells to fit.
             float avail = Mathf.Min(CellSize,
-                Mathf.Min((_content.sizeDelta.x - 20f - AlertH - (cols - 1) * 6f) / cols,
-                          (_content.sizeDelta.y - 10f - AlertH - headerH - footerH - (rows - 1) * 6f) / rows));
+                Mathf.Min((_content.sizeDelta.x - 20f - 32f - (cols - 1) * 6f) / cols,
+                          (_content.sizeDelta.y - 10f - 32f - headerH - footerH - (rows - 1) * 6f) / rows));
             // The cell pitch includes the 6-unit gap, so the grid spans cols * cell - 6 because
             // the last cell has no trailing gap.
             float cell = avail + 6f;
             // The panel is never narrower than 360, so the heading and the Close button keep room
             // even for a one-column chest.
-            float w = Mathf.Max(cols * cell - 6f + AlertH, 360f);
-            float h = rows * cell - 6f + AlertH + headerH + footerH;
+            float w = Mathf.Max(cols * cell - 6f + 32f, 360f);
+            float h = rows * cell - 6f + 32f + headerH + footerH;
             RectTransform viewport = UiStyle.MakeRect("ChestViewport", _content);
             UiStyle.Stretch(viewport, 0);
             viewport.gameObject.AddComponent<RectMask2D>();
@@ -63,14 +63,14 @@ namespace ClanWars.Client
             LocalizationRuntime.SetLiteralText(heading, LocalizationRuntime.FormatText(
                 send ? "ui.clanui.your_chest" : "ui.clanui.s_chest", null,
                 new Dictionary<string, string> { ["ownertag"] = ClanClient.Instance.DecoratedTag(post.ownerTag), ["post"] = PostLabel(post) }));
-            UiStyle.Place(heading.rectTransform, 16f, GuideGap, w - AlertH, 28f);
+            UiStyle.Place(heading.rectTransform, 16f, GuideGap, w - 32f, 28f);
             heading.alignment = TextAlignmentOptions.TopLeft;
             // The heading is fitted to its text, and the header grows with it.
             BoundedTextFit.Attach(heading, GuidePad, RequestLayout, true);
             // The heading may wrap onto more lines, so the header grows to hold it and the panel
             // height is recomputed before any cell is placed.
             headerH = Mathf.Max(headerH, heading.rectTransform.rect.height + 6f);
-            h = rows * cell - 6f + AlertH + headerH + footerH;
+            h = rows * cell - 6f + 32f + headerH + footerH;
 
             // Prefabs already chosen in the composer's other slots, which must not be picked
             // twice.
@@ -132,7 +132,7 @@ namespace ClanWars.Client
                 13, UiStyle.Dim, false, TextAlignmentOptions.Top);
             // The hint and the button are placed from h, which already includes the grown header.
             // Growing the footer below only extends the panel underneath them.
-            UiStyle.Place(hint.rectTransform, 16f, h - footerH + 8f, w - AlertH - 110f, 26f);
+            UiStyle.Place(hint.rectTransform, 16f, h - footerH + 8f, w - 32f - 110f, 26f);
             hint.alignment = TextAlignmentOptions.TopLeft;
             BoundedTextFit.Attach(hint, 13, RequestLayout, true);
 
@@ -143,7 +143,7 @@ namespace ClanWars.Client
             // height is recomputed once more.
             footerH = Mathf.Max(footerH, Mathf.Max(hint.rectTransform.rect.height + 8f,
                 close.GetComponent<RectTransform>().rect.height + 6f));
-            h = rows * cell - 6f + AlertH + headerH + footerH;
+            h = rows * cell - 6f + 32f + headerH + footerH;
 
             // The final placement centres the panel, but its top is never above the content edge.
             // A panel taller than the content hangs downward and is reached by the scroll view.

@@ -19,7 +19,7 @@ namespace ClanWars.Client {
             if (found.Count == 0) { EmptyCard(rows, icon, "None found yet."); return; }
             TableHead(rows, new[] {
                 new Col("Clan", CardPad, 190f), new Col("Name", 214f, 180f),
-                new Col("Location", 404f, 100f), new Col("Defenders", 514f, BadgeCell) });
+                new Col("Location", 404f, 100f), new Col("Defenders", 514f, 120f) });
             for (int i = 0; i < found.Count; i++) {
                 UiRaidTarget target = found[i];
                 TableLine(rows, i, i == found.Count - 1, y => {
@@ -29,7 +29,7 @@ namespace ClanWars.Client {
                     Label(y, 404f, 100f, target.x.ToString() + ", " + target.z.ToString(), UiStyle.Dim, true);
                     // Clans not marked warbound read as Peaceful whatever their defenders are
                     // doing; the words then differ for an outpost and a ward.
-                    Label(y, 514f, BadgeCell, !ClanClient.Instance.IsClanTagWarbound(target.tag) ? "<color=#E8E8E8>Peaceful</color>"
+                    Label(y, 514f, 120f, !ClanClient.Instance.IsClanTagWarbound(target.tag) ? "<color=#E8E8E8>Peaceful</color>"
                         : target.defenderPresent ? "<color=#7CFC00>" + (target.onOutpost ? "Online" : "Present") + "</color>"
                         : "<color=#9A8C74>" + (target.onOutpost ? "Offline" : "Not nearby") + "</color>", UiStyle.Parchment, false);
                     Btn(y, 644f, 150f, "View on War Map", () => {
@@ -54,12 +54,12 @@ namespace ClanWars.Client {
             // stays reachable.
             if (state.raidLog.Count == 0) { EmptyCard(rows, "raid_log", "No raids yet - by your clan or against it."); return; }
             TableHead(rows, new[] {
-                new Col("Time", CardPad, BadgeCell), new Col("Type", 146f, 80f), new Col("Clan", 236f, 80f),
+                new Col("Time", CardPad, 120f), new Col("Type", 146f, 80f), new Col("Clan", 236f, 80f),
                 new Col("Fought over", 326f, 170f), new Col("Result", 506f, 290f) });
             for (int i = 0; i < state.raidLog.Count; i++) {
                 UiRaidLog entry = state.raidLog[i];
                 TableLine(rows, i, i == state.raidLog.Count - 1, y => {
-                    Label(y, CardPad, BadgeCell, When(entry.at), UiStyle.Dim, true);
+                    Label(y, CardPad, 120f, When(entry.at), UiStyle.Dim, true);
                     Label(y, 146f, 80f, entry.attack ? "Attack" : "Defence", entry.attack ? UiStyle.Gold : UiStyle.Allied, false);
                     Label(y, 236f, 80f, ClanClient.Instance.DecoratedTag(entry.otherTag), UiStyle.Rival, false);
                     Label(y, 326f, 170f, string.IsNullOrEmpty(entry.wardName) ? "-" : entry.wardName, UiStyle.Parchment, true);
@@ -155,7 +155,7 @@ namespace ClanWars.Client {
                     // while there is room under the limit.
                     bool acceptState = enabled && (picked || _picked.Count < limit);
                     Label(y, CardPad, 400f, member.name, picked ? UiStyle.OwnClan : UiStyle.Parchment, true);
-                    Btn(y, 654f, StoreRowH, FlowText(picked ? "selected" : "select"), () => {
+                    Btn(y, 654f, 140f, FlowText(picked ? "selected" : "select"), () => {
                         if (picked) _picked.Remove(member.id);
                         else if (_picked.Count < limit) _picked.Add(member.id);
                         _dirty = true;
@@ -337,8 +337,8 @@ namespace ClanWars.Client {
                     Field(y, 0f, 370f, _battleSearch, v => _battleSearch = v, 32, "player name", false);
                     // Search copies the typed text into the filter, so typing alone never
                     // re-filters the list; scroll resets so the new results start at the top.
-                    Btn(y, 384f, BadgeCell, "Search", () => { _battleFilter = _battleSearch ?? ""; _scroll = 0; _dirty = true; });
-                    Btn(y, 510f, BadgeCell, "Clear", () => { _battleSearch = ""; _battleFilter = ""; _scroll = 0; _dirty = true; });
+                    Btn(y, 384f, 120f, "Search", () => { _battleFilter = _battleSearch ?? ""; _scroll = 0; _dirty = true; });
+                    Btn(y, 510f, 120f, "Clear", () => { _battleSearch = ""; _battleFilter = ""; _scroll = 0; _dirty = true; });
                 });
                 Spacer(rows, 8f);
                 // "Nobody else is online" is told apart from "no match" by testing the unfiltered

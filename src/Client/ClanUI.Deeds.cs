@@ -80,7 +80,7 @@ public static partial class ClanUI
             {
                 _drawingRow.Placed = true;
                 _drawingRow.Height = AlertH;
-                Txt(y + 4f, CardPad + 34f, 744f, 22f, empty, UiStyle.Dim, CardPad);
+                Txt(y + 4f, CardPad + 34f, 744f, 22f, empty, UiStyle.Dim, 14f);
             });
             return;
         }

@@ -70,7 +70,7 @@ public static partial class ClanUI
         img.enabled = img.sprite != null;
         UiStyle.Place(mark, 6f, 2f, 24f, 24f);
         UiStyle.Stretch(label.rectTransform, 0f);
-        label.rectTransform.offsetMin = new Vector2(ChallengeReach, 2f);
+        label.rectTransform.offsetMin = new Vector2(36f, 2f);
         label.rectTransform.offsetMax = new Vector2(-24f, -2f);
         RectTransform arrow = button.transform.Find("DropdownArrow") as RectTransform;
         if (arrow == null)
@@ -106,7 +106,7 @@ public static partial class ClanUI
         dismiss.gameObject.AddComponent<Button>().onClick.AddListener(CloseEmblemPicker);
         // Six crests per row, rounded up: 13 crests give 3 rows.
         int rows = (ClanEmblems.Count + EmblemCols - 1) / EmblemCols;
-        float w = 424f + MsgH;
+        float w = 424f + 40f;
         float h = 92f + rows * EmblemCell + (rows - 1) * EmblemGap + 20f;
         RectTransform box = UiStyle.MakePanel("Emblems", _emblemPicker).rectTransform;
         // The box is centred but kept at least GuideGap from the top when the panel is shorter
@@ -115,11 +115,11 @@ public static partial class ClanUI
                       Mathf.Max(GuideGap, (parent.rect.height - h) / 2f), w, h);
         UiStyle.Place(UiStyle.MakeText("Title", box, asked ? "Choose your clan's emblem" : "Clan emblem",
             20, UiStyle.Gold, true, TextAlignmentOptions.Left).rectTransform,
-            20f, CardPad, w - MsgH, 28f);
+            20f, CardPad, w - 40f, 28f);
         TMP_Text caption = UiStyle.MakeText("T", box,
             ClanEmblems.IsEmblem(selected) ? ClanEmblems.NameOf(selected) : "", 16,
             UiStyle.Parchment, false, TextAlignmentOptions.Left);
-        UiStyle.Place(caption.rectTransform, 20f, 46f, w - MsgH, 26f);
+        UiStyle.Place(caption.rectTransform, 20f, 46f, w - 40f, 26f);
         // Taken crests are read for this colour, leaving out the player's own clan so its current
         // crest stays pickable.
         HashSet<int> taken = ClanClient.Instance.TakenEmblems(colourId, ownClanId);
@@ -253,9 +253,9 @@ public static partial class ClanUI
         _guideScroll.inertia = false;
         _guideKeys = UiStyle.MakeText("Keys", _guide, "", 13, UiStyle.Dim, false, TextAlignmentOptions.Left);
         BoundedTextFit.Wrap(_guideKeys);
-        _guideUp = UiStyle.MakeButton("B_GuideUp", _guide, "▲", MsgH, 26f,
+        _guideUp = UiStyle.MakeButton("B_GuideUp", _guide, "▲", 40f, 26f,
             () => ScrollGuide(1f));
-        _guideDown = UiStyle.MakeButton("B_GuideDown", _guide, "▼", MsgH, 26f,
+        _guideDown = UiStyle.MakeButton("B_GuideDown", _guide, "▼", 40f, 26f,
             () => ScrollGuide(-1f));
     }
 

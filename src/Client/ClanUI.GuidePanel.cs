@@ -81,8 +81,8 @@ namespace ClanWars.Client
             UiStyle.Place(_guideKeys.rectTransform, GuidePad, keysY, w, keysH);
 
             // The viewport ends 44 points above the key line to leave room for the scroll buttons,
-            // and never falls below MsgH even on a short panel.
-            UiStyle.Place(_guideViewport!, GuidePad, y, w, Mathf.Max(MsgH, keysY - 44f - y));
+            // and never falls below 40 even on a short panel.
+            UiStyle.Place(_guideViewport!, GuidePad, y, w, Mathf.Max(40f, keysY - 44f - y));
             // its own wrap and its own top are kept while the scrolling is
             // being reset; the space is at least what the viewport holds
             float savedY = _guideBody!.rectTransform.anchoredPosition.y;
@@ -96,8 +96,8 @@ namespace ClanWars.Client
             // shrinks; with a body of 500 and a viewport of 300 it stays within 0 to 200.
             UiStyle.Place(_guideBody.rectTransform, 0f, -Mathf.Clamp(savedY, 0f, bodyH - _guideViewport!.rect.height), w, bodyH);
             float btnY = keysY - SectionH;   // keeps its gap beneath the viewport's floor
-            UiStyle.Place(_guideUp!.GetComponent<RectTransform>(), GuidePad, btnY, MsgH, 26f);
-            UiStyle.Place(_guideDown!.GetComponent<RectTransform>(), GuideW - GuidePad - MsgH, btnY, MsgH, 26f);
+            UiStyle.Place(_guideUp!.GetComponent<RectTransform>(), GuidePad, btnY, 40f, 26f);
+            UiStyle.Place(_guideDown!.GetComponent<RectTransform>(), GuideW - GuidePad - 40f, btnY, 40f, 26f);
             // The one-point margin keeps rounding in measured heights from showing the scroll
             // buttons for text that fits.
             bool scrolls = bodyH > _guideViewport.rect.height + 1f;

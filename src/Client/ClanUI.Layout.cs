@@ -317,7 +317,7 @@ namespace ClanWars.Client {
       // The frame grows past PanelH by the height of the raid banner, and further when the header
       // becomes tall enough to leave less than the minimum space for the body, messages and
       // footer.
-      float frameHeight = Mathf.Max(PanelH + banner, contentTop + HeaderW + MsgH + footerHeight + 38f);
+      float frameHeight = Mathf.Max(PanelH + banner, contentTop + 78f + MsgH + footerHeight + 38f);
       frame.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, frameHeight);
 
       float footerTop = frameHeight - footerHeight - footerGap;

@@ -89,11 +89,11 @@ public static partial class ClanUI
         if (writing || changed) return;
         if (IsVisible) {
             // Bit mask of what the footer depends on: pad active (1), colour dropdown (2), emblem
-            // picker (4), wager quantity (8), popup (TagFieldMost). The rows are only relaid when
+            // picker (4), wager quantity (8), popup (16). The rows are only relaid when
             // this mask changes.
             int footer = (PadNav.Active ? 1 : 0) | (_colourDropdown != null ? 2 : 0) |
                          (_emblemPicker != null ? 4 : 0) | (_wagerQuantityRoot != null ? 8 : 0) |
-                         (PopupOpen ? TagFieldMost : 0);
+                         (PopupOpen ? 16 : 0);
 
             if (footer != _footerFor) {
                 _footerFor = footer;

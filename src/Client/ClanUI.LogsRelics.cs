@@ -25,14 +25,14 @@ namespace ClanWars.Client
             // With no battles the table head is skipped and a single empty card is drawn instead.
             if (state.battleLog.Count == 0) { EmptyCard(rows, "battle_log", "No battles yet."); return; }
 
-            TableHead(rows, new[] { new Col("Time", CardPad, BadgeCell), new Col("Opponent", 146f, 200f),
+            TableHead(rows, new[] { new Col("Time", CardPad, 120f), new Col("Opponent", 146f, 200f),
                 new Col("Moshpit", 356f, 130f), new Col("Result", 496f, 300f) });
             for (int i = 0; i < state.battleLog.Count; i++)
             {
                 var b = state.battleLog[i];
                 TableLine(rows, i, i == state.battleLog.Count - 1, (y) =>
                 {
-                    Label(y, CardPad,   BadgeCell, When(b.at), UiStyle.Dim, true);
+                    Label(y, CardPad,   120f, When(b.at), UiStyle.Dim, true);
                     Label(y, 146f,      200f,      Names.Caps(b.opponentName), UiStyle.Parchment, true);
                     Label(y, 356f,      130f,      string.IsNullOrEmpty(b.moshpitName) ? "-" : b.moshpitName, UiStyle.Parchment);
                     Label(y, 496f,      300f,      BattleResult(b), UiStyle.Parchment);
@@ -122,7 +122,7 @@ namespace ClanWars.Client
                     float secondLine = RowBottom(y + 26f);
                     Txt(secondLine - 3f, CardPad, 230f, GuidePad,
                         "Source: " + RelicText.Boss(r.sourceBoss),
-                        UiStyle.Dim, GuideGap, TextAlignmentOptions.TopLeft);
+                        UiStyle.Dim, 12f, TextAlignmentOptions.TopLeft);
                     // The protection clock is shown only for place 0, the same condition the
                     // guarded counter uses, and it is clamped at zero so it never shows a negative
                     // time.
@@ -149,9 +149,9 @@ namespace ClanWars.Client
                     _drawingRow.Placed = true;
                     // The height is set before drawing and then reset from RowBottom further down,
                     // so text that wraps makes the row taller instead of being cut off.
-                    _drawingRow.Height = HeaderW;
+                    _drawingRow.Height = 78f;
                     Numbered(y + GuideGap, 2f, AlertH, bi + 1, "ring", Bright);
-                    var destination = Txt(Below(Txt(y + 6f, 46f, 220f, 22f, b.name, Bright, GuidePad, TextAlignmentOptions.TopLeft, bold: true), 2f),
+                    var destination = Txt(Below(Txt(y + 6f, 46f, 220f, 22f, b.name, Bright, 18f, TextAlignmentOptions.TopLeft, bold: true), 2f),
                         46f, 220f, 20f, "Destination: " + b.biome, UiStyle.Parchment, 13f);
                     LocalizationRuntime.SetTypedText(destination, "ui.relic.destination", "Destination: {biome}",
                         new Dictionary<string, LocalizedArgument> { ["biome"] = LocalizedArgument.Term(b.biome, "relic.biome.") });
@@ -171,10 +171,10 @@ namespace ClanWars.Client
                     // A disabled boss shows "Sends no relics" whatever cooldown it has, because
                     // that check comes first.
                     if (!b.enabled)
-                        Txt(y + GuidePad, 666f, 134f, ChallengeReach, "Sends no relics", UiStyle.Dim, 13f, TextAlignmentOptions.TopLeft);
+                        Txt(y + GuidePad, 666f, 134f, 36f, "Sends no relics", UiStyle.Dim, 13f, TextAlignmentOptions.TopLeft);
                     else if (left > 0L)
-                        Txt(Below(Txt(y + 6f, 666f, 134f, 22f, "Reward cooldown", UiStyle.Gold, 13f), 2f), 666f, 134f, 24f, RelicTime.Clock(left), Bright, GuidePad, TextAlignmentOptions.TopLeft, italic: true);
-                    _drawingRow.Height = RowBottom(y + HeaderW);
+                        Txt(Below(Txt(y + 6f, 666f, 134f, 22f, "Reward cooldown", UiStyle.Gold, 13f), 2f), 666f, 134f, 24f, RelicTime.Clock(left), Bright, 18f, TextAlignmentOptions.TopLeft, italic: true);
+                    _drawingRow.Height = RowBottom(y + 78f);
                     if (!last) FootRule(46f, 762f, RuleSoft);
                 });
             }

@@ -550,7 +550,7 @@ namespace ClanWars.Client
                     Txt(nameY, CellX(i) + 2, BadgeCell - 4, SectionH, item.Name,
                         item.Key == pick.Key ? Bright : UiStyle.Parchment,
                         14, TextAlignmentOptions.Top, false, false, false);
-                    SlotStatus(nameY + ChallengeReach, CellX(i), item, clan, state);
+                    SlotStatus(nameY + 36f, CellX(i), item, clan, state);
                 }
                 // The picked card goes down last, over the shelf.
                 StoreCard(y + 6, pick, items, clan, state);

@@ -44,7 +44,7 @@ namespace ClanWars.Client
                 {
                     if (ClanColours.IsColour(clan.colourId))
                     {
-                        Txt(y + 8, 0f, BadgeCell, GuidePad, "Clan colour", Caption, 13f, TextAlignmentOptions.TopLeft);
+                        Txt(y + 8, 0f, 120f, GuidePad, "Clan colour", Caption, 13f, TextAlignmentOptions.TopLeft);
                         // Colour ids start at 1, so id n is at index n - 1 in the list.
                         Swatch(y, 132f, ClanColours.All[clan.colourId - 1].Colour, true, true);
                         LocalizationRuntime.SetTypedText(Label(y, 166f, 200f, "", UiStyle.Parchment), "ui.clanui.text_96fa3340",
@@ -54,7 +54,7 @@ namespace ClanWars.Client
                                 ["colour_hex"] = LocalizedArgument.Literal(ClanColours.HexOf(clan.colourId)),
                                 ["colour_name"] = LocalizedArgument.Term(ClanColours.NameOf(clan.colourId), "clan.colour."),
                             });  // the clan's own colour, read from the namespaced clan.colour. table.
-                        if (leader) Btn(y, 372f, BadgeCell, _colourPicker ? "Close" : "Change", () => { _colourPicker = !_colourPicker; _dirty = true; });
+                        if (leader) Btn(y, 372f, 120f, _colourPicker ? "Close" : "Change", () => { _colourPicker = !_colourPicker; _dirty = true; });
                     }
 
                     // Each permanent war action behind its own confirm.
@@ -79,12 +79,12 @@ namespace ClanWars.Client
             if (ClanEmblems.IsEmblem(clan.emblemId) || leader)
                 rows.Add(y =>
                 {
-                    Txt(y + 8, 0f, BadgeCell, GuidePad, "Clan emblem", Caption, 13f, TextAlignmentOptions.TopLeft);
+                    Txt(y + 8, 0f, 120f, GuidePad, "Clan emblem", Caption, 13f, TextAlignmentOptions.TopLeft);
                     EmblemIcon(y, 132f, 24f, clan.emblemId, clan.colourId);
                     bool chosen = ClanEmblems.IsEmblem(clan.emblemId);
                     Label(y, 166f, 200f, chosen ? ClanEmblems.NameOf(clan.emblemId) : "None chosen",
                         chosen ? UiStyle.Parchment : UiStyle.Dim);
-                    if (leader) Btn(y, 372f, BadgeCell, chosen ? "Change" : "Choose",
+                    if (leader) Btn(y, 372f, 120f, chosen ? "Change" : "Choose",
                         () => OpenEmblemPicker(clan.emblemId, clan.colourId,
                             id => Cmd("emblem", id.ToString(CultureInfo.InvariantCulture)), clan.id));
                 });
@@ -108,23 +108,23 @@ namespace ClanWars.Client
                 rows.Add(y =>
                 {
                     Field(y, 0f, 380f, _inviteName, v => _inviteName = v, 32, "player name");
-                    Btn(y, 394f, BadgeCell, "Invite", InviteTypedName, UiStyle.OwnClan);
+                    Btn(y, 394f, 120f, "Invite", InviteTypedName, UiStyle.OwnClan);
                 });
                 Spacer(rows, 10f);
                 // Typing a name still works when the list is empty, because the field is added
                 // before this early return.
                 if (_invitePicker.Count == 0) { EmptyCard(rows, "people", "Nobody without a clan is online right now."); return; }
-                TableHead(rows, new Col("Online and clanless", SectionH, 500f));
+                TableHead(rows, new Col("Online and clanless", 34f, 500f));
                 for (int i = 0; i < _invitePicker.Count; i++)
                 {
                     UiPlayer candidate = _invitePicker[i];
                     TableLine(rows, i, i == _invitePicker.Count - 1, y =>
                     {
                         Dot(y, CardPad, true);
-                        Label(y, SectionH, 420f, Names.Caps(candidate.name), UiStyle.Parchment, true);
+                        Label(y, 34f, 420f, Names.Caps(candidate.name), UiStyle.Parchment, true);
                         // Inviting closes the picker by clearing the list, which takes the page
                         // back to the roster.
-                        Btn(y, 674f, BadgeCell, "Invite", () => { Cmd("invite", candidate.name); _invitePicker = null; }, UiStyle.OwnClan);
+                        Btn(y, 674f, 120f, "Invite", () => { Cmd("invite", candidate.name); _invitePicker = null; }, UiStyle.OwnClan);
                     });
                 }
                 return;
@@ -134,7 +134,7 @@ namespace ClanWars.Client
                 officer ? "Invite" : null, () => { _tab = Tab.Roster; _scroll = 0; ShowInvitePicker(); }, UiStyle.OwnClan, enabled: !full, width: 130f);
 
             TableHead(rows,
-                new Col("Member", SectionH, 270f), new Col("Rank", 316f, HeaderW),
+                new Col("Member", 34f, 270f), new Col("Rank", 316f, HeaderW),
                 new Col("Status", 400f, 100f));
 
             // Highest rank first, then by name.
@@ -147,7 +147,7 @@ namespace ClanWars.Client
                 TableLine(rows, i, i == members.Count - 1, y =>
                 {
                     Dot(y, CardPad, member.online);
-                    Label(y, SectionH, 270f, Names.Caps(member.name) + (isMe ? "  <color=#9A8C74>(you)</color>" : ""), UiStyle.Parchment, !isMe);
+                    Label(y, 34f, 270f, Names.Caps(member.name) + (isMe ? "  <color=#9A8C74>(you)</color>" : ""), UiStyle.Parchment, !isMe);
                     Label(y, 316f, HeaderW, RankName((ClanRank)member.rank), member.rank == (int)ClanRank.Leader ? Bright : UiStyle.Parchment);
                     Label(y, 400f, 100f, member.online ? "Online" : "Offline", member.online ? UiStyle.Online : UiStyle.Offline);
 
@@ -179,7 +179,7 @@ namespace ClanWars.Client
             // A raid, or a fought clan battle, holds the clan together: no leaving, and no disbanding while one runs.
             bool canLeave = !raidLocked && !battleFought && (alone ? !battleArranged : (!leader));
 
-            Divider(rows, 30f + StoreRowH - 140f);
+            Divider(rows, 30f);
             rows.Add(y =>
             {
                 float x = PageW;
@@ -226,7 +226,7 @@ namespace ClanWars.Client
             if (state.invitations.Count > 0)
             {
                 Section(rows, "people", "Invitations", width: 150f, noteLiteral: true);
-                TableHead(rows, new Col("Clan", CardPad, BadgeCell), new Col("Name", 150f, 320f));
+                TableHead(rows, new Col("Clan", CardPad, 120f), new Col("Name", 150f, 320f));
                 for (int i = 0; i < state.invitations.Count; i++)
                 {
                     UiAllyOffer invite = state.invitations[i];
@@ -239,7 +239,7 @@ namespace ClanWars.Client
                     bool joinable = target == null || (client.RaidLocking(target.id) == null && (cap <= 0 || target.members.Count < cap));
                     TableLine(rows, i, i == state.invitations.Count - 1, y =>
                     {
-                        Label(y, CardPad, BadgeCell, client.DecoratedTag(invite.tag), UiStyle.OwnClan);  // tag in clan colour, carrying the clan's own emblem
+                        Label(y, CardPad, 120f, client.DecoratedTag(invite.tag), UiStyle.OwnClan);  // tag in clan colour, carrying the clan's own emblem
                         Label(y, 150f, 320f, invite.name, UiStyle.Parchment, true);
                         Btn(y, 568f, 110f, "Join", () => Cmd("join", invite.tag), UiStyle.OwnClan, enabled: joinable);
                         Btn(y, 684f, 110f, "Decline", () => Cmd("decline_invite", invite.tag), UiStyle.Rival);
@@ -270,13 +270,13 @@ namespace ClanWars.Client
             if (clans.Count == 0) EmptyCard(rows, "longhouse", "No clan has been founded yet.");
             else
             {
-                TableHead(rows, new Col("Clan", CardPad, BadgeCell), new Col("Name", 150f, 360f), new Col("Members", 530f, 200f));
+                TableHead(rows, new Col("Clan", CardPad, 120f), new Col("Name", 150f, 360f), new Col("Members", 530f, 200f));
                 for (int i = 0; i < clans.Count; i++)
                 {
                     SyncClan other = clans[i];
                     TableLine(rows, i, i == clans.Count - 1, y =>
                     {
-                        Label(y, CardPad, BadgeCell, client.DecoratedTag(other.tag), RelationColour(other));
+                        Label(y, CardPad, 120f, client.DecoratedTag(other.tag), RelationColour(other));
                         Label(y, 150f, 360f, other.name, UiStyle.Parchment, true);
                         Label(y, 530f, 200f, MemberCount(other.members.Count), UiStyle.Dim);
                     });

@@ -107,7 +107,7 @@ namespace ClanWars.Client
             }
             else
             {
-                TableHead(rows, new Col("Ally", CardPad, 110f), new Col("Route", StoreRowH, 380f));
+                TableHead(rows, new Col("Ally", CardPad, 110f), new Col("Route", 140f, 380f));
                 // The row counter is shared across both loops, so route rows keep numbering on
                 // from the ally rows and the table striping stays continuous.
                 var row = 0;
@@ -118,9 +118,9 @@ namespace ClanWars.Client
                     TableLine(rows, index, index == rowCount - 1, y =>
                     {
                         Label(y, CardPad, 110f, client.DecoratedTag(ally.tag), UiStyle.Allied);
-                        Label(y, StoreRowH, 380f, ally.name, UiStyle.Dim, true);
+                        Label(y, 140f, 380f, ally.name, UiStyle.Dim, true);
                         // Opening a route needs an officer and at least one trade post of our own.
-                        Btn(y, 654f, StoreRowH, "Open route", () => Cmd("route", ally.tag),
+                        Btn(y, 654f, 140f, "Open route", () => Cmd("route", ally.tag),
                             UiStyle.OwnClan, isOfficer && state.tradePosts.Count > 0);
                     });
                 }
@@ -132,7 +132,7 @@ namespace ClanWars.Client
                     TableLine(rows, index, index == rowCount - 1, y =>
                     {
                         Label(y, CardPad, 110f, client.DecoratedTag(route.tag), UiStyle.Allied);
-                        Label(y, StoreRowH, 360f,
+                        Label(y, 140f, 360f,
                             route.distance + "m  -  caravan " + ClanServer.FormatSeconds(route.etaSeconds) + " each way",
                             UiStyle.Parchment);
                         // Non-officers see the route details but no actions.
@@ -148,7 +148,7 @@ namespace ClanWars.Client
                             _dirty = true;
                         });
 
-                        ConfirmBtn(y, 654f, StoreRowH, "route_close:" + route.tag,
+                        ConfirmBtn(y, 654f, 140f, "route_close:" + route.tag,
                             "Close route", "Close the route?", () => Cmd(
                                 "route_close", route.tag), UiStyle.Rival);
                     });
@@ -252,7 +252,7 @@ namespace ClanWars.Client
                 Section(rows, "wheel", "Caravans");
                 TableHead(rows,
                     new Col("From", CardPad, 110f),
-                    new Col("Goods", StoreRowH, 400f),
+                    new Col("Goods", 140f, 400f),
                     new Col("Status", 556f, 240f));
                 for (var i = 0; i < state.deliveries.Count; i++)
                 {
@@ -264,7 +264,7 @@ namespace ClanWars.Client
                         var refund = delivery.fromTag == "REFUND";
                         Label(y, CardPad, 110f, refund ? "[RETURN]" : client.DecoratedTag(delivery.fromTag),
                             refund ? UiStyle.Dim : UiStyle.Allied);
-                        LocalizationRuntime.SetTypedText(Label(y, StoreRowH, 400f, "", UiStyle.Parchment), "ui.trade.goods", null,
+                        LocalizationRuntime.SetTypedText(Label(y, 140f, 400f, "", UiStyle.Parchment), "ui.trade.goods", null,
                             new System.Collections.Generic.Dictionary<string, LocalizedArgument>
                             {
                                 ["items"] = LocalizedArgument.Items(delivery.items)
@@ -334,7 +334,7 @@ namespace ClanWars.Client
             }
 
             TableHead(rows,
-                new Col("Time", CardPad, BadgeCell),
+                new Col("Time", CardPad, 120f),
                 new Col("Event", 146f, 130f),
                 new Col("Clan", 286f, 80f),
                 new Col("Details", 376f, 420f));
@@ -343,7 +343,7 @@ namespace ClanWars.Client
                 var entry = state.tradeLog[i];
                 TableLine(rows, i, i == state.tradeLog.Count - 1, y =>
                 {
-                    Label(y, CardPad, BadgeCell, When(entry.at), UiStyle.Dim, true);
+                    Label(y, CardPad, 120f, When(entry.at), UiStyle.Dim, true);
                     Label(y, 146f, 130f, LocalizationRuntime.Term(entry.kind, "ui.trade.event."), TradeKindColour(entry.kind), true);
                     Label(y, 286f, 80f,
                         string.IsNullOrEmpty(entry.otherTag) ? "" : ClanClient.Instance.DecoratedTag(entry.otherTag),
@@ -398,7 +398,7 @@ namespace ClanWars.Client
             rows.Add(y =>
             {
                 Txt(y + 8f, 0f, 110f, GuidePad, "Trade with", Caption, 13f, TextAlignmentOptions.TopLeft, false, false, true);
-                Btn(y, BadgeCell, 280f, AllyLabel(TradeComposer.AllyTag), () =>
+                Btn(y, 120f, 280f, AllyLabel(TradeComposer.AllyTag), () =>
                 {
                     TradeComposer.AllyListOpen = !TradeComposer.AllyListOpen;
                     _dirty = true;
@@ -412,7 +412,7 @@ namespace ClanWars.Client
                     var pick = tag;
                     rows.Add(y =>
                     {
-                        Btn(y, BadgeCell, 280f, AllyLabel(pick), () =>
+                        Btn(y, 120f, 280f, AllyLabel(pick), () =>
                         {
                             TradeComposer.ChooseAlly(pick);
                             _dirty = true;
@@ -424,7 +424,7 @@ namespace ClanWars.Client
             rows.Add(y =>
             {
                 Txt(y + 8f, 0f, 110f, GuidePad, "From", Caption, 13f, TextAlignmentOptions.TopLeft, false, false, true);
-                Btn(y, BadgeCell, 300f, PostLabel(myPost), () =>
+                Btn(y, 120f, 300f, PostLabel(myPost), () =>
                 {
                     TradeComposer.PostListOpen = !TradeComposer.PostListOpen;
                     _dirty = true;
@@ -437,7 +437,7 @@ namespace ClanWars.Client
                     var post = state.tradePosts[i];
                     rows.Add(y =>
                     {
-                        Btn(y, BadgeCell, 300f, PostLabel(post), () =>
+                        Btn(y, 120f, 300f, PostLabel(post), () =>
                         {
                             TradeComposer.ChooseSource(post);
                             TradeComposer.PostListOpen = false;
@@ -455,7 +455,7 @@ namespace ClanWars.Client
                 rows.Add(y =>
                 {
                     Txt(y + 8f, 0f, 110f, GuidePad, "To", Caption, 13f, TextAlignmentOptions.TopLeft, false, false, true);
-                    Btn(y, BadgeCell, 300f,
+                    Btn(y, 120f, 300f,
                         string.IsNullOrEmpty(TradeComposer.AllyTag) ? LocalizationRuntime.ByKey("ui.clanui.no_ally_selected")
                             : TradeComposer.AllyPost() == null ? LocalizationRuntime.ByKey("ui.clanui.choose_their_chest")
                             : PostLabel(TradeComposer.AllyPost()), () =>
@@ -477,7 +477,7 @@ namespace ClanWars.Client
                         var post = allyPosts[i];
                         rows.Add(y =>
                         {
-                            Btn(y, BadgeCell, 300f, PostLabel(post), () =>
+                            Btn(y, 120f, 300f, PostLabel(post), () =>
                             {
                                 TradeComposer.ChooseAllyPost(post);
                                 TradeComposer.AllyPostListOpen = false;

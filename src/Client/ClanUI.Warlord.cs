@@ -25,7 +25,7 @@ namespace ClanWars.Client
                 rows.Add(delegate(float y)
                 {
                     _drawingRow.Placed = true;
-                    _drawingRow.Height = ChallengeReach;
+                    _drawingRow.Height = 36f;
                     // The button is present but unusable while the player is away from the
                     // Warlord.
                     Btn(y + 2f, 0f, PageW, "Collect Coins", ClanWars.Deeds.DeedExchange.CollectCoins,
@@ -37,7 +37,7 @@ namespace ClanWars.Client
                 rows.Add(delegate(float y)
                 {
                     _drawingRow.Placed = true;
-                    _drawingRow.Height = ChallengeReach;
+                    _drawingRow.Height = 36f;
                     Btn(y + 2f, 0f, PageW, "Collect kits (" + state.kitsWaiting.Count + ")",
                         () => ClanClient.Instance.Command("kit_collect"),
                         colour: UiStyle.OwnClan, enabled: ClanWars.Deeds.WarlordWindow.Near());
@@ -84,9 +84,9 @@ namespace ClanWars.Client
                 {
                     var item = items[i];
                     var capTop = y + 6f + StoreCellY(i) + StoreSlotSize + 5f;
-                    Txt(capTop, CellX(i) + 2f, BadgeCell - 4f, SectionH, ClanClient.ItemName(item.Prefab), item.Prefab == pick.Prefab ? Bright : UiStyle.Parchment, CardPad, TMPro.TextAlignmentOptions.Top);
+                    Txt(capTop, CellX(i) + 2f, BadgeCell - 4f, SectionH, ClanClient.ItemName(item.Prefab), item.Prefab == pick.Prefab ? Bright : UiStyle.Parchment, 14f, TMPro.TextAlignmentOptions.Top);
                     // The price is dimmed when the player's Coins fall short of it.
-                    PriceUnder(capTop + ChallengeReach, CellX(i), item.Price, "coins", ClanWars.Deeds.DeedExchange.MyCoins() >= item.Price);
+                    PriceUnder(capTop + 36f, CellX(i), item.Price, "coins", ClanWars.Deeds.DeedExchange.MyCoins() >= item.Price);
                 }
 
                 // One guide card for the selected cell.
@@ -106,7 +106,7 @@ namespace ClanWars.Client
             Picture(y + GuideGap, card + GuideGap, EmblemCell, ClanClient.IconFor(pick.Prefab), Color.white);
             // Reserving every item name keeps the name line the same size whichever cell is
             // selected.
-            var name = Txt(y + CardPad, card + 86f, CardW - 98f, 26f, ClanClient.ItemName(pick.Prefab), Bright, GuidePad, TMPro.TextAlignmentOptions.TopLeft, bold: true); ReserveChoices(name, items.Select(i => ClanClient.ItemName(i.Prefab)));
+            var name = Txt(y + CardPad, card + 86f, CardW - 98f, 26f, ClanClient.ItemName(pick.Prefab), Bright, 18f, TMPro.TextAlignmentOptions.TopLeft, bold: true); ReserveChoices(name, items.Select(i => ClanClient.ItemName(i.Prefab)));
             // The age is clamped to 0..7 before indexing the biome table, so an out-of-range age
             // shows the nearest end biome rather than throwing.
             var biome = Txt(Below(name, 2f), card + 86f, CardW - 98f, GuidePad, I18n.LocalizationRuntime.Term(ClanWars.Deeds.DeedCatalogue.Biomes[Mathf.Clamp(pick.Age, 0, 7)].ToString(), "relic.biome."), Caption, 13f, TMPro.TextAlignmentOptions.TopLeft, italic: true);
@@ -151,7 +151,7 @@ namespace ClanWars.Client
             {
                 rows.Add(delegate(float y)
                 {
-                    _drawingRow.Placed = true; _drawingRow.Height = ChallengeReach;
+                    _drawingRow.Placed = true; _drawingRow.Height = 36f;
                     Btn(y + 2f, 0f, PageW, "Collect kits (" + state.kitsWaiting.Count + ")",
                         () => ClanClient.Instance.Command("kit_collect"),
                         colour: UiStyle.OwnClan, enabled: ClanWars.Deeds.WarlordWindow.Near());
@@ -184,9 +184,9 @@ namespace ClanWars.Client
                 {
                     var kit = kits[i];
                     var capTop = y + 6f + StoreCellY(i) + StoreSlotSize + 5f;
-                    Txt(capTop, CellX(i) + 2f, BadgeCell - 4f, SectionH, PieceLabel(kit.Extension), kit.Key == pick.Key ? Bright : UiStyle.Parchment, CardPad, TMPro.TextAlignmentOptions.Top);
+                    Txt(capTop, CellX(i) + 2f, BadgeCell - 4f, SectionH, PieceLabel(kit.Extension), kit.Key == pick.Key ? Bright : UiStyle.Parchment, 14f, TMPro.TextAlignmentOptions.Top);
                     // Kit prices are compared against clan gold, not the player's Coins.
-                    PriceUnder(capTop + ChallengeReach, CellX(i), kit.Price, "gold", state.gold >= kit.Price);
+                    PriceUnder(capTop + 36f, CellX(i), kit.Price, "gold", state.gold >= kit.Price);
                 }
                 WorkshopCard(y + 6f, pick, kits, clan, state);
             });
@@ -199,7 +199,7 @@ namespace ClanWars.Client
             var plateRect = plate.rectTransform;
             UiStyle.Place(plateRect, card, y, CardW, 1f);
             Picture(y + GuideGap, card + GuideGap, EmblemCell, ClanArt.LoadSprite("kits/kit.png"), Color.white);
-            var name = Txt(y + CardPad, card + 86f, CardW - 98f, 26f, PieceLabel(pick.Extension), Bright, GuidePad, TMPro.TextAlignmentOptions.TopLeft, bold: true); ReserveChoices(name, kits.Select(k => PieceLabel(k.Extension)));
+            var name = Txt(y + CardPad, card + 86f, CardW - 98f, 26f, PieceLabel(pick.Extension), Bright, 18f, TMPro.TextAlignmentOptions.TopLeft, bold: true); ReserveChoices(name, kits.Select(k => PieceLabel(k.Extension)));
             var station = Txt(Below(name, 2f), card + 86f, CardW - 98f, GuidePad, PieceLabel(pick.Station), Caption, 13f, TMPro.TextAlignmentOptions.TopLeft, italic: true);
             float yy = Mathf.Max(y + GuideGap + EmblemCell, Below(station, 4f)) + 10f;
             HRule(yy, card + 16f, CardW - 32f, RuleSoft, 1.5f);

@@ -548,7 +548,7 @@ namespace ClanWars.Client
                 Txt(y + 7f, 0, 30f, 24f, ((int)step + 1).ToString(
                         System.Globalization.CultureInfo.InvariantCulture),
                     UiStyle.Gold, 17f, TextAlignmentOptions.Center, false, true, false);
-                Txt(y + 7f, AlertLift, PageW - AlertLift, 26f, heading,
+                Txt(y + 7f, 42f, PageW - 42f, 26f, heading,
                     Bright, 19f, TextAlignmentOptions.TopLeft, bold: true);
                 float bottom = RowBottom(y + 37f);
                 HRule(bottom, 0, PageW, RuleSoft, 1.5f);
@@ -641,7 +641,7 @@ namespace ClanWars.Client
             rows.Add(y =>
             {
                 Label(y, 0, 300f, FlowText("fighters"), UiStyle.Parchment);
-                Btn(y, 320f, MsgH, WagerText("decrease"), () =>
+                Btn(y, 320f, 40f, WagerText("decrease"), () =>
                 {
                     _rosterWanted = System.Math.Max(1, _rosterWanted - 1);
                     // Lowering the roster drops picks beyond the new size so picks never outnumber
@@ -652,7 +652,7 @@ namespace ClanWars.Client
                 Label(y, 374f, 70f,
                     _rosterWanted.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     UiStyle.Gold, bold: true);
-                Btn(y, 448f, MsgH, WagerText("increase"), () =>
+                Btn(y, 448f, 40f, WagerText("increase"), () =>
                 {
                     _rosterWanted = System.Math.Min(max, _rosterWanted + 1);
                     _dirty = true;
