@@ -223,7 +223,8 @@ namespace ClanWars.Server
             int settled = paidAge;
             HashSet<int> stillOpen = new HashSet<int>(deeds.Where(d => list.Is(d) && d.Open).Select(d => d.age));
             // Everything at or below the final paid age is removed from the list, except ages that
-            // still hold open deeds. The `age <= paidAge` check at the top of the loop then skips those ages for good.
+            // still hold open deeds. The `age <= paidAge` check at the top of the loop then skips
+            // those ages for good.
             deeds.RemoveAll(d => d.age <= settled && list.Is(d) && !stillOpen.Contains(d.age));
             return gold;
         }
