@@ -21,6 +21,7 @@ namespace ClanWars.Net
         static readonly int CommandHash = "ClanWars_Command".GetStableHashCode();
         static readonly int ResponseHash = "ClanWars_Response".GetStableHashCode();
         static readonly int SyncHash = "ClanWars_Sync".GetStableHashCode();
+        static readonly int BossHitHash = "ClanWars_BossHit".GetStableHashCode();
         static readonly MethodInfo ServerPeerIdM = AccessTools.Method(typeof(ZRoutedRpc), "GetServerPeerID");
 
         // The server's peer id, or 0 when it cannot be found.
@@ -52,7 +53,7 @@ namespace ClanWars.Net
                 pkg.ReadZDOID();                 // the target object
                 var hash = pkg.ReadInt();
                 // Messages that are not ours pass untouched.
-                if (hash != RegisterHash && hash != CommandHash && hash != ResponseHash && hash != SyncHash) return true;
+                if (hash != RegisterHash && hash != CommandHash && hash != ResponseHash && hash != SyncHash && hash != BossHitHash) return true;
                 // Response and Sync are only ever sent by the server, so from a client they are
                 // always dropped.
                 if (hash == ResponseHash || hash == SyncHash) { Complain("diagnostic.origin.server_only"); return false; }

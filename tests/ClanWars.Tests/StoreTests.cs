@@ -178,6 +178,26 @@ namespace ClanWars.Tests
         }
 
         [Fact]
+        public void ABossHitThatAClientSendsInAnotherPeersNameIsDropped()
+        {
+            using var s = Clan(0);
+            var ann = s.Join("Ann");
+            s.Command("Ann", "create", "BEAR", "2", "2", "Bears");
+            var boss = s.Creature("Eikthyr", 10f, 0f, 500f).GetComponent<ZNetView>().GetZDO();
+            var args = new ZPackage();
+            args.Write(boss.m_uid);
+            args.Write("p" + ann.PlayerId);
+            var forged = new ZPackage();                                                // Ann's game names the host, who owns Eikthyr, as sender
+            forged.Write(1L); forged.Write(s.Me.Uid); forged.Write(s.Me.Uid); forged.Write(ZDOID.None);
+            forged.Write(Net.Rpc.BossHit.GetStableHashCode()); forged.Write(args);
+            ZRoutedRpc.Get(s.Me.Uid).RPC_RoutedRPC(ann.NetPeer.m_rpc, new ZPackage(forged.GetArray()));
+            s.Strike("Host", "Eikthyr", 100f);                                          // the host fights Eikthyr and fells him
+            s.Strike("Host", "Eikthyr", 500f);
+            s.Wait(5f);
+            Assert.Equal((1, 0), (ClanServer.Instance.Db.ByTag("WOLF").age, ClanServer.Instance.Db.ByTag("BEAR").age));
+        }
+
+        [Fact]
         public void AnAdminsRelicsLieAtHisFeetAndCarryAndWearLimitsHold()
         {
             using var s = Clan(0);
