@@ -21,7 +21,7 @@ namespace ClanWars.Net
         static readonly int CommandHash = "ClanWars_Command".GetStableHashCode();
         static readonly int ResponseHash = "ClanWars_Response".GetStableHashCode();
         static readonly int SyncHash = "ClanWars_Sync".GetStableHashCode();
-        static readonly int BossHitHash = "ClanWars_BossHit".GetStableHashCode();
+        static readonly int BossHitHash = Rpc.BossHit.GetStableHashCode();
         static readonly MethodInfo ServerPeerIdM = AccessTools.Method(typeof(ZRoutedRpc), "GetServerPeerID");
 
         // The server's peer id, or 0 when it cannot be found.
